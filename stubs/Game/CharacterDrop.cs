@@ -1,0 +1,33 @@
+// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.AI;
+using UnityEngine.Rendering;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Jotunn;
+using Jotunn.Managers;
+using Jotunn.Entities;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using Object = UnityEngine.Object;
+
+public partial class CharacterDrop : MonoBehaviour
+{
+    public List<CharacterDrop.Drop> m_drops;
+
+    public partial class Drop
+    {
+        public int m_amountMax;
+        public int m_amountMin;
+        public float m_chance;
+        public bool m_levelMultiplier;
+        public GameObject m_prefab;
+    }
+}

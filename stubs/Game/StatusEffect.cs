@@ -1,0 +1,28 @@
+// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.AI;
+using UnityEngine.Rendering;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Jotunn;
+using Jotunn.Managers;
+using Jotunn.Entities;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using Object = UnityEngine.Object;
+
+public partial class StatusEffect : ScriptableObject
+{
+    public int NameHash() { return default; }
+    public Sprite m_icon;
+    public string m_name;
+    public string m_tooltip;
+    public float m_ttl;
+}

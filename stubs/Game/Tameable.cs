@@ -1,0 +1,33 @@
+// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.AI;
+using UnityEngine.Rendering;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Jotunn;
+using Jotunn.Managers;
+using Jotunn.Entities;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using Object = UnityEngine.Object;
+
+public partial class Tameable : MonoBehaviour, Interactable, TextReceiver
+{
+    public bool HaveSaddle() { return default; }
+    public bool IsHungry() { return default; }
+    public bool IsTamed() { return default; }
+    public void ResetFeedingTimer() { }
+    public EffectList m_petEffect;
+    public EffectList m_sootheEffect;
+    public bool Interact(Humanoid user, bool hold, bool alt) { return default; }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return default; }
+    public string GetText() { return default; }
+    public void SetText(string text) { }
+}

@@ -1,0 +1,33 @@
+// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.AI;
+using UnityEngine.Rendering;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Jotunn;
+using Jotunn.Managers;
+using Jotunn.Entities;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using Object = UnityEngine.Object;
+
+namespace Jotunn.Configs;
+
+public partial class PieceConfig
+{
+    public PieceConfig() { }
+    public void AddRequirement(RequirementConfig requirementConfig) { }
+    public string Category { get; set; }
+    public string CraftingStation { get; set; }
+    public string Description { get; set; }
+    public Sprite Icon { get; set; }
+    public string Name { get; set; }
+    public string PieceTable { get; set; }
+}

@@ -1,0 +1,32 @@
+// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.AI;
+using UnityEngine.Rendering;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Jotunn;
+using Jotunn.Managers;
+using Jotunn.Entities;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using Object = UnityEngine.Object;
+
+namespace UnityEngine;
+
+public partial struct Bounds
+{
+    public Vector3 ClosestPoint(Vector3 point) { return default; }
+    public bool Contains(Vector3 point) { return default; }
+    public void Encapsulate(Bounds bounds) { }
+    public void SetMinMax(Vector3 min, Vector3 max) { }
+    public Vector3 center { get => default; set { } }
+    public Vector3 max { get => default; set { } }
+    public Vector3 min { get => default; set { } }
+}

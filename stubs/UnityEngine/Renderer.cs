@@ -1,0 +1,31 @@
+// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.AI;
+using UnityEngine.Rendering;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Jotunn;
+using Jotunn.Managers;
+using Jotunn.Entities;
+using Jotunn.Configs;
+using Jotunn.Utils;
+using Object = UnityEngine.Object;
+
+namespace UnityEngine;
+
+public partial class Renderer : Component
+{
+    public bool enabled { get; set; }
+    public Material material { get; set; }
+    public Material[] materials { get; set; }
+    public bool receiveShadows { get; set; }
+    public ShadowCastingMode shadowCastingMode { get; set; }
+    public Material[] sharedMaterials { get; set; }
+}
