@@ -1,28 +1,12 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's CircleProjector: a ring of markers drawn on the ground, which shows
+// nothing here; its settings are kept.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class CircleProjector : MonoBehaviour
+public class CircleProjector : MonoBehaviour
 {
-    public LayerMask m_mask;
-    public int m_nrOfSegments;
+    public float m_radius = 5f;
+    public int m_nrOfSegments = 20;
+    public float m_speed = 0.1f;
     public GameObject m_prefab;
-    public float m_radius;
-    public float m_speed;
+    public LayerMask m_mask;
 }

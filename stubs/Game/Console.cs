@@ -1,25 +1,22 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's Console: the console window, whose lines go to standard output and are
+// kept for reading.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Console : Terminal
+public class Console : Terminal
 {
-    public void Print(string text) { }
     public static Console instance { get; set; }
+
+    // Newest last.
+    public List<string> m_lines = new List<string>();
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void Print(string text)
+    {
+        System.Console.WriteLine(text);
+        m_lines.Add(text);
+    }
 }

@@ -1,33 +1,17 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's EffectList: sounds and particles played at a spot, which show nothing
+// here, so nothing is spawned.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class EffectList
+public class EffectList
 {
-    public EffectList() { }
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1, int variant = -1, ZDOID spawnerId = default(ZDOID)) { return default; }
-    public EffectList.EffectData[] m_effectPrefabs;
+    public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public partial class EffectData
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1, int variant = -1, ZDOID spawnerId = default(ZDOID)) =>
+        new GameObject[0];
+
+    public class EffectData
     {
-        public EffectData() { }
-        public bool m_enabled;
         public GameObject m_prefab;
+        public bool m_enabled = true;
     }
 }

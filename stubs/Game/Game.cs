@@ -1,24 +1,17 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Game: the running session, which the player may leave.
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Game : MonoBehaviour
+public class Game : MonoBehaviour
 {
-    // Harmony target: void Game.Shutdown(bool save = true)
+    public static Game instance { get; set; }
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    // Logging out: the stand-in keeps no save, so there is nothing else to do.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Shutdown(bool save = true) { }
 }

@@ -1,23 +1,10 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's HoverText: a fixed hover text on something that has no other.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class HoverText : MonoBehaviour
+public class HoverText : MonoBehaviour, Hoverable
 {
+    public string m_text = "";
+
+    public string GetHoverText() => Localization.instance.Localize(m_text);
+    public string GetHoverName() => Localization.instance.Localize(m_text);
 }

@@ -1,25 +1,28 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's InventoryGui: the window a chest opens in. An open chest is in use until
+// the window is hidden.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class InventoryGui : MonoBehaviour
+public class InventoryGui : MonoBehaviour
 {
-    public void Show(Container container, int activeGroup = 1) { }
     public static InventoryGui instance { get; set; }
+
+    public Container m_currentContainer;
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void Show(Container container, int activeGroup = 1)
+    {
+        Hide();
+        m_currentContainer = container;
+        if (container) container.m_inUse = true;
+    }
+
+    public void Hide()
+    {
+        if (m_currentContainer) m_currentContainer.m_inUse = false;
+        m_currentContainer = null;
+    }
 }

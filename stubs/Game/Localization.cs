@@ -1,25 +1,15 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+// Stand-in for the game's Localization: each "$token" becomes readable English made from the
+// token itself, e.g. "$item_fine_wood" -> "Fine Wood" and "$piece_chest_wood" -> "Chest Wood".
+using System.Globalization;
+using System.Text.RegularExpressions;
 
-public partial class Localization
+public class Localization
 {
-    public string Localize(string text) { return default; }
-    public static Localization instance { get; set; }
+    public static Localization instance { get; set; } = new Localization();
+
+    public string Localize(string text) =>
+        Regex.Replace(text ?? "", @"\$([A-Za-z0-9]+)_(\w+)", token => Readable(token.Groups[2].Value));
+
+    private static string Readable(string words) =>
+        CultureInfo.InvariantCulture.TextInfo.ToTitleCase(words.Replace('_', ' '));
 }

@@ -1,28 +1,29 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's MessageHud: messages to the player, written to standard output as
+// "[Center] text" or "[TopLeft] text" and kept for reading.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class MessageHud : MonoBehaviour
+public class MessageHud : MonoBehaviour
 {
+    public static MessageHud instance { get; set; }
+
+    // Newest last.
+    public List<string> m_messages = new List<string>();
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        string line = "[" + type + "] " + Localization.instance.Localize(text);
+        System.Console.WriteLine(line);
+        m_messages.Add(line);
+    }
 
     public enum MessageType
     {
-        Center, TopLeft
+        TopLeft, Center
     }
 }

@@ -1,37 +1,36 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's Minimap: the pins on the map.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Minimap : MonoBehaviour
+public class Minimap : MonoBehaviour
 {
-    public Minimap.PinData AddPin(Vector3 pos, Minimap.PinType type, string name, bool save, bool isChecked, long ownerID = 0, string author = "") { return default; }
-    public void RemovePin(Minimap.PinData pin) { }
     public static Minimap instance { get; set; }
 
-    public partial class PinData
+    public List<PinData> m_pins = new List<PinData>();
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0, string author = "")
+    {
+        PinData pin = new PinData { m_pos = pos, m_type = type, m_name = name };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    public class PinData
     {
         public string m_name;
         public Vector3 m_pos;
+        public PinType m_type;
     }
 
     public enum PinType
     {
-        Icon3
+        Icon0, Icon1, Icon2, Icon3, Icon4
     }
 }

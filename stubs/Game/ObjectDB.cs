@@ -1,30 +1,36 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's ObjectDB: every item prefab, recipe and status effect.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class ObjectDB : MonoBehaviour
+public class ObjectDB : MonoBehaviour
 {
-    public GameObject GetItemPrefab(string name) { return default; }
     public static ObjectDB instance { get; set; }
-    public List<StatusEffect> m_StatusEffects;
-    public List<GameObject> m_items;
-    public List<Recipe> m_recipes;
-    public List<TerrainOp> m_terrainOps;
-    public Dictionary<int, TerrainOp> m_terrainOpsByHash;
+
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
+    public Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    // Rebuilds the lookup by hash after items were added to m_items.
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+        foreach (GameObject item in m_items)
+            if (item) m_itemByHash[item.name.GetStableHashCode()] = item;
+    }
+
+    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
+    public GameObject GetItemPrefab(int hash) => m_itemByHash.GetValueOrDefault(hash);
+
+    public Recipe GetRecipe(ItemDrop.ItemData item) =>
+        m_recipes.Find(recipe => recipe.m_item && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
+
+    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(effect => effect.NameHash() == nameHash);
 }

@@ -1,25 +1,41 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's PrivateArea: a ward. Inside its radius only its builder and the players
+// it permits may open and change things.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class PrivateArea : MonoBehaviour
+public class PrivateArea : MonoBehaviour
 {
-    public static bool CheckAccess(Vector3 point, float radius = 0, bool flash = true, bool wardCheck = false) { return default; }
+    // Every ward awake in the world.
+    public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
+
+    public float m_radius = 32f;
     public CircleProjector m_areaMarker;
+    public List<long> m_permitted = new List<long>();
+
+    public void Awake()
+    {
+        m_allAreas.Add(this);
+    }
+
+    public void OnDestroy()
+    {
+        m_allAreas.Remove(this);
+    }
+
+    public bool HaveAccess(long playerID)
+    {
+        Piece piece = GetComponent<Piece>();
+        return piece && piece.GetCreator() == playerID || m_permitted.Contains(playerID);
+    }
+
+    // Whether the local player may act at the point: true unless a ward covering it shuts him out.
+    public static bool CheckAccess(Vector3 point, float radius = 0, bool flash = true, bool wardCheck = false)
+    {
+        if (!Player.m_localPlayer) return true;
+        long playerID = Player.m_localPlayer.GetPlayerID();
+        foreach (PrivateArea area in m_allAreas)
+            if (Vector3.Distance(point, area.transform.position) < area.m_radius + radius && !area.HaveAccess(playerID))
+                return false;
+        return true;
+    }
 }

@@ -1,31 +1,14 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Recipe: an item made from requirements at a crafting station.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Recipe : ScriptableObject
+public class Recipe : ScriptableObject
 {
-    public int m_amount;
-    public CraftingStation m_craftingStation;
-    public bool m_enabled;
     public ItemDrop m_item;
-    public int m_minStationLevel;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
     public bool m_noCraftOnlyUpgrade;
     public bool m_requireOnlyOneIngredient;
-    public Piece.Requirement[] m_resources;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

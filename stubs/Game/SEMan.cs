@@ -1,26 +1,44 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's SEMan: the status effects on one character, by name hash. An effect
+// whose time is up is gone.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class SEMan
+public class SEMan
 {
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0, long attacker = -1) { return default; }
-    public bool HaveStatusEffect(int nameHash) { return default; }
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false) { return default; }
+    public Character m_character;
+    public ZNetView m_nview;
+    public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+
+    public SEMan(Character character, ZNetView nview)
+    {
+        m_character = character;
+        m_nview = nview;
+    }
+
+    // Puts on a copy of the ObjectDB effect; one already on only has its time reset when asked.
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0, long attacker = -1)
+    {
+        StatusEffect effect = GetStatusEffect(nameHash);
+        if (effect is null)
+        {
+            StatusEffect template = ObjectDB.instance.GetStatusEffect(nameHash);
+            if (template is null) return null;
+            effect = template.Clone();
+            m_statusEffects.Add(effect);
+        }
+        else if (!resetTime) return effect;
+        effect.m_startTime = Time.time;
+        return effect;
+    }
+
+    public StatusEffect GetStatusEffect(int nameHash)
+    {
+        m_statusEffects.RemoveAll(effect => effect.IsDone());
+        return m_statusEffects.Find(effect => effect.NameHash() == nameHash);
+    }
+
+    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) is not null;
+
+    public bool RemoveStatusEffect(int nameHash, bool quiet = false) =>
+        m_statusEffects.RemoveAll(effect => effect.NameHash() == nameHash) > 0;
 }

@@ -1,28 +1,20 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's StatusEffect: a named effect on a character for a time (m_ttl seconds,
+// 0 for as long as it is not removed).
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class StatusEffect : ScriptableObject
+public class StatusEffect : ScriptableObject
 {
-    public int NameHash() { return default; }
+    public string m_name = "";
+    public string m_tooltip = "";
     public Sprite m_icon;
-    public string m_name;
-    public string m_tooltip;
     public float m_ttl;
+    // When it was put on the character.
+    public float m_startTime;
+
+    public int NameHash() => name.GetStableHashCode();
+
+    // The copy a character wears, under the same name.
+    public StatusEffect Clone() => (StatusEffect)MemberwiseClone();
+
+    public bool IsDone() => m_ttl > 0f && Time.time - m_startTime >= m_ttl;
 }

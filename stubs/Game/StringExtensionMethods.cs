@@ -1,24 +1,15 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
-public static partial class StringExtensionMethods
+// Stand-in for the game's string hash: the same number for the same text in every run and on
+// every machine (FNV-1a), unlike string.GetHashCode.
+public static class StringExtensionMethods
 {
-    public static int GetStableHashCode(this string str) { return default; }
+    public static int GetStableHashCode(this string str)
+    {
+        uint hash = 2166136261;
+        foreach (char c in str)
+        {
+            hash ^= c;
+            hash *= 16777619;
+        }
+        return (int)hash;
+    }
 }

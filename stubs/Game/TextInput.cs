@@ -1,25 +1,34 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's TextInput: the box that asks the player for a line of text for a
+// receiver. Submit is what the player's typing and Enter do.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class TextInput : MonoBehaviour
+public class TextInput : MonoBehaviour
 {
-    public void RequestText(TextReceiver sign, string topic, int charLimit) { }
     public static TextInput instance { get; set; }
+
+    // What asked, and for what; null when the box is closed.
+    public TextReceiver m_queuedSign;
+    public string m_topic;
+    public int m_charLimit;
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void RequestText(TextReceiver sign, string topic, int charLimit)
+    {
+        m_queuedSign = sign;
+        m_topic = topic;
+        m_charLimit = charLimit;
+    }
+
+    // Stand-in only: the player typed this and pressed Enter.
+    public void Submit(string text)
+    {
+        TextReceiver receiver = m_queuedSign;
+        m_queuedSign = null;
+        if (text.Length > m_charLimit) text = text.Substring(0, m_charLimit);
+        receiver?.SetText(text);
+    }
 }

@@ -1,23 +1,18 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's TimedDestruction: removes its object m_timeout seconds after it wakes.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class TimedDestruction : MonoBehaviour
+public class TimedDestruction : MonoBehaviour
 {
+    public float m_timeout = 1f;
+    public float m_wakeTime;
+
+    public void Awake()
+    {
+        m_wakeTime = Time.time;
+    }
+
+    public void Update()
+    {
+        if (Time.time - m_wakeTime >= m_timeout) ZNetScene.instance.Destroy(gameObject);
+    }
 }

@@ -1,25 +1,20 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Utils: prefab names and flat distances.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public static partial class Utils
+public static class Utils
 {
-    public static float DistanceXZ(Vector3 v0, Vector3 v1) { return default; }
-    public static string GetPrefabName(GameObject gameObject) { return default; }
+    // "Wood(Clone)" and "Wood(Clone) (1)" are both instances of the prefab "Wood".
+    public static string GetPrefabName(GameObject gameObject)
+    {
+        string name = gameObject.name;
+        int clone = name.IndexOf("(Clone)");
+        return clone >= 0 ? name.Substring(0, clone) : name;
+    }
+
+    public static float DistanceXZ(Vector3 v0, Vector3 v1)
+    {
+        float x = v1.x - v0.x;
+        float z = v1.z - v0.z;
+        return System.MathF.Sqrt(x * x + z * z);
+    }
 }

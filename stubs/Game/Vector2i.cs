@@ -1,27 +1,19 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the game's Vector2i: a whole-number grid position.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial struct Vector2i : System.IEquatable<Vector2i>
+public struct Vector2i : IEquatable<Vector2i>
 {
-    public Vector2i(int _x, int _y) { }
     public int x;
     public int y;
-    public bool Equals(Vector2i other) { return default; }
+
+    public Vector2i(int _x, int _y)
+    {
+        x = _x;
+        y = _y;
+    }
+
+    public bool Equals(Vector2i other) => x == other.x && y == other.y;
+    public override bool Equals(object other) => other is Vector2i v && Equals(v);
+    public override int GetHashCode() => HashCode.Combine(x, y);
+    public override string ToString() => "(" + x + ", " + y + ")";
 }

@@ -1,46 +1,60 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the game's ZDO: an object's networked state, typed values by int key, owner,
+// position, prefab and one link to another ZDO.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class ZDO
+public class ZDO
 {
-    public bool GetBool(int hash, bool defaultValue = false) { return default; }
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return default; }
-    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) { return default; }
-    public float GetFloat(int hash, float defaultValue = 0) { return default; }
-    public int GetInt(int hash, int defaultValue = 0) { return default; }
-    public long GetLong(int hash, long defaultValue = 0) { return default; }
-    public long GetOwner() { return default; }
-    public Vector3 GetPosition() { return default; }
-    public int GetPrefab() { return default; }
-    public string GetString(int hash, string defaultValue = "") { return default; }
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) { return default; }
-    public bool IsValid() { return default; }
-    public void Set(int hash, Vector3 value) { }
-    public void Set(int hash, bool value) { }
-    public void Set(int hash, byte[] bytes) { }
-    public void Set(int hash, float value) { }
-    public void Set(int hash, int value, bool okForNotOwner = false) { }
-    public void Set(int hash, long value) { }
-    public void Set(int hash, string value) { }
-    public void SetConnection(ZDOExtraData.ConnectionType connectionType, ZDOID zid) { }
-    public void SetOwner(long uid) { }
-    public void SetPosition(Vector3 pos) { }
     public ZDOID m_uid;
+    public long m_owner;
+    public int m_prefab;
+    public Vector3 m_position;
+    // One link at a time, as in the game: setting a link of another type replaces it.
+    public ZDOExtraData.ConnectionType m_connectionType;
+    public ZDOID m_connection;
+    // Each type has its own values, so an int and a float under one key do not clash.
+    public Dictionary<(int, Type), object> m_values = new Dictionary<(int, Type), object>();
+
+    // Valid while ZDOMan still holds it; ZNetScene.Destroy removes it.
+    public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
+
+    public long GetOwner() => m_owner;
+    public void SetOwner(long uid) => m_owner = uid;
+    public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
+    public Vector3 GetPosition() => m_position;
+    public void SetPosition(Vector3 pos) => m_position = pos;
+    public int GetPrefab() => m_prefab;
+
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
+        type == m_connectionType ? m_connection : ZDOID.None;
+
+    public void SetConnection(ZDOExtraData.ConnectionType connectionType, ZDOID zid)
+    {
+        m_connectionType = connectionType;
+        m_connection = zid;
+    }
+
+    public void Set(int hash, int value, bool okForNotOwner = false) => Put(hash, value);
+    public void Set(int hash, long value) => Put(hash, value);
+    public void Set(int hash, float value) => Put(hash, value);
+    public void Set(int hash, bool value) => Put(hash, value);
+    public void Set(int hash, string value) => Put(hash, value);
+    public void Set(int hash, Vector3 value) => Put(hash, value);
+    public void Set(int hash, Quaternion value) => Put(hash, value);
+    public void Set(int hash, byte[] bytes) => Put(hash, bytes);
+
+    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
+    public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
+    public float GetFloat(int hash, float defaultValue = 0) => Get(hash, defaultValue);
+    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
+    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
+    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
+
+    private void Put<T>(int hash, T value) => m_values[(hash, typeof(T))] = value;
+
+    private T Get<T>(int hash, T defaultValue) =>
+        m_values.TryGetValue((hash, typeof(T)), out object value) ? (T)value : defaultValue;
 }

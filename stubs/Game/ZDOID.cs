@@ -1,28 +1,25 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the game's ZDOID: the id of a ZDO, the peer that made it and a number.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial struct ZDOID : System.IEquatable<ZDOID>
+public struct ZDOID : IEquatable<ZDOID>
 {
-    public bool IsNone() { return default; }
-    public static ZDOID None;
-    public static bool operator ==(ZDOID a, ZDOID b) { return default; }
-    public static bool operator !=(ZDOID a, ZDOID b) { return default; }
-    public bool Equals(ZDOID other) { return default; }
+    public static ZDOID None = default;
+
+    public long UserID;
+    public uint ID;
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
+
+    public bool IsNone() => UserID == 0 && ID == 0;
+
+    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
+    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
+    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
+    public override bool Equals(object other) => other is ZDOID id && Equals(id);
+    public override int GetHashCode() => HashCode.Combine(UserID, ID);
+    public override string ToString() => UserID + ":" + ID;
 }

@@ -1,33 +1,14 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
-public static partial class ZDOVars
+// Stand-in for the game's ZDOVars: the keys of the game's own ZDO values.
+public static class ZDOVars
 {
-    public static readonly int s_creator;
-    public static readonly int s_creatorIndex;
-    public static readonly int s_fuel;
-    public static readonly int s_health;
-    public static readonly int s_lovePoints;
-    public static readonly int s_piece;
-    public static readonly int s_pregnant;
-    public static readonly int s_state;
-    public static readonly int s_tamed;
-    public static readonly int s_tamedName;
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_creatorIndex = "creatorIndex".GetStableHashCode();
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
+    public static readonly int s_piece = "piece".GetStableHashCode();
+    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
 }

@@ -1,30 +1,37 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the game's ZNet: network time and peers. One process is the server and the only
+// client, so the local peer is the only one.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class ZNet : MonoBehaviour
+public class ZNet : MonoBehaviour
 {
-    public ZNetPeer GetPeer(long uid) { return default; }
-    public List<ZNetPeer> GetPeers() { return default; }
-    public ZNetPeer GetServerPeer() { return default; }
-    public DateTime GetTime() { return default; }
-    public double GetTimeSeconds() { return default; }
-    public static bool IsSinglePlayer { get; set; }
     public static ZNet instance { get; set; }
+    public static bool IsSinglePlayer { get; set; } = true;
+
+    public ZNetPeer m_localPeer = new ZNetPeer { m_uid = ZDOMan.GetSessionID() };
+
+    public void Awake()
+    {
+        instance = this;
+        new ZDOMan();
+        new ZRoutedRpc();
+    }
+
+    public void Update()
+    {
+        if (Player.m_localPlayer) m_localPeer.m_refPos = Player.m_localPlayer.transform.position;
+    }
+
+    // The world clock starts at 2000 s so that "some time ago" is never before the start.
+    public double GetTimeSeconds() => 2000 + Time.time;
+
+    public DateTime GetTime() => new DateTime(TimeSpan.FromSeconds(GetTimeSeconds()).Ticks);
+
+    public List<ZNetPeer> GetPeers() => new List<ZNetPeer> { m_localPeer };
+
+    public ZNetPeer GetPeer(long uid) => uid == m_localPeer.m_uid ? m_localPeer : null;
+
+    // This process is the server, so it has no server peer.
+    public ZNetPeer GetServerPeer() => null;
 }

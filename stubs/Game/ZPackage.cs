@@ -1,36 +1,41 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the game's ZPackage: values written one after another into bytes and read back in
+// the same order; also carried as base64 text.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+using System.IO;
 
-public partial class ZPackage
+public class ZPackage
 {
-    public ZPackage() { }
-    public ZPackage(byte[] data) { }
-    public ZPackage(string base64String) { }
-    public byte[] GetArray() { return default; }
-    public string GetBase64() { return default; }
-    public bool ReadBool() { return default; }
-    public int ReadInt() { return default; }
-    public long ReadLong() { return default; }
-    public float ReadSingle() { return default; }
-    public void Write(bool data) { }
-    public void Write(float data) { }
-    public void Write(int data) { }
-    public void Write(long data) { }
+    public MemoryStream m_stream = new MemoryStream();
+    public BinaryWriter m_writer;
+    public BinaryReader m_reader;
+
+    public ZPackage()
+    {
+        m_writer = new BinaryWriter(m_stream);
+        m_reader = new BinaryReader(m_stream);
+    }
+
+    // Reading starts at the first byte.
+    public ZPackage(byte[] data) : this()
+    {
+        m_writer.Write(data);
+        m_stream.Position = 0;
+    }
+
+    public ZPackage(string base64String) : this(Convert.FromBase64String(base64String)) { }
+
+    public byte[] GetArray() => m_stream.ToArray();
+    public string GetBase64() => Convert.ToBase64String(GetArray());
+
+    public void Write(int data) => m_writer.Write(data);
+    public void Write(long data) => m_writer.Write(data);
+    public void Write(float data) => m_writer.Write(data);
+    public void Write(bool data) => m_writer.Write(data);
+    public void Write(string data) => m_writer.Write(data ?? "");
+
+    public int ReadInt() => m_reader.ReadInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public string ReadString() => m_reader.ReadString();
 }

@@ -1,23 +1,17 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's ZSyncTransform: keeps the ZDO's position with the object it moves.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class ZSyncTransform : MonoBehaviour
+public class ZSyncTransform : MonoBehaviour
 {
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public void LateUpdate()
+    {
+        if (m_nview && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
+    }
 }
