@@ -14,6 +14,7 @@ public static partial class BaseContent
         CreateWorld();
         CreateItems();
         CreatePieces();
+        CreateRecipes();
         CreateCreatures();
         ObjectDB.instance.UpdateRegisters();
     }
