@@ -2574,7 +2574,7 @@ namespace GreydwarfSorter.Pieces
 
         public enum Mode
         {
-            Sorting, Smelting, Upkeep, Farming, Husbandry, Custom, Crafting, Forestry, Mining, Fishing, Trenching, Follow,
+            Sorting, Smelting, Upkeep, Farming, Husbandry, Custom, Crafting, Forestry, Mining, Fishing, Trenching, Follow, None,
         }
 
         public enum Num

@@ -53,7 +53,7 @@ internal class RecipeCommand : ConsoleCommand
             var step = OrderBook.HowToMake(key);
             Say(step is null
                 ? "  work orders: no way to make it known"
-                : step.Kind == Step.Method.Craft
+                : step.Kind == StepKind.Craft
                     ? $"  work orders: craft at '{(step.Station == "" ? "hand" : step.Station)}' level {step.StationLevel} from {string.Join(", ", step.Inputs.Select(i => $"{i.Value} {i.Key}").ToArray())}"
                     : $"  work orders: {step.Kind} from {step.From}");
 

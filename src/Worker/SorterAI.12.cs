@@ -13,7 +13,7 @@ namespace GreydwarfSorter.Worker
 {
     public partial class SorterAI : BaseAI
     {
-        private void OfferDelivery(SorterStation station, ICollection<string> inUse, float bonus = 0f)
+        private void OfferDelivery(SorterStation station, ICollection<string> inUse = null, float bonus = 0f)
         {
             // Held names are copied, so later changes to inUse by the caller do not change what is
             // kept back for jobs.

@@ -89,7 +89,7 @@ namespace GreydwarfSorter.Worker
                     var src = FindSource(station, kv.Key);
                     if (!src) continue;
                     string input = kv.Key;
-                    // The offer aims at the mill closest to the source chest; takenPoint is that
+                    // The offer aims at the mill closest to the source chest; then is that
                     // mill's ore point, where the fetched items end up.
                     Smelter here = mills.Where(m => SmelterIndex.Accepts(m, input) && SmelterIndex.OreRoom(m) > 0)
                         .OrderBy(m => Vector3.Distance(SmelterIndex.OrePoint(m), src.transform.position)).First();
@@ -97,7 +97,7 @@ namespace GreydwarfSorter.Worker
                     Offer($"fetch {amount} {input} for {here.m_name}", src.transform.position,
                         Mathf.Min(amount, 40) * 0.1f + 0.3f, td * 2f,
                         () => StartFetch(src, input, amount),
-                        takenPoint: SmelterIndex.OrePoint(here));
+                        then: SmelterIndex.OrePoint(here));
                 }
         }
 

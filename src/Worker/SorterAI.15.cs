@@ -63,7 +63,7 @@ namespace GreydwarfSorter.Worker
                     inUse.Add(prefab);
                     Smelter slot = s;
                     string item = prefab;
-                    _offerTask = SmelterIndex.IsFurnace(s) ? WorkTask.Furnaces : WorkTask.EitrRefinery;
+                    _offerTask = SmelterIndex.IsFurnace(s) ? WorkTask.OreAndScrap : WorkTask.EitrRefinery;
                     Offer($"feed {prefab} to {s.m_name}", SmelterIndex.OrePoint(s),
                         Mathf.Min(carried, SmelterIndex.OreRoom(s)) * 0.5f
                             + (s.GetQueueSize() == 0 ? 2f : 0f),
@@ -225,7 +225,7 @@ namespace GreydwarfSorter.Worker
                 // takes this input, and the filter here is the same.
                 Smelter next = fits.OrderBy(f => Vector3.Distance(SmelterIndex.OrePoint(f), source.transform.position)).First();
                 bool idle = fits.Any(f => f.GetQueueSize() == 0);
-                _offerTask = SmelterIndex.IsFurnace(next) ? WorkTask.Furnaces : WorkTask.EitrRefinery;
+                _offerTask = SmelterIndex.IsFurnace(next) ? WorkTask.OreAndScrap : WorkTask.EitrRefinery;
                 Offer($"fetch {amount} {input}", source.transform.position,
                     Mathf.Min(amount, TrenchCellStrokes) * 0.3f + (idle ? 3f : 0f), gather * 2f,
                     () => StartFetch(source, input, amount), SmelterIndex.OrePoint(next));

@@ -202,8 +202,8 @@ public partial class SorterAI : BaseAI
         var farming = _longReach; // walked to by his selecting, not standing where he works
         var from = farming ? _drop.transform.position : transform.position;
         if (TakeDrop(_drop) <= 0) { DecideNext(); return; }
-        var mode = _station ? _station.CurrentMode : SorterStation.Mode.Off;
-        var wildCrop = mode != SorterStation.Mode.Off && mode != SorterStation.Mode.Smelting;
+        var mode = _station ? _station.CurrentMode : SorterStation.Mode.None;
+        var wildCrop = mode != SorterStation.Mode.None && mode != SorterStation.Mode.Smelting;
         var custom = mode == SorterStation.Mode.Custom;
         foreach (var other in DropScan.Live.ToList())
         {

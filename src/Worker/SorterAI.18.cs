@@ -308,7 +308,7 @@ public partial class SorterAI : BaseAI
     /// <summary>The spots a tree of this kind could stand at: around every sapling standing or
     /// queued, at the kind's spacing from all of them, inside his tree radius of home. Ordered by
     /// how many of the trees stand near, then by distance from the worker.</summary>
-    private List<Vector3> GroveSpots(Sapling s, Vector3 home, IList<Vector3> also, Vector3? near, float within)
+    private List<Vector3> GroveSpots(Sapling s, Vector3 home, IList<Vector3> also = null, Vector3? near = null, float within = 0f)
     {
         var spacing = TreeSpacing(s);
         // Saplings within reach of the grove, and any spots already chosen.

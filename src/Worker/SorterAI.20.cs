@@ -170,7 +170,7 @@ public partial class SorterAI : BaseAI
         var taps = Upkeep.UpkeepIndex.Taps(center, a).Where(t => !Ignored(t)).ToList();
         // Taking ready food comes first, ahead of all fuelling, when cooking has any priority.
         var cooker = Upkeep.UpkeepIndex.Cookers(center, a)
-            .Where(c => !Ignored(c) && Upkeep.UpkeepIndex.Ready(c) > 0)
+            .Where(c => !Ignored(c) && Upkeep.UpkeepIndex.Ready(c, true) > 0)
             .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
         if (cooker && station.Priority(WorkTask.Cooking) > 0)
         {

@@ -81,7 +81,7 @@ namespace GreydwarfSorter.Worker
                 {
                     inUse.Add(prefab);
                     Fireplace f = fire;
-                    _offerTask = IsTorch(fire) ? WorkTask.TorchFuel : WorkTask.FireFuel;
+                    _offerTask = IsTorch(fire) ? WorkTask.Torches : WorkTask.Fires;
                     Offer($"refuel {fire.m_name}", fire.transform.position,
                         Mathf.Min(room, have) * FlattenStrokePause + FireUrgency(fire),
                         breather, () => { SetState(State.Refuel); _fire = f; }, null);
@@ -126,8 +126,8 @@ namespace GreydwarfSorter.Worker
                 ItemDrop d = drop;
                 // A drop that is not an egg, not feathers and not a hive's honey item is counted
                 // as sap.
-                _offerTask = prefab == "ChickenEgg" ? WorkTask.NestEggs
-                    : prefab == "Feathers" ? WorkTask.NestFeathers
+                _offerTask = prefab == "ChickenEgg" ? WorkTask.Eggs
+                    : prefab == "Feathers" ? WorkTask.Feathers
                     : hives.Any(h => h.m_honeyItem && h.m_honeyItem.gameObject.name == prefab) ? WorkTask.Beehives : WorkTask.SapCollectors;
                 Offer($"pick up {covey} {prefab}", drop.transform.position,
                     Mathf.Min(covey, TrenchCellStrokes) * 0.7f + 0.5f, 0.5f,
@@ -150,7 +150,7 @@ namespace GreydwarfSorter.Worker
                 // the shortest leg.
                 Fireplace fire = group.OrderBy(f => Vector3.Distance(f.transform.position, src.transform.position)).First();
                 bool torch = IsTorch(fire);
-                _offerTask = torch ? WorkTask.TorchFuel : WorkTask.FireFuel;
+                _offerTask = torch ? WorkTask.Torches : WorkTask.Fires;
                 Offer($"fetch {need} {fuel} for {(torch ? "torches" : "fires")}", src.transform.position,
                     Mathf.Min(need, TrenchCellStrokes) * FlattenDoneWithin + group.Max(FireUrgency), breather * 2,
                     () => StartFetch(src, fuel, need), fire.transform.position);

@@ -553,7 +553,7 @@ namespace GreydwarfSorter.Worker
             LogFixed(start);
         }
 
-        private void CountStat(SorterStation station, SorterStation.Stat stat, int amount)
+        private void CountStat(SorterStation station, SorterStation.Stat stat, int amount = 1)
         {
             // Zero or negative amounts are not counted, so empty deliveries send no stat update.
             if (amount <= 0 || station == null) return;

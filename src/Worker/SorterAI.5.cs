@@ -139,7 +139,7 @@ namespace GreydwarfSorter.Worker
             OfferCleanFish(station, mine);
             OfferTrench(station);
             OfferFlatten(station);
-            OfferDelivery(station, mine, extraNeed: norns + ProductBonus(mine));
+            OfferDelivery(station, mine, bonus: norns + ProductBonus(mine));
 
             // If no job is taken he goes idle. Because the previous state was Idle too, this grows
             // the idle streak and releases his claim.
@@ -246,8 +246,8 @@ namespace GreydwarfSorter.Worker
             // No task is set, so this offer is not attached to any station task.
             _offerTask = null;
             Offer($"pick up the {n} things he dropped (died or changed looks)", spot.transform.position,
-                priority: 10f + n * 0.2f, seconds: 0.5f,
-                after: () => { SetState(State.Collect); _drop = spot; });
+                value: 10f + n * 0.2f, work: 0.5f,
+                start: () => { SetState(State.Collect); _drop = spot; });
         }
 
         /// <summary>

@@ -238,7 +238,7 @@ public partial class SorterAI : BaseAI
             }
         }
 
-        if (TaskOn(WorkTask.TidyUp) || (station.IdleSorting && station.CurrentMode != SorterStation.Mode.Off))
+        if (TaskOn(WorkTask.TidyUp) || (station.IdleSorting && station.CurrentMode != SorterStation.Mode.None))
         {
             var loose = DropScan.Live
                 .Where(d => d && d.m_nview && d.m_nview.IsValid() && !Ignored(d) && DropScan.Pickable(d) &&

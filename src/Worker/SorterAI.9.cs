@@ -219,8 +219,8 @@ namespace GreydwarfSorter.Worker
             // itself follows on a later pass once the bait is carried.
             if (src)
             {
-                Offer($"fetch {bait} to fish the water", src.transform.position, 1.5f, useRange: 1f,
-                    () => StartFetch(src, bait, PlantBatch), goal: at);
+                Offer($"fetch {bait} to fish the water", src.transform.position, 1.5f, work: 1f,
+                    () => StartFetch(src, bait, PlantBatch), then: at);
                 return 1;
             }
             // The species to catch is drawn by its bait chance, so common fish
@@ -270,7 +270,7 @@ namespace GreydwarfSorter.Worker
                     // water's edge before casting.
                     if (!_skipEdge && BeginEdge(_blindWater)) return;
                     StartBlindCast();
-                }, useRange: 1.5f);
+                }, arriveDist: 1.5f);
                 return;
             }
             StopMoving();
