@@ -2574,7 +2574,10 @@ namespace GreydwarfSorter.Pieces
 
         public enum Mode
         {
-            Sorting, Smelting, Upkeep, Farming, Husbandry, Custom, Crafting, Forestry, Mining, Fishing, Trenching, Follow, None,
+            Sorting, Smelting, Upkeep, Farming, Husbandry, Custom, Crafting, Forestry, Mining, Fishing, Trenching, Follow,
+            // Sorting under the name the code uses where no particular job is meant: it has no switch of its
+            // own (a disabled mode falls back to it), no idle tidy and no piggybacking.
+            None = Sorting,
         }
 
         public enum Num
