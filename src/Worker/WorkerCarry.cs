@@ -10,6 +10,9 @@ namespace GreydwarfSorter.Worker
         public Inventory Inventory { get; private set; }
         private ZNetView _nview;
 
+        /// The worker who carries it: the bag sits on his own body.
+        public SorterAI Bearer => GetComponent<SorterAI>();
+
         private void Awake()
         {
             _nview = GetComponent<ZNetView>();
