@@ -129,11 +129,11 @@ namespace GreydwarfSorter.Chests
             chests.RemoveAll(IsBlacklisted);
             // Loot chests are filled by nearest with room only, never by where a matching stack
             // already sits.
-            bool incoming = cat.Id == IncomingLoot.Id;
+            bool incoming = cat.Id == CategoryRegistry.IncomingLootId;
 
             // loot goes to the nearest loot chest that still has room
             if (incoming)
-                return Nearest(chests, from, c => ChestLabel.Get(c) == IncomingLoot.Id && HasRoom(c, item));
+                return Nearest(chests, from, c => ChestLabel.Get(c) == CategoryRegistry.IncomingLootId && HasRoom(c, item));
 
             string prefab = ItemClassifier.PrefabName(item);
                 Container best = null;
@@ -181,7 +181,7 @@ namespace GreydwarfSorter.Chests
             return Nearest(chests, from, c =>
             {
                 Category o = CategoryRegistry.Get(ChestLabel.Get(c));
-                return o != null && o.Id != IncomingLoot.Id && o.Area == cat.Area && HasRoom(c, item);
+                return o != null && o.Id != CategoryRegistry.IncomingLootId && o.Area == cat.Area && HasRoom(c, item);
             });
         }
 

@@ -99,7 +99,7 @@ namespace GreydwarfSorter.Chests
             // Groups by category id and picks the largest total stack count; returns null when the
             // chest holds only loot-category items.
             return items.GroupBy(i => ItemClassifier.Classify(i).Id)
-                .Where(g => g.Key != IncomingLoot.Id)      // misplaced loot isn't the chest's purpose
+                .Where(g => g.Key != CategoryRegistry.IncomingLootId)      // misplaced loot isn't the chest's purpose
                 .OrderByDescending(g => g.Sum(i => i.m_stack))
                 .FirstOrDefault()?.Key;
         }

@@ -298,7 +298,7 @@ namespace GreydwarfSorter.Worker
             // Items that are not inputs of this recipe and are not work items already take up
             // stacks that the craft inputs cannot use.
             var spare = _carry.Inventory.GetAllItems().Count(i => !keep.Contains(ItemClassifier.PrefabName(i))
-                && !GreydwarfSorter.Data.TaskClassifier.IsWork(i));
+                && !HeldForJob(_station, i));
             int stacksFor(int t) => s.Inputs.Sum(i =>
             {
                 var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(i.Key) : null;
