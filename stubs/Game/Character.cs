@@ -54,6 +54,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable, IWater
     public float m_jumpForce;
     public float m_jumpForceForward;
     public HitData m_lastHit;
+    public Action<float, Character> m_onDamaged;
     public float m_lavaProximity;
     public string m_name;
     public ZNetView m_nview;
