@@ -1,32 +1,50 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's Bounds: an axis-aligned box by centre and extents.
 namespace UnityEngine;
 
-public partial struct Bounds
+public struct Bounds
 {
-    public Vector3 ClosestPoint(Vector3 point) { return default; }
-    public bool Contains(Vector3 point) { return default; }
-    public void Encapsulate(Bounds bounds) { }
-    public void SetMinMax(Vector3 min, Vector3 max) { }
-    public Vector3 center { get => default; set { } }
-    public Vector3 max { get => default; set { } }
-    public Vector3 min { get => default; set { } }
+    private Vector3 m_center;
+    private Vector3 m_extents;
+
+    public Bounds(Vector3 center, Vector3 size) { m_center = center; m_extents = size * 0.5f; }
+
+    public Vector3 center { get => m_center; set => m_center = value; }
+    public Vector3 extents { get => m_extents; set => m_extents = value; }
+    public Vector3 size { get => m_extents * 2f; set => m_extents = value * 0.5f; }
+    public Vector3 min { get => m_center - m_extents; set => SetMinMax(value, max); }
+    public Vector3 max { get => m_center + m_extents; set => SetMinMax(min, value); }
+
+    public void SetMinMax(Vector3 min, Vector3 max)
+    {
+        m_extents = (max - min) * 0.5f;
+        m_center = min + m_extents;
+    }
+
+    public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+
+    public void Encapsulate(Bounds bounds)
+    {
+        Encapsulate(bounds.min);
+        Encapsulate(bounds.max);
+    }
+
+    public void Expand(float amount) => m_extents += Vector3.one * (amount * 0.5f);
+
+    public bool Contains(Vector3 point)
+    {
+        Vector3 low = min, high = max;
+        return point.x >= low.x && point.x <= high.x && point.y >= low.y && point.y <= high.y && point.z >= low.z && point.z <= high.z;
+    }
+
+    public bool Intersects(Bounds bounds)
+    {
+        Vector3 low = min, high = max, otherLow = bounds.min, otherHigh = bounds.max;
+        return low.x <= otherHigh.x && high.x >= otherLow.x && low.y <= otherHigh.y && high.y >= otherLow.y
+               && low.z <= otherHigh.z && high.z >= otherLow.z;
+    }
+
+    // A point inside is its own closest point.
+    public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+
+    public override string ToString() => $"Center: {m_center}, Extents: {m_extents}";
 }

@@ -1,33 +1,38 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's Component: something attached to a GameObject; its searches are the
+// GameObject's.
 namespace UnityEngine;
 
-public partial class Component : Object
+public class Component : Object
 {
-    public T GetComponent<T>() { return default; }
-    public T GetComponentInChildren<T>() { return default; }
-    public T GetComponentInParent<T>() { return default; }
-    public T[] GetComponents<T>() { return default; }
-    public T[] GetComponentsInChildren<T>() { return default; }
-    public T[] GetComponentsInChildren<T>(bool includeInactive) { return default; }
-    public GameObject gameObject { get; set; }
-    public Transform transform { get; set; }
+    internal GameObject m_gameObject;
+
+    public GameObject gameObject => m_gameObject;
+    public Transform transform => m_gameObject?.transform;
+
+    // A component is named after its GameObject.
+    public override string name
+    {
+        get => m_gameObject?.name;
+        set { if (m_gameObject is not null) m_gameObject.name = value; }
+    }
+
+    public T GetComponent<T>() => m_gameObject.GetComponent<T>();
+    public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
+    public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
+    public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
+    public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
+    public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+
+    // The transform goes only with its GameObject.
+    internal override void DestroyNow()
+    {
+        if (m_destroyed || this is Transform) return;
+        if (m_gameObject is not null)
+        {
+            m_gameObject.m_components.Remove(this);
+            Unregister(this);
+        }
+        m_destroyed = true;
+    }
 }

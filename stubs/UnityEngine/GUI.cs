@@ -1,27 +1,25 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the engine's immediate-mode GUI: draws nothing, records the text it was asked to
+// draw in Drawn (cleared at the start of each OnGUI pass).
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine;
 
-public partial class GUI
+public class GUI
 {
-    public static void Box(Rect position, string text, GUIStyle style) { }
-    public static GUISkin skin { get; set; }
+    // Stand-in-only.
+    public static readonly List<string> Drawn = new List<string>();
+
+    public static GUISkin skin { get; set; } = new GUISkin();
+
+    public static void Box(Rect position, string text, GUIStyle style) => Drawn.Add(text);
+    public static void Box(Rect position, string text) => Drawn.Add(text);
+    public static void Label(Rect position, string text, GUIStyle style) => Drawn.Add(text);
+    public static void Label(Rect position, string text) => Drawn.Add(text);
+
+    // Never clicked.
+    public static bool Button(Rect position, string text)
+    {
+        Drawn.Add(text);
+        return false;
+    }
 }

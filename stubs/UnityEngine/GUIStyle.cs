@@ -1,30 +1,28 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's GUIStyle: a plain holder of text settings.
 namespace UnityEngine;
 
-public partial class GUIStyle
+public class GUIStyle
 {
-    public GUIStyle(GUIStyle other) { }
-    public Vector2 CalcSize(GUIContent content) { return default; }
+    public GUIStyle() { }
+
+    public GUIStyle(GUIStyle other)
+    {
+        alignment = other.alignment;
+        fontSize = other.fontSize;
+        richText = other.richText;
+    }
+
     public TextAnchor alignment { get; set; }
     public int fontSize { get; set; }
     public bool richText { get; set; }
+
+    // Half the font size per character, one line height per line: enough to lay out a box.
+    public Vector2 CalcSize(GUIContent content)
+    {
+        var size = fontSize > 0 ? fontSize : 13;
+        var lines = content.text.Split('\n');
+        var longest = 0;
+        foreach (var line in lines) longest = System.Math.Max(longest, line.Length);
+        return new Vector2(longest * size * 0.5f, lines.Length * size * 1.2f);
+    }
 }

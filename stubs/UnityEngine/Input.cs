@@ -1,27 +1,59 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the engine's Input: keys the host or a test presses or holds, read during the next
+// FrameLoop step.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine;
 
-public static partial class Input
+public static class Input
 {
-    public static bool GetKey(KeyCode key) { return default; }
-    public static bool GetKeyDown(KeyCode key) { return default; }
+    private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+    // Asked for since the last step.
+    private static readonly HashSet<KeyCode> s_toPress = new HashSet<KeyCode>();
+    private static readonly HashSet<KeyCode> s_toGoDown = new HashSet<KeyCode>();
+    private static readonly HashSet<KeyCode> s_toGoUp = new HashSet<KeyCode>();
+    // The current step's.
+    private static readonly HashSet<KeyCode> s_pressed = new HashSet<KeyCode>();
+    private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
+    private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
+
+    // Stand-in-only: the key is down during the next step only.
+    public static void Press(KeyCode key) => s_toPress.Add(key);
+
+    // Stand-in-only: the key is held until released; it goes down on the next step.
+    public static void Hold(KeyCode key)
+    {
+        if (s_held.Add(key)) s_toGoDown.Add(key);
+    }
+
+    public static void Release(KeyCode key)
+    {
+        if (s_held.Remove(key)) s_toGoUp.Add(key);
+    }
+
+    public static bool GetKey(KeyCode key) => s_held.Contains(key) || s_pressed.Contains(key);
+    public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+    public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+
+    internal static void BeginStep()
+    {
+        s_pressed.UnionWith(s_toPress);
+        s_down.UnionWith(s_toPress);
+        s_down.UnionWith(s_toGoDown);
+        s_up.UnionWith(s_toGoUp);
+        s_toPress.Clear();
+        s_toGoDown.Clear();
+        s_toGoUp.Clear();
+    }
+
+    // A pressed key comes up on the step after.
+    internal static void EndStep()
+    {
+        foreach (var key in s_pressed)
+        {
+            if (!s_held.Contains(key)) s_toGoUp.Add(key);
+        }
+        s_pressed.Clear();
+        s_down.Clear();
+        s_up.Clear();
+    }
 }

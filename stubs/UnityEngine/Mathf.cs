@@ -1,48 +1,78 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the engine's Mathf: float maths with the engine's rounding and comparison rules.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine;
 
-public static partial class Mathf
+public static class Mathf
 {
-    public static float Abs(float f) { return default; }
-    public static int Abs(int value) { return default; }
-    public static bool Approximately(float a, float b) { return default; }
-    public static float Ceil(float f) { return default; }
-    public static int CeilToInt(float f) { return default; }
-    public static float Clamp(float value, float min, float max) { return default; }
-    public static int Clamp(int value, int min, int max) { return default; }
-    public static float Clamp01(float value) { return default; }
-    public static float Cos(float f) { return default; }
-    public static float Floor(float f) { return default; }
-    public static int FloorToInt(float f) { return default; }
-    public static float Max(float a, float b) { return default; }
-    public static float Max(params float[] values) { return default; }
-    public static int Max(int a, int b) { return default; }
-    public static float Min(float a, float b) { return default; }
-    public static int Min(int a, int b) { return default; }
-    public static int Min(params int[] values) { return default; }
-    public const float PI = default;
-    public static float Pow(float f, float p) { return default; }
-    public static float Round(float f) { return default; }
-    public static int RoundToInt(float f) { return default; }
-    public static float Sign(float f) { return default; }
-    public static float Sin(float f) { return default; }
+    public const float PI = (float)Math.PI;
+    public const float Infinity = float.PositiveInfinity;
+    public const float Deg2Rad = PI / 180f;
+    public const float Rad2Deg = 180f / PI;
+    public static readonly float Epsilon = float.Epsilon;
+
+    public static float Abs(float f) => Math.Abs(f);
+    public static int Abs(int value) => Math.Abs(value);
+    public static float Sqrt(float f) => (float)Math.Sqrt(f);
+    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
+    public static float Sin(float f) => (float)Math.Sin(f);
+    public static float Cos(float f) => (float)Math.Cos(f);
+    public static float Tan(float f) => (float)Math.Tan(f);
+    public static float Acos(float f) => (float)Math.Acos(f);
+    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
+
+    // The engine rounds halves to even, as Math.Round does by default.
+    public static float Round(float f) => (float)Math.Round(f);
+    public static int RoundToInt(float f) => (int)Math.Round(f);
+    public static float Floor(float f) => (float)Math.Floor(f);
+    public static int FloorToInt(float f) => (int)Math.Floor(f);
+    public static float Ceil(float f) => (float)Math.Ceiling(f);
+    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+
+    // Zero counts as positive.
+    public static float Sign(float f) => f >= 0f ? 1f : -1f;
+
+    public static float Min(float a, float b) => a < b ? a : b;
+    public static int Min(int a, int b) => a < b ? a : b;
+    public static float Max(float a, float b) => a > b ? a : b;
+    public static int Max(int a, int b) => a > b ? a : b;
+
+    // An empty list gives 0.
+    public static int Min(params int[] values)
+    {
+        if (values.Length == 0) return 0;
+        var min = values[0];
+        foreach (var value in values) if (value < min) min = value;
+        return min;
+    }
+
+    public static float Max(params float[] values)
+    {
+        if (values.Length == 0) return 0f;
+        var max = values[0];
+        foreach (var value in values) if (value > max) max = value;
+        return max;
+    }
+
+    public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+    public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+
+    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
+
+    public static float MoveTowards(float current, float target, float maxDelta) =>
+        Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
+
+    public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
+
+    // The shortest signed turn from current to target, in degrees.
+    public static float DeltaAngle(float current, float target)
+    {
+        var delta = Repeat(target - current, 360f);
+        return delta > 180f ? delta - 360f : delta;
+    }
+
+    public static bool Approximately(float a, float b) =>
+        Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 }

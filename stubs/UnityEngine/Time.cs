@@ -1,28 +1,14 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's Time: the clock that FrameLoop.Step advances.
 namespace UnityEngine;
 
-public static partial class Time
+public static class Time
 {
-    public static float deltaTime { get; set; }
-    public static int frameCount { get; set; }
-    public static float time { get; set; }
+    // Kept in double so thousands of steps add up without drift.
+    internal static double s_time;
+
+    public static float time => (float)s_time;
+    public static double timeAsDouble => s_time;
+    public static float deltaTime { get; internal set; }
+    public static float fixedDeltaTime { get; internal set; } = 0.02f;
+    public static int frameCount { get; internal set; }
 }

@@ -1,32 +1,36 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the engine's Vector2: exact 2D vector maths.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine;
 
-public partial struct Vector2 : System.IEquatable<Vector2>
+public struct Vector2 : IEquatable<Vector2>
 {
-    public Vector2(float x, float y) { }
-    public static float Distance(Vector2 a, Vector2 b) { return default; }
-    public static Vector2 operator *(Vector2 a, float d) { return default; }
     public float x;
     public float y;
-    public static Vector2 zero { get; set; }
-    public bool Equals(Vector2 other) { return default; }
+
+    public Vector2(float x, float y) { this.x = x; this.y = y; }
+
+    public static Vector2 zero => new Vector2(0f, 0f);
+    public static Vector2 one => new Vector2(1f, 1f);
+
+    public float sqrMagnitude => x * x + y * y;
+    public float magnitude => (float)Math.Sqrt(x * x + y * y);
+    public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
+
+    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+    public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
+
+    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+    public static bool operator ==(Vector2 lhs, Vector2 rhs) => (lhs - rhs).sqrMagnitude < 1e-10f;
+    public static bool operator !=(Vector2 lhs, Vector2 rhs) => !(lhs == rhs);
+
+    public bool Equals(Vector2 other) => x == other.x && y == other.y;
+    public override bool Equals(object other) => other is Vector2 v && Equals(v);
+    public override int GetHashCode() => HashCode.Combine(x, y);
+    public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2})");
 }

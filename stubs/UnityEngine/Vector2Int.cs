@@ -1,29 +1,24 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for the engine's Vector2Int: a pair of ints.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine;
 
-public partial struct Vector2Int : System.IEquatable<Vector2Int>
+public struct Vector2Int : IEquatable<Vector2Int>
 {
-    public Vector2Int(int x, int y) { }
-    public int x { get => default; set { } }
-    public int y { get => default; set { } }
-    public bool Equals(Vector2Int other) { return default; }
+    public Vector2Int(int x, int y) { this.x = x; this.y = y; }
+
+    public int x { get; set; }
+    public int y { get; set; }
+
+    public static Vector2Int zero => new Vector2Int(0, 0);
+
+    public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
+    public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
+    public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
+
+    public bool Equals(Vector2Int other) => this == other;
+    public override bool Equals(object other) => other is Vector2Int v && this == v;
+    public override int GetHashCode() => HashCode.Combine(x, y);
+    public override string ToString() => $"({x}, {y})";
 }

@@ -1,26 +1,9 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's WaitForSeconds: a coroutine yields it to wait that long.
 namespace UnityEngine;
 
-public partial class WaitForSeconds : YieldInstruction
+public class WaitForSeconds : YieldInstruction
 {
-    public WaitForSeconds(float seconds) { }
+    internal readonly float m_seconds;
+
+    public WaitForSeconds(float seconds) => m_seconds = seconds;
 }
