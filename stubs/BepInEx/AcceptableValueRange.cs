@@ -1,26 +1,27 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for BepInEx's AcceptableValueRange: a setting kept between a minimum and a maximum.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+using System.Globalization;
 
 namespace BepInEx.Configuration;
 
-public partial class AcceptableValueRange<T> : AcceptableValueBase
+public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) { }
+    public T MinValue { get; }
+    public T MaxValue { get; }
+
+    public AcceptableValueRange(T minValue, T maxValue)
+    {
+        MinValue = minValue;
+        MaxValue = maxValue;
+    }
+
+    public override object Clamp(object value)
+    {
+        if (MinValue.CompareTo(value) > 0) return MinValue;
+        if (MaxValue.CompareTo(value) < 0) return MaxValue;
+        return value;
+    }
+
+    public override string ToDescriptionString() =>
+        string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
 }

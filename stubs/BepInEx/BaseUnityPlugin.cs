@@ -1,27 +1,22 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
+// Stand-in for BepInEx's BaseUnityPlugin: the plug-in's logger and config file, named by its
+// BepInPlugin attribute.
+using System.IO;
+using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+using UnityEngine;
 
 namespace BepInEx;
 
-public abstract partial class BaseUnityPlugin : MonoBehaviour
+public abstract class BaseUnityPlugin : MonoBehaviour
 {
-    public ConfigFile Config { get; set; }
-    public ManualLogSource Logger { get; set; }
+    public ConfigFile Config { get; }
+    public ManualLogSource Logger { get; }
+
+    protected BaseUnityPlugin()
+    {
+        BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
+        Logger = new ManualLogSource(info.Name);
+        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+    }
 }

@@ -1,26 +1,21 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for BepInEx's BepInDependency: recorded only, as the host loads the one plug-in itself.
 namespace BepInEx;
 
-public partial class BepInDependency : System.Attribute
+[System.AttributeUsage(System.AttributeTargets.Class, AllowMultiple = true)]
+public class BepInDependency : System.Attribute
 {
-    public BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags = BepInDependency.DependencyFlags.HardDependency) { }
+    public enum DependencyFlags
+    {
+        HardDependency = 1,
+        SoftDependency = 2
+    }
+
+    public string DependencyGUID { get; }
+    public DependencyFlags Flags { get; }
+
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+    {
+        this.DependencyGUID = DependencyGUID;
+        this.Flags = Flags;
+    }
 }

@@ -1,26 +1,17 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for BepInEx's BepInPlugin: the plug-in's identity, read by BaseUnityPlugin.
 namespace BepInEx;
 
-public partial class BepInPlugin : System.Attribute
+[System.AttributeUsage(System.AttributeTargets.Class)]
+public class BepInPlugin : System.Attribute
 {
-    public BepInPlugin(string GUID, string Name, string Version) { }
+    public string GUID { get; }
+    public string Name { get; }
+    public string Version { get; }
+
+    public BepInPlugin(string GUID, string Name, string Version)
+    {
+        this.GUID = GUID;
+        this.Name = Name;
+        this.Version = Version;
+    }
 }

@@ -1,26 +1,17 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for BepInEx's ConfigDescription: a setting's help text, its acceptable values and
+// tags for config managers.
 namespace BepInEx.Configuration;
 
-public partial class ConfigDescription
+public class ConfigDescription
 {
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { }
+    public string Description { get; }
+    public AcceptableValueBase AcceptableValues { get; }
+    public object[] Tags { get; }
+
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+    {
+        Description = description;
+        AcceptableValues = acceptableValues;
+        Tags = tags;
+    }
 }

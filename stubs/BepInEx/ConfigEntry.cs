@@ -1,27 +1,42 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for BepInEx's ConfigEntry: a typed setting; a change is clamped, saved to the file and
+// announced.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace BepInEx.Configuration;
 
-public partial class ConfigEntry<T> : ConfigEntryBase
+public class ConfigEntry<T> : ConfigEntryBase
 {
+    private T _value;
+
     public event EventHandler SettingChanged;
-    public T Value { get; set; }
+
+    public ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
+        : base(configFile, definition, typeof(T), defaultValue, description)
+    {
+        _value = Clamp(defaultValue);
+    }
+
+    public T Value
+    {
+        get => _value;
+        set
+        {
+            value = Clamp(value);
+            // Setting the value it already has is no change: nothing saved, nobody told.
+            if (EqualityComparer<T>.Default.Equals(_value, value)) return;
+            _value = value;
+            ConfigFile.Save();
+            SettingChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public override object BoxedValue
+    {
+        get => Value;
+        set => Value = (T)value;
+    }
+
+    private T Clamp(T value) =>
+        Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
 }

@@ -1,29 +1,23 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for BepInEx's ManualLogSource: log lines to standard output in BepInEx's console form.
 namespace BepInEx.Logging;
 
-public partial class ManualLogSource : ILogSource
+public class ManualLogSource : ILogSource
 {
-    public void LogDebug(object data) { }
-    public void LogError(object data) { }
-    public void LogInfo(object data) { }
-    public void LogWarning(object data) { }
+    public string SourceName { get; }
+
+    public ManualLogSource(string sourceName)
+    {
+        SourceName = sourceName;
+    }
+
+    public void LogDebug(object data) => Write("Debug", data);
+    public void LogInfo(object data) => Write("Info", data);
+    public void LogWarning(object data) => Write("Warning", data);
+    public void LogError(object data) => Write("Error", data);
+
+    // The level is padded to seven, as BepInEx's console does: "[Info   :Peltedex] ...".
+    private void Write(string level, object data)
+    {
+        System.Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+    }
 }

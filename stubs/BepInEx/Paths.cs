@@ -1,26 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+// Stand-in for BepInEx's Paths: where config files live.
+using System.IO;
 
 namespace BepInEx;
 
-public static partial class Paths
+public static class Paths
 {
-    public static string ConfigPath { get; set; }
+    /// <summary>
+    /// BepInEx/config under the working directory; a test may point it elsewhere before the
+    /// plug-in loads.
+    /// </summary>
+    public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
 }
