@@ -2,6 +2,7 @@
 // whose time is up is gone.
 using System.Collections.Generic;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public class SEMan
 {
@@ -15,15 +16,17 @@ public class SEMan
         m_nview = nview;
     }
 
-    // Puts on a copy of the ObjectDB effect; one already on only has its time reset when asked.
+    // Puts on a copy of the ObjectDB effect, under its name; one already on only has its time reset,
+    // and only when asked.
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0, long attacker = -1)
     {
         StatusEffect effect = GetStatusEffect(nameHash);
-        if (effect is null)
+        if (!effect)
         {
             StatusEffect template = ObjectDB.instance.GetStatusEffect(nameHash);
-            if (template is null) return null;
-            effect = template.Clone();
+            if (!template) return null;
+            effect = Object.Instantiate(template);
+            effect.name = template.name;
             m_statusEffects.Add(effect);
         }
         else if (!resetTime) return effect;
@@ -37,7 +40,7 @@ public class SEMan
         return m_statusEffects.Find(effect => effect.NameHash() == nameHash);
     }
 
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) is not null;
+    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash);
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) =>
         m_statusEffects.RemoveAll(effect => effect.NameHash() == nameHash) > 0;

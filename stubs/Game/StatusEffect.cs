@@ -13,8 +13,5 @@ public class StatusEffect : ScriptableObject
 
     public int NameHash() => name.GetStableHashCode();
 
-    // The copy a character wears, under the same name.
-    public StatusEffect Clone() => (StatusEffect)MemberwiseClone();
-
     public bool IsDone() => m_ttl > 0f && Time.time - m_startTime >= m_ttl;
 }
