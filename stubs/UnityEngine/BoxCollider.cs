@@ -1,26 +1,12 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's BoxCollider: a box by centre and size in local space.
 namespace UnityEngine;
 
-public partial class BoxCollider : Collider
+public class BoxCollider : Collider
 {
-    public Vector3 size { get; set; }
+    public Vector3 center { get; set { field = value; Reshaped(); } }
+    public Vector3 size { get; set { field = value; Reshaped(); } } = Vector3.one;
+
+    internal override Vector3 Closest(Vector3 point) => ClosestOnBox(center, size, point);
+    internal override Bounds WorldBounds() => BoxBounds(center, size);
+    internal override float Reach(out Vector3 middle) => BoxReach(center, size, out middle);
 }

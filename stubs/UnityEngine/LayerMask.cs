@@ -1,26 +1,34 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's LayerMask, with the game's layer names.
 namespace UnityEngine;
 
-public partial struct LayerMask
+public struct LayerMask
 {
-    public static int GetMask(params string[] layerNames) { return default; }
+    private static readonly string[] s_names =
+    {
+        "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "character", "piece", "terrain", "item", "ghost",
+        "character_trigger", "static_solid", "piece_nonsolid", "character_net", "vehicle", "viewblock", "character_ghost",
+        "hitbox", "character_noenv", "Default_small", "smoke", "WaterVolume", "", "", "", "", "", ""
+    };
+
+    public int value { get; set; }
+
+    public static implicit operator int(LayerMask mask) => mask.value;
+    public static implicit operator LayerMask(int value) => new LayerMask { value = value };
+
+    // -1 for an unknown name.
+    public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : System.Array.IndexOf(s_names, layerName);
+
+    public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Length ? s_names[layer] : "";
+
+    // Unknown names add nothing.
+    public static int GetMask(params string[] layerNames)
+    {
+        var mask = 0;
+        foreach (var layerName in layerNames)
+        {
+            var layer = NameToLayer(layerName);
+            if (layer >= 0) mask |= 1 << layer;
+        }
+        return mask;
+    }
 }

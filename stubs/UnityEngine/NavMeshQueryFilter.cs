@@ -1,27 +1,8 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's NavMeshQueryFilter: the agent type and areas a query is for.
 namespace UnityEngine.AI;
 
-public partial struct NavMeshQueryFilter
+public struct NavMeshQueryFilter
 {
-    public int agentTypeID { get => default; set { } }
-    public int areaMask { get => default; set { } }
+    public int agentTypeID { get; set; }
+    public int areaMask { get; set; }
 }

@@ -81,9 +81,14 @@ public class Object
             s_searchCache.Clear();
         }
         list.Add(component);
+        if (component is Collider collider) Physics.s_colliders.Add(collider);
     }
 
-    internal static void Unregister(Component component) => s_componentsByType[component.GetType()].Remove(component);
+    internal static void Unregister(Component component)
+    {
+        s_componentsByType[component.GetType()].Remove(component);
+        if (component is Collider collider) Physics.s_colliders.Remove(collider);
+    }
 
     // The registered components of type, live or not; callers filter.
     internal static IEnumerable<Component> AllOfType(Type type)
@@ -214,7 +219,7 @@ public class Object
             for (var t = type; t != stopAt && t != typeof(Transform); t = t.BaseType)
             {
                 list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(f => !f.IsNotSerialized));
+                    .Where(f => !f.IsDefined(typeof(NonSerializedAttribute))));
             }
             s_copiedFields[type] = fields = list.ToArray();
         }

@@ -1,27 +1,11 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's RaycastHit: what a ray or sphere cast met, and where.
 namespace UnityEngine;
 
-public partial struct RaycastHit
+public struct RaycastHit
 {
-    public Collider collider { get => default; set { } }
-    public Vector3 point { get => default; set { } }
+    public Vector3 point { get; set; }
+    public Vector3 normal { get; set; }
+    public float distance { get; set; }
+    public Collider collider { get; set; }
+    public Transform transform => collider?.transform;
 }

@@ -1,28 +1,15 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's Rigidbody: a plain holder (there is no simulation); its position and
+// rotation are its transform's.
 namespace UnityEngine;
 
-public partial class Rigidbody : Component
+public class Rigidbody : Component
 {
     public bool isKinematic { get; set; }
+    public bool useGravity { get; set; } = true;
     public Vector3 linearVelocity { get; set; }
-    public Vector3 position { get; set; }
+
+    public Vector3 position { get => transform.position; set => transform.position = value; }
+    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+
+    public void MovePosition(Vector3 position) => transform.position = position;
 }

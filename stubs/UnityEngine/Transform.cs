@@ -13,20 +13,36 @@ public class Transform : Component, IEnumerable
     internal Transform m_parent;
     internal readonly List<Transform> m_children = new List<Transform>();
 
-    public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-    public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
-    public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
+    // Changes are stamped from one clock, so what was worked out from a transform can tell
+    // whether it or a parent has moved since.
+    private static int s_clock;
+    private int m_changed;
+
+    internal static int Clock => s_clock;
+
+    internal int LastChange()
+    {
+        var latest = 0;
+        for (var t = this; t is not null; t = t.m_parent) latest = System.Math.Max(latest, t.m_changed);
+        return latest;
+    }
+
+    private void Moved() => m_changed = ++s_clock;
+
+    public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; Moved(); } }
+    public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value; Moved(); } }
+    public Vector3 localScale { get => m_localScale; set { m_localScale = value; Moved(); } }
 
     public Vector3 position
     {
         get => m_parent is null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
-        set => m_localPosition = m_parent is null ? value : m_parent.InverseTransformPoint(value);
+        set => localPosition = m_parent is null ? value : m_parent.InverseTransformPoint(value);
     }
 
     public Quaternion rotation
     {
         get => m_parent is null ? m_localRotation : m_parent.rotation * m_localRotation;
-        set => m_localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+        set => localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
     }
 
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -91,12 +107,13 @@ public class Transform : Component, IEnumerable
         m_parent?.m_children.Remove(this);
         m_parent = parent;
         parent?.m_children.Add(this);
+        Moved();
         if (worldPositionStays)
         {
             position = worldPosition;
             rotation = worldRotation;
             var parentScale = parent is null ? Vector3.one : parent.lossyScale;
-            m_localScale = new Vector3(Unscale(worldScale.x, parentScale.x), Unscale(worldScale.y, parentScale.y), Unscale(worldScale.z, parentScale.z));
+            localScale = new Vector3(Unscale(worldScale.x, parentScale.x), Unscale(worldScale.y, parentScale.y), Unscale(worldScale.z, parentScale.z));
         }
         var isActive = m_gameObject.activeInHierarchy;
         if (wasActive && !isActive) m_gameObject.Sleep();
