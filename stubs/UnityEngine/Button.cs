@@ -1,26 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
+// Stand-in for the engine's UI Button: a click is onClick.Invoke().
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine.UI;
 
-public partial class Button : Selectable
+public class Button : Selectable
 {
-    public Button.ButtonClickedEvent onClick { get; set; }
+    public class ButtonClickedEvent : UnityEvent
+    {
+    }
+
+    public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 }

@@ -1,27 +1,21 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+// Stand-in for the engine's Camera: renders nothing; projects world points as a 60 degree
+// perspective camera at its transform would.
+using System.Linq;
 
 namespace UnityEngine;
 
-public partial class Camera : Behaviour
+public class Camera : Behaviour
 {
-    public Vector3 WorldToScreenPoint(Vector3 position) { return default; }
-    public static Camera main { get; set; }
+    public float fieldOfView { get; set; } = 60f;
+
+    // The first enabled camera on an active object.
+    public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(camera => camera.enabled);
+
+    // Pixels from the bottom left, z the distance in front (negative behind).
+    public Vector3 WorldToScreenPoint(Vector3 position)
+    {
+        var local = transform.InverseTransformPoint(position);
+        var scale = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) / local.z;
+        return new Vector3(Screen.width * 0.5f + local.x * scale, Screen.height * 0.5f + local.y * scale, local.z);
+    }
 }

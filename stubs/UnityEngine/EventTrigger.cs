@@ -1,33 +1,29 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the engine's EventTrigger: callbacks by event type; Execute fires them (what the
+// pointer would do).
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine.EventSystems;
 
-public partial class EventTrigger : MonoBehaviour
+public class EventTrigger : MonoBehaviour
 {
-    public List<EventTrigger.Entry> triggers { get; set; }
-
-    public partial class Entry
+    public class TriggerEvent : UnityEvent<BaseEventData>
     {
-        public Entry() { }
-        public EventTrigger.TriggerEvent callback;
+    }
+
+    public class Entry
+    {
         public EventTriggerType eventID;
+        public TriggerEvent callback = new TriggerEvent();
+    }
+
+    public List<Entry> triggers { get; set; } = new List<Entry>();
+
+    public void Execute(EventTriggerType id, BaseEventData eventData)
+    {
+        foreach (var entry in triggers.ToArray())
+        {
+            if (entry.eventID == id) entry.callback?.Invoke(eventData);
+        }
     }
 }

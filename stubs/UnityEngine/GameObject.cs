@@ -53,6 +53,8 @@ public class GameObject : Object
     public Component AddComponent(Type type)
     {
         if (type == typeof(RectTransform)) return MakeRectTransform();
+        // UI graphics need a RectTransform.
+        if (typeof(UI.Graphic).IsAssignableFrom(type)) MakeRectTransform();
         var component = Attach((Component)Activator.CreateInstance(type, true));
         if (component is MonoBehaviour behaviour && activeInHierarchy) behaviour.Wake();
         return component;

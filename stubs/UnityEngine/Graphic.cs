@@ -1,26 +1,9 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
+// Stand-in for the engine's Graphic: a UI element with a colour.
 using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine.UI;
 
-public abstract partial class Graphic : UIBehaviour
+public abstract class Graphic : UIBehaviour
 {
-    public Color color { get; set; }
+    public Color color { get; set; } = Color.white;
 }

@@ -1,34 +1,50 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
+// Stand-in for the engine's UI InputField: setting text raises onValueChanged and shows it in the
+// text component; SubmitText is the player typing and pressing Enter.
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine.UI;
 
-public partial class InputField : Selectable
+public class InputField : Selectable
 {
-    public bool isFocused { get; set; }
-    public InputField.SubmitEvent onEndEdit { get; set; }
-    public InputField.OnChangeEvent onValueChanged { get; set; }
-    public string text { get; set; }
-
     public enum ContentType
     {
-        IntegerNumber, Standard
+        Standard, IntegerNumber, DecimalNumber, Alphanumeric, Name
+    }
+
+    public class SubmitEvent : UnityEvent<string>
+    {
+    }
+
+    public class OnChangeEvent : UnityEvent<string>
+    {
+    }
+
+    private string m_text = "";
+
+    public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+    public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+    public ContentType contentType { get; set; }
+    public Text textComponent { get; set; }
+    public Graphic placeholder { get; set; }
+    public bool isFocused { get; set; }
+
+    public string text
+    {
+        get => m_text;
+        set
+        {
+            value ??= "";
+            if (value == m_text) return;
+            m_text = value;
+            if (textComponent) textComponent.text = value;
+            onValueChanged.Invoke(value);
+        }
+    }
+
+    // Stand-in-only.
+    public void SubmitText(string text)
+    {
+        this.text = text;
+        onEndEdit.Invoke(this.text);
     }
 }

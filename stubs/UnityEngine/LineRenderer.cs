@@ -1,32 +1,22 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's LineRenderer: a plain holder of its points and looks.
 namespace UnityEngine;
 
-public partial class LineRenderer : Renderer
+public class LineRenderer : Renderer
 {
-    public void SetPosition(int index, Vector3 position) { }
-    public Color endColor { get; set; }
-    public float endWidth { get; set; }
-    public int positionCount { get; set; }
-    public Color startColor { get; set; }
-    public float startWidth { get; set; }
-    public bool useWorldSpace { get; set; }
+    private Vector3[] m_positions = new Vector3[0];
+
+    public bool useWorldSpace { get; set; } = true;
+    public float startWidth { get; set; } = 1f;
+    public float endWidth { get; set; } = 1f;
+    public Color startColor { get; set; } = Color.white;
+    public Color endColor { get; set; } = Color.white;
+
+    public int positionCount
+    {
+        get => m_positions.Length;
+        set => System.Array.Resize(ref m_positions, value);
+    }
+
+    public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
+    public Vector3 GetPosition(int index) => m_positions[index];
 }

@@ -236,6 +236,9 @@ public class Object
                 return value;
             case Object obj:
                 return map.TryGetValue(obj, out var copy) ? copy : obj;
+            case UnityEngine.Events.UnityEventBase:
+                // Listeners added at run time stay with the original, as in the engine.
+                return Activator.CreateInstance(value.GetType());
             case Array array:
                 var arrayCopy = (Array)array.Clone();
                 if (!array.GetType().GetElementType().IsValueType)

@@ -1,36 +1,28 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's ParticleSystem: a plain holder; no particles. The main module is a
+// view onto the system, as in the engine.
 namespace UnityEngine;
 
-public partial class ParticleSystem : Component
+public class ParticleSystem : Component
 {
-    public ParticleSystem.MainModule main { get; set; }
-
-    public partial struct MainModule
+    public struct MinMaxGradient
     {
-        public ParticleSystem.MinMaxGradient startColor { get => default; set { } }
+        public Color color;
+
+        public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient { color = color };
     }
 
-    public partial struct MinMaxGradient
+    public struct MainModule
     {
-        public static implicit operator ParticleSystem.MinMaxGradient(Color color) { return default; }
+        internal ParticleSystem m_system;
+
+        public MinMaxGradient startColor
+        {
+            get => m_system.m_startColor;
+            set => m_system.m_startColor = value;
+        }
     }
+
+    private MinMaxGradient m_startColor = Color.white;
+
+    public MainModule main => new MainModule { m_system = this };
 }

@@ -1,31 +1,23 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
+// Stand-in for the engine's Renderer: a plain holder of its materials and settings; draws nothing.
 using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace UnityEngine;
 
-public partial class Renderer : Component
+public class Renderer : Component
 {
-    public bool enabled { get; set; }
-    public Material material { get; set; }
-    public Material[] materials { get; set; }
-    public bool receiveShadows { get; set; }
-    public ShadowCastingMode shadowCastingMode { get; set; }
-    public Material[] sharedMaterials { get; set; }
+    private Material[] m_materials = new Material[0];
+
+    public bool enabled { get; set; } = true;
+    public bool receiveShadows { get; set; } = true;
+    public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+
+    // There are no per-renderer copies here: shared and own materials are the same.
+    public Material[] sharedMaterials { get => m_materials; set => m_materials = value ?? new Material[0]; }
+    public Material[] materials { get => m_materials; set => sharedMaterials = value; }
+
+    public Material material
+    {
+        get => m_materials.Length > 0 ? m_materials[0] : null;
+        set => m_materials = new[] { value };
+    }
 }

@@ -1,26 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's UnityEvent<T0>: Invoke calls each listener with the argument.
 namespace UnityEngine.Events;
 
-public abstract partial class UnityEvent<T0> : UnityEventBase
+public abstract class UnityEvent<T0> : UnityEventBase
 {
-    public void AddListener(UnityAction<T0> call) { }
+    public void AddListener(UnityAction<T0> call) => m_listeners.Add(call);
+    public void RemoveListener(UnityAction<T0> call) => m_listeners.Remove(call);
+
+    public void Invoke(T0 arg0)
+    {
+        foreach (UnityAction<T0> call in m_listeners.ToArray()) call(arg0);
+    }
 }

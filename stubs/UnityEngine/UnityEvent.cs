@@ -1,26 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for the engine's UnityEvent: Invoke calls each listener in the order added.
 namespace UnityEngine.Events;
 
-public partial class UnityEvent : UnityEventBase
+public class UnityEvent : UnityEventBase
 {
-    public void AddListener(UnityAction call) { }
+    public void AddListener(UnityAction call) => m_listeners.Add(call);
+    public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
+
+    public void Invoke()
+    {
+        foreach (UnityAction call in m_listeners.ToArray()) call();
+    }
 }

@@ -1,0 +1,6 @@
+// Stand-in for the engine's BaseEventData: what an EventTrigger passes to its callbacks.
+namespace UnityEngine.EventSystems;
+
+public class BaseEventData
+{
+}
