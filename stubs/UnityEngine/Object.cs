@@ -226,6 +226,8 @@ public class Object
         foreach (var field in fields) field.SetValue(to, CopyValue(field.GetValue(from), map));
     }
 
+    private static bool HasEmptyConstructor(object value) => value.GetType().GetConstructor(Type.EmptyTypes) != null;
+
     private static object CopyValue(object value, Dictionary<Object, Object> map)
     {
         switch (value)
@@ -246,16 +248,17 @@ public class Object
                     for (var i = 0; i < array.Length; i++) arrayCopy.SetValue(CopyValue(array.GetValue(i), map), i);
                 }
                 return arrayCopy;
-            case IList list:
+            case IList list when HasEmptyConstructor(list):
                 var listCopy = (IList)Activator.CreateInstance(list.GetType());
                 foreach (var item in list) listCopy.Add(CopyValue(item, map));
                 return listCopy;
-            case IDictionary dictionary:
+            case IDictionary dictionary when HasEmptyConstructor(dictionary):
                 var dictionaryCopy = (IDictionary)Activator.CreateInstance(dictionary.GetType());
                 foreach (DictionaryEntry entry in dictionary) dictionaryCopy[CopyValue(entry.Key, map)] = CopyValue(entry.Value, map);
                 return dictionaryCopy;
-            case IEnumerable when value.GetType().IsGenericType && value.GetType().Namespace == "System.Collections.Generic":
-                // Sets and queues: built from the same elements.
+            case IEnumerable when value.GetType().IsGenericType &&
+                                  value.GetType().GetGenericTypeDefinition() is var definition &&
+                                  (definition == typeof(HashSet<>) || definition == typeof(Queue<>)):
                 return Activator.CreateInstance(value.GetType(), value);
             default:
                 return value;
