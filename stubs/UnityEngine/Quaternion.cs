@@ -112,37 +112,6 @@ public struct Quaternion : IEquatable<Quaternion>
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-    // The angle in degrees between two rotations.
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        var dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-        return dot > 1f - 1e-6f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
-    }
-
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        var dot = Dot(a, b);
-        // The shorter way round.
-        if (dot < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
-        float wa, wb;
-        if (dot > 0.9995f) { wa = 1f - t; wb = t; }
-        else
-        {
-            var theta = Math.Acos(dot);
-            var sin = Math.Sin(theta);
-            wa = (float)(Math.Sin((1f - t) * theta) / sin);
-            wb = (float)(Math.Sin(t * theta) / sin);
-        }
-        return Normalize(new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        var angle = Angle(from, to);
-        return angle == 0f ? to : Slerp(from, to, Math.Min(1f, maxDegreesDelta / angle));
-    }
-
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
