@@ -81,9 +81,14 @@ public class Object
             s_searchCache.Clear();
         }
         list.Add(component);
+        if (component is Collider collider) Physics.s_colliders.Add(collider);
     }
 
-    internal static void Unregister(Component component) => s_componentsByType[component.GetType()].Remove(component);
+    internal static void Unregister(Component component)
+    {
+        s_componentsByType[component.GetType()].Remove(component);
+        if (component is Collider collider) Physics.s_colliders.Remove(collider);
+    }
 
     // The registered components of type, live or not; callers filter.
     internal static IEnumerable<Component> AllOfType(Type type)
@@ -214,12 +219,14 @@ public class Object
             for (var t = type; t != stopAt && t != typeof(Transform); t = t.BaseType)
             {
                 list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(f => !f.IsNotSerialized));
+                    .Where(f => !f.IsDefined(typeof(NonSerializedAttribute))));
             }
             s_copiedFields[type] = fields = list.ToArray();
         }
         foreach (var field in fields) field.SetValue(to, CopyValue(field.GetValue(from), map));
     }
+
+    private static bool HasEmptyConstructor(object value) => value.GetType().GetConstructor(Type.EmptyTypes) != null;
 
     private static object CopyValue(object value, Dictionary<Object, Object> map)
     {
@@ -231,6 +238,9 @@ public class Object
                 return value;
             case Object obj:
                 return map.TryGetValue(obj, out var copy) ? copy : obj;
+            case UnityEngine.Events.UnityEventBase:
+                // Listeners added at run time stay with the original, as in the engine.
+                return Activator.CreateInstance(value.GetType());
             case Array array:
                 var arrayCopy = (Array)array.Clone();
                 if (!array.GetType().GetElementType().IsValueType)
@@ -238,16 +248,17 @@ public class Object
                     for (var i = 0; i < array.Length; i++) arrayCopy.SetValue(CopyValue(array.GetValue(i), map), i);
                 }
                 return arrayCopy;
-            case IList list:
+            case IList list when HasEmptyConstructor(list):
                 var listCopy = (IList)Activator.CreateInstance(list.GetType());
                 foreach (var item in list) listCopy.Add(CopyValue(item, map));
                 return listCopy;
-            case IDictionary dictionary:
+            case IDictionary dictionary when HasEmptyConstructor(dictionary):
                 var dictionaryCopy = (IDictionary)Activator.CreateInstance(dictionary.GetType());
                 foreach (DictionaryEntry entry in dictionary) dictionaryCopy[CopyValue(entry.Key, map)] = CopyValue(entry.Value, map);
                 return dictionaryCopy;
-            case IEnumerable when value.GetType().IsGenericType && value.GetType().Namespace == "System.Collections.Generic":
-                // Sets and queues: built from the same elements.
+            case IEnumerable when value.GetType().IsGenericType &&
+                                  value.GetType().GetGenericTypeDefinition() is var definition &&
+                                  (definition == typeof(HashSet<>) || definition == typeof(Queue<>)):
                 return Activator.CreateInstance(value.GetType(), value);
             default:
                 return value;
