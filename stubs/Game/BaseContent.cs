@@ -39,6 +39,7 @@ public static partial class BaseContent
     public static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int maxStack = 50, float weight = 1f)
     {
         GameObject prefab = Prefab(name);
+        prefab.layer = LayerMask.NameToLayer("item");
         prefab.AddComponent<Rigidbody>();
         prefab.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
         ItemDrop drop = prefab.AddComponent<ItemDrop>();
@@ -47,6 +48,7 @@ public static partial class BaseContent
         shared.m_itemType = type;
         shared.m_maxStackSize = maxStack;
         shared.m_weight = weight;
+        shared.m_icons = new[] { new Sprite { name = name } };
         drop.m_itemData.m_dropPrefab = prefab;
         ObjectDB.instance.m_items.Add(prefab);
         ObjectDB.instance.m_itemByHash[name.GetStableHashCode()] = prefab;

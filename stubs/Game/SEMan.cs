@@ -6,15 +6,7 @@ using Object = UnityEngine.Object;
 
 public class SEMan
 {
-    public Character m_character;
-    public ZNetView m_nview;
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public SEMan(Character character, ZNetView nview)
-    {
-        m_character = character;
-        m_nview = nview;
-    }
 
     // Puts on a copy of the ObjectDB effect, under its name; one already on only has its time reset,
     // and only when asked.
