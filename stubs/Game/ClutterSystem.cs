@@ -1,25 +1,9 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's ClutterSystem: the grass. There is none here, so nothing makes one.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class ClutterSystem : MonoBehaviour
+public class ClutterSystem : MonoBehaviour
 {
-    public void ResetGrass(Vector3 center, float radius) { }
     public static ClutterSystem instance { get; set; }
+
+    public void ResetGrass(Vector3 center, float radius) { }
 }

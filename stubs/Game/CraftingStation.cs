@@ -1,27 +1,29 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's CraftingStation: a bench, whose level rises with the extensions set up
+// beside it, and within whose range its pieces may be built.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour
 {
-    public int GetLevel(bool checkExtensions = true) { return default; }
-    public static List<CraftingStation> m_allStations;
-    public EffectList m_craftItemEffects;
-    public string m_name;
+    // Every station awake in the world.
+    public static List<CraftingStation> m_allStations = new List<CraftingStation>();
+
+    public string m_name = "";
+    public float m_rangeBuild = 20f;
+    public EffectList m_craftItemEffects = new EffectList();
+
+    public void Awake() => m_allStations.Add(this);
+    public void OnDestroy() => m_allStations.Remove(this);
+
+    // One level, plus one for each kind of extension of this station within its reach.
+    public int GetLevel(bool checkExtensions = true) =>
+        1 + (checkExtensions
+            ? StationExtension.m_allExtensions.Where(e => e.m_craftingStation && e.m_craftingStation.m_name == m_name
+                    && Vector3.Distance(e.transform.position, transform.position) <= e.m_maxStationDistance)
+                .Select(e => Utils.GetPrefabName(e.gameObject)).Distinct().Count()
+            : 0);
+
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
+        m_allStations.Find(s => s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild);
 }

@@ -1,29 +1,45 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Destructible: something that takes damage until it breaks, giving its
+// drops and turning into what it leaves behind.
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Destructible : MonoBehaviour, IDestructible
+public class Destructible : MonoBehaviour, IDestructible
 {
-    // Harmony target: void Destructible.Awake()
-    public void Damage(HitData hit) { }
-    public void Destroy(HitData hit = null) { }
-    public DestructibleType GetDestructibleType() { return default; }
-    public ZNetView m_nview;
+    public DestructibleType m_destructibleType = DestructibleType.Default;
+    public float m_health = 10f;
+    public int m_minToolTier;
     public GameObject m_spawnWhenDestroyed;
+    public ZNetView m_nview;
+    // Broken already: a second blow in the same frame drops nothing more.
+    public bool m_broken;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() == null) return;
+        m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
+
+    public DestructibleType GetDestructibleType() => m_destructibleType;
+
+    public void Damage(HitData hit) => m_nview.InvokeRPC("RPC_Damage", hit);
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsOwner() || m_broken || hit.m_toolTier < m_minToolTier) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) Destroy(hit);
+    }
+
+    public void Destroy(HitData hit = null)
+    {
+        if (m_broken) return;
+        m_broken = true;
+        DropOnDestroyed drops = GetComponent<DropOnDestroyed>();
+        if (drops) drops.OnDestroyed();
+        if (m_spawnWhenDestroyed) Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }

@@ -1,24 +1,9 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's DropOnDestroyed: what something gives when it is destroyed.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class DropOnDestroyed : MonoBehaviour
+public class DropOnDestroyed : MonoBehaviour
 {
-    public DropTable m_dropWhenDestroyed;
+    public DropTable m_dropWhenDestroyed = new DropTable();
+
+    public void OnDestroyed() => m_dropWhenDestroyed.DropAround(transform.position, 0.5f);
 }

@@ -1,30 +1,29 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's EffectArea: a space with an effect on what is in it, such as a fire's
+// heat and flames.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class EffectArea : MonoBehaviour
+public class EffectArea : MonoBehaviour
 {
-    public static EffectArea IsPointInsideArea(Vector3 p, EffectArea.Type type, float radius = 0) { return default; }
-
     [System.Flags]
-    public enum Type
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8 }
+
+    // Every area awake in the world.
+    public static List<EffectArea> s_allAreas = new List<EffectArea>();
+
+    public Type m_type;
+    public Collider m_collider;
+
+    public void Awake()
     {
-        Burning, Fire
+        m_collider = GetComponent<Collider>();
+        s_allAreas.Add(this);
     }
+
+    public void OnDestroy() => s_allAreas.Remove(this);
+
+    // The first active area of one of the types within radius of the point.
+    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0) =>
+        s_allAreas.Find(area => area.gameObject.activeInHierarchy && (area.m_type & type) != 0
+            && Vector3.Distance(area.m_collider.ClosestPoint(p), p) <= radius);
 }

@@ -1,25 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's EnvMan: the length of a day.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class EnvMan : MonoBehaviour
+public class EnvMan : MonoBehaviour
 {
-    public int GetDay(double time) { return default; }
     public static EnvMan instance { get; set; }
+
+    public long m_dayLengthSec = 1800;
+
+    public void Awake() => instance = this;
+
+    public int GetDay(double time) => (int)(time / m_dayLengthSec);
 }

@@ -1,30 +1,16 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's Fish: on a fish item, what it bites on and what catching it gives.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Fish : MonoBehaviour
+public class Fish : MonoBehaviour
 {
-    public List<Fish.BaitSetting> m_baits;
-
-    public partial class BaitSetting
+    public class BaitSetting
     {
         public ItemDrop m_bait;
         public float m_chance;
     }
+
+    public List<BaitSetting> m_baits = new List<BaitSetting>();
+    public ItemDrop m_pickupItem;
+    public int m_pickupItemStackSize = 1;
 }

@@ -1,24 +1,8 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's ItemStand: the items it can hold.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class ItemStand : MonoBehaviour
+public class ItemStand : MonoBehaviour
 {
-    public List<ItemDrop> m_supportedItems;
+    public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
 }

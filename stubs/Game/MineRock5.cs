@@ -1,35 +1,64 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's MineRock5: an ore vein of many pieces, each with its own health; a piece
+// broken off gives the vein's drops, and the vein goes with its last piece.
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
+public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 {
-    // Harmony target: void MineRock5.Awake()
-    public void Damage(HitData hit) { }
-    public DropTable m_dropItems;
-    public List<MineRock5.HitArea> m_hitAreas;
-    public string GetHoverText() { return default; }
-    public string GetHoverName() { return default; }
-
-    public partial class HitArea
+    public class HitArea
     {
         public Collider m_collider;
         public float m_health;
     }
+
+    public string m_name = "Rock";
+    // Each piece's at first.
+    public float m_health = 50f;
+    public int m_minToolTier;
+    public DropTable m_dropItems = new DropTable();
+    public List<HitArea> m_hitAreas;
+    public ZNetView m_nview;
+
+    private static int HealthKey(int area) => ("Health" + area).GetStableHashCode();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        // Each child collider is one piece of the vein.
+        m_hitAreas = GetComponentsInChildren<Collider>().Where(c => c.gameObject != gameObject)
+            .Select(c => new HitArea { m_collider = c, m_health = m_health }).ToList();
+        if (m_nview.GetZDO() == null) return;
+        m_nview.Register<HitData, int>("RPC_Damage", RPC_Damage);
+        for (int i = 0; i < m_hitAreas.Count; i++)
+        {
+            m_hitAreas[i].m_health = m_nview.GetZDO().GetFloat(HealthKey(i), m_health);
+            if (m_hitAreas[i].m_health <= 0f) m_hitAreas[i].m_collider.gameObject.SetActive(false);
+        }
+    }
+
+    // The piece hit, or the first one standing when the hit names none of them.
+    public void Damage(HitData hit)
+    {
+        int area = m_hitAreas.FindIndex(a => a.m_collider == hit.m_hitCollider);
+        if (area < 0) area = m_hitAreas.FindIndex(a => a.m_health > 0f);
+        if (area >= 0) m_nview.InvokeRPC("RPC_Damage", hit, area);
+    }
+
+    public void RPC_Damage(long sender, HitData hit, int area)
+    {
+        HitArea piece = m_hitAreas[area];
+        if (!m_nview.IsOwner() || piece.m_health <= 0f || hit.m_toolTier < m_minToolTier) return;
+        piece.m_health -= hit.m_damage.m_pickaxe;
+        m_nview.GetZDO().Set(HealthKey(area), piece.m_health);
+        if (piece.m_health > 0f) return;
+        m_dropItems.DropAround(piece.m_collider.bounds.center, 0.5f);
+        piece.m_collider.gameObject.SetActive(false);
+        if (m_hitAreas.All(a => a.m_health <= 0f)) ZNetScene.instance.Destroy(gameObject);
+    }
+
+    public string GetHoverText() => Localization.instance.Localize(m_name);
+    public string GetHoverName() => m_name;
 }

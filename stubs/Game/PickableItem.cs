@@ -1,34 +1,28 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's PickableItem: an item lying about in the world, taken up whole.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class PickableItem : MonoBehaviour, Hoverable, Interactable
+public class PickableItem : MonoBehaviour, Hoverable, Interactable
 {
-    public ItemDrop m_itemPrefab;
-    public PickableItem.RandomItem[] m_randomItemPrefabs;
-    public bool Interact(Humanoid user, bool hold, bool alt) { return default; }
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return default; }
-    public string GetHoverText() { return default; }
-    public string GetHoverName() { return default; }
-
-    public partial struct RandomItem
+    public struct RandomItem
     {
         public ItemDrop m_itemPrefab;
+        public int m_stackMin;
+        public int m_stackMax;
     }
+
+    public ItemDrop m_itemPrefab;
+    public int m_stack = 1;
+    public RandomItem[] m_randomItemPrefabs = new RandomItem[0];
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !user.GetInventory().AddItem(m_itemPrefab.gameObject, m_stack)) return false;
+        ZNetScene.instance.Destroy(gameObject);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    public string GetHoverText() => Localization.instance.Localize(GetHoverName() + "\n[E] Pick up");
+    public string GetHoverName() => m_itemPrefab.m_itemData.m_shared.m_name;
 }

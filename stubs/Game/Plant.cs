@@ -1,34 +1,70 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Plant: a sapling that grows into its grown form after its growing time,
+// while it is healthy: in its biome, on tilled ground where it needs it, with room round it.
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Plant : SlowUpdate, Hoverable
+public class Plant : SlowUpdate, Hoverable
 {
-    // Harmony target: void Plant.Awake()
-    public bool HaveGrowSpace() { return default; }
-    public Heightmap.Biome m_biome;
-    public float m_growRadius;
-    public GameObject[] m_grownPrefabs;
+    public enum Status { Healthy, NoSun, NotEnoughSpace, WrongBiome, NotCultivated, NoAttachPiece, TooHot, TooCold }
+
+    private static readonly int s_plantTime = "plantTime".GetStableHashCode();
+
+    public string m_name = "Plant";
+    public float m_growTime = 3000f;
+    public GameObject[] m_grownPrefabs = new GameObject[0];
     public bool m_needCultivatedGround;
-    public ZNetView m_nview;
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+    public float m_growRadius = 1f;
     public bool m_tolerateCold;
     public bool m_tolerateHeat;
-    public string GetHoverText() { return default; }
-    public string GetHoverName() { return default; }
+    public ZNetView m_nview;
+    public Status m_status;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Awake()
+    {
+        base.Awake();
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() == null) return;
+        if (m_nview.IsOwner() && m_nview.GetZDO().GetFloat(s_plantTime) == 0f)
+            m_nview.GetZDO().Set(s_plantTime, (float)ZNet.instance.GetTimeSeconds());
+    }
+
+    public override void SUpdate()
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
+        m_status = GetStatus();
+        if (m_status == Status.Healthy && ZNet.instance.GetTimeSeconds() >= m_nview.GetZDO().GetFloat(s_plantTime) + m_growTime)
+            Grow();
+    }
+
+    public Status GetStatus()
+    {
+        Vector3 at = transform.position;
+        Heightmap.Biome biome = Heightmap.FindBiome(at);
+        if ((biome & m_biome) == 0) return Status.WrongBiome;
+        if (m_needCultivatedGround && Heightmap.FindHeightmap(at).GetCultivationMask(at) < 0.5f) return Status.NotCultivated;
+        if (!HaveGrowSpace()) return Status.NotEnoughSpace;
+        if (!m_tolerateCold && (biome & (Heightmap.Biome.Mountain | Heightmap.Biome.DeepNorth)) != 0) return Status.TooCold;
+        if (!m_tolerateHeat && (biome & Heightmap.Biome.AshLands) != 0) return Status.TooHot;
+        return Status.Healthy;
+    }
+
+    // Nothing solid but itself within its grow radius: another plant, a crop or a piece.
+    public bool HaveGrowSpace()
+    {
+        foreach (Collider collider in Physics.OverlapSphere(transform.position, m_growRadius,
+                     LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid"), QueryTriggerInteraction.Ignore))
+            if (collider.GetComponentInParent<Plant>() != this) return false;
+        return true;
+    }
+
+    private void Grow()
+    {
+        Instantiate(m_grownPrefabs[Random.Range(0, m_grownPrefabs.Length)], transform.position, transform.rotation);
+        ZNetScene.instance.Destroy(gameObject);
+    }
+
+    public string GetHoverText() => Localization.instance.Localize($"{m_name} ({m_status})");
+    public string GetHoverName() => m_name;
 }

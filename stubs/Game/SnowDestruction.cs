@@ -1,24 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's SnowDestruction: a pile of snow, shovelled away a little at a time.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class SnowDestruction : MonoBehaviour
+public class SnowDestruction : MonoBehaviour
 {
-    public void Damage(float amount) { }
+    public float m_health = 4f;
+
+    public void Damage(float amount)
+    {
+        m_health -= amount;
+        if (m_health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
 }

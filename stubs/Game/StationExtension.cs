@@ -1,23 +1,16 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's StationExtension: a piece that raises a nearby crafting station's level.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class StationExtension : MonoBehaviour
+public class StationExtension : MonoBehaviour
 {
+    // Every extension awake in the world.
+    public static List<StationExtension> m_allExtensions = new List<StationExtension>();
+
+    // The station prefab it extends.
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+
+    public void Awake() => m_allExtensions.Add(this);
+    public void OnDestroy() => m_allExtensions.Remove(this);
 }

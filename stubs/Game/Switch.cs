@@ -1,28 +1,23 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Switch: a part of a machine the player uses, which hands the use on to
+// the machine.
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Switch : MonoBehaviour, Hoverable, Interactable
+public class Switch : MonoBehaviour, Hoverable, Interactable
 {
-    // Harmony target: string Switch.GetHoverText()
-    public bool Interact(Humanoid user, bool hold, bool alt) { return default; }
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return default; }
-    public string GetHoverText() { return default; }
-    public string GetHoverName() { return default; }
+    public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
+    public delegate string TooltipCallback();
+
+    public Callback m_onUse;
+    public TooltipCallback m_onHover;
+    public string m_name = "";
+    public string m_hoverText = "";
+
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => m_onHover != null ? m_onHover() : Localization.instance.Localize(m_hoverText);
+
+    public string GetHoverName() => m_name;
 }

@@ -1,35 +1,44 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's TerrainOp: levels, raises, smooths or paints the ground round itself
+// when it comes into the world, then goes.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class TerrainOp : MonoBehaviour
+public class TerrainOp : MonoBehaviour
 {
-    public EffectList m_onPlacedEffect;
-    public TerrainOp.Settings m_settings;
+    public enum PaintType { Dirt, Cultivate, Paved, Reset }
 
-    public partial class Settings
+    public class Settings
     {
-        public Settings() { }
+        public float m_levelOffset;
         public bool m_level;
-        public float m_levelRadius;
+        public float m_levelRadius = 2f;
+        public bool m_square = true;
         public bool m_raise;
+        public float m_raiseRadius = 2f;
+        public float m_raisePower;
         public float m_raiseDelta;
-        public bool m_square;
+        public bool m_smooth;
+        public float m_smoothRadius = 2f;
+        public float m_smoothPower = 3f;
+        public bool m_paintCleared;
+        public PaintType m_paintType;
+        public float m_paintRadius = 2f;
+
+        public float GetRadius() => Mathf.Max(Mathf.Max(m_level ? m_levelRadius : 0f, m_raise ? m_raiseRadius : 0f),
+            Mathf.Max(m_smooth ? m_smoothRadius : 0f, m_paintCleared ? m_paintRadius : 0f));
+    }
+
+    public Settings m_settings = new Settings();
+    public EffectList m_onPlacedEffect = new EffectList();
+
+    public void Awake()
+    {
+        var nview = GetComponent<ZNetView>();
+        if (nview && !nview.IsOwner()) return;
+        var maps = new List<Heightmap>();
+        Heightmap.FindHeightmap(transform.position, m_settings.GetRadius() + 1f, maps);
+        foreach (var map in maps) map.GetAndCreateTerrainCompiler().ApplyOperation(this);
+        if (nview) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
     }
 }

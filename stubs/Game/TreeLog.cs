@@ -1,28 +1,38 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's TreeLog: a fallen log that takes chopping until it splits into smaller
+// logs, or into its drops.
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class TreeLog : MonoBehaviour, IDestructible
+public class TreeLog : MonoBehaviour, IDestructible
 {
-    // Harmony target: void TreeLog.Awake()
-    public void Damage(HitData hit) { }
-    public DropTable m_dropWhenDestroyed;
-    public ZNetView m_nview;
+    public float m_health = 60f;
+    public int m_minToolTier;
     public GameObject m_subLogPrefab;
+    // Where the smaller logs lie once it splits.
+    public Transform[] m_subLogPoints = new Transform[0];
+    public DropTable m_dropWhenDestroyed = new DropTable();
+    public ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview.GetZDO() == null) return;
+        m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+    }
+
+    public void Damage(HitData hit) => m_nview.InvokeRPC("RPC_Damage", hit);
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop;
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health > 0f) return;
+        if (m_subLogPrefab)
+            foreach (Transform point in m_subLogPoints)
+                Instantiate(m_subLogPrefab, point.position, point.rotation);
+        m_dropWhenDestroyed.DropAround(transform.position, 1f);
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }

@@ -1,29 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's Turret: the ammunition it fires.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Turret : MonoBehaviour
+public class Turret : MonoBehaviour
 {
-    public List<Turret.AmmoType> m_allowedAmmo;
-
-    public partial class AmmoType
+    public class AmmoType
     {
         public ItemDrop m_ammo;
     }
+
+    public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
 }

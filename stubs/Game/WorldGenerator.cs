@@ -1,28 +1,25 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's WorldGenerator: the stand-in world's base ground and biomes, as
+// CONTRACT.md lays them out.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class WorldGenerator
+public class WorldGenerator
 {
-    public static float GetAshlandsOceanGradient(Vector3 pos) { return default; }
-    public Heightmap.Biome GetBiome(Vector3 point) { return default; }
-    public float GetHeight(float wx, float wy) { return default; }
-    public static bool IsDeepnorth(float x, float y) { return default; }
     public static WorldGenerator instance { get; set; }
+
+    // Flat ground at 32, but for the lake at (40, 0): 26 within 10 m of its centre, rising to 32 at 14 m.
+    public float GetHeight(float wx, float wy) =>
+        Mathf.Lerp(26f, 32f, (new Vector2(wx - 40f, wy).magnitude - 10f) / 4f);
+
+    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
+
+    public Heightmap.Biome GetBiome(float wx, float wy) =>
+        IsDeepnorth(wx, wy) ? Heightmap.Biome.DeepNorth
+        : wx < -1200f ? Heightmap.Biome.BlackForest
+        : wx > 1200f ? Heightmap.Biome.Plains
+        : Heightmap.Biome.Meadows;
+
+    public static bool IsDeepnorth(float x, float y) => y > 5000f;
+
+    // There are no Ashlands in this world, so no point lies in their ocean.
+    public static float GetAshlandsOceanGradient(Vector3 pos) => -1f;
 }

@@ -1,31 +1,34 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's ZoneSystem: the water level, ground and solid heights, and the
+// world's global keys.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class ZoneSystem : MonoBehaviour
+public class ZoneSystem : MonoBehaviour
 {
-    public bool GetGlobalKey(GlobalKeys key) { return default; }
-    public bool GetGlobalKey(string name) { return default; }
-    public float GetGroundHeight(Vector3 p) { return default; }
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = default; return default; }
-    public void RemoveGlobalKey(string name) { }
-    public void SetGlobalKey(string name) { }
     public static ZoneSystem instance { get; set; }
-    public float m_waterLevel;
+
+    public float m_waterLevel = 30f;
+    // Kept in lower case, as the game keeps them.
+    public HashSet<string> m_globalKeys = new HashSet<string>();
+
+    public void Awake() => instance = this;
+
+    public float GetGroundHeight(Vector3 p) => Heightmap.GroundHeight(p.x, p.z);
+
+    // The top of whatever is solid under a point, looking down from heightMargin above it.
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        height = p.y - 1000f;
+        var mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+        if (!Physics.Raycast(p + Vector3.up * heightMargin, Vector3.down, out RaycastHit hit, 2000f, mask,
+                QueryTriggerInteraction.Ignore))
+            return false;
+        height = hit.point.y;
+        return true;
+    }
+
+    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
 }
