@@ -61,7 +61,7 @@ public class Plant : SlowUpdate, Hoverable
 
     private void Grow()
     {
-        Instantiate(m_grownPrefabs[Random.Range(0, m_grownPrefabs.Length)], transform.position, transform.rotation);
+        Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
         ZNetScene.instance.Destroy(gameObject);
     }
 
