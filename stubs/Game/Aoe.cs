@@ -1,24 +1,39 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's Aoe: an area that hurts the characters in it once per interval (spikes, bursts).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Aoe : MonoBehaviour
+public class Aoe : MonoBehaviour
 {
-    // Harmony target: bool Aoe.ShouldHit(Collider collider)
+    public HitData.DamageTypes m_damage;
+    public float m_radius = 1f;
+    public float m_hitInterval = 1f;
+    // Who made it, never hit by it.
+    public Character m_owner;
+    private float m_hitTimer;
+
+    private void FixedUpdate()
+    {
+        m_hitTimer -= Time.fixedDeltaTime;
+        if (m_hitTimer > 0f) return;
+        m_hitTimer = m_hitInterval;
+        var hit = new HashSet<Character>();
+        foreach (Collider collider in Physics.OverlapSphere(transform.position, m_radius, LayerMask.GetMask("character"), QueryTriggerInteraction.UseGlobal))
+        {
+            if (!ShouldHit(collider)) continue;
+            Character character = Projectile.FindHitObject(collider).GetComponent<Character>();
+            if (!hit.Add(character)) continue;
+            character.Damage(new HitData { m_damage = m_damage, m_point = collider.ClosestPoint(transform.position), m_hitCollider = collider });
+        }
+    }
+
+    // A character other than the owner, with some of it within the radius.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ShouldHit(Collider collider)
+    {
+        GameObject target = Projectile.FindHitObject(collider);
+        Character character = target ? target.GetComponent<Character>() : null;
+        if (!character || character == m_owner || character.IsDead()) return false;
+        return Vector3.Distance(collider.ClosestPoint(transform.position), transform.position) <= m_radius;
+    }
 }

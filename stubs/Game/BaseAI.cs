@@ -1,43 +1,112 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's BaseAI: the brain that walks its character over the ground, once per physics step.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class BaseAI : MonoBehaviour
+public class BaseAI : MonoBehaviour
 {
-    public virtual void Awake() { }
-    public static List<BaseAI> BaseAIInstances;
-    public bool IsAggravated() { return default; }
-    public bool IsAlerted() { return default; }
-    public void LookAt(Vector3 point) { }
-    public bool MoveTo(float dt, Vector3 point, float dist, bool run) { return default; }
-    public void MoveTowards(Vector3 dir, bool run) { }
-    public virtual void OnDeath() { }
-    public virtual void OnDisable() { }
-    public void StopMoving() { }
-    public virtual bool UpdateAI(float dt) { return default; }
-    public ZSyncAnimation m_animator;
-    public bool m_avoidWater;
-    public Rigidbody m_body;
-    public Character m_character;
-    public string m_deathMessage;
-    public float m_lastFindPathTime;
-    public ZNetView m_nview;
+    public static List<BaseAI> BaseAIInstances = new List<BaseAI>();
+
     public Pathfinding.AgentType m_pathAgentType;
-    public string m_spawnMessage;
+    public bool m_avoidWater;
+    public string m_spawnMessage = "";
+    public string m_deathMessage = "";
+    // Something scared it, or someone made it angry.
+    public bool m_alerted;
+    public bool m_aggravated;
+    public float m_lastFindPathTime;
+
+    public ZNetView m_nview;
+    public Character m_character;
+    public Rigidbody m_body;
+    public ZSyncAnimation m_animator;
+
+    public virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_character = GetComponent<Character>();
+        m_body = GetComponent<Rigidbody>();
+        m_animator = GetComponent<ZSyncAnimation>();
+        if (m_spawnMessage.Length > 0) TellLocalPlayer(m_spawnMessage);
+    }
+
+    private void OnEnable()
+    {
+        BaseAIInstances.Add(this);
+    }
+
+    public virtual void OnDisable()
+    {
+        BaseAIInstances.Remove(this);
+    }
+
+    private void FixedUpdate()
+    {
+        if (!m_nview.IsValid() || !m_nview.IsOwner() || m_character.IsDead()) return;
+        UpdateAI(Time.fixedDeltaTime);
+    }
+
+    // False when this peer must not think for it.
+    public virtual bool UpdateAI(float dt) => m_nview.IsValid() && m_nview.IsOwner();
+
+    public virtual void OnDeath()
+    {
+        if (m_deathMessage.Length > 0) TellLocalPlayer(m_deathMessage);
+    }
+
+    private static void TellLocalPlayer(string message)
+    {
+        if (Player.m_localPlayer) Player.m_localPlayer.Message(MessageHud.MessageType.Center, message);
+    }
+
+    public bool IsAlerted() => m_alerted;
+
+    public bool IsAggravated() => m_aggravated;
+
+    // One step towards the point, on a straight line (the stand-in's path); true once within dist.
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        Vector3 to = point - transform.position;
+        to.y = 0f;
+        float left = to.magnitude;
+        if (left <= dist)
+        {
+            StopMoving();
+            return true;
+        }
+        Step(to / left, Mathf.Min(Speed(run) * dt, left), run);
+        return false;
+    }
+
+    public void MoveTowards(Vector3 dir, bool run)
+    {
+        dir.y = 0f;
+        if (dir.sqrMagnitude <= 0f)
+        {
+            StopMoving();
+            return;
+        }
+        Step(dir.normalized, Speed(run) * Time.deltaTime, run);
+    }
+
+    private float Speed(bool run) => run ? m_character.m_runSpeed : m_character.m_walkSpeed;
+
+    private void Step(Vector3 dir, float length, bool run)
+    {
+        m_character.m_moveDir = dir;
+        m_character.m_run = run;
+        m_character.Move(dir * length);
+    }
+
+    public void StopMoving()
+    {
+        m_character.m_moveDir = Vector3.zero;
+        m_character.m_run = false;
+    }
+
+    public void LookAt(Vector3 point)
+    {
+        Vector3 dir = point - transform.position;
+        dir.y = 0f;
+        if (dir.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(dir);
+    }
 }

@@ -1,33 +1,36 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's CharacterDrop: the loot a creature leaves when it dies.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class CharacterDrop : MonoBehaviour
+public class CharacterDrop : MonoBehaviour
 {
-    public List<CharacterDrop.Drop> m_drops;
-
-    public partial class Drop
+    public class Drop
     {
-        public int m_amountMax;
-        public int m_amountMin;
-        public float m_chance;
-        public bool m_levelMultiplier;
         public GameObject m_prefab;
+        public int m_amountMin = 1;
+        public int m_amountMax = 1;
+        public float m_chance = 1f;
+        // The chance doubles with each star.
+        public bool m_levelMultiplier = true;
+    }
+
+    public List<Drop> m_drops = new List<Drop>();
+
+    // Rolls each drop at the creature's level and spawns what came up, one item at a time, around its middle.
+    public void DropAll()
+    {
+        Character character = GetComponent<Character>();
+        Vector3 center = character.GetCenterPoint();
+        foreach (Drop drop in m_drops)
+        {
+            float chance = drop.m_chance * (drop.m_levelMultiplier ? Mathf.Pow(2f, character.GetLevel() - 1) : 1f);
+            if (Random.value > chance) continue;
+            int amount = Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
+            for (int i = 0; i < amount; i++)
+            {
+                Vector2 offset = Random.insideUnitCircle * 0.5f;
+                Instantiate(drop.m_prefab, center + new Vector3(offset.x, 0f, offset.y), Quaternion.identity);
+            }
+        }
     }
 }

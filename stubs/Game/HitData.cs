@@ -1,60 +1,63 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's HitData: one hit's damage, where it landed and who dealt it.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class HitData
+public class HitData
 {
-    public HitData() { }
-    public Character GetAttacker() { return default; }
-    public float GetTotalDamage() { return default; }
-    public void SetAttacker(Character attacker) { }
-    public HitData.DamageTypes m_damage;
-    public Vector3 m_dir;
-    public Collider m_hitCollider;
-    public HitData.HitType m_hitType;
-    public Vector3 m_point;
-    public short m_toolTier;
+    public enum HitType
+    {
+        Undefined, Tree, CinderFire, AshlandsOcean
+    }
 
     public enum DamageModifier
     {
-        Immune
+        Normal, Immune
     }
 
-    public partial struct DamageModifiers
+    public struct DamageModifiers
     {
-        public HitData.DamageModifier m_fire;
-        public HitData.DamageModifier m_poison;
+        public DamageModifier m_fire;
+        public DamageModifier m_poison;
     }
 
-    public partial struct DamageTypes
+    public struct DamageTypes
     {
-        public float GetTotalDamage() { return default; }
-        public void Modify(float multiplier) { }
-        public float m_blunt;
-        public float m_chop;
         public float m_damage;
-        public float m_pickaxe;
+        public float m_blunt;
         public float m_slash;
+        public float m_fire;
+        public float m_poison;
+        // Chop and pickaxe damage only count against trees and rocks.
+        public float m_chop;
+        public float m_pickaxe;
+
+        // What a creature takes: everything but chop and pickaxe.
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_fire + m_poison;
+
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier;
+            m_blunt *= multiplier;
+            m_slash *= multiplier;
+            m_fire *= multiplier;
+            m_poison *= multiplier;
+            m_chop *= multiplier;
+            m_pickaxe *= multiplier;
+        }
     }
 
-    public enum HitType
-    {
-        AshlandsOcean, CinderFire, Tree
-    }
+    public DamageTypes m_damage;
+    public Vector3 m_point;
+    public Vector3 m_dir;
+    public Collider m_hitCollider;
+    public HitType m_hitType;
+    public short m_toolTier;
+    public Character m_attacker;
+
+    public HitData() { }
+
+    public float GetTotalDamage() => m_damage.GetTotalDamage();
+
+    public void SetAttacker(Character attacker) => m_attacker = attacker;
+
+    public Character GetAttacker() => m_attacker;
 }

@@ -1,40 +1,31 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Humanoid: a character that carries an inventory and items to fight with.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Humanoid : Character
+public class Humanoid : Character
 {
-    public Inventory GetInventory() { return default; }
-    public EffectList m_consumeItemEffects;
-    public GameObject[] m_defaultItems;
-    public GameObject[] m_randomArmor;
-    public Humanoid.RandomItem[] m_randomItems;
-    public Humanoid.ItemSet[] m_randomSets;
-    public GameObject[] m_randomShield;
-    public GameObject[] m_randomWeapon;
-
-    public partial class ItemSet
+    public class ItemSet
     {
-        public GameObject[] m_items;
+        public GameObject[] m_items = new GameObject[0];
     }
 
-    public partial class RandomItem
+    public class RandomItem
     {
     }
+
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public RandomItem[] m_randomItems = new RandomItem[0];
+    public EffectList m_consumeItemEffects = new EffectList();
+    public Inventory m_inventory;
+
+    public override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
+    }
+
+    public Inventory GetInventory() => m_inventory;
 }

@@ -1,25 +1,21 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's LevelEffects: a starred creature's look, grown a little per star.
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class LevelEffects : MonoBehaviour
+public class LevelEffects : MonoBehaviour
 {
-    // Harmony target: void LevelEffects.SetupLevelVisualization(int level)
     public Character m_character;
+
+    private void Start()
+    {
+        SetupLevelVisualization(m_character.GetLevel());
+    }
+
+    // Reads its character, so it throws when that character is gone.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupLevelVisualization(int level)
+    {
+        if (!m_character.m_nview.IsValid()) return;
+        transform.localScale = Vector3.one * (1f + 0.1f * (level - 1));
+    }
 }

@@ -1,24 +1,25 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's MonsterAI: a creature's brain with what it eats; a commanded tame walks after its target.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class MonsterAI : BaseAI
+public class MonsterAI : BaseAI
 {
-    public List<ItemDrop> m_consumeItems;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public GameObject m_follow;
+
+    public void SetFollowTarget(GameObject target) => m_follow = target;
+
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) return false;
+        if (!m_follow)
+        {
+            StopMoving();
+            return true;
+        }
+        // Keeps close, running when left far behind.
+        float dist = Vector3.Distance(transform.position, m_follow.transform.position);
+        MoveTo(dt, m_follow.transform.position, 3f, dist > 10f);
+        return true;
+    }
 }

@@ -1,38 +1,44 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's Pathfinding: every path is the straight line to the goal.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Pathfinding : MonoBehaviour
+public class Pathfinding : MonoBehaviour
 {
-    public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, Pathfinding.AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false) { return default; }
-    public Pathfinding.AgentSettings GetSettings(Pathfinding.AgentType agentType) { return default; }
-    public void PokeArea(Vector3 point, Pathfinding.AgentType agentType) { }
-    public static Pathfinding instance { get; set; }
-
-    public partial class AgentSettings
-    {
-        public int m_areaMask;
-        public NavMeshBuildSettings m_build;
-    }
-
     public enum AgentType
     {
         Humanoid, HumanoidNoSwim
     }
+
+    public class AgentSettings
+    {
+        // Every area: a straight line crosses them all.
+        public int m_areaMask = -1;
+        public NavMeshBuildSettings m_build;
+    }
+
+    public static Pathfinding instance { get; set; }
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false)
+    {
+        path.Clear();
+        path.Add(from);
+        path.Add(to);
+        return true;
+    }
+
+    public AgentSettings GetSettings(AgentType agentType)
+    {
+        AgentSettings settings = new AgentSettings();
+        settings.m_build.agentTypeID = (int)agentType;
+        return settings;
+    }
+
+    // The game rebuilds its navmesh here; a straight line needs none.
+    public void PokeArea(Vector3 point, AgentType agentType) { }
 }

@@ -1,24 +1,12 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Projectile: only how a hit collider leads to the thing that takes the hit.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Projectile : MonoBehaviour
+public class Projectile : MonoBehaviour
 {
-    public static GameObject FindHitObject(Collider collider) { return default; }
+    // The damageable object the collider belongs to, or the collider's own object.
+    public static GameObject FindHitObject(Collider collider)
+    {
+        IDestructible destructible = collider.gameObject.GetComponentInParent<IDestructible>();
+        return destructible is Component component ? component.gameObject : collider.gameObject;
+    }
 }

@@ -1,28 +1,30 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's RandEventSystem: the raids there are, which one is on, and who is ready for one.
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class RandEventSystem : MonoBehaviour
+public class RandEventSystem : MonoBehaviour
 {
-    // Harmony target: void RandEventSystem.SetActiveEvent(RandomEvent ev, bool end = false)
-    public bool PlayerIsReadyForEvent(Player player, RandomEvent ev) { return default; }
-    public void SetActiveEvent(RandomEvent ev, bool end = false) { }
+    public List<RandomEvent> m_events = new List<RandomEvent>();
+    public RandomEvent m_activeEvent;
+
     public static RandEventSystem instance { get; set; }
-    public List<RandomEvent> m_events;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    // Starts the raid, telling the player, or ends it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetActiveEvent(RandomEvent ev, bool end = false)
+    {
+        m_activeEvent = end ? null : ev;
+        if (m_activeEvent != null && Player.m_localPlayer)
+            Player.m_localPlayer.Message(MessageHud.MessageType.Center, Localization.instance.Localize(ev.GetHudText()));
+    }
+
+    // Ready once the world holds every key the raid needs.
+    public bool PlayerIsReadyForEvent(Player player, RandomEvent ev) => ev.m_requiredGlobalKeys.All(key => ZoneSystem.instance.GetGlobalKey(key));
 }

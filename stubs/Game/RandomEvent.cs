@@ -1,27 +1,12 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's RandomEvent: a raid, with the world keys it needs and what it spawns.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class RandomEvent
+public class RandomEvent
 {
-    public string GetHudText() { return default; }
-    public string m_name;
-    public List<string> m_requiredGlobalKeys;
-    public List<SpawnSystem.SpawnData> m_spawn;
+    public string m_name = "";
+    public string m_startMessage = "";
+    public List<string> m_requiredGlobalKeys = new List<string>();
+    public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
+
+    public string GetHudText() => m_startMessage;
 }

@@ -1,25 +1,8 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's SpawnArea (a creature spawner): how far out it spawns and its effects (the spawning is not modelled).
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class SpawnArea : MonoBehaviour
+public class SpawnArea : MonoBehaviour
 {
-    public EffectList m_spawnEffects;
-    public float m_spawnRadius;
+    public float m_spawnRadius = 2f;
+    public EffectList m_spawnEffects = new EffectList();
 }

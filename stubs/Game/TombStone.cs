@@ -1,24 +1,17 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's TombStone: a grave chest that remembers whose things it holds.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class TombStone : MonoBehaviour
+public class TombStone : MonoBehaviour
 {
-    public void Setup(string ownerName, long ownerUID) { }
+    private static readonly int OwnerKey = "owner".GetStableHashCode();
+    private static readonly int OwnerNameKey = "ownerName".GetStableHashCode();
+
+    public void Setup(string ownerName, long ownerUID)
+    {
+        ZDO zdo = GetComponent<ZNetView>().GetZDO();
+        zdo.Set(OwnerKey, ownerUID);
+        zdo.Set(OwnerNameKey, ownerName);
+    }
+
+    public string GetOwnerName() => GetComponent<ZNetView>().GetZDO().GetString(OwnerNameKey, "");
 }

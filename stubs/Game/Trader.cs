@@ -1,29 +1,13 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for the game's Trader: what a trader sells.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Trader : MonoBehaviour
+public class Trader : MonoBehaviour
 {
-    public List<Trader.TradeItem> m_items;
-
-    public partial class TradeItem
+    public class TradeItem
     {
         public ItemDrop m_prefab;
     }
+
+    public List<TradeItem> m_items = new List<TradeItem>();
 }

@@ -1,24 +1,14 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for the game's Vagon (the cart): in use while its load is open (pulling it is not modelled).
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
-public partial class Vagon : MonoBehaviour
+public class Vagon : MonoBehaviour
 {
-    public bool InUse() { return default; }
+    public Container m_container;
+
+    private void Awake()
+    {
+        m_container = GetComponentInChildren<Container>();
+    }
+
+    public bool InUse() => m_container && m_container.IsInUse();
 }
