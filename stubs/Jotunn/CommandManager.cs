@@ -1,27 +1,15 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
+// Stand-in for Jotunn's CommandManager: puts a mod's console commands into the game's console.
 using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn.Managers;
 
-public partial class CommandManager : IManager
+public class CommandManager : IManager
 {
-    public void AddConsoleCommand(ConsoleCommand cmd) { }
-    public static CommandManager Instance { get; set; }
+    public static CommandManager Instance { get; } = new CommandManager();
+
+    public void AddConsoleCommand(ConsoleCommand cmd)
+    {
+        // The game's command registers itself with the console as it is made.
+        new Terminal.ConsoleCommand(cmd.Name, cmd.Help, args => cmd.Run(args), cmd.IsCheat);
+    }
 }

@@ -1,25 +1,6 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
-public partial class ConfigurationManagerAttributes
+// Stand-in for the ConfigurationManagerAttributes class mods ship: tags a setting; Jotunn syncs
+// IsAdminOnly settings from the server, which here is the same process, so it is only recorded.
+public class ConfigurationManagerAttributes
 {
-    public ConfigurationManagerAttributes() { }
     public bool? IsAdminOnly { get; set; }
 }

@@ -1,29 +1,14 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for Jotunn's ConsoleCommand: a console command a mod writes, added with CommandManager.
 namespace Jotunn.Entities;
 
-public abstract partial class ConsoleCommand : CustomEntity
+public abstract class ConsoleCommand : CustomEntity
 {
-    public abstract string Help { get; }
-    public virtual bool IsCheat { get; set; }
     public abstract string Name { get; }
+    public abstract string Help { get; }
+
+    /// <summary>A cheat runs only with the game's dev commands on.</summary>
+    public virtual bool IsCheat => false;
+
+    /// <summary>Gets the words typed after the command's name.</summary>
     public abstract void Run(string[] args);
 }

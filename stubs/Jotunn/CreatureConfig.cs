@@ -1,28 +1,17 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for Jotunn's CreatureConfig: a creature's name and faction.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn.Configs;
 
-public partial class CreatureConfig
+public class CreatureConfig
 {
-    public CreatureConfig() { }
-    public Character.Faction? Faction { get; set; }
     public string Name { get; set; }
+    public Character.Faction? Faction { get; set; }
+
+    public void Apply(GameObject prefab)
+    {
+        Character character = prefab.GetComponent<Character>();
+        if (Name != null) character.m_name = Name;
+        if (Faction.HasValue) character.m_faction = Faction.Value;
+    }
 }

@@ -1,27 +1,24 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
+// Stand-in for Jotunn's CreatureManager: makes a mod's creatures spawnable by name.
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
 using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn.Managers;
 
-public partial class CreatureManager : IManager
+public class CreatureManager : IManager
 {
-    public bool AddCreature(CustomCreature customCreature) { return default; }
-    public static CreatureManager Instance { get; set; }
+    public static CreatureManager Instance { get; } = new CreatureManager();
+
+    private readonly List<CustomCreature> _creatures = new();
+
+    public bool AddCreature(CustomCreature customCreature)
+    {
+        _creatures.Add(customCreature);
+        return true;
+    }
+
+    /// <summary>Stand-in-only, called by PrefabManager.RaiseVanillaPrefabsAvailable.</summary>
+    public void RegisterCreatures()
+    {
+        foreach (CustomCreature creature in _creatures) PrefabManager.AddToZNetScene(creature.Prefab);
+    }
 }

@@ -1,26 +1,18 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
+// Stand-in for Jotunn's CustomCreature: a mod's creature prefab with its config applied.
 using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+using UnityEngine;
 
 namespace Jotunn.Entities;
 
-public partial class CustomCreature : CustomEntity
+public class CustomCreature : CustomEntity
 {
-    public CustomCreature(GameObject creaturePrefab, bool fixReference, CreatureConfig creatureConfig) { }
+    public GameObject Prefab { get; }
+
+    // fixReference asks Jotunn to swap placeholder references for the game's; no placeholders
+    // are made here, so there is nothing to fix.
+    public CustomCreature(GameObject creaturePrefab, bool fixReference, CreatureConfig creatureConfig)
+    {
+        Prefab = creaturePrefab;
+        creatureConfig.Apply(creaturePrefab);
+    }
 }

@@ -1,26 +1,19 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
+// Stand-in for Jotunn's CustomPiece: a mod's piece prefab and its config, given to PieceManager.
 using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+using UnityEngine;
 
 namespace Jotunn.Entities;
 
-public partial class CustomPiece : CustomEntity
+public class CustomPiece : CustomEntity
 {
-    public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig) { }
+    public GameObject PiecePrefab { get; }
+    public PieceConfig PieceConfig { get; }
+
+    // fixReference asks Jotunn to swap placeholder references for the game's; no placeholders
+    // are made here, so there is nothing to fix.
+    public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
+    {
+        PiecePrefab = piecePrefab;
+        PieceConfig = pieceConfig;
+    }
 }

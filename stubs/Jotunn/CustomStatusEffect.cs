@@ -1,26 +1,14 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for Jotunn's CustomStatusEffect: a mod's status effect, given to ItemManager.
 namespace Jotunn.Entities;
 
-public partial class CustomStatusEffect : CustomEntity
+public class CustomStatusEffect : CustomEntity
 {
-    public CustomStatusEffect(StatusEffect statusEffect, bool fixReference) { }
+    public StatusEffect StatusEffect { get; }
+
+    // fixReference asks Jotunn to swap placeholder references for the game's; no placeholders
+    // are made here, so there is nothing to fix.
+    public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
+    {
+        StatusEffect = statusEffect;
+    }
 }

@@ -1,28 +1,37 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for Jotunn's ItemManager: puts a mod's status effects into ObjectDB and says when the
+// items are registered.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
 using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn.Managers;
 
-public partial class ItemManager : IManager
+public class ItemManager : IManager
 {
-    public bool AddStatusEffect(CustomStatusEffect customStatusEffect) { return default; }
-    public static ItemManager Instance { get; set; }
+    public static ItemManager Instance { get; } = new ItemManager();
+
     public static event Action OnItemsRegistered;
+
+    private readonly List<CustomStatusEffect> _statusEffects = new();
+
+    public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
+    {
+        _statusEffects.Add(customStatusEffect);
+        return true;
+    }
+
+    /// <summary>
+    /// Stand-in-only, called last by PrefabManager.RaiseVanillaPrefabsAvailable, so handlers of
+    /// OnItemsRegistered find everything in ObjectDB.
+    /// </summary>
+    public void RegisterItems()
+    {
+        ObjectDB db = ObjectDB.instance;
+        foreach (CustomStatusEffect custom in _statusEffects)
+        {
+            if (!db.m_StatusEffects.Contains(custom.StatusEffect)) db.m_StatusEffects.Add(custom.StatusEffect);
+        }
+        db.UpdateRegisters();
+        OnItemsRegistered?.Invoke();
+    }
 }

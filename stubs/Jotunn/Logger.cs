@@ -1,25 +1,11 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
+// Stand-in for Jotunn's Logger: Jotunn's own log lines, under the source name "Jotunn".
 using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn;
 
-public partial class Logger
+public static class Logger
 {
+    private static readonly ManualLogSource Source = new ManualLogSource("Jotunn");
+
+    public static void LogWarning(object data) => Source.LogWarning(data);
 }

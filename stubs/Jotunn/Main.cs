@@ -1,26 +1,10 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
+// Stand-in for Jotunn's own plug-in: only its GUID, which mods name as their dependency.
 using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn;
 
-public partial class Main : BaseUnityPlugin
+[BepInPlugin(ModGuid, "Jotunn", "2.0.0")]
+public class Main : BaseUnityPlugin
 {
-    public const string ModGuid = default;
+    public const string ModGuid = "com.jotunn.jotunn";
 }

@@ -1,26 +1,16 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
-
+// Stand-in for Jotunn's NetworkCompatibility attribute: recorded only, as server and client are
+// one process here.
 namespace Jotunn.Utils;
 
-public partial class NetworkCompatibilityAttribute : System.Attribute
+[System.AttributeUsage(System.AttributeTargets.Class)]
+public class NetworkCompatibilityAttribute : System.Attribute
 {
-    public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
+    public CompatibilityLevel EnforceModOnClients { get; }
+    public VersionStrictness EnforceVersion { get; }
+
+    public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
+    {
+        EnforceModOnClients = enforceMod;
+        EnforceVersion = enforceVersion;
+    }
 }

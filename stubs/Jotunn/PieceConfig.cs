@@ -1,33 +1,40 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
+// Stand-in for Jotunn's PieceConfig: what a piece is called, where it is built from and what it
+// costs, put on the piece once the game's prefabs exist.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
+using System.Linq;
 using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
+using UnityEngine;
 
 namespace Jotunn.Configs;
 
-public partial class PieceConfig
+public class PieceConfig
 {
-    public PieceConfig() { }
-    public void AddRequirement(RequirementConfig requirementConfig) { }
+    public string Name { get; set; }
+    public string Description { get; set; }
+    public string PieceTable { get; set; }
     public string Category { get; set; }
     public string CraftingStation { get; set; }
-    public string Description { get; set; }
     public Sprite Icon { get; set; }
-    public string Name { get; set; }
-    public string PieceTable { get; set; }
+    public List<RequirementConfig> Requirements { get; } = new();
+
+    public void AddRequirement(RequirementConfig requirementConfig) => Requirements.Add(requirementConfig);
+
+    /// <summary>
+    /// Sets the prefab's Piece from the config: its name, build menu category, the crafting
+    /// station it needs nearby and the items it costs.
+    /// </summary>
+    public void Apply(GameObject prefab)
+    {
+        Piece piece = prefab.GetComponent<Piece>();
+        if (Name != null) piece.m_name = Name;
+        if (Category != null) piece.m_category = Enum.Parse<Piece.PieceCategory>(Category);
+        if (!string.IsNullOrEmpty(CraftingStation))
+        {
+            GameObject station = PrefabManager.Instance.GetPrefab(CraftingStation);
+            if (!station) Logger.LogWarning($"Crafting station {CraftingStation} not found for {prefab.name}");
+            piece.m_craftingStation = station ? station.GetComponent<global::CraftingStation>() : null;
+        }
+        piece.m_resources = Requirements.Select(r => r.GetRequirement()).ToArray();
+    }
 }

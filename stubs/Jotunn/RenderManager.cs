@@ -1,27 +1,11 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for Jotunn's RenderManager: nothing is drawn here, so an icon is a blank sprite.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn.Managers;
 
-public partial class RenderManager : IManager
+public class RenderManager : IManager
 {
-    public static RenderManager Instance { get; set; }
-    public Sprite Render(GameObject target) { return default; }
+    public static RenderManager Instance { get; } = new RenderManager();
+
+    public Sprite Render(GameObject target) => new Sprite { name = target.name };
 }

@@ -1,26 +1,28 @@
-// Stand-in scaffold (generated from shared/host-surface.md): signatures only.
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for Jotunn's RequirementConfig: an item a piece costs, by the item's prefab name.
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using Jotunn;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Jotunn.Utils;
-using Object = UnityEngine.Object;
 
 namespace Jotunn.Configs;
 
-public partial class RequirementConfig
+public class RequirementConfig
 {
-    public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false) { }
+    public string Item { get; set; }
+    public int Amount { get; set; }
+    public int AmountPerLevel { get; set; }
+    public bool Recover { get; set; }
+
+    public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
+    {
+        Item = item;
+        Amount = amount;
+        AmountPerLevel = amountPerLevel;
+        Recover = recover;
+    }
+
+    /// <summary>The game's requirement, with the item looked up in ObjectDB.</summary>
+    public Piece.Requirement GetRequirement()
+    {
+        GameObject item = ObjectDB.instance.GetItemPrefab(Item);
+        if (!item) Logger.LogWarning($"Requirement {Item} is not an item");
+        return new Piece.Requirement { m_resItem = item ? item.GetComponent<ItemDrop>() : null, m_amount = Amount, m_amountPerLevel = AmountPerLevel };
+    }
 }
