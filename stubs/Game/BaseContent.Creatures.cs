@@ -52,7 +52,7 @@ public static partial class BaseContent
         new GameObject("Pathfinding").AddComponent<Pathfinding>();
     }
 
-    // A creature's body: a capsule on layer "character", a rigidbody, its character, and a visual that shows its stars.
+    // A creature's body: a capsule on layer "character", a rigidbody kept in its ZDO, its character, and a visual that shows its stars.
     private static T Creature<T>(string name, string displayName, Character.Faction faction, float health, float walk, float run, float height, float radius)
         where T : Character
     {
@@ -63,6 +63,7 @@ public static partial class BaseContent
         capsule.height = height;
         capsule.center = new Vector3(0f, height / 2f, 0f);
         go.AddComponent<Rigidbody>();
+        go.AddComponent<ZSyncTransform>();
         T character = go.AddComponent<T>();
         character.m_name = displayName;
         character.m_faction = faction;

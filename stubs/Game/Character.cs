@@ -78,7 +78,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteract
 
     public static List<Character> GetAllCharacters() => s_characters;
 
-    // Keeps the body on what lies under it, or lets it fly on after a jump, and the ZDO where it is.
+    // Keeps the body on what lies under it, or lets it fly on after a jump.
     private void FixedUpdate()
     {
         if (!m_nview.IsValid()) return;
@@ -114,7 +114,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteract
     {
         transform.position = p;
         if (m_body) m_body.position = p;
-        if (m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(p);
     }
 
     // Where the feet rest at this spot: the ground, or in deep water the swimming depth under the surface.
