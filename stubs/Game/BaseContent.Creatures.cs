@@ -42,6 +42,15 @@ public static partial class BaseContent
             Drop("Feathers", 1, 2, 1f), Drop("ChickenMeat", 1, 1, 1f));
         Breeds(hen, ZNetScene.instance.GetPrefab("ChickenEgg"), true);
 
+        // The greydwarfs' nest in the forest (its spawning is not modelled); the mod's own nest is built from it.
+        GameObject nest = Prefab("Spawner_GreydwarfNest");
+        nest.layer = LayerMask.NameToLayer("static_solid");
+        BoxCollider mound = nest.AddComponent<BoxCollider>();
+        mound.center = new Vector3(0f, 0.75f, 0f);
+        mound.size = new Vector3(2f, 1.5f, 2f);
+        nest.AddComponent<SpawnArea>();
+        Visual(nest);
+
         RandEventSystem events = new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
         events.m_events.Add(new RandomEvent
         {
@@ -70,11 +79,17 @@ public static partial class BaseContent
         character.m_health = health;
         character.m_walkSpeed = walk;
         character.m_runSpeed = run;
-        GameObject visual = new GameObject("Visual");
-        visual.transform.SetParent(go.transform, false);
-        visual.AddComponent<Renderer>();
-        visual.AddComponent<LevelEffects>().m_character = character;
+        Visual(go).AddComponent<LevelEffects>().m_character = character;
         return character;
+    }
+
+    // Something to see: a child with a renderer.
+    private static GameObject Visual(GameObject parent)
+    {
+        GameObject visual = new GameObject("Visual");
+        visual.transform.SetParent(parent.transform, false);
+        visual.AddComponent<Renderer>();
+        return visual;
     }
 
     // Greydwarf kin: armed forest monsters.
