@@ -17,7 +17,7 @@ namespace GreydwarfSorter.Tests;
 /// raised and the local player standing at the start. Tests run one at a time (xunit.runner.json)
 /// and call <see cref="Clear"/> when done, so each finds the world as it was booted.
 /// </summary>
-public static class World
+public static partial class World
 {
     public static readonly Player Player;
     private static readonly HashSet<GameObject> _booted;
