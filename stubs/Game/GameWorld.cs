@@ -36,6 +36,7 @@ public static class GameWorld
     {
         Player player = Spawn("Player", at).GetComponent<Player>();
         Player.m_localPlayer = player;
+        player.SetPlayerID(1001, "Tester");
         return player;
     }
 
