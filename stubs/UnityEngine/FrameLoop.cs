@@ -46,14 +46,14 @@ public static class FrameLoop
         {
             if (behaviour.m_started || !Runs(behaviour)) continue;
             behaviour.m_started = true;
-            Call(behaviour, behaviour.m_messages.Start);
+            Call(behaviour, behaviour.m_callbacks.Start);
         }
-        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_messages.FixedUpdate);
-        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_messages.Update);
+        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_callbacks.FixedUpdate);
+        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_callbacks.Update);
         RunTimers();
-        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_messages.LateUpdate);
+        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_callbacks.LateUpdate);
         GUI.Drawn.Clear();
-        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_messages.OnGUI);
+        foreach (var behaviour in behaviours) Send(behaviour, behaviour.m_callbacks.OnGUI);
 
         // OnDestroy may destroy more.
         while (s_pendingDestroy.Count > 0)

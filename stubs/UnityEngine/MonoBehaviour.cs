@@ -7,13 +7,13 @@ namespace UnityEngine;
 
 public class MonoBehaviour : Behaviour
 {
-    [NonSerialized] internal readonly Messages m_messages;
+    [NonSerialized] internal readonly Messages m_callbacks;
     [NonSerialized] internal bool m_awoken;
     [NonSerialized] internal bool m_started;
     // Between OnEnable and OnDisable.
     [NonSerialized] private bool m_enabledState;
 
-    public MonoBehaviour() => m_messages = Messages.For(GetType());
+    public MonoBehaviour() => m_callbacks = Messages.For(GetType());
 
     internal void Wake()
     {
@@ -22,7 +22,7 @@ public class MonoBehaviour : Behaviour
         {
             m_awoken = true;
             FrameLoop.s_live.Add(this);
-            FrameLoop.Call(this, m_messages.Awake);
+            FrameLoop.Call(this, m_callbacks.Awake);
         }
         EnabledChanged();
     }
@@ -32,7 +32,7 @@ public class MonoBehaviour : Behaviour
         if (m_enabledState)
         {
             m_enabledState = false;
-            FrameLoop.Call(this, m_messages.OnDisable);
+            FrameLoop.Call(this, m_callbacks.OnDisable);
         }
         FrameLoop.Cancel(this, timer => timer.routine != null);
     }
@@ -41,7 +41,7 @@ public class MonoBehaviour : Behaviour
     {
         if (!m_awoken || m_destroyed || !gameObject.activeInHierarchy || enabled == m_enabledState) return;
         m_enabledState = enabled;
-        FrameLoop.Call(this, enabled ? m_messages.OnEnable : m_messages.OnDisable);
+        FrameLoop.Call(this, enabled ? m_callbacks.OnEnable : m_callbacks.OnDisable);
     }
 
     // OnDestroy only for a script that woke.
@@ -50,7 +50,7 @@ public class MonoBehaviour : Behaviour
         if (m_destroyed) return;
         Sleep();
         FrameLoop.Cancel(this, timer => true);
-        if (m_awoken) FrameLoop.Call(this, m_messages.OnDestroy);
+        if (m_awoken) FrameLoop.Call(this, m_callbacks.OnDestroy);
         base.DestroyNow();
     }
 
