@@ -90,3 +90,15 @@ public class LabelTests : System.IDisposable
         GUIManager.CustomGUIFront.GetComponentsInChildren<Button>()
             .Single(b => b.GetComponentInChildren<Text>().text == text);
 }
+
+public static partial class World
+{
+    /// <summary>The player labels the chest through the picker (Ctrl+L, then the category's button).</summary>
+    public static void Label(Container chest, string category)
+    {
+        Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
+        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>()
+            .Single(b => b.GetComponentInChildren<Text>().text == category).onClick.Invoke();
+        FrameLoop.Step();
+    }
+}
