@@ -37,6 +37,11 @@ public static class GameWorld
         Player player = Spawn("Player", at).GetComponent<Player>();
         Player.m_localPlayer = player;
         player.SetPlayerID(1001, "Tester");
+        // The game's camera looks where the local player looks, from his eyes.
+        GameObject eyes = new GameObject("Main Camera");
+        eyes.transform.SetParent(player.transform, false);
+        eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        eyes.AddComponent<Camera>();
         return player;
     }
 
