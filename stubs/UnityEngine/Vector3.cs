@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine;
 
-public struct Vector3 : IEquatable<Vector3>
+public struct Vector3 : IEquatable<Vector3>, IFormattable
 {
     public float x;
     public float y;
@@ -92,10 +92,13 @@ public struct Vector3 : IEquatable<Vector3>
 
     public override string ToString() => ToString(null);
 
-    public string ToString(string format)
+    public string ToString(string format) => ToString(format, CultureInfo.InvariantCulture);
+
+    // As in Unity, so a format given in an interpolated string ($"{v:F1}") applies to each part.
+    public string ToString(string format, IFormatProvider culture)
     {
         if (string.IsNullOrEmpty(format)) format = "F2";
-        var culture = CultureInfo.InvariantCulture;
+        culture ??= CultureInfo.InvariantCulture;
         return $"({x.ToString(format, culture)}, {y.ToString(format, culture)}, {z.ToString(format, culture)})";
     }
 }
