@@ -24,6 +24,8 @@ public static partial class BaseContent
         Machine(smelter, "$piece_smelter", "Coal", 10, 20, 2, 30f, ("CopperOre", "Copper"));
         GameObject kiln = Build("charcoal_kiln", "$piece_charcoal_kiln", new Vector3(2f, 2.5f, 2f), 1000f, workbench, ("Stone", 20), ("SurtlingCore", 5));
         Machine(kiln, "$piece_charcoal_kiln", null, 25, 0, 0, 15f, ("Wood", "Coal"));
+        GameObject refinery = Build("eitrrefinery", "$piece_eitrrefinery", new Vector3(2f, 3f, 2f), 1000f, workbench, ("BlackMarble", 20), ("SurtlingCore", 5));
+        Machine(refinery, "$piece_eitrrefinery", "Sap", 20, 20, 1, 40f, ("Softtissue", "Eitr"));
         GameObject windmill = Build("windmill", "$piece_windmill", new Vector3(3f, 6f, 3f), 1000f, workbench, ("Stone", 15), ("Wood", 20));
         Machine(windmill, "$piece_windmill", null, 50, 0, 0, 10f, ("Barley", "BarleyFlour"));
         GameObject wheel = Build("piece_spinningwheel", "$piece_spinning_wheel", new Vector3(1.5f, 2f, 1.5f), 400f, workbench, ("Wood", 10));
@@ -121,7 +123,7 @@ public static partial class BaseContent
 
         Thing("SnowPile", "piece_nonsolid", new Vector3(1f, 0.5f, 1f)).AddComponent<SnowDestruction>();
 
-        Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, smelter, kiln, windmill, wheel, tub, firePit, torch,
+        Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, smelter, kiln, refinery, windmill, wheel, tub, firePit, torch,
             spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward });
         Table("Hoe").m_pieces.AddRange(new[]
         {
