@@ -220,6 +220,7 @@ namespace GreydwarfSorter.Worker
                     case SorterStation.Mode.Farming: DecideFarmingScored(station); break;
                     case SorterStation.Mode.Husbandry: DecideHusbandry(station); break;
                     case SorterStation.Mode.Custom: DecideCustom(station); break;
+                    default: return false;
                 }
             }
             finally { _piggyback = null; }
