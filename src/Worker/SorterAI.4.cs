@@ -340,6 +340,7 @@ namespace GreydwarfSorter.Worker
             {
                 _target = bestTarget;
                 SetState(State.Deliver);
+                return;
             }
             else
             {
