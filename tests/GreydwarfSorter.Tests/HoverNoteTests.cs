@@ -1,0 +1,73 @@
+using GreydwarfSorter.Pieces;
+using UnityEngine;
+using Xunit;
+
+namespace GreydwarfSorter.Tests;
+
+public class HoverNoteTests : System.IDisposable
+{
+    public HoverNoteTests() => World.Boot();
+    public void Dispose() => World.Clear();
+
+    private static string HoverText(GameObject at)
+    {
+        World.Player.m_hovering = at;
+        FrameLoop.Step();
+        return Hud.instance.m_hoverName.text;
+    }
+
+    [Fact]
+    public void MachinesAndFiresShowWhyHeWontTendThem()
+    {
+        var nest = World.Build(StationRegistration.PrefabName, new Vector3(0, 32, 6)).GetComponent<SorterStation>();
+        nest.RequestSetMode(SorterStation.Mode.Smelting);
+        var smelter = World.Build("smelter", new Vector3(5, 32, 0)).GetComponent<Smelter>();
+        // What the worker reports each time he gives up on the way to it.
+        nest.RequestTrouble("Smelter", smelter.transform.position);
+        nest.RequestTrouble("Smelter", smelter.transform.position);
+        Assert.Contains("Peltedex couldn't get to this 2× today: check the way to it is clear",
+            HoverText(smelter.m_addOreSwitch.gameObject));
+
+        nest.RequestSetMode(SorterStation.Mode.Upkeep);
+        var fire = World.Build("fire_pit", new Vector3(-3, 32, 0));
+        Assert.DoesNotContain("won't refuel", HoverText(fire));
+        World.Press(fire, KeyCode.E, KeyCode.LeftAlt);
+        Assert.Contains("Peltedex won't refuel this: it's switched off", HoverText(fire));
+        var far = World.Build("fire_pit", new Vector3(0, 32, 62));
+        Assert.Contains("Outside Peltedex's range: 56 m from the nest, its range is 50 m", HoverText(far));
+    }
+
+    [Fact]
+    public void NestItemsSavedInTheOldColumnsLoadIntoTheNewRows()
+    {
+        var nest = World.Build(StationRegistration.PrefabName, new Vector3(0, 32, 6)).GetComponent<SorterStation>().Container;
+        // The nest as the old layout saved it: ten columns by five rows.
+        var old = new Inventory(nest.m_name, null, 10, 5);
+        foreach (var (item, x, y) in new[] { ("Wood", 3, 2), ("Stone", 8, 0), ("Flint", 9, 2), ("Resin", 9, 4) })
+        {
+            World.Put(old, item, 1);
+            old.GetAllItems()[^1].m_gridPos = new Vector2i(x, y);
+        }
+        var saved = new ZPackage();
+        old.Save(saved);
+        nest.m_nview.GetZDO().Set("items".GetStableHashCode(), saved.GetBase64());
+
+        nest.Load();
+        var grid = nest.GetInventory();
+        Assert.Equal((8, 7, 4), (grid.GetWidth(), grid.GetHeight(), grid.NrOfItems()));
+        Assert.Equal("Wood", grid.GetItemAt(3, 2).m_dropPrefab.name);
+        Assert.Equal("Stone", grid.GetItemAt(0, 5).m_dropPrefab.name);
+        Assert.Equal("Flint", grid.GetItemAt(7, 5).m_dropPrefab.name);
+        Assert.Equal("Resin", grid.GetItemAt(1, 6).m_dropPrefab.name);
+    }
+
+    [Fact]
+    public void LevelEffectsOfACharacterAlreadyGoneDoNotThrow()
+    {
+        var greydwarf = GameWorld.Spawn("Greydwarf", new Vector3(0, 32, 10));
+        var effects = greydwarf.GetComponentInChildren<LevelEffects>();
+        Object.Destroy(greydwarf.GetComponent<Character>());
+
+        Assert.Null(Record.Exception(() => effects.SetupLevelVisualization(2)));
+    }
+}
