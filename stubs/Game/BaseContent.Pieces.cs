@@ -1,6 +1,7 @@
 // Stand-in only: one of each thing of the world a job acts on, built as the game's prefabs are: a
-// bench, a chest, machines and fires, walls, a door, a roof and a ward, crops and wild plants, a
-// tree, rocks, a snow pile, the ground work of the hoe, cultivator and pickaxe, and the fish.
+// bench, a chest and a dresser holding one, machines and fires, walls, a door, a roof and a ward,
+// crops and wild plants, a tree, rocks, a snow pile, the ground work of the hoe, cultivator and
+// pickaxe, and the fish.
 using System.Linq;
 using UnityEngine;
 
@@ -19,6 +20,17 @@ public static partial class BaseContent
         container.m_name = "$piece_chest_wood";
         container.m_width = 5;
         container.m_height = 2;
+
+        // Storage that holds a chest without being hovered as one: its drawer has its own hover text.
+        GameObject dresser = Build("piece_dresser", "$piece_dresser", new Vector3(1.5f, 1.5f, 0.6f), 400f, workbench, ("Wood", 10));
+        Container drawers = dresser.AddComponent<Container>();
+        drawers.m_name = "$piece_dresser";
+        drawers.m_width = 4;
+        drawers.m_height = 2;
+        GameObject drawer = Child(dresser, "drawer", new Vector3(0f, 0.5f, 0.35f));
+        drawer.layer = dresser.layer;
+        Box(drawer, new Vector3(1.2f, 0.3f, 0.1f));
+        drawer.AddComponent<HoverText>().m_text = "$piece_dresser_drawer";
 
         GameObject smelter = Build("smelter", "$piece_smelter", new Vector3(2f, 3f, 2f), 1000f, workbench, ("Stone", 20), ("SurtlingCore", 5));
         Machine(smelter, "$piece_smelter", "Coal", 10, 20, 2, 30f, ("CopperOre", "Copper"));
@@ -123,7 +135,7 @@ public static partial class BaseContent
 
         Thing("SnowPile", "piece_nonsolid", new Vector3(1f, 0.5f, 1f)).AddComponent<SnowDestruction>();
 
-        Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, smelter, kiln, refinery, windmill, wheel, tub, firePit, torch,
+        Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, dresser, smelter, kiln, refinery, windmill, wheel, tub, firePit, torch,
             spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward });
         Table("Hoe").m_pieces.AddRange(new[]
         {
