@@ -72,18 +72,49 @@ public class LabelTests : System.IDisposable
     public void HoverShowsLabelAndTooltipShowsChest()
     {
         var chest = World.Chest(new Vector3(3, 32, 0), ("Wood", 20));
-        World.Player.m_hovering = chest.gameObject;
-        FrameLoop.Step();
-        Assert.Contains("Peltedex won't touch this", Hud.instance.m_hoverName.text);
+        Assert.Contains("Peltedex won't touch this", HoverText(chest.gameObject));
         World.Press(chest.gameObject, KeyCode.L);
-        FrameLoop.Step();
-        string hover = Hud.instance.m_hoverName.text;
+        string hover = HoverText(chest.gameObject);
         Assert.Contains("[Wood]", hover);
-        Assert.Contains("Set label", hover);
-        Assert.Contains("Pick from the list", hover);
+        Assert.Contains("[<color=yellow><b>L</b></color>] Set label  [<color=yellow><b>Ctrl+L</b></color>] Pick from the list", hover);
+
+        // A piece holding a chest shows the same line under its own hover text, and L labels it.
+        var dresser = World.Build("piece_dresser", new Vector3(-3, 32, 0));
+        var drawer = dresser.transform.Find("drawer").gameObject;
+        World.Press(drawer, KeyCode.L);
+        hover = HoverText(drawer);
+        Assert.StartsWith("Dresser Drawer", hover);
+        Assert.Contains("[Auto]", hover);
 
         var item = chest.GetInventory().GetAllItems()[0];
         Assert.Contains("Peltedex's chest: Wood", ItemDrop.ItemData.GetTooltip(item, 1, false, 0f));
+        ModConfig.ShowLabelInTooltip.Value = false;
+        try { Assert.DoesNotContain("Peltedex's chest", ItemDrop.ItemData.GetTooltip(item, 1, false, 0f)); }
+        finally { ModConfig.ShowLabelInTooltip.Value = true; }
+    }
+
+    [Fact]
+    public void OnlyChestsThePlayerBuiltAndMayUseAreLabelled()
+    {
+        var wild = GameWorld.Spawn("piece_chest_wood", new Vector3(3, 32, 0)).GetComponent<Container>();
+        World.Press(wild.gameObject, KeyCode.L);
+        Assert.Equal("", ChestLabel.Get(wild));
+        Assert.DoesNotContain("Set label", HoverText(wild.gameObject));
+
+        // Inside another player's ward neither L nor Ctrl+L does anything.
+        var chest = World.Chest(new Vector3(-3, 32, 0), ("Wood", 20));
+        World.Build("guard_stone", new Vector3(-5, 32, 2)).GetComponent<Piece>().SetCreator(2002);
+        World.Press(chest.gameObject, KeyCode.L);
+        World.Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
+        Assert.Equal("", ChestLabel.Get(chest));
+        Assert.Empty(GUIManager.CustomGUIFront.GetComponentsInChildren<Button>());
+    }
+
+    private static string HoverText(GameObject at)
+    {
+        World.Player.m_hovering = at;
+        FrameLoop.Step();
+        return Hud.instance.m_hoverName.text;
     }
 
     private static Button Button(string text) =>
