@@ -1,5 +1,5 @@
 // Stand-in only: one of each thing of the world a job acts on, built as the game's prefabs are: a
-// bench, a chest, machines and fires, walls, a door, a roof and a ward, crops and wild plants, a
+// bench, a chest, machines and fires, walls, a door, a roof, a ward and stakes, crops and wild plants, a
 // tree, rocks, a snow pile, the ground work of the hoe, cultivator and pickaxe, and the fish.
 using System.Linq;
 using UnityEngine;
@@ -121,8 +121,14 @@ public static partial class BaseContent
 
         Thing("SnowPile", "piece_nonsolid", new Vector3(1f, 0.5f, 1f)).AddComponent<SnowDestruction>();
 
+        // Sharpened stakes: a defence whose points hurt whatever comes within their reach.
+        GameObject stakes = Build("piece_sharpstakes", "$piece_sharpstakes", Vector3.zero, 200f, workbench, ("Wood", 6));
+        Aoe points = Child(stakes, "points", new Vector3(0f, 0.5f, 0f)).AddComponent<Aoe>();
+        points.m_damage.m_damage = 20f;
+        points.m_radius = 1.5f;
+
         Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, smelter, kiln, windmill, wheel, tub, firePit, torch,
-            spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward });
+            spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward, stakes });
         Table("Hoe").m_pieces.AddRange(new[]
         {
             GroundWork("mud_road", "$piece_mud_road", new TerrainOp.Settings
