@@ -44,7 +44,7 @@ public static partial class World
 
     /// <summary>
     /// Everything made since the boot goes, through ZNetScene where it is networked so its ZDO
-    /// goes with it; the player is put back at the start with empty hands and nothing hovered.
+    /// goes with it; the player is put back at the start, alive and well, with empty hands and nothing hovered.
     /// </summary>
     public static void Clear()
     {
@@ -55,6 +55,9 @@ public static partial class World
         }
         FrameLoop.Step();
         Player.transform.position = GameWorld.PlayerStart;
+        Player.m_dead = false;
+        Player.SetHealth(Player.GetMaxHealth());
+        Player.GetSEMan().m_statusEffects.Clear();
         Player.m_hovering = null;
         Player.GetInventory().RemoveAll();
         Console.instance.m_lines.Clear();
