@@ -33,6 +33,8 @@ public static partial class BaseContent
         // Perch from the meadows and pike from the forest; their Fish parts come with the world.
         Items(ItemType.Fish, 20, "Fish1 Fish2");
         Item("Coins", ItemType.Material, 999, 0.1f);
+        // An egg lies where it was laid until it is picked up by hand: walking over it leaves it to hatch.
+        ObjectDB.instance.GetItemPrefab("ChickenEgg").GetComponent<ItemDrop>().m_autoPickup = false;
 
         // Food: health, stamina, eitr.
         Food("Raspberry", 7, 20, 0);
