@@ -118,7 +118,8 @@ public class Player : Humanoid
             foreach (Piece.Requirement req in piece.m_resources) Consume(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
         }
         GameObject placed = Instantiate(piece.gameObject, pos, rot);
-        placed.GetComponent<Piece>().SetCreator(GetPlayerID());
+        // Ground work (a terrain op) has done its work and gone by now.
+        if (placed) placed.GetComponent<Piece>().SetCreator(GetPlayerID());
         return placed;
     }
 
