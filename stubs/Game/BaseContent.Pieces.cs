@@ -90,6 +90,10 @@ public static partial class BaseContent
             PickablePlant("Pickable_Carrot", "Carrot", 1, 0f));
         GameObject seedCarrot = Sapling("sapling_seedcarrot", "$piece_sapling_seedcarrot", ("Carrot", 1), true, 0.5f,
             PickablePlant("Pickable_SeedCarrot", "CarrotSeeds", 3, 0f));
+        // Barley grows only in the Plains.
+        GameObject barley = Sapling("sapling_barley", "$piece_sapling_barley", ("Barley", 1), true, 0.5f,
+            PickablePlant("Pickable_Barley", "Barley", 2, 0f));
+        barley.GetComponent<Plant>().m_biome = Heightmap.Biome.Plains;
         PickablePlant("Pickable_Mushroom", "Mushroom", 1, 240f);
         PickablePlant("RaspberryBush", "Raspberry", 1, 300f);
 
@@ -132,7 +136,7 @@ public static partial class BaseContent
         Table("Cultivator").m_pieces.AddRange(new[]
         {
             GroundWork("cultivate", "$piece_cultivate", new TerrainOp.Settings { m_paintCleared = true, m_paintType = TerrainOp.PaintType.Cultivate }),
-            carrot, seedCarrot, beechSapling
+            carrot, seedCarrot, barley, beechSapling
         });
         // A pickaxe hitting the ground digs it a little deeper.
         GameObject dig = Prefab("digg");
