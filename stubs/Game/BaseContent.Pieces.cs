@@ -1,7 +1,7 @@
 // Stand-in only: one of each thing of the world a job acts on, built as the game's prefabs are: a
-// bench, a chest and a dresser holding one, machines and fires, walls, a door, a roof and a ward,
-// crops and wild plants, a tree, rocks, a snow pile, the ground work of the hoe, cultivator and
-// pickaxe, and the fish.
+// bench, a chest and a dresser holding one, machines and fires, walls, a door, a roof, a ward and
+// stakes, crops and wild plants, a tree, rocks, a snow pile, the ground work of the hoe, cultivator
+// and pickaxe, and the fish.
 using System.Linq;
 using UnityEngine;
 
@@ -104,6 +104,10 @@ public static partial class BaseContent
             PickablePlant("Pickable_Carrot", "Carrot", 1, 0f));
         GameObject seedCarrot = Sapling("sapling_seedcarrot", "$piece_sapling_seedcarrot", ("Carrot", 1), true, 0.5f,
             PickablePlant("Pickable_SeedCarrot", "CarrotSeeds", 3, 0f));
+        // Barley grows only in the Plains.
+        GameObject barley = Sapling("sapling_barley", "$piece_sapling_barley", ("Barley", 1), true, 0.5f,
+            PickablePlant("Pickable_Barley", "Barley", 2, 0f));
+        barley.GetComponent<Plant>().m_biome = Heightmap.Biome.Plains;
         PickablePlant("Pickable_Mushroom", "Mushroom", 1, 240f);
         PickablePlant("RaspberryBush", "Raspberry", 1, 300f);
 
@@ -135,8 +139,14 @@ public static partial class BaseContent
 
         Thing("SnowPile", "piece_nonsolid", new Vector3(1f, 0.5f, 1f)).AddComponent<SnowDestruction>();
 
+        // Sharpened stakes: a defence whose points hurt whatever comes within their reach.
+        GameObject stakes = Build("piece_sharpstakes", "$piece_sharpstakes", Vector3.zero, 200f, workbench, ("Wood", 6));
+        Aoe points = Child(stakes, "points", new Vector3(0f, 0.5f, 0f)).AddComponent<Aoe>();
+        points.m_damage.m_damage = 20f;
+        points.m_radius = 1.5f;
+
         Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, dresser, smelter, kiln, refinery, windmill, wheel, tub, firePit, torch,
-            spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward });
+            spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward, stakes });
         Table("Hoe").m_pieces.AddRange(new[]
         {
             GroundWork("mud_road", "$piece_mud_road", new TerrainOp.Settings
@@ -146,7 +156,7 @@ public static partial class BaseContent
         Table("Cultivator").m_pieces.AddRange(new[]
         {
             GroundWork("cultivate", "$piece_cultivate", new TerrainOp.Settings { m_paintCleared = true, m_paintType = TerrainOp.PaintType.Cultivate }),
-            carrot, seedCarrot, beechSapling
+            carrot, seedCarrot, barley, beechSapling
         });
         // A pickaxe hitting the ground digs it a little deeper.
         GameObject dig = Prefab("digg");
