@@ -1,4 +1,5 @@
 using System.Linq;
+using GreydwarfSorter.Categories;
 using GreydwarfSorter.Chests;
 using GreydwarfSorter.Pieces;
 using Jotunn.Managers;
@@ -53,6 +54,9 @@ public class LabelTests : System.IDisposable
     {
         var chest = World.Chest(new Vector3(3, 32, 0));
         World.Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
+        // No label, Auto, one per category, then the nearby and Close buttons.
+        Assert.Equal(CategoryRegistry.All.Count + 4, GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Length);
+        Assert.True(GUIManager.InputBlocked);
         Button("Ore and coal").onClick.Invoke();
         Assert.Equal("ore_coal", ChestLabel.Get(chest));
         Assert.Equal("[TopLeft] Chest Wood: Ore and coal", LastMessage);

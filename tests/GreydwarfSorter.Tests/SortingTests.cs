@@ -58,9 +58,9 @@ public class SortingTests : System.IDisposable
         var nest = World.Nest(SorterStation.Mode.Sorting, NestAt);
         var held = NestHolding(nest, ("RawMeat", 4), ("Sap", 3));
 
-        World.Until(() => held.NrOfItems() == 0 && World.Count(loot, "Sap") == 3, 60f, "the nest was not sorted");
-        Assert.Equal(4, World.Count(auto.GetInventory(), "RawMeat"));
-        Assert.Equal("raw_food", ChestLabel.Get(auto));
+        World.Until(() => World.Count(auto.GetInventory(), "RawMeat") == 4 && World.Count(loot, "Sap") == 3, 60f,
+            "the nest was not sorted");
+        Assert.Equal((0, "raw_food"), (held.NrOfItems(), ChestLabel.Get(auto)));
     }
 
     [Fact]
