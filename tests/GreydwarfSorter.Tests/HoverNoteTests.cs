@@ -9,13 +9,6 @@ public class HoverNoteTests : System.IDisposable
     public HoverNoteTests() => World.Boot();
     public void Dispose() => World.Clear();
 
-    private static string HoverText(GameObject at)
-    {
-        World.Player.m_hovering = at;
-        FrameLoop.Step();
-        return Hud.instance.m_hoverName.text;
-    }
-
     [Fact]
     public void MachinesAndFiresShowWhyHeWontTendThem()
     {
@@ -26,15 +19,15 @@ public class HoverNoteTests : System.IDisposable
         nest.RequestTrouble("Smelter", smelter.transform.position);
         nest.RequestTrouble("Smelter", smelter.transform.position);
         Assert.Contains("Peltedex couldn't get to this 2× today: check the way to it is clear",
-            HoverText(smelter.m_addOreSwitch.gameObject));
+            World.Hover(smelter.m_addOreSwitch.gameObject));
 
         nest.RequestSetMode(SorterStation.Mode.Upkeep);
         var fire = World.Build("fire_pit", new Vector3(-3, 32, 0));
-        Assert.DoesNotContain("won't refuel", HoverText(fire));
+        Assert.DoesNotContain("won't refuel", World.Hover(fire));
         World.Press(fire, KeyCode.E, KeyCode.LeftAlt);
-        Assert.Contains("Peltedex won't refuel this: it's switched off", HoverText(fire));
+        Assert.Contains("Peltedex won't refuel this: it's switched off", World.Hover(fire));
         var far = World.Build("fire_pit", new Vector3(0, 32, 62));
-        Assert.Contains("Outside Peltedex's range: 56 m from the nest, its range is 50 m", HoverText(far));
+        Assert.Contains("Outside Peltedex's range: 56 m from the nest, its range is 50 m", World.Hover(far));
     }
 
     [Fact]

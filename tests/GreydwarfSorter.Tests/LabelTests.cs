@@ -57,7 +57,7 @@ public class LabelTests : System.IDisposable
         // No label, Auto, one per category, then the nearby and Close buttons.
         Assert.Equal(CategoryRegistry.All.Count + 4, GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Length);
         Assert.True(GUIManager.InputBlocked);
-        Button("Ore and coal").onClick.Invoke();
+        World.Button("Ore and coal").onClick.Invoke();
         Assert.Equal("ore_coal", ChestLabel.Get(chest));
         Assert.Equal("[TopLeft] Chest Wood: Ore and coal", LastMessage);
         Assert.False(GUIManager.InputBlocked);
@@ -66,7 +66,7 @@ public class LabelTests : System.IDisposable
         var meat = World.Chest(new Vector3(0, 32, 5), ("RawMeat", 3));
         var far = World.Chest(new Vector3(-15, 32, -15), ("Stone", 3));
         World.Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
-        Button("Label unlabelled chests near me from what they hold").onClick.Invoke();
+        World.Button("Label unlabelled chests near me from what they hold").onClick.Invoke();
         Assert.Equal(("wood", "raw_food", ""), (ChestLabel.Get(wood), ChestLabel.Get(meat), ChestLabel.Get(far)));
         Assert.Equal("ore_coal", ChestLabel.Get(chest));
         Assert.Equal("[Center] Labelled 2 chests from what they hold", LastMessage);
@@ -76,9 +76,9 @@ public class LabelTests : System.IDisposable
     public void HoverShowsLabelAndTooltipShowsChest()
     {
         var chest = World.Chest(new Vector3(3, 32, 0), ("Wood", 20));
-        Assert.Contains("Peltedex won't touch this", HoverText(chest.gameObject));
+        Assert.Contains("Peltedex won't touch this", World.Hover(chest.gameObject));
         World.Press(chest.gameObject, KeyCode.L);
-        string hover = HoverText(chest.gameObject);
+        string hover = World.Hover(chest.gameObject);
         Assert.Contains("[Wood]", hover);
         Assert.Contains("[<color=yellow><b>L</b></color>] Set label  [<color=yellow><b>Ctrl+L</b></color>] Pick from the list", hover);
 
@@ -86,7 +86,7 @@ public class LabelTests : System.IDisposable
         var dresser = World.Build("piece_dresser", new Vector3(-3, 32, 0));
         var drawer = dresser.transform.Find("drawer").gameObject;
         World.Press(drawer, KeyCode.L);
-        hover = HoverText(drawer);
+        hover = World.Hover(drawer);
         Assert.StartsWith("Dresser Drawer", hover);
         Assert.Contains("[Auto]", hover);
 
@@ -103,7 +103,7 @@ public class LabelTests : System.IDisposable
         var wild = GameWorld.Spawn("piece_chest_wood", new Vector3(3, 32, 0)).GetComponent<Container>();
         World.Press(wild.gameObject, KeyCode.L);
         Assert.Equal("", ChestLabel.Get(wild));
-        Assert.DoesNotContain("Set label", HoverText(wild.gameObject));
+        Assert.DoesNotContain("Set label", World.Hover(wild.gameObject));
 
         // Inside another player's ward neither L nor Ctrl+L does anything.
         var chest = World.Chest(new Vector3(-3, 32, 0), ("Wood", 20));
@@ -113,17 +113,6 @@ public class LabelTests : System.IDisposable
         Assert.Equal("", ChestLabel.Get(chest));
         Assert.Empty(GUIManager.CustomGUIFront.GetComponentsInChildren<Button>());
     }
-
-    private static string HoverText(GameObject at)
-    {
-        World.Player.m_hovering = at;
-        FrameLoop.Step();
-        return Hud.instance.m_hoverName.text;
-    }
-
-    private static Button Button(string text) =>
-        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>()
-            .Single(b => b.GetComponentInChildren<Text>().text == text);
 }
 
 public static partial class World
@@ -132,8 +121,11 @@ public static partial class World
     public static void Label(Container chest, string category)
     {
         Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
-        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>()
-            .Single(b => b.GetComponentInChildren<Text>().text == category).onClick.Invoke();
+        Button(category).onClick.Invoke();
         FrameLoop.Step();
     }
+
+    /// <summary>The button of the open mod window that reads so.</summary>
+    public static Button Button(string text) =>
+        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text);
 }

@@ -27,13 +27,6 @@ public class SortingTests : System.IDisposable
         return held;
     }
 
-    private static string HoverText(GameObject at)
-    {
-        World.Player.m_hovering = at;
-        FrameLoop.Step();
-        return Hud.instance.m_hoverName.text;
-    }
-
     [Fact]
     public void NestIsSortedIntoLabelledChests()
     {
@@ -45,7 +38,7 @@ public class SortingTests : System.IDisposable
         World.Until(() => World.Count(wood, "Wood") == 30 && World.Count(stone, "Flint") == 5, 60f, "the nest was not sorted");
         Assert.Equal(20, World.Count(stone, "Stone"));
         Assert.Equal((7, 1), (World.Count(held, "CopperOre"), held.NrOfItems()));
-        string hover = HoverText(nest.gameObject);
+        string hover = World.Hover(nest.gameObject);
         Assert.Contains("Nothing to sort into (Ore and coal)", hover);
         Assert.Contains("Today: 55 sorted", hover);
     }
@@ -74,8 +67,8 @@ public class SortingTests : System.IDisposable
         World.Until(() => World.Count(stone.GetInventory(), "Stone") == 15, 60f, "the stone was not sorted");
         FrameLoop.Run(5f);
         Assert.Equal((5, 0), (World.Count(held, "Flint"), World.Count(stone.GetInventory(), "Flint")));
-        Assert.Contains("Strict stacking (Flint)", HoverText(nest.gameObject));
-        Assert.Contains("Strict stacking: won't take Flint (it holds other things)", HoverText(stone.gameObject));
+        Assert.Contains("Strict stacking (Flint)", World.Hover(nest.gameObject));
+        Assert.Contains("Strict stacking: won't take Flint (it holds other things)", World.Hover(stone.gameObject));
     }
 
     [Fact]
