@@ -50,13 +50,18 @@ namespace GreydwarfSorter.Farming
             return h && h.GetCultivationMask(at) > 0.5f;
         }
 
-        // No plant or pickable inside the crop's grow radius. Dead entries are only skipped here,
-        // since this runs for every cell of a field.
+        // No plant or pickable inside the crop's grow radius, counting the other's own body, which
+        // the crop's growing check sees too. Dead entries are only skipped here, since this runs
+        // for every cell of a field.
         public static bool HasSpace(Sapling s, Vector3 at)
         {
-            return !_plants.Any(p => p && Vector3.Distance(p.transform.position, at) < s.GrowRadius) &&
-                   !_pickables.Any(p => p && Vector3.Distance(p.transform.position, at) < s.GrowRadius);
+            float room = s.GrowRadius + PlantBody;
+            return !_plants.Any(p => p && Vector3.Distance(p.transform.position, at) < room) &&
+                   !_pickables.Any(p => p && Vector3.Distance(p.transform.position, at) < room);
         }
+
+        // How far a planted crop reaches out from its middle.
+        private const float PlantBody = 0.25f;
 
         public static bool Grows(Sapling s, Vector3 at) => WhyNot(s, at) == NoGrow.None;
 

@@ -45,6 +45,9 @@ public class FarmingTests : System.IDisposable
         World.Until(() => World.Planted("sapling_carrot") == 3 && World.Planted("sapling_seedcarrot") == 2, 120f,
             "not planted");
         Assert.Equal(0, World.Count(Nest, "CarrotSeeds") + World.Count(Nest, "Carrot"));
+        // Planted with room to grow: no sapling is crowded by its neighbours.
+        FrameLoop.Run(5f);
+        Assert.All(Object.FindObjectsByType<Plant>(FindObjectsSortMode.None), p => Assert.Equal(Plant.Status.Healthy, p.GetStatus()));
     }
 
     [Fact]
