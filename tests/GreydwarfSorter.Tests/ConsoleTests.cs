@@ -199,8 +199,9 @@ public class ConsoleTests : IDisposable
         var counts = System.Text.RegularExpressions.Regex.Match(printed[1], @"^gs_soil: (\d+) tilled spots within 4 m, (\d+) free");
         int tilled = int.Parse(counts.Groups[1].Value);
         Assert.InRange(tilled, 30, 81); // a 2 m circle, sampled every half metre
-        Assert.Equal(tilled - 1, int.Parse(counts.Groups[2].Value));
-        Assert.Equal("  1: another plant within 0.5 m", printed[2]);
+        // The carrot and the eight spots round it, which its body would crowd.
+        Assert.Equal(tilled - 9, int.Parse(counts.Groups[2].Value));
+        Assert.Equal("  9: another plant within 0.5 m", printed[2]);
     }
 
     [Fact]
