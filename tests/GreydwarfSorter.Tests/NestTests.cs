@@ -1,4 +1,6 @@
+using System.Linq;
 using GreydwarfSorter.Pieces;
+using GreydwarfSorter.Worker;
 using UnityEngine;
 using Xunit;
 
@@ -9,12 +11,186 @@ public class NestTests : System.IDisposable
     public NestTests() => World.Boot();
     public void Dispose() => World.Clear();
 
+    // A nest a few steps from the player, within the workbench's reach.
+    private static readonly Vector3 Near = GameWorld.PlayerStart + new Vector3(4, 0, 4);
+
     [Fact]
-    public void BuiltNestSendsOutItsWorker()
+    public void PlayerBuildsTheNestWithItsSeedsAndItSendsOutItsWorker()
     {
-        var nest = World.Nest(SorterStation.Mode.Sorting, new Vector3(5, 32, 5));
+        var prefab = ZNetScene.instance.GetPrefab(StationRegistration.PrefabName);
+        var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+        Assert.Contains(prefab, hammer.m_pieces);
+        var piece = prefab.GetComponent<Piece>();
+        Assert.Equal(Piece.PieceCategory.Misc, piece.m_category);
+        Assert.Equal("$piece_workbench", piece.m_craftingStation.m_name);
+        var seeds = Assert.Single(piece.m_resources);
+        Assert.Equal(("AncientSeed", 3), (seeds.m_resItem.name, seeds.m_amount));
+
+        World.Player.m_noPlacementCost = false;
+        try
+        {
+            World.Put(World.Player.GetInventory(), "AncientSeed", 4);
+            var built = World.Build(StationRegistration.PrefabName, Near);
+            Assert.Equal(1, World.Count(World.Player.GetInventory(), "AncientSeed"));
+            var container = built.GetComponent<Container>();
+            Assert.Equal(("Peltedex's Nest", 8, 7), (container.m_name, container.GetInventory().GetWidth(), container.GetInventory().GetHeight()));
+            var nest = built.GetComponent<SorterStation>();
+            Assert.NotNull(built.transform.Find(SorterStation.SpawnPointName));
+
+            World.Until(() => World.Worker(nest), 10f, "no worker came out of the nest");
+            var worker = World.Worker(nest);
+            Assert.True(worker.GetComponent<Character>().IsTamed());
+            Assert.Equal("gs_worker", Utils.GetPrefabName(worker.gameObject));
+            Assert.True(worker.GetComponent<WorkerCarry>() && worker.GetComponent<PeltedexPet>() && worker.GetComponent<PeltedexHide>()
+                        && worker.GetComponent<PeltedexPassThrough>());
+            Assert.True(Vector3.Distance(worker.transform.position, nest.SpawnPosition) < 1f);
+            Assert.Same(nest, worker.Station);
+            // Near the player he stops bumping into him.
+            FrameLoop.Run(1.5f);
+            Assert.True(Physics.GetIgnoreCollision(worker.GetComponent<Collider>(), World.Player.GetComponent<Collider>()));
+        }
+        finally { World.Player.m_noPlacementCost = true; }
+    }
+
+    [Fact]
+    public void HoverTextsShowTheNestsStatusAndTheWorkersJob()
+    {
+        var nest = World.Nest(SorterStation.Mode.Sorting, Near);
         var worker = World.Worker(nest);
-        Assert.NotNull(worker);
-        Assert.True(worker.GetComponent<Character>().IsTamed());
+        // Wood in the nest and no chest for it: his problem shows on the nest in red.
+        World.Put(nest.Container.GetInventory(), "Wood", 10);
+        FrameLoop.Run(5f);
+        // What his sorting reports to the nest, as his job sends it.
+        nest.GetComponent<ZNetView>().InvokeRPC(SorterStation.RpcStat, (int)SorterStation.Stat.Sorted, 12);
+        var lines = World.Hover(nest.gameObject).Split('\n');
+        Assert.StartsWith("Peltedex: ", lines[2]);
+        Assert.Equal(new[]
+        {
+            "<color=orange>Mode: Sorting</color>", "Today: 12 sorted",
+            "<color=#ff8080>Nothing to sort into (Wood): label chests for them</color>",
+            "[<color=yellow><b>K</b></color>] Job and tasks  [<color=yellow><b>P</b></color>] Pause",
+        }, lines.Skip(3));
+
+        nest.RequestSetName("Birch");
+        World.Put(worker.GetComponent<WorkerCarry>().Inventory, "Stone", 4);
+        var hover = World.Hover(worker.gameObject).Split('\n');
+        Assert.Equal(new[] { "Birch", "<color=orange>Sorting: " + worker.CurrentState + "</color>", "Carrying: 4 Stone",
+            "[<color=yellow><b>Use</b></color>] Pet  [<color=yellow><b>P</b></color>] Pause" }, hover);
+    }
+
+    [Fact]
+    public void EOnHimPetsHim()
+    {
+        var nest = World.Nest(SorterStation.Mode.Sorting, Near);
+        World.Press(World.Worker(nest).gameObject, KeyCode.E);
+        Assert.Contains("[Center] Peltedex loves you", MessageHud.instance.m_messages);
+    }
+
+    [Fact]
+    public void POnTheNestOrOnHimPausesHimInPlaceAndPAgainLetsHimCarryOn()
+    {
+        var nest = World.Nest(SorterStation.Mode.Sorting, Near);
+        var worker = World.Worker(nest);
+        World.Press(nest.gameObject, KeyCode.P);
+        Assert.True(nest.Paused);
+        Assert.Contains("[TopLeft] Peltedex paused (press P again to carry on)", MessageHud.instance.m_messages);
+        FrameLoop.Run(0.5f);
+        var at = worker.transform.position;
+        FrameLoop.Run(5f);
+        Assert.Equal(at, worker.transform.position);
+        Assert.Contains("<color=yellow>Paused</color>", World.Hover(worker.gameObject));
+
+        World.Press(worker.gameObject, KeyCode.P);
+        Assert.False(nest.Paused);
+        Assert.Contains("[TopLeft] Peltedex carries on", MessageHud.instance.m_messages);
+    }
+
+    [Fact]
+    public void TheMapHasOnePinPerWorkerNamedForHisNestAndFollowingHim()
+    {
+        var nest = World.Nest(SorterStation.Mode.Sorting, Near);
+        var worker = World.Worker(nest);
+        // The pins are made afresh every 15 s, which also drops those of workers gone since.
+        World.Until(() => Minimap.instance.m_pins.Count == 1 && Minimap.instance.m_pins[0].m_name == "Peltedex (Sorting)"
+                          && Minimap.instance.m_pins[0].m_pos == worker.transform.position, 16f, "not one pin, on him");
+        var pin = Minimap.instance.m_pins[0];
+        Assert.Equal(Minimap.PinType.Icon3, pin.m_type);
+        worker.transform.position += new Vector3(3, 0, 0);
+        FrameLoop.Step();
+        Assert.Equal(worker.transform.position, pin.m_pos);
+        nest.RequestSetMode(SorterStation.Mode.Smelting);
+        World.Until(() => Minimap.instance.m_pins.Single().m_name == "Peltedex (Smelting)", 3f, "his pin kept the old mode");
+    }
+
+    [Fact]
+    public void KilledHeDropsHisCarryAndTheNestSendsHimOutAgainAfterTheWait()
+    {
+        var nest = World.Nest(SorterStation.Mode.Sorting, Near);
+        var worker = World.Worker(nest);
+        World.Put(worker.GetComponent<WorkerCarry>().Inventory, "Stone", 5);
+        if (!Terminal.m_cheat) World.Command("devcommands");
+        var diedAt = worker.transform.position;
+        Assert.Contains("gs_killkvist: done", World.Command("gs_killkvist"));
+        float died = Time.time;
+        Assert.False(worker);
+        Assert.Equal(5, OnTheGround("Stone"));
+        Assert.True(nest.WorkerId.IsNone());
+        Assert.Equal(diedAt, nest.DroppedAt);
+        Assert.Contains("Peltedex returns in 30s", World.Hover(nest.gameObject));
+
+        World.Until(() => World.Worker(nest), 32f, "he did not come back");
+        Assert.InRange(Time.time - died, 29.9f, 31.5f);
+        Assert.True(World.Worker(nest).GetComponent<Character>().IsTamed());
+    }
+
+    [Fact]
+    public void WhenTheNestIsDestroyedHeDropsHisCarryAndLeaves()
+    {
+        var nest = World.Nest(SorterStation.Mode.Sorting, Near);
+        var worker = World.Worker(nest);
+        World.Put(worker.GetComponent<WorkerCarry>().Inventory, "Stone", 5);
+        var hit = new HitData();
+        hit.m_damage.m_damage = 1e6f;
+        nest.GetComponent<WearNTear>().Damage(hit);
+        FrameLoop.Step();
+        Assert.False(nest);
+        Assert.False(worker);
+        Assert.Equal(5, OnTheGround("Stone"));
+    }
+
+    [Fact]
+    public void FollowingHeHidesWhileHisPlayerSailsAndShowsAgainAshore()
+    {
+        var nest = World.Nest(SorterStation.Mode.Follow, Near);
+        var worker = World.Worker(nest);
+        World.Until(() => worker.FollowingNow, 5f, "he never followed");
+        World.Player.m_attached = World.Player.m_attachedToShip = true;
+        try
+        {
+            FrameLoop.Run(1f);
+            Assert.True(worker.Hidden);
+            Assert.All(worker.GetComponentsInChildren<Collider>(true), c => Assert.False(c.enabled));
+            Assert.All(worker.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+            Assert.True(worker.GetComponent<Character>().m_hideHud);
+        }
+        finally { World.Player.m_attached = World.Player.m_attachedToShip = false; }
+        FrameLoop.Run(1f);
+        Assert.False(worker.Hidden);
+        Assert.True(worker.GetComponent<Collider>().enabled);
+    }
+
+    private static int OnTheGround(string item) =>
+        ItemDrop.s_instances.Where(d => d && Utils.GetPrefabName(d.gameObject) == item).Sum(d => d.m_itemData.m_stack);
+}
+
+public static partial class World
+{
+    /// <summary>What the crosshair says while the player looks at the object.</summary>
+    public static string Hover(GameObject at)
+    {
+        Player.m_hovering = at;
+        // The nest's text is worked out at most twice a second.
+        FrameLoop.Run(0.6f);
+        return Hud.instance.m_hoverName.text;
     }
 }
