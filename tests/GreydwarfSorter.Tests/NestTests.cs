@@ -79,11 +79,15 @@ public class NestTests : System.IDisposable
     }
 
     [Fact]
-    public void EOnHimPetsHim()
+    public void EOnHimPetsHimAtMostOnceASecond()
     {
         var nest = World.Nest(SorterStation.Mode.Sorting, Near);
         World.Press(World.Worker(nest).gameObject, KeyCode.E);
-        Assert.Contains("[Center] Peltedex loves you", MessageHud.instance.m_messages);
+        World.Press(World.Worker(nest).gameObject, KeyCode.E);
+        Assert.Equal(new[] { "[Center] Peltedex loves you" }, MessageHud.instance.m_messages);
+        FrameLoop.Run(1f);
+        World.Press(World.Worker(nest).gameObject, KeyCode.E);
+        Assert.Equal(2, MessageHud.instance.m_messages.Count);
     }
 
     [Fact]
@@ -141,6 +145,20 @@ public class NestTests : System.IDisposable
         World.Until(() => World.Worker(nest), 32f, "he did not come back");
         Assert.InRange(Time.time - died, 29.9f, 31.5f);
         Assert.True(World.Worker(nest).GetComponent<Character>().IsTamed());
+    }
+
+    [Fact]
+    public void AnArmedEnemyNearTheNestHoldsHisReturnBack()
+    {
+        var nest = World.Nest(SorterStation.Mode.Sorting, Near);
+        if (!Terminal.m_cheat) World.Command("devcommands");
+        World.Command("gs_killkvist");
+        var enemy = GameWorld.Spawn("Greydwarf", Near + new Vector3(0, 0, 25));
+        FrameLoop.Run(32f);
+        Assert.True(nest.WorkerId.IsNone());
+        Assert.Contains("Peltedex waits until the enemies near the nest are gone", World.Hover(nest.gameObject));
+        ZNetScene.instance.Destroy(enemy);
+        World.Until(() => World.Worker(nest), 1.5f, "he did not come back once the enemy was gone");
     }
 
     [Fact]

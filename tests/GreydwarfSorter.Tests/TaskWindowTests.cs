@@ -133,9 +133,10 @@ public class TaskWindowTests : System.IDisposable
         Assert.Contains("Range: 100 m", World.Labels());
 
         // The look is his body: he is swapped for one of the next kind at once.
+        var old = World.Worker(_nest);
         World.Click("Look: Greydwarf");
         Assert.Equal("gs_worker_shaman", _nest.Model);
-        World.Until(() => World.Worker(_nest), 3f, "no new body");
+        World.Until(() => World.Worker(_nest) && !old, 3f, "no new body");
         Assert.Equal("gs_worker_shaman", Utils.GetPrefabName(World.Worker(_nest).gameObject));
 
         World.Click("Farming");
