@@ -200,15 +200,3 @@ public class NestTests : System.IDisposable
     private static int OnTheGround(string item) =>
         ItemDrop.s_instances.Where(d => d && Utils.GetPrefabName(d.gameObject) == item).Sum(d => d.m_itemData.m_stack);
 }
-
-public static partial class World
-{
-    /// <summary>What the crosshair says while the player looks at the object.</summary>
-    public static string Hover(GameObject at)
-    {
-        Player.m_hovering = at;
-        // The nest's text is worked out at most twice a second.
-        FrameLoop.Run(0.6f);
-        return Hud.instance.m_hoverName.text;
-    }
-}

@@ -179,7 +179,7 @@ public class TaskWindowTests : System.IDisposable
         Assert.Equal((620, 500), (_nest.ForageLimit("Mushroom"), _nest.ForageLimit("Raspberry")));
         World.ClickIn("Planting: until you have", "All 0");
         Assert.Equal(0, _nest.CropLimit("Carrot"));
-        World.Field("Barley").SubmitText("40");
+        World.Field("Barleyflour").SubmitText("40");
         Assert.Equal(40, _nest.MachineLimit("BarleyFlour"));
         World.ClickIn("Seed reserve", "+");
         Assert.Equal(25, _nest.Number(SorterStation.Num.SeedReserve));
