@@ -382,22 +382,16 @@ public static partial class World
     /// <summary>The labels on the window's buttons.</summary>
     public static List<string> Buttons() => Parts.Where(t => t.GetComponent<Button>()).Select(Label).ToList();
 
-    /// <summary>The player clicks the button showing that label (the nth of them), and a frame passes.</summary>
-    public static void Click(string label, int nth = 0)
-    {
-        // A label may carry a count after its name, "Wood  (20)".
-        var button = Parts.Where(t => t.GetComponent<Button>() && (Label(t) == label || Label(t).StartsWith(label + "  ")))
-            .ElementAtOrDefault(nth);
-        Assert.True(button, "no button " + label);
-        button.GetComponent<Button>().onClick.Invoke();
-        FrameLoop.Step();
-    }
+    /// <summary>The player clicks the first button showing that label (or the label and a count, "Wood  (20)").</summary>
+    public static void Click(string label) => Click(Parts, label);
 
-    /// <summary>The first button showing the label after the text that starts with the row's name.</summary>
-    public static void ClickIn(string row, string label)
+    /// <summary>The same, for the first such button after the text that starts with the row's name.</summary>
+    public static void ClickIn(string row, string label) => Click(After(row), label);
+
+    private static void Click(IEnumerable<Transform> parts, string label)
     {
-        var button = After(row).FirstOrDefault(t => t.GetComponent<Button>() && Label(t) == label);
-        Assert.True(button, $"no button {label} after {row}");
+        var button = parts.FirstOrDefault(t => t.GetComponent<Button>() && (Label(t) == label || Label(t).StartsWith(label + "  ")));
+        Assert.True(button, "no button " + label);
         button.GetComponent<Button>().onClick.Invoke();
         FrameLoop.Step();
     }
@@ -409,10 +403,6 @@ public static partial class World
     /// <summary>The input field whose placeholder starts so.</summary>
     public static InputField FieldShowing(string placeholder) =>
         Parts.Select(t => t.GetComponent<InputField>()).First(f => f && ((Text)f.placeholder).text.StartsWith(placeholder));
-
-    /// <summary>The label text next after the one that starts with the row's name.</summary>
-    public static string TextAfter(string row) =>
-        After(row).Where(t => !t.GetComponent<Button>() && !t.GetComponent<InputField>()).Select(Label).First();
 
     private static IEnumerable<Transform> After(string row) =>
         Parts.SkipWhile(t => t.GetComponent<Button>() || !(Label(t) ?? "").StartsWith(row)).Skip(1);
