@@ -60,16 +60,18 @@ public class NestTests : System.IDisposable
         // Wood in the nest and no chest for it: his problem shows on the nest in red.
         World.Put(nest.Container.GetInventory(), "Wood", 10);
         FrameLoop.Run(5f);
-        // What his sorting reports to the nest, as his job sends it.
-        nest.GetComponent<ZNetView>().InvokeRPC(SorterStation.RpcStat, (int)SorterStation.Stat.Sorted, 12);
         var lines = World.Hover(nest.gameObject).Split('\n');
         Assert.StartsWith("Peltedex: ", lines[2]);
         Assert.Equal(new[]
         {
-            "<color=orange>Mode: Sorting</color>", "Today: 12 sorted",
-            "<color=#ff8080>Nothing to sort into (Wood): label chests for them</color>",
+            "<color=orange>Mode: Sorting</color>", "<color=#ff8080>Nothing to sort into (Wood): label chests for them</color>",
             "[<color=yellow><b>K</b></color>] Job and tasks  [<color=yellow><b>P</b></color>] Pause",
         }, lines.Skip(3));
+        // A chest for it, and the day's count follows.
+        var chest = World.Chest(Near + new Vector3(-4, 0, 0));
+        GreydwarfSorter.Chests.ChestLabel.Request(chest, "wood");
+        World.Until(() => World.Count(chest.GetInventory(), "Wood") == 10, 60f, "he never sorted the wood");
+        Assert.Contains("Today: 10 sorted", World.Hover(nest.gameObject).Split('\n'));
 
         nest.RequestSetName("Birch");
         World.Put(worker.GetComponent<WorkerCarry>().Inventory, "Stone", 4);
