@@ -116,7 +116,7 @@ namespace GreydwarfSorter.Worker
             {
                 case StepKind.Cook:
                 {
-                    var cookers = OrderBook.Cookers(s, home, radius).Where(c => c.m_slots.Length > Occupied(c)).ToList();
+                    var cookers = OrderBook.Cookers(s, home, radius);
                     if (cookers.Count == 0) { OrderProblem("Work order: nothing here cooks " + output); return; }
                     foreach (var c in cookers)
                     {
