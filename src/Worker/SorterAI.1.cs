@@ -72,7 +72,8 @@ namespace GreydwarfSorter.Worker
         /// </summary>
         private void NoteReturned(List<ItemDrop.ItemData> items)
         {
-            foreach (var prefab in items.Select(ItemClassifier.PrefabName).Distinct().ToList())
+            // Goods fetched for a work order (a build kit's materials) are used by being delivered.
+            foreach (var prefab in items.Where(i => !IsOrderGood(i)).Select(ItemClassifier.PrefabName).Distinct().ToList())
             {
                 if (!_fetched.TryGetValue(prefab, out var fetch)) continue;
                 _fetched.Remove(prefab);
