@@ -100,6 +100,8 @@ public static partial class BaseContent
         kin.gameObject.AddComponent<MonsterAI>();
         kin.gameObject.AddComponent<ZSyncAnimation>();
         kin.gameObject.AddComponent<CharacterDrop>().m_drops.AddRange(drops);
+        // The bone of the right hand, where a held thing hangs.
+        Child(kin.gameObject, "Hand_R", new Vector3(height / 4f, height * 0.6f, 0f));
     }
 
     // An animal that can be tamed, with what it eats.

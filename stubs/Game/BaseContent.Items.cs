@@ -62,7 +62,8 @@ public static partial class BaseContent
         Tool("Hammer", "_HammerPieceTable");
         Tool("Hoe", "_HoePieces");
         Tool("Cultivator", "_CultivatorPieceTable");
-        Item("FishingRod", ItemType.Tool, 1);
+        // The rod's model, as the game's items carry it: the "attach" child is what a hand holds.
+        Child(Item("FishingRod", ItemType.Tool, 1), "attach", Vector3.zero).AddComponent<Renderer>();
         Item("Torch", ItemType.Torch, 1);
         Shared(Item("PickaxeAntler", ItemType.TwoHandedWeapon, 1)).m_skillType = Skills.SkillType.Pickaxes;
         Shared(Item("PickaxeIron", ItemType.TwoHandedWeapon, 1)).m_skillType = Skills.SkillType.Pickaxes;
