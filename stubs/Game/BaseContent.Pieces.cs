@@ -45,7 +45,7 @@ public static partial class BaseContent
         Fire(torch, "$piece_standing_wood_torch", "Resin", 2f, 4f, 120f);
 
         GameObject spit = Build("piece_cookingstation", "$piece_cooking_station", new Vector3(2f, 1f, 0.5f), 100f, null, ("Wood", 2));
-        Cooker(spit, "$piece_cooking_station", 2, ("RawMeat", "CookedMeat", 25f));
+        Cooker(spit, "$piece_cooking_station", 2, ("RawMeat", "CookedMeat", 25f), ("FishRaw", "FishCooked", 25f));
         GameObject ovenPiece = Build("piece_oven", "$piece_oven", new Vector3(2f, 2f, 2f), 1000f, workbench, ("Stone", 15));
         CookingStation oven = Cooker(ovenPiece, "$piece_oven", 4, ("BreadDough", "Bread", 50f));
         oven.m_useFuel = true;
