@@ -88,6 +88,17 @@ public class WorkOrderTests : System.IDisposable
         Assert.Equal(0, spit.GetFreeSlot());
     }
 
+    /// <summary>Cooked fish is cooked from raw fish, which is cleaned here from a caught fish first.</summary>
+    [Fact]
+    public void AnInputThatIsNotInTheChestsIsMadeHereFirst()
+    {
+        Scene(("Fish1", 1));
+        World.Build("piece_cookingstation", Base + new Vector3(0, 0, -4));
+        _nest.RequestSetOrder(0, "FishCooked", 2);
+        World.Until(() => _nest.Orders()[0].Done, 180f, "the cooked fish never came in");
+        Assert.Equal(2, Made("FishCooked"));
+    }
+
     [Fact]
     public void BrewedOrderFillsAndTapsTheFermenter()
     {
