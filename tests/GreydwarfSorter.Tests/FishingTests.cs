@@ -34,7 +34,7 @@ public class FishingTests : System.IDisposable
 
     private int Fish(string item) => World.Count(_fish.GetInventory(), item);
 
-    private bool Logged(string problem) => _nest.Log().Any(e => !e.Fixed && e.Text.Contains(problem));
+    private bool Logged(string problem) => World.Problems(_nest).Any(p => p.Contains(problem));
 
     [Fact]
     public void CatchesWithTheBiomesBaitAndDeliversTheFish()

@@ -38,13 +38,7 @@ public class WorkOrderTests : System.IDisposable
 
     private int Made(string item) => World.Count(_orders.GetInventory(), item);
 
-    private string NestHover()
-    {
-        World.Player.m_hovering = _nest.gameObject;
-        FrameLoop.Step();
-        World.Player.m_hovering = null;
-        return Hud.instance.m_hoverName.text;
-    }
+    private string NestHover() => World.Hover(_nest.gameObject);
 
     [Fact]
     public void CraftsAnOrderAtTheBenchIntoTheWorkOrdersChest()
