@@ -19,6 +19,7 @@ public class BaseAI : MonoBehaviour
     public Character m_character;
     public Rigidbody m_body;
     public ZSyncAnimation m_animator;
+    private List<Vector3> m_path = new List<Vector3>();
 
     public virtual void Awake()
     {
@@ -62,13 +63,14 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAggravated() => m_aggravated;
 
-    // One step towards the point, on a straight line (the stand-in's path); true once within dist.
+    // One step towards the point along the path Pathfinding finds (the straight line); true once
+    // within dist, or when there is no path to the point, as the game's MoveTo answers.
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 to = point - transform.position;
         to.y = 0f;
         float left = to.magnitude;
-        if (left <= dist)
+        if (left <= dist || !Pathfinding.instance.GetPath(transform.position, point, m_path, m_pathAgentType))
         {
             StopMoving();
             return true;

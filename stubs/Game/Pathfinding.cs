@@ -1,4 +1,4 @@
-// Stand-in for the game's Pathfinding: every path is the straight line to the goal.
+// Stand-in for the game's Pathfinding: a path is the straight line to a goal on walkable ground.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
@@ -19,6 +19,10 @@ public class Pathfinding : MonoBehaviour
 
     public static Pathfinding instance { get; set; }
 
+    // How far a goal may lie from the walkable ground (above it, as up on a platform or over water
+    // deeper than this) and still be walked to.
+    public float m_goalReach = 5f;
+
     private void Awake()
     {
         instance = this;
@@ -27,6 +31,7 @@ public class Pathfinding : MonoBehaviour
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePath = false)
     {
         path.Clear();
+        if (!NavMesh.SamplePosition(to, out _, m_goalReach, GetSettings(agentType).m_areaMask)) return false;
         path.Add(from);
         path.Add(to);
         return true;
