@@ -12,16 +12,25 @@ public class HoverNoteTests : System.IDisposable
     [Fact]
     public void MachinesAndFiresShowWhyHeWontTendThem()
     {
-        var nest = World.Build(StationRegistration.PrefabName, new Vector3(0, 32, 6)).GetComponent<SorterStation>();
-        nest.RequestSetMode(SorterStation.Mode.Smelting);
-        var smelter = World.Build("smelter", new Vector3(5, 32, 0)).GetComponent<Smelter>();
-        // What the worker reports each time he gives up on the way to it.
-        nest.RequestTrouble("Smelter", smelter.transform.position);
-        nest.RequestTrouble("Smelter", smelter.transform.position);
-        Assert.Contains("Peltedex couldn't get to this 2× today: check the way to it is clear",
-            World.Hover(smelter.m_addOreSwitch.gameObject));
+        // The note counts today's failures: both walks are to fall on one day, so he starts at daybreak.
+        int Day() => EnvMan.instance.GetDay(ZNet.instance.GetTimeSeconds());
+        int day = Day();
+        FrameLoop.RunUntil(() => Day() > day, 1800f, 5f);
+        World.Labelled(new Vector3(3, 32, 9), "wood", ("Wood", 30));
+        // A fire up on a platform with no way up: no path leads there.
+        World.Build("wood_roof", new Vector3(6, 42, 0));
+        var high = World.Build("fire_pit", new Vector3(6, 42.2f, 0));
+        // With reaching on he would use it from where he stands; off, he gives up and says so.
+        ModConfig.ReachWhenBlocked.Value = false;
+        try
+        {
+            World.Nest(SorterStation.Mode.Upkeep, new Vector3(0, 32, 6));
+            // The wood he fetched for it goes back, not fetched again for 5 min: then he tries once more.
+            Assert.True(FrameLoop.RunUntil(() => World.Hover(high).Contains("Peltedex couldn't get to this 2× today: check the way to it is clear"),
+                420f, 0.5f), "his failed walks to the fire left no note");
+        }
+        finally { ModConfig.ReachWhenBlocked.Value = true; }
 
-        nest.RequestSetMode(SorterStation.Mode.Upkeep);
         var fire = World.Build("fire_pit", new Vector3(-3, 32, 0));
         Assert.DoesNotContain("won't refuel", World.Hover(fire));
         World.Press(fire, KeyCode.E, KeyCode.LeftAlt);
