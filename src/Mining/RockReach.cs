@@ -7,14 +7,18 @@ namespace GreydwarfSorter.Mining
     // Whether a rock and a standing point beside it are of use to a worker mining from home.
     public static class RockReach
     {
-        // A point beyond the widest mining range a nest can be given, and the slack his leash
-        // allows past it, is one he would be called home from.
+        // Beyond the widest mining range a nest can be given, and the slack his leash allows past
+        // it, he would be called home.
+        private static float Reach => SorterStation.Nums[SorterStation.Num.MineRadius].Max + 10f;
+
+        // A point out of his reach from home, or one whose ground lies under water deeper than he
+        // wades, is no place to stand and swing.
         public static bool TooFar(this Vector3 stand, Vector3 home) =>
-            Utils.DistanceXZ(stand, home) > SorterStation.Nums[SorterStation.Num.MineRadius].Max + 10f;
+            Utils.DistanceXZ(stand, home) > Reach || Placement.InWater(new Vector3(stand.x, Placement.Ground(stand), stand.z));
 
         // The ore a rock sheds lands round its foot: it can be gathered from the point when the
-        // rock is within reach of it and its foot is out of the water.
+        // rock is within his reach of it. Whether he can stand by it is TooFar's question.
         public static bool ThrowZone(this Component rock, Vector3 at) =>
-            rock && !rock.transform.position.TooFar(at) && !Placement.Wet(rock.transform.position);
+            rock && Utils.DistanceXZ(rock.transform.position, at) <= Reach;
     }
 }
