@@ -197,15 +197,15 @@ namespace GreydwarfSorter.Worker
             // Carrying a full trip of some ore ends the pass so he heads back rather than mining
             // more.
             if (OreBonus() > 0) return;
-            // Nothing in this method fills this dictionary, so the reports and the line below that
-            // read it see it empty.
             var wanted = new Dictionary<string, bool>();    // ore -> still wanted (false: at its limit)
+            foreach (string m in inRange.SelectMany(RockIndex.MaterialsOf).Distinct())
+                wanted[m] = RockIndex.Members(m).Sum(x => CountStock(station, x) + CountCarried(x)) < station.MineLimit(m);
             int frozenNear = inRange.Count(r => r.ThrowZone(home));
             var giving = inRange.Where(r => r.ThrowZone(home)).ToList();
-            // Only rocks that are both in the throw zone and have at least a full trip of ore
-            // lying beside them count; stone-only rocks sort last, then nearest first, capped at
-            // eight to bound the reachability checks below.
-            var inside = inRange.Where(r => r.ThrowZone(home)).Where(r => OreLyingAt(r.transform.position) >= OreTrip)
+            // Only rocks in the throw zone that give something still wanted and have less than a
+            // full trip of ore lying beside them count; stone-only rocks sort last, then nearest
+            // first, capped at eight to bound the reachability checks below.
+            var inside = inRange.Where(r => r.ThrowZone(home) && RockIndex.MaterialsOf(r).Any(m => wanted[m])).Where(r => OreLyingAt(r.transform.position) < OreTrip)
                 .OrderBy(r => GivesOnlyStone(r) ? 1 : 0).ThenBy(r => Vector3.Distance(r.transform.position, home)).Take(8).ToList();
             int cantReach = 0;
             string cantReachOne = "";
