@@ -28,7 +28,8 @@ public class Destructible : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner() || m_broken || hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        // Tools count here: an axe breaks a stump, a pickaxe a pile of stones.
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage() - hit.m_damage.m_chop - hit.m_damage.m_pickaxe;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f) Destroy(hit);
     }
