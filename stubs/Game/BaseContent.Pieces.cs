@@ -111,7 +111,7 @@ public static partial class BaseContent
         TreeBase tree = beech.AddComponent<TreeBase>();
         tree.m_logPrefab = log;
         tree.m_stubPrefab = stub;
-        tree.m_dropWhenDestroyed = Drops(("BeechSeeds", 1, 2));
+        tree.m_dropWhenDestroyed = Drops(("BeechSeeds", 1, 2), ("Resin", 1, 2));
         GameObject beechSapling = Sapling("Beech_Sapling", "$piece_beech_sapling", ("BeechSeeds", 1), false, 2f, beech);
 
         MineRock5 copper = Rock("rock4_copper", 4).AddComponent<MineRock5>();
