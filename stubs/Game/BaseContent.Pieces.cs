@@ -1,6 +1,7 @@
 // Stand-in only: one of each thing of the world a job acts on, built as the game's prefabs are: a
-// bench, a chest, machines and fires, walls, a door, a roof and a ward, crops and wild plants, a
-// tree, rocks, a snow pile, the ground work of the hoe, cultivator and pickaxe, and the fish.
+// bench, a chest and a dresser holding one, machines and fires, walls, a door, a roof, a ward and
+// stakes, crops and wild plants, a tree, rocks, a snow pile, the ground work of the hoe, cultivator
+// and pickaxe, and the fish.
 using System.Linq;
 using UnityEngine;
 
@@ -19,6 +20,17 @@ public static partial class BaseContent
         container.m_name = "$piece_chest_wood";
         container.m_width = 5;
         container.m_height = 2;
+
+        // Storage that holds a chest without being hovered as one: its drawer has its own hover text.
+        GameObject dresser = Build("piece_dresser", "$piece_dresser", new Vector3(1.5f, 1.5f, 0.6f), 400f, workbench, ("Wood", 10));
+        Container drawers = dresser.AddComponent<Container>();
+        drawers.m_name = "$piece_dresser";
+        drawers.m_width = 4;
+        drawers.m_height = 2;
+        GameObject drawer = Child(dresser, "drawer", new Vector3(0f, 0.5f, 0.35f));
+        drawer.layer = dresser.layer;
+        Box(drawer, new Vector3(1.2f, 0.3f, 0.1f));
+        drawer.AddComponent<HoverText>().m_text = "$piece_dresser_drawer";
 
         GameObject smelter = Build("smelter", "$piece_smelter", new Vector3(2f, 3f, 2f), 1000f, workbench, ("Stone", 20), ("SurtlingCore", 5));
         Machine(smelter, "$piece_smelter", "Coal", 10, 20, 2, 30f, ("CopperOre", "Copper"));
@@ -45,7 +57,7 @@ public static partial class BaseContent
         Fire(torch, "$piece_standing_wood_torch", "Resin", 2f, 4f, 120f);
 
         GameObject spit = Build("piece_cookingstation", "$piece_cooking_station", new Vector3(2f, 1f, 0.5f), 100f, null, ("Wood", 2));
-        Cooker(spit, "$piece_cooking_station", 2, ("RawMeat", "CookedMeat", 25f));
+        Cooker(spit, "$piece_cooking_station", 2, ("RawMeat", "CookedMeat", 25f), ("FishRaw", "FishCooked", 25f));
         GameObject ovenPiece = Build("piece_oven", "$piece_oven", new Vector3(2f, 2f, 2f), 1000f, workbench, ("Stone", 15));
         CookingStation oven = Cooker(ovenPiece, "$piece_oven", 4, ("BreadDough", "Bread", 50f));
         oven.m_useFuel = true;
@@ -92,6 +104,10 @@ public static partial class BaseContent
             PickablePlant("Pickable_Carrot", "Carrot", 1, 0f));
         GameObject seedCarrot = Sapling("sapling_seedcarrot", "$piece_sapling_seedcarrot", ("Carrot", 1), true, 0.5f,
             PickablePlant("Pickable_SeedCarrot", "CarrotSeeds", 3, 0f));
+        // Barley grows only in the Plains.
+        GameObject barley = Sapling("sapling_barley", "$piece_sapling_barley", ("Barley", 1), true, 0.5f,
+            PickablePlant("Pickable_Barley", "Barley", 2, 0f));
+        barley.GetComponent<Plant>().m_biome = Heightmap.Biome.Plains;
         PickablePlant("Pickable_Mushroom", "Mushroom", 1, 240f);
         PickablePlant("RaspberryBush", "Raspberry", 1, 300f);
 
@@ -123,8 +139,14 @@ public static partial class BaseContent
 
         Thing("SnowPile", "piece_nonsolid", new Vector3(1f, 0.5f, 1f)).AddComponent<SnowDestruction>();
 
-        Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, smelter, kiln, refinery, windmill, wheel, tub, firePit, torch,
-            spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward });
+        // Sharpened stakes: a defence whose points hurt whatever comes within their reach.
+        GameObject stakes = Build("piece_sharpstakes", "$piece_sharpstakes", Vector3.zero, 200f, workbench, ("Wood", 6));
+        Aoe points = Child(stakes, "points", new Vector3(0f, 0.5f, 0f)).AddComponent<Aoe>();
+        points.m_damage.m_damage = 20f;
+        points.m_radius = 1.5f;
+
+        Table("Hammer").m_pieces.AddRange(new[] { bench, extension, chest, dresser, smelter, kiln, refinery, windmill, wheel, tub, firePit, torch,
+            spit, ovenPiece, barrel, hive, tap, shieldPiece, doorPiece, wall, roof, ward, stakes });
         Table("Hoe").m_pieces.AddRange(new[]
         {
             GroundWork("mud_road", "$piece_mud_road", new TerrainOp.Settings
@@ -134,7 +156,7 @@ public static partial class BaseContent
         Table("Cultivator").m_pieces.AddRange(new[]
         {
             GroundWork("cultivate", "$piece_cultivate", new TerrainOp.Settings { m_paintCleared = true, m_paintType = TerrainOp.PaintType.Cultivate }),
-            carrot, seedCarrot, beechSapling
+            carrot, seedCarrot, barley, beechSapling
         });
         // A pickaxe hitting the ground digs it a little deeper.
         GameObject dig = Prefab("digg");

@@ -15,7 +15,7 @@ public class ForestryTests : System.IDisposable
     {
         World.Boot();
         _nest = World.Nest(SorterStation.Mode.Forestry, new Vector3(0, 32, 6));
-        _wood = World.Labelled(new Vector3(-3, 32, 9), "Wood");
+        _wood = World.Labelled(new Vector3(-3, 32, 9), "wood", ("Wood", 1));
     }
 
     public void Dispose() => World.Clear();
@@ -32,11 +32,10 @@ public class ForestryTests : System.IDisposable
     [Fact]
     public void SaplingsOwedForAFelledTreeArePlantedOnTheGroveGrid()
     {
-        var seeds = World.Labelled(new Vector3(3, 32, 9), "BeechSeeds");
-        World.Put(seeds.GetInventory(), "BeechSeeds", 14);
+        var seeds = World.Labelled(new Vector3(3, 32, 9), "farming", ("BeechSeeds", 15));
         World.Build("Beech_Sapling", new Vector3(20, 32, -10));
         GameWorld.Spawn("Beech1", new Vector3(20, 32, 20));
-        World.Until(() => World.HoverText(_nest.gameObject).Contains("3 planted"), 180f, "the saplings owed were not planted");
+        World.Until(() => World.Hover(_nest.gameObject).Contains("3 planted"), 180f, "the saplings owed were not planted");
         var grove = Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Select(p => p.transform.position).ToList();
         Assert.Equal(4, grove.Count);
         // Beside the player's sapling, each a spacing (grow radius 2, plus 1) from a neighbour
@@ -52,15 +51,15 @@ public class ForestryTests : System.IDisposable
     [Fact]
     public void TreesAreLeftByABuildingAndAtTheWoodLimit()
     {
-        var tree = GameWorld.Spawn("Beech1", new Vector3(8, 32, -10));
+        GameWorld.Spawn("Beech1", new Vector3(8, 32, -10));
         World.Build("wood_wall", new Vector3(8, 32, -7));
         // The notes come two minutes apart.
-        Assert.True(FrameLoop.RunUntil(() => World.HoverText(_nest.gameObject).Contains("Felling: 1 trees for wood you want, none 10 m clear of buildings"), 150f, 0.5f),
+        Assert.True(FrameLoop.RunUntil(() => World.Hover(_nest.gameObject).Contains("Felling: 1 trees for wood you want, none 10 m clear of buildings"), 150f, 0.5f),
             "no report of the tree by the wall");
 
         GameWorld.Spawn("Beech1", new Vector3(20, 32, 20));
         _nest.RequestSetWoodLimit("Wood", 1);
-        Assert.True(FrameLoop.RunUntil(() => World.HoverText(_nest.gameObject).Contains("Felling: 2 trees in range, but you have the limit of every wood they give"), 150f, 0.5f),
+        Assert.True(FrameLoop.RunUntil(() => World.Hover(_nest.gameObject).Contains("Felling: 2 trees in range, but you have the limit of every wood they give"), 150f, 0.5f),
             "no report of the wood limit");
         Assert.Equal(2, Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None).Length);
     }

@@ -1,4 +1,5 @@
 using System.Linq;
+using GreydwarfSorter.Categories;
 using GreydwarfSorter.Chests;
 using GreydwarfSorter.Pieces;
 using Jotunn.Managers;
@@ -53,7 +54,10 @@ public class LabelTests : System.IDisposable
     {
         var chest = World.Chest(new Vector3(3, 32, 0));
         World.Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
-        Button("Ore and coal").onClick.Invoke();
+        // No label, Auto, one per category, then the nearby and Close buttons.
+        Assert.Equal(CategoryRegistry.All.Count + 4, GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Length);
+        Assert.True(GUIManager.InputBlocked);
+        World.Button("Ore and coal").onClick.Invoke();
         Assert.Equal("ore_coal", ChestLabel.Get(chest));
         Assert.Equal("[TopLeft] Chest Wood: Ore and coal", LastMessage);
         Assert.False(GUIManager.InputBlocked);
@@ -62,7 +66,7 @@ public class LabelTests : System.IDisposable
         var meat = World.Chest(new Vector3(0, 32, 5), ("RawMeat", 3));
         var far = World.Chest(new Vector3(-15, 32, -15), ("Stone", 3));
         World.Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
-        Button("Label unlabelled chests near me from what they hold").onClick.Invoke();
+        World.Button("Label unlabelled chests near me from what they hold").onClick.Invoke();
         Assert.Equal(("wood", "raw_food", ""), (ChestLabel.Get(wood), ChestLabel.Get(meat), ChestLabel.Get(far)));
         Assert.Equal("ore_coal", ChestLabel.Get(chest));
         Assert.Equal("[Center] Labelled 2 chests from what they hold", LastMessage);
@@ -72,21 +76,56 @@ public class LabelTests : System.IDisposable
     public void HoverShowsLabelAndTooltipShowsChest()
     {
         var chest = World.Chest(new Vector3(3, 32, 0), ("Wood", 20));
-        World.Player.m_hovering = chest.gameObject;
-        FrameLoop.Step();
-        Assert.Contains("Peltedex won't touch this", Hud.instance.m_hoverName.text);
+        Assert.Contains("Peltedex won't touch this", World.Hover(chest.gameObject));
         World.Press(chest.gameObject, KeyCode.L);
-        FrameLoop.Step();
-        string hover = Hud.instance.m_hoverName.text;
+        string hover = World.Hover(chest.gameObject);
         Assert.Contains("[Wood]", hover);
-        Assert.Contains("Set label", hover);
-        Assert.Contains("Pick from the list", hover);
+        Assert.Contains("[<color=yellow><b>L</b></color>] Set label  [<color=yellow><b>Ctrl+L</b></color>] Pick from the list", hover);
+
+        // A piece holding a chest shows the same line under its own hover text, and L labels it.
+        var dresser = World.Build("piece_dresser", new Vector3(-3, 32, 0));
+        var drawer = dresser.transform.Find("drawer").gameObject;
+        World.Press(drawer, KeyCode.L);
+        hover = World.Hover(drawer);
+        Assert.StartsWith("Dresser Drawer", hover);
+        Assert.Contains("[Auto]", hover);
 
         var item = chest.GetInventory().GetAllItems()[0];
         Assert.Contains("Peltedex's chest: Wood", ItemDrop.ItemData.GetTooltip(item, 1, false, 0f));
+        ModConfig.ShowLabelInTooltip.Value = false;
+        try { Assert.DoesNotContain("Peltedex's chest", ItemDrop.ItemData.GetTooltip(item, 1, false, 0f)); }
+        finally { ModConfig.ShowLabelInTooltip.Value = true; }
     }
 
-    private static Button Button(string text) =>
-        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>()
-            .Single(b => b.GetComponentInChildren<Text>().text == text);
+    [Fact]
+    public void OnlyChestsThePlayerBuiltAndMayUseAreLabelled()
+    {
+        var wild = GameWorld.Spawn("piece_chest_wood", new Vector3(3, 32, 0)).GetComponent<Container>();
+        World.Press(wild.gameObject, KeyCode.L);
+        Assert.Equal("", ChestLabel.Get(wild));
+        Assert.DoesNotContain("Set label", World.Hover(wild.gameObject));
+
+        // Inside another player's ward neither L nor Ctrl+L does anything.
+        var chest = World.Chest(new Vector3(-3, 32, 0), ("Wood", 20));
+        World.Build("guard_stone", new Vector3(-5, 32, 2)).GetComponent<Piece>().SetCreator(2002);
+        World.Press(chest.gameObject, KeyCode.L);
+        World.Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
+        Assert.Equal("", ChestLabel.Get(chest));
+        Assert.Empty(GUIManager.CustomGUIFront.GetComponentsInChildren<Button>());
+    }
+}
+
+public static partial class World
+{
+    /// <summary>The player labels the chest through the picker (Ctrl+L, then the category's button).</summary>
+    public static void Label(Container chest, string category)
+    {
+        Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
+        Button(category).onClick.Invoke();
+        FrameLoop.Step();
+    }
+
+    /// <summary>The button of the open mod window that reads so.</summary>
+    public static Button Button(string text) =>
+        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text);
 }

@@ -15,8 +15,8 @@ public class MiningTests : System.IDisposable
     {
         World.Boot();
         _nest = World.Nest(SorterStation.Mode.Mining, new Vector3(0, 32, 6));
-        _ore = World.Labelled(new Vector3(-3, 32, 9), "CopperOre");
-        _stone = World.Labelled(new Vector3(3, 32, 9), "Stone");
+        _ore = World.Labelled(new Vector3(-3, 32, 9), "ore_coal", ("CopperOre", 1));
+        _stone = World.Labelled(new Vector3(3, 32, 9), "stone_minerals", ("Stone", 1));
     }
 
     public void Dispose() => World.Clear();
@@ -41,11 +41,13 @@ public class MiningTests : System.IDisposable
         _nest.RequestSetMineLimit("Stone", 1);
         var rock = GameWorld.Spawn("rock4_copper", new Vector3(16, 32, 6));
         // The notes come a minute apart.
-        Assert.True(FrameLoop.RunUntil(() => World.HoverText(_nest.gameObject).Contains("Mining: everything the rocks here give is at its limit"), 90f, 0.25f),
+        Assert.True(FrameLoop.RunUntil(() => World.Hover(_nest.gameObject).Contains("Mining: everything the rocks here give is at its limit"), 90f, 0.25f),
             "no report of the limits");
         Assert.True(rock, "a rock giving nothing wanted was mined");
 
-        // With stone wanted again he mines it for its stone, and leaves its ore lying.
+        // With stone wanted again he mines it for its stone, and leaves its ore lying (with no
+        // sorting when idle, which would tidy it away).
+        _nest.RequestSetIdleSorting(false);
         _nest.RequestSetMineLimit("Stone", 500);
         World.Until(() => !rock && World.Count(_stone.GetInventory(), "Stone") >= 5, 120f, "the rock was not mined for its stone");
         FrameLoop.Run(20f, 0.2f);
@@ -56,28 +58,9 @@ public class MiningTests : System.IDisposable
     [Fact]
     public void ReportsNoRocksThenOneOutOfReach()
     {
-        World.Until(() => World.HoverText(_nest.gameObject).Contains("Mining: no rocks or ore within 100 m of the nest"), 30f, "no report of no rocks");
+        World.Until(() => World.Hover(_nest.gameObject).Contains("Mining: no rocks or ore within 100 m of the nest"), 30f, "no report of no rocks");
         GameWorld.Spawn("MineRock_Tin", GameWorld.LakeCenter + new Vector3(0, -4, 0));
-        Assert.True(FrameLoop.RunUntil(() => World.HoverText(_nest.gameObject).Contains("Mining: 1 rocks he can't get to"), 90f, 0.25f),
+        Assert.True(FrameLoop.RunUntil(() => World.Hover(_nest.gameObject).Contains("Mining: 1 rocks he can't get to"), 90f, 0.25f),
             "no report of a rock out of reach");
-    }
-}
-
-public static partial class World
-{
-    /// <summary>A chest holding one of the item, labelled by the player's L key from what is in it.</summary>
-    public static Container Labelled(Vector3 at, string item)
-    {
-        var chest = Chest(at, (item, 1));
-        Press(chest.gameObject, ModConfig.LabelKey.Value);
-        return chest;
-    }
-
-    /// <summary>What the player reads on the crosshair looking at the object.</summary>
-    public static string HoverText(GameObject at)
-    {
-        Player.m_hovering = at;
-        FrameLoop.Step();
-        return Hud.instance.m_hoverName.text;
     }
 }
