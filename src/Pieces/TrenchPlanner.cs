@@ -33,8 +33,8 @@ namespace GreydwarfSorter.Pieces
             // GetAllPiecesInRadius adds to the list passed in, so found starts empty and collects
             // every piece within BaseSearch of the nest.
             Piece.GetAllPiecesInRadius(home, BaseSearch, found);
-            // only what players built, and only the run of it joined to the nest
-            List<Piece> local = found.Where(p => p && p.IsPlacedByPlayer()).ToList();
+            // only what players built, and only the run of it joined to the nest, not the nest itself
+            List<Piece> local = found.Where(p => p && p.IsPlacedByPlayer() && p.transform.position != home).ToList();
             // The piece count in the result, and the note, are taken from the base joined to the
             // nest, not from everything within the search radius.
             List<Piece> pieces = BaseAround(home, local);
