@@ -48,6 +48,9 @@ public static partial class World
     /// </summary>
     public static void Clear()
     {
+        // A window left open is closed the player's way, so it gives the input back.
+        Input.Press(KeyCode.Escape);
+        FrameLoop.Step();
         foreach (var go in Roots().Where(g => !_booted.Contains(g)).ToList())
         {
             if (go.GetComponent<ZNetView>()) ZNetScene.instance.Destroy(go);
