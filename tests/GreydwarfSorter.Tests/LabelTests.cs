@@ -114,18 +114,3 @@ public class LabelTests : System.IDisposable
         Assert.Empty(GUIManager.CustomGUIFront.GetComponentsInChildren<Button>());
     }
 }
-
-public static partial class World
-{
-    /// <summary>The player labels the chest through the picker (Ctrl+L, then the category's button).</summary>
-    public static void Label(Container chest, string category)
-    {
-        Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
-        Button(category).onClick.Invoke();
-        FrameLoop.Step();
-    }
-
-    /// <summary>The button of the open mod window that reads so.</summary>
-    public static Button Button(string text) =>
-        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text);
-}

@@ -87,15 +87,6 @@ public class SmeltingTests : System.IDisposable
 
 public static partial class World
 {
-    /// <summary>An empty chest built by the player and labelled through the mod's labelling path, then filled.</summary>
-    public static Container Labelled(Vector3 at, string label, params (string item, int count)[] items)
-    {
-        var chest = Chest(at);
-        ChestLabel.Request(chest, label);
-        foreach (var (item, count) in items) Put(chest.GetInventory(), item, count);
-        return chest;
-    }
-
     /// <summary>A base of its own along the x axis: a workbench and a nest in the mode, its worker on his way.</summary>
     public static SorterStation Outpost(float x, SorterStation.Mode mode = SorterStation.Mode.Smelting)
     {
@@ -105,16 +96,4 @@ public static partial class World
         nest.RequestSetMode(mode);
         return nest;
     }
-
-    /// <summary>What the player reads while looking at the object.</summary>
-    public static string Hover(GameObject at)
-    {
-        Player.m_hovering = at;
-        FrameLoop.Step();
-        Player.m_hovering = null;
-        return Hud.instance.m_hoverName.text;
-    }
-
-    /// <summary>The problems in the nest's log (the K window's Log page).</summary>
-    public static List<string> Problems(SorterStation nest) => nest.Log().Select(e => e.Text).ToList();
 }

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using GreydwarfSorter.Chests;
 using GreydwarfSorter.Pieces;
 using GreydwarfSorter.Worker;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -129,4 +131,37 @@ public static partial class World
     {
         Assert.True(FrameLoop.RunUntil(done, seconds), what);
     }
+
+    /// <summary>An empty chest built by the player and labelled through the mod's labelling path, then filled.</summary>
+    public static Container Labelled(Vector3 at, string label, params (string item, int count)[] items)
+    {
+        var chest = Chest(at);
+        ChestLabel.Request(chest, label);
+        foreach (var (item, count) in items) Put(chest.GetInventory(), item, count);
+        return chest;
+    }
+
+    /// <summary>What the player reads while looking at the object.</summary>
+    public static string Hover(GameObject at)
+    {
+        Player.m_hovering = at;
+        FrameLoop.Step();
+        Player.m_hovering = null;
+        return Hud.instance.m_hoverName.text;
+    }
+
+    /// <summary>The problems in the nest's log (the K window's Log page).</summary>
+    public static List<string> Problems(SorterStation nest) => nest.Log().Select(e => e.Text).ToList();
+
+    /// <summary>The player labels the chest through the picker (Ctrl+L, then the category's button).</summary>
+    public static void Label(Container chest, string category)
+    {
+        Press(chest.gameObject, KeyCode.L, KeyCode.LeftControl);
+        Button(category).onClick.Invoke();
+        FrameLoop.Step();
+    }
+
+    /// <summary>The button of the open mod window that reads so.</summary>
+    public static Button Button(string text) =>
+        GUIManager.CustomGUIFront.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text == text);
 }
