@@ -12,10 +12,6 @@ public class HoverNoteTests : System.IDisposable
     [Fact]
     public void MachinesAndFiresShowWhyHeWontTendThem()
     {
-        // The note counts today's failures: both walks are to fall on one day, so he starts at daybreak.
-        int Day() => EnvMan.instance.GetDay(ZNet.instance.GetTimeSeconds());
-        int day = Day();
-        FrameLoop.RunUntil(() => Day() > day, 1800f, 5f);
         World.Labelled(new Vector3(3, 32, 9), "wood", ("Wood", 30));
         // A fire up on a platform with no way up: no path leads there.
         World.Build("wood_roof", new Vector3(6, 42, 0));

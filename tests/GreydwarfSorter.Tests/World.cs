@@ -11,6 +11,9 @@ using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
+// The tests share one world, so they run as one collection, in one order from run to run.
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly)]
+
 namespace GreydwarfSorter.Tests;
 
 /// <summary>
@@ -36,6 +39,7 @@ public static partial class World
         Build("piece_workbench", GameWorld.PlayerStart + new Vector3(-6, 0, -6));
         FrameLoop.Run(1f);
         _booted = new HashSet<GameObject>(Roots());
+        Daybreak();
     }
 
     /// <summary>Makes sure the world is up (the static constructor does the work).</summary>
@@ -67,6 +71,15 @@ public static partial class World
         Player.GetInventory().RemoveAll();
         Console.instance.m_lines.Clear();
         MessageHud.instance.m_messages.Clear();
+        Daybreak();
+    }
+
+    // Each test starts as a new day begins, so the nest's counts of the day are its own.
+    private static void Daybreak()
+    {
+        int Day() => EnvMan.instance.GetDay(ZNet.instance.GetTimeSeconds());
+        int day = Day();
+        FrameLoop.RunUntil(() => Day() > day, 1800f, 5f);
     }
 
     /// <summary>Runs a console line as the player types it, and returns what it printed.</summary>
