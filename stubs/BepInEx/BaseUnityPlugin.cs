@@ -17,6 +17,6 @@ public abstract class BaseUnityPlugin : MonoBehaviour
     {
         BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
         Logger = new ManualLogSource(info.Name);
-        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
     }
 }

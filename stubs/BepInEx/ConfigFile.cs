@@ -16,11 +16,10 @@ public class ConfigFile
 
     public string ConfigFilePath { get; }
 
-    public ConfigFile(string configPath, bool saveOnInit)
+    public ConfigFile(string configPath)
     {
         ConfigFilePath = configPath;
         if (File.Exists(configPath)) Load();
-        else if (saveOnInit) Save();
     }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>

@@ -1,7 +1,7 @@
 // Stand-in for BepInEx's ManualLogSource: log lines to standard output in BepInEx's console form.
 namespace BepInEx.Logging;
 
-public class ManualLogSource : ILogSource
+public class ManualLogSource
 {
     public string SourceName { get; }
 

@@ -3,7 +3,7 @@ using Jotunn.Entities;
 
 namespace Jotunn.Managers;
 
-public class CommandManager : IManager
+public class CommandManager
 {
     public static CommandManager Instance { get; } = new CommandManager();
 

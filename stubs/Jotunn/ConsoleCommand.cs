@@ -1,7 +1,7 @@
 // Stand-in for Jotunn's ConsoleCommand: a console command a mod writes, added with CommandManager.
 namespace Jotunn.Entities;
 
-public abstract class ConsoleCommand : CustomEntity
+public abstract class ConsoleCommand
 {
     public abstract string Name { get; }
     public abstract string Help { get; }

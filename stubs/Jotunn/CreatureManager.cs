@@ -4,7 +4,7 @@ using Jotunn.Entities;
 
 namespace Jotunn.Managers;
 
-public class CreatureManager : IManager
+public class CreatureManager
 {
     public static CreatureManager Instance { get; } = new CreatureManager();
 

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Jotunn.Entities;
 
-public class CustomCreature : CustomEntity
+public class CustomCreature
 {
     public GameObject Prefab { get; }
 

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Jotunn.Entities;
 
-public class CustomPiece : CustomEntity
+public class CustomPiece
 {
     public GameObject PiecePrefab { get; }
     public PieceConfig PieceConfig { get; }

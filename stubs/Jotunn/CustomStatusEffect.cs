@@ -1,7 +1,7 @@
 // Stand-in for Jotunn's CustomStatusEffect: a mod's status effect, given to ItemManager.
 namespace Jotunn.Entities;
 
-public class CustomStatusEffect : CustomEntity
+public class CustomStatusEffect
 {
     public StatusEffect StatusEffect { get; }
 

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace Jotunn.Managers;
 
-public class GUIManager : IManager
+public class GUIManager
 {
     public static GUIManager Instance { get; } = new GUIManager();
 

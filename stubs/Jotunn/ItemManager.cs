@@ -6,7 +6,7 @@ using Jotunn.Entities;
 
 namespace Jotunn.Managers;
 
-public class ItemManager : IManager
+public class ItemManager
 {
     public static ItemManager Instance { get; } = new ItemManager();
 
@@ -31,7 +31,6 @@ public class ItemManager : IManager
         {
             if (!db.m_StatusEffects.Contains(custom.StatusEffect)) db.m_StatusEffects.Add(custom.StatusEffect);
         }
-        db.UpdateRegisters();
         OnItemsRegistered?.Invoke();
     }
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Jotunn.Managers;
 
-public class PieceManager : IManager
+public class PieceManager
 {
     public static PieceManager Instance { get; } = new PieceManager();
 

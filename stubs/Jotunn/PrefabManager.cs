@@ -9,16 +9,14 @@ using Object = UnityEngine.Object;
 
 namespace Jotunn.Managers;
 
-public class PrefabManager : IManager
+public class PrefabManager
 {
     public static PrefabManager Instance { get; } = new PrefabManager();
 
     public static event Action OnVanillaPrefabsAvailable;
 
-    // What was made or added through Jotunn, by name; GetPrefab looks here before the game.
+    // What was made through Jotunn, by name; GetPrefab looks here before the game.
     private readonly Dictionary<string, GameObject> _prefabs = new();
-    // What AddPrefab was given, put into ZNetScene once the game's prefabs exist.
-    private readonly List<GameObject> _added = new();
     private GameObject _container;
 
     // Inactive, as the game's own prefab root is, so what is kept under it never wakes.
@@ -43,7 +41,6 @@ public class PrefabManager : IManager
     public void RaiseVanillaPrefabsAvailable()
     {
         OnVanillaPrefabsAvailable?.Invoke();
-        foreach (GameObject prefab in _added) AddToZNetScene(prefab);
         PieceManager.Instance.RegisterPieces();
         CreatureManager.Instance.RegisterCreatures();
         ItemManager.Instance.RegisterItems();
@@ -78,12 +75,6 @@ public class PrefabManager : IManager
         if (addZNetView) prefab.AddComponent<ZNetView>();
         _prefabs[name] = prefab;
         return prefab;
-    }
-
-    public void AddPrefab(GameObject prefab)
-    {
-        _prefabs[prefab.name] = prefab;
-        _added.Add(prefab);
     }
 
     /// <summary>Makes a prefab spawnable by name and by hash, as the game's own are.</summary>

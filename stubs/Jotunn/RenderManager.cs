@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Jotunn.Managers;
 
-public class RenderManager : IManager
+public class RenderManager
 {
     public static RenderManager Instance { get; } = new RenderManager();
 

@@ -8,14 +8,12 @@ public class RequirementConfig
     public string Item { get; set; }
     public int Amount { get; set; }
     public int AmountPerLevel { get; set; }
-    public bool Recover { get; set; }
 
     public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
     {
         Item = item;
         Amount = amount;
         AmountPerLevel = amountPerLevel;
-        Recover = recover;
     }
 
     /// <summary>The game's requirement, with the item looked up in ObjectDB.</summary>
