@@ -39,13 +39,6 @@ public class ConsoleTests : IDisposable
     public ConsoleTests() => World.Boot();
     public void Dispose() => World.Clear();
 
-    private static SorterStation BareNest(SorterStation.Mode mode)
-    {
-        var nest = World.Build(StationRegistration.PrefabName, NestAt).GetComponent<SorterStation>();
-        nest.RequestSetMode(mode);
-        return nest;
-    }
-
     private static List<GameObject> Items() =>
         ObjectDB.instance.m_items.Where(go => go && go.GetComponent<ItemDrop>()).ToList();
 
@@ -165,7 +158,7 @@ public class ConsoleTests : IDisposable
         GameWorld.Spawn("fire_pit", new Vector3(-3, 32, -5));
         Assert.Equal(new[] { "fire_pit: not fuelled: no Upkeep nest loaded", "fire_pit: not fuelled: not built by a player" },
             World.Command("gs_fires"));
-        BareNest(SorterStation.Mode.Upkeep);
+        World.BareNest(SorterStation.Mode.Upkeep, NestAt);
         // A built pit starts with 3 of its 10 logs.
         Assert.Equal(new[] { "fire_pit: fuelled (Wood, room 7)", "fire_pit: not fuelled: not built by a player" },
             World.Command("gs_fires"));
@@ -207,7 +200,7 @@ public class ConsoleTests : IDisposable
     [Fact]
     public void RocksDescribesTheHoveredRockAndEveryRockNear()
     {
-        BareNest(SorterStation.Mode.Mining);
+        World.BareNest(SorterStation.Mode.Mining, NestAt);
         var copper = GameWorld.Spawn("rock4_copper", new Vector3(10, 32, -10));
         GameWorld.Spawn("MineRock_Tin", new Vector3(-10, 32, -10)); // 6 m from the workbench
         World.Player.m_hovering = copper.transform.GetChild(0).gameObject;
@@ -256,7 +249,7 @@ public class ConsoleTests : IDisposable
     [Fact]
     public void GroundGivesTheNestsFlattenHeightAndTheGroundAndWaterRound()
     {
-        BareNest(SorterStation.Mode.Trenching);
+        World.BareNest(SorterStation.Mode.Trenching, NestAt);
         // On the lake's shore: 14 m from its middle the ground is at 32, inside 10 m at 26 under 4 m of water.
         World.Player.transform.position = new Vector3(30, 26, 0);
         var printed = World.Command("gs_ground");

@@ -1,5 +1,4 @@
 using System.Linq;
-using GreydwarfSorter.Chests;
 using GreydwarfSorter.Pieces;
 using UnityEngine;
 using Xunit;
@@ -24,11 +23,9 @@ public class FishingTests : System.IDisposable
     {
         World.Build("piece_workbench", Shore + new Vector3(-6, 0, -6));
         _nest = World.Nest(SorterStation.Mode.Fishing, Shore);
-        _bait = World.Chest(Shore + new Vector3(4, 0, -3));
-        ChestLabel.Request(_bait, "weapons_ammo");
+        _bait = World.Labelled(Shore + new Vector3(4, 0, -3), "weapons_ammo");
         if (bait > 0) World.Put(_bait.GetInventory(), "FishingBait", bait);
-        _fish = World.Chest(Shore + new Vector3(-4, 0, -3));
-        ChestLabel.Request(_fish, "raw_food");
+        _fish = World.Labelled(Shore + new Vector3(-4, 0, -3), "raw_food");
         if (fish > 0) World.Put(_fish.GetInventory(), "Fish1", fish);
     }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using GreydwarfSorter.Chests;
 using GreydwarfSorter.Pieces;
 using GreydwarfSorter.Worker;
 using UnityEngine;
@@ -59,9 +58,7 @@ public class FollowTests : System.IDisposable
         World.Until(() => Apart(worker, Player.transform.position) <= 5f, 2f, "he did not catch up with his player far off");
         Assert.True(Player.TeleportTo(new Vector3(-300, 32, 300), Quaternion.identity, true));
         Assert.True(Apart(worker, Player.transform.position) <= 3f, "he did not come through the portal");
-        Player.m_hovering = worker.gameObject;
-        FrameLoop.Step();
-        Assert.Contains("Follow: with his player", Hud.instance.m_hoverName.text);
+        Assert.Contains("Follow: with his player", World.Hover(worker.gameObject));
     }
 
     [Fact]
@@ -107,47 +104,35 @@ public class FollowTests : System.IDisposable
         Assert.True(Apart(worker, nest.transform.position) <= 6f, "he did not go home when sent");
     }
 
-    // The button of the open task window that bears this label.
-    private static Button Button(string label) =>
-        Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-            .Single(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<Text>().text == label);
-
-    private static void Click(string label)
-    {
-        Button(label).onClick.Invoke();
-        FrameLoop.Step();
-    }
-
     // What the window shows with the pointer on the button (its hint line says what it does).
     private static string Tip(string label)
     {
-        Button(label).GetComponent<EventTrigger>().Execute(EventTriggerType.PointerEnter, null);
+        World.Button(label).GetComponent<EventTrigger>().Execute(EventTriggerType.PointerEnter, null);
         return string.Join("\n", Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Select(t => t.text));
     }
 
     private static void OpenScavenge(SorterStation nest)
     {
         World.Press(nest.gameObject, KeyCode.K);
-        Click("Scavenge");
+        World.Click("Scavenge");
     }
 
     [Fact]
     public void ScavengingTripBringsAHaulIntoTheScavengedChest()
     {
         var nest = World.Nest(SorterStation.Mode.Sorting, NestAt);
-        var chest = World.Chest(NestAt + new Vector3(0, 0, -5));
-        ChestLabel.Request(chest, "scavenged");
+        var chest = World.Labelled(NestAt + new Vector3(0, 0, -5), "scavenged");
         OpenScavenge(nest);
-        Assert.False(Button("Black Forest").interactable);
+        Assert.False(World.Button("Black Forest").interactable);
         Assert.Contains("Opens once The Elder is beaten.", Tip("Black Forest"));
-        Assert.False(Button("Deep North").interactable);
+        Assert.False(World.Button("Deep North").interactable);
 
         // A Jotun raid opens the Deep North.
         RandEventSystem.instance.SetActiveEvent(RandEventSystem.instance.m_events.Single(e => e.m_name == "army_jotun"));
         World.Press(nest.gameObject, KeyCode.Escape);
         OpenScavenge(nest);
-        Click("Deep North");
-        Click("Send");
+        World.Click("Deep North");
+        World.Click("Send");
         Assert.True(Told(nest.WorkerName + " is off to scavenge the Deep North"));
         World.Until(() => !World.Worker(nest), 60f, "he never left on his trip");
 
@@ -168,7 +153,7 @@ public class FollowTests : System.IDisposable
         Hit(worker.GetComponent<Character>(), 5f, foe);
         // The wood in the nest waits while he fights; after, he takes it up.
         World.Put(nest.Container.GetInventory(), "Wood", 10);
-        ChestLabel.Request(World.Chest(NestAt + new Vector3(0, 0, -5)), "wood");
+        World.Labelled(NestAt + new Vector3(0, 0, -5), "wood");
         World.Until(() => !foe, 30f, "he did not fight off the greydwarf");
         Assert.Equal(10, World.Count(nest.Container.GetInventory(), "Wood"));
         World.Until(() => World.Count(worker.GetComponent<WorkerCarry>().Inventory, "Wood") == 10, 20f, "he did not go back to work");

@@ -1,4 +1,3 @@
-using System.Linq;
 using GreydwarfSorter.Pieces;
 using UnityEngine;
 using Xunit;
@@ -20,9 +19,6 @@ public class MiningTests : System.IDisposable
     }
 
     public void Dispose() => World.Clear();
-
-    private int Lying(string item) =>
-        Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => Utils.GetPrefabName(d.gameObject) == item).Sum(d => d.m_itemData.m_stack);
 
     [Fact]
     public void RockEndsAsOreAndStoneInTheirChests()
@@ -52,7 +48,7 @@ public class MiningTests : System.IDisposable
         World.Until(() => !rock && World.Count(_stone.GetInventory(), "Stone") >= 5, 120f, "the rock was not mined for its stone");
         FrameLoop.Run(20f, 0.2f);
         Assert.Equal(1, World.Count(_ore.GetInventory(), "CopperOre"));
-        Assert.True(Lying("CopperOre") >= 4, "the ore at its limit was taken");
+        Assert.True(World.OnTheGround("CopperOre") >= 4, "the ore at its limit was taken");
     }
 
     [Fact]

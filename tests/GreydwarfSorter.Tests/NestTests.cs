@@ -68,8 +68,7 @@ public class NestTests : System.IDisposable
             "[<color=yellow><b>K</b></color>] Job and tasks  [<color=yellow><b>P</b></color>] Pause",
         }, lines.Skip(3));
         // A chest for it, and the day's count follows.
-        var chest = World.Chest(Near + new Vector3(-4, 0, 0));
-        GreydwarfSorter.Chests.ChestLabel.Request(chest, "wood");
+        var chest = World.Labelled(Near + new Vector3(-4, 0, 0), "wood");
         World.Until(() => World.Count(chest.GetInventory(), "Wood") == 10, 60f, "he never sorted the wood");
         Assert.Contains("Today: 10 sorted", World.Hover(nest.gameObject).Split('\n'));
 
@@ -139,7 +138,7 @@ public class NestTests : System.IDisposable
         Assert.Contains("gs_killkvist: done", World.Command("gs_killkvist"));
         float died = Time.time;
         Assert.False(worker);
-        Assert.Equal(5, OnTheGround("Stone"));
+        Assert.Equal(5, World.OnTheGround("Stone"));
         Assert.True(nest.WorkerId.IsNone());
         Assert.Equal(diedAt, nest.DroppedAt);
         Assert.Contains("Peltedex returns in 30s", World.Hover(nest.gameObject));
@@ -175,7 +174,7 @@ public class NestTests : System.IDisposable
         FrameLoop.Step();
         Assert.False(nest);
         Assert.False(worker);
-        Assert.Equal(5, OnTheGround("Stone"));
+        Assert.Equal(5, World.OnTheGround("Stone"));
     }
 
     [Fact]
@@ -198,7 +197,4 @@ public class NestTests : System.IDisposable
         Assert.False(worker.Hidden);
         Assert.True(worker.GetComponent<Collider>().enabled);
     }
-
-    private static int OnTheGround(string item) =>
-        ItemDrop.s_instances.Where(d => d && Utils.GetPrefabName(d.gameObject) == item).Sum(d => d.m_itemData.m_stack);
 }

@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-using GreydwarfSorter.Chests;
 using GreydwarfSorter.Pieces;
 using UnityEngine;
 using Xunit;
@@ -87,13 +84,11 @@ public class SmeltingTests : System.IDisposable
 
 public static partial class World
 {
-    /// <summary>A base of its own along the x axis: a workbench and a nest in the mode, its worker on his way.</summary>
-    public static SorterStation Outpost(float x, SorterStation.Mode mode = SorterStation.Mode.Smelting)
+    /// <summary>A base of its own along the x axis: a workbench and a Smelting nest, its worker on his way.</summary>
+    public static SorterStation Outpost(float x)
     {
         var at = GameWorld.PlayerStart + new Vector3(x, 0, 0);
         Build("piece_workbench", at + new Vector3(-6, 0, -6));
-        var nest = Build(StationRegistration.PrefabName, at).GetComponent<SorterStation>();
-        nest.RequestSetMode(mode);
-        return nest;
+        return BareNest(SorterStation.Mode.Smelting, at);
     }
 }

@@ -19,12 +19,7 @@ public class TaskWindowTests : System.IDisposable
         _nest = World.Nest(Mode.Sorting, Near);
     }
 
-    public void Dispose()
-    {
-        // A window left open keeps the game's input blocked for whatever runs next.
-        if (World.Window) World.Press(null, KeyCode.Escape);
-        World.Clear();
-    }
+    public void Dispose() => World.Clear();
 
     private static readonly Vector3 Near = GameWorld.PlayerStart + new Vector3(4, 0, 4);
 
@@ -166,8 +161,7 @@ public class TaskWindowTests : System.IDisposable
     public void LimitBoxesSetTheNestsStockLimitsNumbersAndButchering()
     {
         World.Build("windmill", Near + new Vector3(6, 0, 0));
-        var boar = GameWorld.Spawn("Boar", Near + new Vector3(-5, 0, 0)).GetComponent<Character>();
-        boar.SetTamed(true);
+        World.Tames("Boar", 1, Near + new Vector3(-5, 0, 0));
 
         Open(Mode.Farming);
         World.Field("Mushroom").SubmitText("120");
@@ -265,8 +259,7 @@ public class TaskWindowTests : System.IDisposable
     [Fact]
     public void SubViewsShowTheColonyLogAndChestsAndGatherPullAndScavengeIntoTheNest()
     {
-        var chest = World.Chest(Near + new Vector3(-4, 0, 0), ("Wood", 20));
-        GreydwarfSorter.Chests.ChestLabel.Request(chest, "wood");
+        var chest = World.Labelled(Near + new Vector3(-4, 0, 0), "wood", ("Wood", 20));
         var other = World.Nest(Mode.Sorting, Near + new Vector3(0, 0, -8));
         World.Put(other.Container.GetInventory(), "Stone", 7);
 

@@ -92,18 +92,16 @@ public class UpkeepTests : System.IDisposable
         var feathers = World.Labelled(Home + new Vector3(0, 0, 6), "creature_materials");
         var food = World.Labelled(Home + new Vector3(-3, 0, 6), "raw_food");
         var nest = World.Nest(SorterStation.Mode.Upkeep, Home);
-        for (int i = 0; i < 2; i++) Hen(Home + new Vector3(-4, 0, -4 + i));
+        for (int i = 0; i < 2; i++) World.Tames("Hen", 1, Home + new Vector3(-4, 0, -4 + i));
         var egg = GameWorld.Spawn("ChickenEgg", Home + new Vector3(5, 0, -2)).GetComponent<ItemDrop>();
         GameWorld.Spawn("Feathers", Home + new Vector3(5, 0, 2));
 
         World.Until(() => World.Count(feathers.GetInventory(), "Feathers") == 1, 60f, "the feathers were not put away");
         FrameLoop.Run(10f);
         Assert.True(egg, "an egg was taken while the flock is short of its " + nest.Number(SorterStation.Num.ChickenFlock));
-        for (int i = 0; i < 2; i++) Hen(Home + new Vector3(-2, 0, -4 + i));
+        for (int i = 0; i < 2; i++) World.Tames("Hen", 1, Home + new Vector3(-2, 0, -4 + i));
         World.Until(() => World.Count(food.GetInventory(), "ChickenEgg") >= 1, 60f, "the egg was not put away once the flock was full");
     }
-
-    private static void Hen(Vector3 at) => GameWorld.Spawn("Hen", at).GetComponent<Character>().SetTamed(true);
 
     [Fact]
     public void RepairsTheDamagedPiecesThePlayerBuilt()

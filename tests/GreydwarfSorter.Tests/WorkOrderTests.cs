@@ -1,11 +1,7 @@
-using System.Linq;
 using GreydwarfSorter.Categories;
-using GreydwarfSorter.Chests;
 using GreydwarfSorter.Crafting;
 using GreydwarfSorter.Pieces;
-using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace GreydwarfSorter.Tests;
@@ -28,12 +24,8 @@ public class WorkOrderTests : System.IDisposable
     {
         _nest = World.Nest(SorterStation.Mode.Crafting, Base + new Vector3(4, 0, 0));
         for (int i = 0; i < stock.Length; i++)
-        {
-            var chest = World.Chest(Base + new Vector3(3 * i, 0, 4), stock[i]);
-            ChestLabel.Request(chest, ItemClassifier.CategoryIdOf(stock[i].item));
-        }
-        _orders = World.Chest(Base + new Vector3(-3, 0, 4));
-        ChestLabel.Request(_orders, "work_orders");
+            World.Labelled(Base + new Vector3(3 * i, 0, 4), ItemClassifier.CategoryIdOf(stock[i].item), stock[i]);
+        _orders = World.Labelled(Base + new Vector3(-3, 0, 4), "work_orders");
     }
 
     private int Made(string item) => World.Count(_orders.GetInventory(), item);
@@ -57,11 +49,11 @@ public class WorkOrderTests : System.IDisposable
         Scene(("Wood", 30), ("Stone", 10));
         World.Put(_orders.GetInventory(), "Hoe", 1);
         World.Press(_nest.gameObject, KeyCode.K);
-        Click("Make once");
-        Field("Search: lox, frost arrow, mead...").text = "hoe";
-        Click(OrderBook.DisplayName("Hoe"));
-        Field("How many").text = "2";
-        Click("Order");
+        World.Click("Make once");
+        World.FieldShowing("Search: lox, frost arrow, mead...").text = "hoe";
+        World.Click(OrderBook.DisplayName("Hoe"));
+        World.FieldShowing("How many").text = "2";
+        World.Click("Order");
         Assert.Contains(MessageHud.instance.m_messages, m => m.Contains("Work order 1: keep 2"));
         World.Press(_nest.gameObject, KeyCode.Escape);
         World.Until(() => Made("Hoe") == 2, 120f, "the stock was never filled up");
@@ -130,8 +122,7 @@ public class WorkOrderTests : System.IDisposable
         _nest.RequestSetOrder(0, "Hoe", 1);
         Shows("Work orders: label a chest Work Orders");
 
-        _orders = World.Chest(new Vector3(-6, 32, 6));
-        ChestLabel.Request(_orders, "work_orders");
+        _orders = World.Labelled(new Vector3(-6, 32, 6), "work_orders");
         Shows($"Hoe needs a {Localization.instance.Localize("$piece_workbench")} of level 1");
 
         _nest.RequestSetRadius(50f);
@@ -143,13 +134,4 @@ public class WorkOrderTests : System.IDisposable
 
     private void Shows(string problem) =>
         World.Until(() => NestHover().Contains(problem), 30f, "the nest never showed: " + problem);
-
-    private static T[] Window<T>() where T : Component =>
-        GUIManager.CustomGUIFront.GetComponentsInChildren<T>();
-
-    private static void Click(string label) =>
-        Window<Button>().First(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<Text>().text == label).onClick.Invoke();
-
-    private static InputField Field(string placeholder) =>
-        Window<InputField>().First(f => ((Text)f.placeholder).text == placeholder);
 }

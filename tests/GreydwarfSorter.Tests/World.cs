@@ -101,11 +101,18 @@ public static partial class World
         return built;
     }
 
-    /// <summary>A nest built by the player, switched to the mode, once its worker has come out.</summary>
-    public static SorterStation Nest(SorterStation.Mode mode, Vector3 at)
+    /// <summary>A nest built by the player and switched to the mode, its worker not waited for.</summary>
+    public static SorterStation BareNest(SorterStation.Mode mode, Vector3 at)
     {
         var nest = Build(StationRegistration.PrefabName, at).GetComponent<SorterStation>();
         nest.RequestSetMode(mode);
+        return nest;
+    }
+
+    /// <summary>A nest built by the player, switched to the mode, once its worker has come out.</summary>
+    public static SorterStation Nest(SorterStation.Mode mode, Vector3 at)
+    {
+        var nest = BareNest(mode, at);
         Assert.True(FrameLoop.RunUntil(() => Worker(nest), 120f), "no worker came out of the nest");
         return nest;
     }
@@ -127,6 +134,10 @@ public static partial class World
 
     public static int Count(Inventory inventory, string item) =>
         inventory.GetAllItems().Where(i => i.m_dropPrefab && i.m_dropPrefab.name == item).Sum(i => i.m_stack);
+
+    /// <summary>How many of the item lie on the ground.</summary>
+    public static int OnTheGround(string item) =>
+        ItemDrop.s_instances.Where(d => d && Utils.GetPrefabName(d.gameObject) == item).Sum(d => d.m_itemData.m_stack);
 
     /// <summary>The player looks at the object and presses the key (with a modifier held, if any).</summary>
     public static void Press(GameObject at, KeyCode key, KeyCode held = KeyCode.None)
