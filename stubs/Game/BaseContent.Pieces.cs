@@ -52,7 +52,7 @@ public static partial class BaseContent
         fire.m_enabledObject = Child(firePit, "fire", Vector3.zero);
         BoxCollider heat = Box(fire.m_enabledObject, new Vector3(2f, 2f, 2f));
         heat.isTrigger = true;
-        fire.m_enabledObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Fire | EffectArea.Type.Heat;
+        fire.m_enabledObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Fire;
         GameObject torch = Build("piece_groundtorch_wood", "$piece_standing_wood_torch", new Vector3(0.3f, 2f, 0.3f), 100f, workbench, ("Wood", 2), ("Resin", 2));
         Fire(torch, "$piece_standing_wood_torch", "Resin", 2f, 4f, 120f);
 
@@ -166,9 +166,7 @@ public static partial class BaseContent
         // Perch bite on meadows bait, pike on forest bait.
         foreach ((string item, string bait) in new[] { ("Fish1", "FishingBait"), ("Fish2", "FishingBaitForest") })
         {
-            Fish fish = ItemOf(item).gameObject.AddComponent<Fish>();
-            fish.m_pickupItem = ItemOf(item);
-            fish.m_baits.Add(new Fish.BaitSetting { m_bait = ItemOf(bait), m_chance = 1f });
+            ItemOf(item).gameObject.AddComponent<Fish>().m_baits.Add(new Fish.BaitSetting { m_bait = ItemOf(bait), m_chance = 1f });
         }
     }
 
@@ -228,13 +226,10 @@ public static partial class BaseContent
         return go;
     }
 
-    // Every entry of the table given once, a stack of between min and max.
+    // A stack of between min and max of each item.
     private static DropTable Drops(params (string item, int min, int max)[] drops) => new DropTable
     {
-        m_drops = drops.Select(d => new DropTable.DropData { m_item = ItemOf(d.item).gameObject, m_stackMin = d.min, m_stackMax = d.max }).ToList(),
-        m_dropMin = drops.Length,
-        m_dropMax = drops.Length,
-        m_oneOfEach = true
+        m_drops = drops.Select(d => new DropTable.DropData { m_item = ItemOf(d.item).gameObject, m_stackMin = d.min, m_stackMax = d.max }).ToList()
     };
 
     private static Smelter Machine(GameObject go, string name, string fuel, int maxOre, int maxFuel, int fuelPerProduct,

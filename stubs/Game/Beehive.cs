@@ -5,9 +5,6 @@ using UnityEngine;
 
 public class Beehive : MonoBehaviour, Hoverable, Interactable
 {
-    private static readonly int s_level = "level".GetStableHashCode();
-    private static readonly int s_product = "product".GetStableHashCode();
-
     public string m_name = "Beehive";
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains;
     public float m_secPerUnit = 1200f;
@@ -24,41 +21,21 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         m_nview.Register("RPC_Extract", RPC_Extract);
     }
 
-    public int GetHoneyLevel() => m_nview.GetZDO().GetInt(s_level);
+    public int GetHoneyLevel() => Buildup.GetLevel(m_nview);
 
     public void Update()
     {
-        if (!m_nview.IsValid() || !m_nview.IsOwner() || GetHoneyLevel() >= m_maxHoney
-            || (Heightmap.FindBiome(transform.position) & m_biome) == 0) return;
-        ZDO zdo = m_nview.GetZDO();
-        float product = zdo.GetFloat(s_product) + Time.deltaTime;
-        if (product >= m_secPerUnit)
-        {
-            product -= m_secPerUnit;
-            zdo.Set(s_level, GetHoneyLevel() + 1);
-        }
-        zdo.Set(s_product, product);
+        if ((Heightmap.FindBiome(transform.position) & m_biome) != 0) Buildup.Grow(m_nview, m_maxHoney, m_secPerUnit);
     }
 
-    public void RPC_Extract(long sender)
-    {
-        if (!m_nview.IsOwner() || GetHoneyLevel() == 0) return;
-        DropTable.Drop(m_honeyItem.gameObject, GetHoneyLevel(), m_spawnPoint ? m_spawnPoint.position : transform.position);
-        m_nview.GetZDO().Set(s_level, 0);
-    }
+    public void RPC_Extract(long sender) => Buildup.Extract(m_nview, m_honeyItem, m_spawnPoint);
 
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || GetHoneyLevel() == 0) return false;
-        m_nview.InvokeRPC("RPC_Extract");
-        return true;
-    }
+    public bool Interact(Humanoid user, bool hold, bool alt) => Buildup.Interact(m_nview, hold);
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText() =>
-        Localization.instance.Localize($"{m_name} ({GetHoneyLevel()}/{m_maxHoney})" + (GetHoneyLevel() > 0 ? "\n[E] Extract" : ""));
+    public string GetHoverText() => Buildup.GetHoverText(m_nview, m_name, m_maxHoney);
 
     public string GetHoverName() => m_name;
 }

@@ -5,9 +5,7 @@ using UnityEngine;
 
 public class Destructible : MonoBehaviour, IDestructible
 {
-    public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 10f;
-    public int m_minToolTier;
     public GameObject m_spawnWhenDestroyed;
     public ZNetView m_nview;
     // Broken already: a second blow in the same frame drops nothing more.
@@ -21,17 +19,23 @@ public class Destructible : MonoBehaviour, IDestructible
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
-    public DestructibleType GetDestructibleType() => m_destructibleType;
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     public void Damage(HitData hit) => m_nview.InvokeRPC("RPC_Damage", hit);
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner() || m_broken || hit.m_toolTier < m_minToolTier) return;
+        if (!m_nview.IsOwner() || m_broken) return;
         // Tools count here: an axe breaks a stump, a pickaxe a pile of stones.
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage() - hit.m_damage.m_chop - hit.m_damage.m_pickaxe;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) Destroy(hit);
+        if (TakeDamage(m_nview, m_health, hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe) <= 0f) Destroy(hit);
+    }
+
+    // Takes damage off the health kept in the ZDO (full at first) and gives what is left.
+    public static float TakeDamage(ZNetView nview, float fullHealth, float damage)
+    {
+        float health = nview.GetZDO().GetFloat(ZDOVars.s_health, fullHealth) - damage;
+        nview.GetZDO().Set(ZDOVars.s_health, health);
+        return health;
     }
 
     public void Destroy(HitData hit = null)

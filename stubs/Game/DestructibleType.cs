@@ -2,5 +2,5 @@
 [System.Flags]
 public enum DestructibleType
 {
-    None = 0, Default = 1, Tree = 2, Character = 4
+    Default = 1, Tree = 2
 }

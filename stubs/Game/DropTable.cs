@@ -1,6 +1,5 @@
-// Stand-in for the game's DropTable: the items something gives, drawn at random.
+// Stand-in for the game's DropTable: the items something gives, a stack of each entry.
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 public class DropTable
@@ -13,34 +12,14 @@ public class DropTable
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    // How many draws; with m_oneOfEach no entry is drawn twice.
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 
-    // One entry per item given.
-    public List<GameObject> GetDropList()
-    {
-        var items = new List<GameObject>();
-        if (Random.value > m_dropChance) return items;
-        var left = new List<DropData>(m_drops);
-        for (int draws = Random.Range(m_dropMin, m_dropMax + 1); draws > 0 && left.Count > 0; draws--)
-        {
-            DropData drop = left[Random.Range(0, left.Count)];
-            if (m_oneOfEach) left.Remove(drop);
-            for (int n = Random.Range(drop.m_stackMin, drop.m_stackMax + 1); n > 0; n--) items.Add(drop.m_item);
-        }
-        return items;
-    }
-
-    // What the table gives, a stack of each item, dropped round a point.
+    // What the table gives, a stack of between min and max of each entry, dropped round a point.
     public void DropAround(Vector3 center, float radius)
     {
-        foreach (var item in GetDropList().GroupBy(i => i))
+        foreach (DropData drop in m_drops)
         {
             Vector2 offset = Random.insideUnitCircle * radius;
-            Drop(item.Key, item.Count(), center + new Vector3(offset.x, 0f, offset.y));
+            Drop(drop.m_item, Random.Range(drop.m_stackMin, drop.m_stackMax + 1), center + new Vector3(offset.x, 0f, offset.y));
         }
     }
 

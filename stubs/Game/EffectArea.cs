@@ -6,7 +6,7 @@ using UnityEngine;
 public class EffectArea : MonoBehaviour
 {
     [System.Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8 }
+    public enum Type { Fire = 2, Burning = 8 }
 
     // Every area awake in the world.
     public static List<EffectArea> s_allAreas = new List<EffectArea>();

@@ -11,6 +11,4 @@ public class Fish : MonoBehaviour
     }
 
     public List<BaitSetting> m_baits = new List<BaitSetting>();
-    public ItemDrop m_pickupItem;
-    public int m_pickupItemStackSize = 1;
 }

@@ -83,7 +83,6 @@ public class Heightmap : MonoBehaviour
         GroundHeight(worldPos.x, worldPos.z) - WorldGenerator.instance.GetHeight(worldPos.x, worldPos.z) <= 0.05f - MaxLevelDelta;
 
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point);
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
 
     public void WorldToVertex(Vector3 worldPos, out int x, out int y)
     {

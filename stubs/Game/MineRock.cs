@@ -10,7 +10,6 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "Rock";
     // Each piece's.
     public float m_health = 30f;
-    public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
     // Its pieces: the colliders of its children.
     public Collider[] m_hitAreas;
@@ -39,7 +38,7 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
 
     public void RPC_Hit(long sender, HitData hit, int area)
     {
-        if (!m_nview.IsOwner() || !m_hitAreas[area].gameObject.activeSelf || hit.m_toolTier < m_minToolTier) return;
+        if (!m_nview.IsOwner() || !m_hitAreas[area].gameObject.activeSelf) return;
         float health = m_nview.GetZDO().GetFloat(HealthKey(area), m_health) - hit.m_damage.m_pickaxe;
         m_nview.GetZDO().Set(HealthKey(area), health);
         if (health > 0f) return;

@@ -16,7 +16,6 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "Rock";
     // Each piece's at first.
     public float m_health = 50f;
-    public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();
     public List<HitArea> m_hitAreas;
     public ZNetView m_nview;
@@ -50,7 +49,7 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public void RPC_Damage(long sender, HitData hit, int area)
     {
         HitArea piece = m_hitAreas[area];
-        if (!m_nview.IsOwner() || piece.m_health <= 0f || hit.m_toolTier < m_minToolTier) return;
+        if (!m_nview.IsOwner() || piece.m_health <= 0f) return;
         piece.m_health -= hit.m_damage.m_pickaxe;
         m_nview.GetZDO().Set(HealthKey(area), piece.m_health);
         if (piece.m_health > 0f) return;

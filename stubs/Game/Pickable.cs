@@ -11,10 +11,8 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public DropTable m_extraDrops = new DropTable();
-    public string m_overrideName = "";
     // 0: picked once, then gone.
     public float m_respawnTimeMinutes;
-    public GameObject m_hideWhenPicked;
     public ZNetView m_nview;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -29,11 +27,9 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 
     public void Update()
     {
-        if (!m_nview.IsValid()) return;
-        if (m_nview.IsOwner() && GetPicked() &&
+        if (m_nview.IsValid() && m_nview.IsOwner() && GetPicked() &&
             ZNet.instance.GetTimeSeconds() - m_nview.GetZDO().GetFloat(s_pickedTime) >= m_respawnTimeMinutes * 60f)
             m_nview.GetZDO().Set(s_picked, false);
-        if (m_hideWhenPicked && m_hideWhenPicked.activeSelf == GetPicked()) m_hideWhenPicked.SetActive(!GetPicked());
     }
 
     public void RPC_Pick(long sender, int bonus)
@@ -62,6 +58,5 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetPicked() ? "" : Localization.instance.Localize(GetHoverName() + "\n[E] Pick");
 
-    public string GetHoverName() =>
-        m_overrideName != "" ? m_overrideName : m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+    public string GetHoverName() => m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
 }

@@ -6,8 +6,6 @@ public class PickableItem : MonoBehaviour, Hoverable, Interactable
     public struct RandomItem
     {
         public ItemDrop m_itemPrefab;
-        public int m_stackMin;
-        public int m_stackMax;
     }
 
     public ItemDrop m_itemPrefab;

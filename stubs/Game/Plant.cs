@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class Plant : SlowUpdate, Hoverable
 {
-    public enum Status { Healthy, NoSun, NotEnoughSpace, WrongBiome, NotCultivated, NoAttachPiece, TooHot, TooCold }
+    public enum Status { Healthy, NotEnoughSpace, WrongBiome, NotCultivated, TooCold }
 
     private static readonly int s_plantTime = "plantTime".GetStableHashCode();
 
@@ -46,7 +46,6 @@ public class Plant : SlowUpdate, Hoverable
         if (m_needCultivatedGround && Heightmap.FindHeightmap(at).GetCultivationMask(at) < 0.5f) return Status.NotCultivated;
         if (!HaveGrowSpace()) return Status.NotEnoughSpace;
         if (!m_tolerateCold && (biome & (Heightmap.Biome.Mountain | Heightmap.Biome.DeepNorth)) != 0) return Status.TooCold;
-        if (!m_tolerateHeat && (biome & Heightmap.Biome.AshLands) != 0) return Status.TooHot;
         return Status.Healthy;
     }
 

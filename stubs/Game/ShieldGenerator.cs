@@ -12,7 +12,6 @@ public class ShieldGenerator : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Shield generator";
     public ItemDrop[] m_fuelItems = new ItemDrop[0];
     public int m_maxFuel = 10;
-    public int m_defaultFuel;
     public ZNetView m_nview;
 
     public void Awake()
@@ -20,8 +19,6 @@ public class ShieldGenerator : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         if (m_nview.GetZDO() == null) return;
         m_instances.Add(this);
-        if (m_nview.IsOwner() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) == -1f)
-            m_nview.GetZDO().Set(ZDOVars.s_fuel, (float)m_defaultFuel);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
     }
 

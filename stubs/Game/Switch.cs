@@ -11,13 +11,12 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
     public Callback m_onUse;
     public TooltipCallback m_onHover;
     public string m_name = "";
-    public string m_hoverText = "";
 
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && m_onUse != null && m_onUse(this, user, null);
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText() => m_onHover != null ? m_onHover() : Localization.instance.Localize(m_hoverText);
+    public string GetHoverText() => m_onHover != null ? m_onHover() : "";
 
     public string GetHoverName() => m_name;
 }

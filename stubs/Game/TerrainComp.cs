@@ -41,7 +41,7 @@ public class TerrainComp : MonoBehaviour
         var s = op.m_settings;
         Vector3 at = op.transform.position;
         if (s.m_level)
-            ForVertices(at, s.m_levelRadius, s.m_square, (i, height, weight) => SetHeight(i, height, at.y + s.m_levelOffset));
+            ForVertices(at, s.m_levelRadius, s.m_square, (i, height, weight) => SetHeight(i, height, at.y));
         if (s.m_raise)
             ForVertices(at, s.m_raiseRadius, s.m_square, (i, height, weight) =>
             {
@@ -52,16 +52,11 @@ public class TerrainComp : MonoBehaviour
                     ? Mathf.Max(height, Mathf.Min(height + step, target))
                     : Mathf.Min(height, Mathf.Max(height + step, target)));
             });
-        if (s.m_smooth)
-            ForVertices(at, s.m_smoothRadius, s.m_square, (i, height, weight) =>
-                SetHeight(i, height, Mathf.Lerp(height, at.y, Mathf.Pow(weight, s.m_smoothPower))));
         if (s.m_paintCleared)
             ForVertices(at, s.m_paintRadius, false, (i, height, weight) =>
             {
-                m_modifiedPaint[i] = s.m_paintType != TerrainOp.PaintType.Reset;
-                m_paintMask[i] = s.m_paintType == TerrainOp.PaintType.Dirt ? new Color(1f, 0f, 0f, 0f)
-                    : s.m_paintType == TerrainOp.PaintType.Cultivate ? new Color(0f, 1f, 0f, 0f)
-                    : s.m_paintType == TerrainOp.PaintType.Paved ? new Color(0f, 0f, 1f, 0f) : Color.clear;
+                m_modifiedPaint[i] = true;
+                m_paintMask[i] = s.m_paintType == TerrainOp.PaintType.Dirt ? new Color(1f, 0f, 0f, 0f) : new Color(0f, 1f, 0f, 0f);
             });
     }
 

@@ -5,11 +5,10 @@ using UnityEngine;
 
 public class TerrainOp : MonoBehaviour
 {
-    public enum PaintType { Dirt, Cultivate, Paved, Reset }
+    public enum PaintType { Dirt, Cultivate }
 
     public class Settings
     {
-        public float m_levelOffset;
         public bool m_level;
         public float m_levelRadius = 2f;
         public bool m_square = true;
@@ -17,15 +16,11 @@ public class TerrainOp : MonoBehaviour
         public float m_raiseRadius = 2f;
         public float m_raisePower;
         public float m_raiseDelta;
-        public bool m_smooth;
-        public float m_smoothRadius = 2f;
-        public float m_smoothPower = 3f;
         public bool m_paintCleared;
         public PaintType m_paintType;
         public float m_paintRadius = 2f;
 
-        public float GetRadius() => Mathf.Max(Mathf.Max(m_level ? m_levelRadius : 0f, m_raise ? m_raiseRadius : 0f),
-            Mathf.Max(m_smooth ? m_smoothRadius : 0f, m_paintCleared ? m_paintRadius : 0f));
+        public float GetRadius() => Mathf.Max(m_level ? m_levelRadius : 0f, m_raise ? m_raiseRadius : 0f, m_paintCleared ? m_paintRadius : 0f);
     }
 
     public Settings m_settings = new Settings();

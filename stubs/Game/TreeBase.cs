@@ -6,7 +6,6 @@ using UnityEngine;
 public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 40f;
-    public int m_minToolTier;
     public GameObject m_logPrefab;
     public GameObject m_stubPrefab;
     public DropTable m_dropWhenDestroyed = new DropTable();
@@ -24,10 +23,7 @@ public class TreeBase : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (!m_nview.IsOwner() || Destructible.TakeDamage(m_nview, m_health, hit.m_damage.m_chop) > 0f) return;
         Vector3 fall = new Vector3(hit.m_dir.x, 0f, hit.m_dir.z);
         if (fall.sqrMagnitude < 0.01f) fall = transform.forward;
         fall.Normalize();

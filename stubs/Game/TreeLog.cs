@@ -6,7 +6,6 @@ using UnityEngine;
 public class TreeLog : MonoBehaviour, IDestructible
 {
     public float m_health = 60f;
-    public int m_minToolTier;
     public GameObject m_subLogPrefab;
     // Where the smaller logs lie once it splits.
     public Transform[] m_subLogPoints = new Transform[0];
@@ -25,10 +24,7 @@ public class TreeLog : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (!m_nview.IsOwner() || Destructible.TakeDamage(m_nview, m_health, hit.m_damage.m_chop) > 0f) return;
         if (m_subLogPrefab)
             foreach (Transform point in m_subLogPoints)
                 Instantiate(m_subLogPrefab, point.position, point.rotation);

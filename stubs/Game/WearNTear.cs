@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class WearNTear : MonoBehaviour, IDestructible
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
+    public enum MaterialType { Wood }
 
     private static readonly int s_snow = "snow".GetStableHashCode();
 
@@ -62,10 +62,7 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner()) return;
-        float health = GetHealth() - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) DestroyPiece();
+        if (m_nview.IsOwner() && Destructible.TakeDamage(m_nview, m_health, hit.GetTotalDamage()) <= 0f) DestroyPiece();
     }
 
     // False when there is nothing to repair.

@@ -10,12 +10,10 @@ public class WorldGenerator
     public float GetHeight(float wx, float wy) =>
         Mathf.Lerp(26f, 32f, (new Vector2(wx - 40f, wy).magnitude - 10f) / 4f);
 
-    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
-
-    public Heightmap.Biome GetBiome(float wx, float wy) =>
-        IsDeepnorth(wx, wy) ? Heightmap.Biome.DeepNorth
-        : wx < -1200f ? Heightmap.Biome.BlackForest
-        : wx > 1200f ? Heightmap.Biome.Plains
+    public Heightmap.Biome GetBiome(Vector3 point) =>
+        IsDeepnorth(point.x, point.z) ? Heightmap.Biome.DeepNorth
+        : point.x < -1200f ? Heightmap.Biome.BlackForest
+        : point.x > 1200f ? Heightmap.Biome.Plains
         : Heightmap.Biome.Meadows;
 
     public static bool IsDeepnorth(float x, float y) => y > 5000f;
