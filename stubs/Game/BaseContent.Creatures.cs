@@ -43,11 +43,7 @@ public static partial class BaseContent
         Breeds(hen, ZNetScene.instance.GetPrefab("ChickenEgg"), true);
 
         // The greydwarfs' nest in the forest (its spawning is not modelled); the mod's own nest is built from it.
-        GameObject nest = Prefab("Spawner_GreydwarfNest");
-        nest.layer = LayerMask.NameToLayer("static_solid");
-        BoxCollider mound = nest.AddComponent<BoxCollider>();
-        mound.center = new Vector3(0f, 0.75f, 0f);
-        mound.size = new Vector3(2f, 1.5f, 2f);
+        GameObject nest = Thing("Spawner_GreydwarfNest", "static_solid", new Vector3(2f, 1.5f, 2f));
         nest.AddComponent<SpawnArea>();
         Visual(nest);
 
@@ -86,8 +82,7 @@ public static partial class BaseContent
     // Something to see: a child with a renderer.
     private static GameObject Visual(GameObject parent)
     {
-        GameObject visual = new GameObject("Visual");
-        visual.transform.SetParent(parent.transform, false);
+        GameObject visual = Child(parent, "Visual", Vector3.zero);
         visual.AddComponent<Renderer>();
         return visual;
     }
@@ -109,7 +104,7 @@ public static partial class BaseContent
         string[] eats, bool commandable, params CharacterDrop.Drop[] drops)
     {
         Character animal = Creature<Character>(name, displayName, faction, health, walk, run, height, height / 2f);
-        animal.gameObject.AddComponent<MonsterAI>().m_consumeItems = eats.Select(item => ZNetScene.instance.GetPrefab(item).GetComponent<ItemDrop>()).ToList();
+        animal.gameObject.AddComponent<MonsterAI>().m_consumeItems = eats.Select(ItemOf).ToList();
         animal.gameObject.AddComponent<Tameable>().m_commandable = commandable;
         if (drops.Length > 0) animal.gameObject.AddComponent<CharacterDrop>().m_drops.AddRange(drops);
         return animal;
