@@ -8,8 +8,6 @@ public class Aoe : MonoBehaviour
     public HitData.DamageTypes m_damage;
     public float m_radius = 1f;
     public float m_hitInterval = 1f;
-    // Who made it, never hit by it.
-    public Character m_owner;
     private float m_hitTimer;
 
     private void FixedUpdate()
@@ -27,13 +25,13 @@ public class Aoe : MonoBehaviour
         }
     }
 
-    // A character other than the owner, with some of it within the radius.
+    // A living character with some of it within the radius.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ShouldHit(Collider collider)
     {
         GameObject target = Projectile.FindHitObject(collider);
         Character character = target ? target.GetComponent<Character>() : null;
-        if (!character || character == m_owner || character.IsDead()) return false;
+        if (!character || character.IsDead()) return false;
         return Vector3.Distance(collider.ClosestPoint(transform.position), transform.position) <= m_radius;
     }
 }

@@ -70,40 +70,21 @@ public class BaseAI : MonoBehaviour
         Vector3 to = point - transform.position;
         to.y = 0f;
         float left = to.magnitude;
-        if (left <= dist || !Pathfinding.instance.GetPath(transform.position, point, m_path, m_pathAgentType))
-        {
-            StopMoving();
-            return true;
-        }
-        Step(to / left, Mathf.Min(Speed(run) * dt, left), run);
+        if (left <= dist || !Pathfinding.instance.GetPath(transform.position, point, m_path, m_pathAgentType)) return true;
+        m_character.Move(to / left * Mathf.Min(Speed(run) * dt, left));
         return false;
     }
 
     public void MoveTowards(Vector3 dir, bool run)
     {
         dir.y = 0f;
-        if (dir.sqrMagnitude <= 0f)
-        {
-            StopMoving();
-            return;
-        }
-        Step(dir.normalized, Speed(run) * Time.deltaTime, run);
+        m_character.Move(dir.normalized * (Speed(run) * Time.deltaTime));
     }
 
     private float Speed(bool run) => run ? m_character.m_runSpeed : m_character.m_walkSpeed;
 
-    private void Step(Vector3 dir, float length, bool run)
-    {
-        m_character.m_moveDir = dir;
-        m_character.m_run = run;
-        m_character.Move(dir * length);
-    }
-
-    public void StopMoving()
-    {
-        m_character.m_moveDir = Vector3.zero;
-        m_character.m_run = false;
-    }
+    // The body moves only when stepped, so there is nothing to stop.
+    public void StopMoving() { }
 
     public void LookAt(Vector3 point)
     {

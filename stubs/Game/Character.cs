@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteractable
+public class Character : MonoBehaviour, IDestructible, Hoverable
 {
     public enum Faction
     {
@@ -45,9 +45,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteract
     public BaseAI m_baseAI;
     public Tameable m_tameable;
     public SEMan m_seman;
-    // Where the body stepped last and whether it runs: set by its AI, cleared when it stops.
-    public Vector3 m_moveDir;
-    public bool m_run;
     // What the feet last stood on; null on bare ground found without a collider.
     public Collider m_lastGroundCollider;
     public bool m_onGround;
@@ -213,8 +210,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteract
     public void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner() || IsDead()) return;
-        if (m_damageModifiers.m_fire == HitData.DamageModifier.Immune) hit.m_damage.m_fire = 0f;
-        if (m_damageModifiers.m_poison == HitData.DamageModifier.Immune) hit.m_damage.m_poison = 0f;
         m_lastHit = hit;
         float damage = hit.GetTotalDamage();
         float health = GetHealth() - damage;

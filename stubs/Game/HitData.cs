@@ -24,22 +24,18 @@ public class HitData
         public float m_damage;
         public float m_blunt;
         public float m_slash;
-        public float m_fire;
-        public float m_poison;
         // Chop and pickaxe damage only count against trees and rocks.
         public float m_chop;
         public float m_pickaxe;
 
         // What a creature takes: everything but chop and pickaxe.
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_fire + m_poison;
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash;
 
         public void Modify(float multiplier)
         {
             m_damage *= multiplier;
             m_blunt *= multiplier;
             m_slash *= multiplier;
-            m_fire *= multiplier;
-            m_poison *= multiplier;
             m_chop *= multiplier;
             m_pickaxe *= multiplier;
         }
@@ -52,8 +48,6 @@ public class HitData
     public HitType m_hitType;
     public short m_toolTier;
     public Character m_attacker;
-
-    public HitData() { }
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 

@@ -7,8 +7,6 @@ public class MonsterAI : BaseAI
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public GameObject m_follow;
 
-    public void SetFollowTarget(GameObject target) => m_follow = target;
-
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt)) return false;

@@ -1,4 +1,4 @@
-// Stand-in for the game's RandEventSystem: the raids there are, which one is on, and who is ready for one.
+// Stand-in for the game's RandEventSystem: the raids there are, a raid's start, and who is ready for one.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -7,7 +7,6 @@ using UnityEngine;
 public class RandEventSystem : MonoBehaviour
 {
     public List<RandomEvent> m_events = new List<RandomEvent>();
-    public RandomEvent m_activeEvent;
 
     public static RandEventSystem instance { get; set; }
 
@@ -16,12 +15,11 @@ public class RandEventSystem : MonoBehaviour
         instance = this;
     }
 
-    // Starts the raid, telling the player, or ends it.
+    // Starts the raid, telling the player; ending one leaves nothing to do.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetActiveEvent(RandomEvent ev, bool end = false)
     {
-        m_activeEvent = end ? null : ev;
-        if (m_activeEvent != null && Player.m_localPlayer)
+        if (!end && ev != null && Player.m_localPlayer)
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, Localization.instance.Localize(ev.GetHudText()));
     }
 

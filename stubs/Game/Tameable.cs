@@ -60,7 +60,7 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
         if (m_commandable && m_monsterAI)
         {
             bool follows = !m_monsterAI.m_follow;
-            m_monsterAI.SetFollowTarget(follows ? user.gameObject : null);
+            m_monsterAI.m_follow = follows ? user.gameObject : null;
             user.Message(MessageHud.MessageType.Center, name + (follows ? " follows you" : " stays"));
             return true;
         }
