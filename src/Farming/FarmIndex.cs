@@ -90,7 +90,6 @@ namespace GreydwarfSorter.Farming
             switch (WhyNot(s, at))
             {
                 case NoGrow.Roof: return "under a roof or a tree";
-                case NoGrow.NoSupport: return "nothing to climb";
                 case NoGrow.WrongBiome: return "wrong biome";
                 case NoGrow.TooCold: return "too cold";
                 case NoGrow.TooHot: return "too hot";

@@ -113,12 +113,11 @@ namespace GreydwarfSorter.Worker
             _cookFrom = done.FirstOrDefault(i => i != coal) ?? done.FirstOrDefault();
         }
 
-        // An oven is fuelled before it can bake; DoFuelOven puts in all the room it has.
+        // An oven is fuelled before it can bake; DoFuelOven reads its fuel off the oven and puts in all the room it has.
         private void StartCook(CookingStation oven, string fuel, int amount, bool goods)
         {
             SetState(State.FuelOven);
             _cooker = oven;
-            _cookFrom = fuel;
         }
 
         /// <summary>
