@@ -29,8 +29,5 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.GetValueOrDefault(hash);
 
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.Find(recipe => recipe.m_item && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(effect => effect.NameHash() == nameHash);
 }

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Piece : StaticTarget
+public class Piece : MonoBehaviour
 {
     // Every piece awake in the world.
     public static List<Piece> s_allPieces = new List<Piece>();
@@ -47,7 +47,7 @@ public class Piece : StaticTarget
 
     public enum PieceCategory
     {
-        Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture
+        Misc
     }
 
     public class Requirement

@@ -1,5 +1,5 @@
-// Stand-in for the game's PrivateArea: a ward. Inside its radius only its builder and the players
-// it permits may open and change things.
+// Stand-in for the game's PrivateArea: a ward. Inside its radius only its builder may open and
+// change things.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,7 +10,6 @@ public class PrivateArea : MonoBehaviour
 
     public float m_radius = 32f;
     public CircleProjector m_areaMarker;
-    public List<long> m_permitted = new List<long>();
 
     public void Awake()
     {
@@ -25,7 +24,7 @@ public class PrivateArea : MonoBehaviour
     public bool HaveAccess(long playerID)
     {
         Piece piece = GetComponent<Piece>();
-        return piece && piece.GetCreator() == playerID || m_permitted.Contains(playerID);
+        return piece && piece.GetCreator() == playerID;
     }
 
     // Whether the local player may act at the point: true unless a ward covering it shuts him out.

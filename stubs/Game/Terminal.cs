@@ -41,7 +41,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public string Command;
-        public string Description;
         public Action<string[]> Action;
         public bool IsCheat;
 
@@ -49,7 +48,6 @@ public class Terminal : MonoBehaviour
         public ConsoleCommand(string command, string description, Action<string[]> action, bool isCheat = false)
         {
             Command = command;
-            Description = description;
             Action = action;
             IsCheat = isCheat;
             commands[command] = this;

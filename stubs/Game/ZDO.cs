@@ -35,13 +35,12 @@ public class ZDO
         m_connection = zid;
     }
 
-    public void Set(int hash, int value, bool okForNotOwner = false) => Put(hash, value);
+    public void Set(int hash, int value) => Put(hash, value);
     public void Set(int hash, long value) => Put(hash, value);
     public void Set(int hash, float value) => Put(hash, value);
     public void Set(int hash, bool value) => Put(hash, value);
     public void Set(int hash, string value) => Put(hash, value);
     public void Set(int hash, Vector3 value) => Put(hash, value);
-    public void Set(int hash, Quaternion value) => Put(hash, value);
     public void Set(int hash, byte[] bytes) => Put(hash, bytes);
 
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -50,7 +49,6 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
 
     private void Put<T>(int hash, T value) => m_values[(hash, typeof(T))] = value;
