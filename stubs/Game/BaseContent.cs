@@ -16,7 +16,6 @@ public static partial class BaseContent
         CreatePieces();
         CreateRecipes();
         CreateCreatures();
-        ObjectDB.instance.UpdateRegisters();
     }
 
     static partial void CreateWorld();

@@ -1,5 +1,5 @@
 // Stand-in for the game's InventoryGui: the window a chest opens in. An open chest is in use until
-// the window is hidden.
+// the window shows another.
 using UnityEngine;
 
 public class InventoryGui : MonoBehaviour
@@ -15,14 +15,8 @@ public class InventoryGui : MonoBehaviour
 
     public void Show(Container container, int activeGroup = 1)
     {
-        Hide();
+        if (m_currentContainer) m_currentContainer.m_inUse = false;
         m_currentContainer = container;
         if (container) container.m_inUse = true;
-    }
-
-    public void Hide()
-    {
-        if (m_currentContainer) m_currentContainer.m_inUse = false;
-        m_currentContainer = null;
     }
 }

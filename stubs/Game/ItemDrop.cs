@@ -27,8 +27,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         // The prefab's data is shared by every copy; each drop gets its own.
         m_itemData = m_itemData.Clone();
-        if (!m_itemData.m_dropPrefab && ZNetScene.instance)
-            m_itemData.m_dropPrefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject));
         m_spawnTime = Time.time;
         s_instances.Add(this);
         Load();
@@ -50,18 +48,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    // Only the owner may take it, and with the delay not before half a second has passed.
-    public bool CanPickup(bool autoPickupDelay = true)
-    {
-        if (!m_nview || !m_nview.IsValid()) return true;
-        if (autoPickupDelay && Time.time - m_spawnTime < 0.5f) return false;
-        return m_nview.IsOwner();
-    }
+    // Only the owner may take it.
+    public bool CanPickup(bool autoPickupDelay) => !m_nview || !m_nview.IsValid() || m_nview.IsOwner();
 
-    public void RequestOwn()
-    {
-        if (m_nview.IsValid() && !m_nview.IsOwner()) m_nview.ClaimOwnership();
-    }
+    public void RequestOwn() => m_nview.ClaimOwnership();
 
     public void Save()
     {

@@ -1,18 +1,5 @@
-// Stand-in for the game's TimedDestruction: removes its object m_timeout seconds after it wakes.
+// Stand-in for the game's TimedDestruction: a timer that removes its object; no stand-in prefab
+// carries one, so only the type is here.
 using UnityEngine;
 
-public class TimedDestruction : MonoBehaviour
-{
-    public float m_timeout = 1f;
-    public float m_wakeTime;
-
-    public void Awake()
-    {
-        m_wakeTime = Time.time;
-    }
-
-    public void Update()
-    {
-        if (Time.time - m_wakeTime >= m_timeout) ZNetScene.instance.Destroy(gameObject);
-    }
-}
+public class TimedDestruction : MonoBehaviour { }
