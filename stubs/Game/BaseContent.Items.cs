@@ -20,7 +20,7 @@ public static partial class BaseContent
             "CopperOre TinOre IronOre SilverOre GoldOre FlametalOreNew CopperScrap IronScrap BlackMetalScrap " +
             "Copper Tin Bronze Iron Silver BlackMetal FlametalNew");
         Items(ItemType.Material, 100,
-            "CarrotSeeds TurnipSeeds OnionSeeds BeechSeeds BirchSeeds PineCone FirCone FirConeFrost Acorn " +
+            "CarrotSeeds TurnipSeeds OnionSeeds BeechSeeds PineCone FirCone FirConeFrost Acorn " +
             "FishingBait FishingBaitForest FishingBaitSwamp FishingBaitCave FishingBaitPlains FishingBaitOcean " +
             "FishingBaitMistlands FishingBaitAshlands FishingBaitDeepNorth");
         Items(ItemType.Trophy, 20,
@@ -54,7 +54,6 @@ public static partial class BaseContent
         Food("Onion", 13, 40, 0);
         Food("CookedMeat", 30, 10, 0);
         Food("FishCooked", 45, 15, 0);
-        Food("NeckTailGrilled", 25, 8, 0);
         Food("Bread", 23, 70, 0);
 
         // Mead gives no food, only its effect.
@@ -67,9 +66,7 @@ public static partial class BaseContent
         // The rod's model, as the game's items carry it: the "attach" child is what a hand holds.
         Child(Item("FishingRod", ItemType.Tool, 1), "attach", Vector3.zero).AddComponent<Renderer>();
         Item("Torch", ItemType.Torch, 1);
-        Shared(Item("PickaxeAntler", ItemType.TwoHandedWeapon, 1)).m_skillType = Skills.SkillType.Pickaxes;
         Shared(Item("PickaxeIron", ItemType.TwoHandedWeapon, 1)).m_skillType = Skills.SkillType.Pickaxes;
-        Shared(Item("AxeStone", ItemType.OneHandedWeapon, 1)).m_skillType = Skills.SkillType.Axes;
         Shared(Item("AxeIron", ItemType.OneHandedWeapon, 1)).m_skillType = Skills.SkillType.Axes;
     }
 
