@@ -11,11 +11,13 @@ public class LevelEffects : MonoBehaviour
         SetupLevelVisualization(m_character.GetLevel());
     }
 
-    // Reads its character, so it throws when that character is gone.
+    // A character that is gone reads as null here, as the engine's do, so this throws a
+    // NullReferenceException for it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupLevelVisualization(int level)
     {
-        if (!m_character.m_nview.IsValid()) return;
+        Character character = m_character ? m_character : null;
+        if (!character.m_nview.IsValid()) return;
         transform.localScale = Vector3.one * (1f + 0.1f * (level - 1));
     }
 }
