@@ -18,14 +18,6 @@ public class ObjectDB : MonoBehaviour
         instance = this;
     }
 
-    // Rebuilds the lookup by hash after items were added to m_items.
-    public void UpdateRegisters()
-    {
-        m_itemByHash.Clear();
-        foreach (GameObject item in m_items)
-            if (item) m_itemByHash[item.name.GetStableHashCode()] = item;
-    }
-
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.GetValueOrDefault(hash);
 

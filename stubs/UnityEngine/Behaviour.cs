@@ -15,6 +15,4 @@ public class Behaviour : Component
             (this as MonoBehaviour)?.EnabledChanged();
         }
     }
-
-    public bool isActiveAndEnabled => m_enabled && m_gameObject is not null && m_gameObject.activeInHierarchy;
 }

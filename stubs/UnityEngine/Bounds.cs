@@ -9,7 +9,6 @@ public struct Bounds
     public Bounds(Vector3 center, Vector3 size) { m_center = center; m_extents = size * 0.5f; }
 
     public Vector3 center { get => m_center; set => m_center = value; }
-    public Vector3 extents { get => m_extents; set => m_extents = value; }
     public Vector3 size { get => m_extents * 2f; set => m_extents = value * 0.5f; }
     public Vector3 min { get => m_center - m_extents; set => SetMinMax(value, max); }
     public Vector3 max { get => m_center + m_extents; set => SetMinMax(min, value); }
@@ -28,19 +27,10 @@ public struct Bounds
         Encapsulate(bounds.max);
     }
 
-    public void Expand(float amount) => m_extents += Vector3.one * (amount * 0.5f);
-
     public bool Contains(Vector3 point)
     {
         Vector3 low = min, high = max;
         return point.x >= low.x && point.x <= high.x && point.y >= low.y && point.y <= high.y && point.z >= low.z && point.z <= high.z;
-    }
-
-    public bool Intersects(Bounds bounds)
-    {
-        Vector3 low = min, high = max, otherLow = bounds.min, otherHigh = bounds.max;
-        return low.x <= otherHigh.x && high.x >= otherLow.x && low.y <= otherHigh.y && high.y >= otherLow.y
-               && low.z <= otherHigh.z && high.z >= otherLow.z;
     }
 
     // A point inside is its own closest point.

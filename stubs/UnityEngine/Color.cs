@@ -17,10 +17,7 @@ public struct Color : IEquatable<Color>
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
     public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 
     public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
     public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);

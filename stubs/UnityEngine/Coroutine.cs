@@ -3,7 +3,5 @@ namespace UnityEngine;
 
 public class Coroutine : YieldInstruction
 {
-    internal readonly FrameLoop.Timer m_timer;
-
-    internal Coroutine(FrameLoop.Timer timer) => m_timer = timer;
+    internal Coroutine() { }
 }

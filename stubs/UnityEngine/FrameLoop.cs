@@ -13,9 +13,8 @@ public static class FrameLoop
     {
         public MonoBehaviour owner;
         public double due;
-        // An Invoke: the method, by name, repeating when repeat > 0.
+        // An Invoke: the method, repeating when repeat > 0.
         public Action<MonoBehaviour> method;
-        public string methodName;
         public float repeat;
         // A coroutine.
         public IEnumerator routine;

@@ -1,7 +1,6 @@
-// Stand-in for the engine's UI Image: holds its sprite.
+// Stand-in for the engine's UI Image.
 namespace UnityEngine.UI;
 
 public class Image : MaskableGraphic
 {
-    public Sprite sprite { get; set; }
 }

@@ -10,11 +10,9 @@ public static class Input
     // Asked for since the last step.
     private static readonly HashSet<KeyCode> s_toPress = new HashSet<KeyCode>();
     private static readonly HashSet<KeyCode> s_toGoDown = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> s_toGoUp = new HashSet<KeyCode>();
     // The current step's.
     private static readonly HashSet<KeyCode> s_pressed = new HashSet<KeyCode>();
     private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
     // Stand-in-only: the key is down during the next step only.
     public static void Press(KeyCode key) => s_toPress.Add(key);
@@ -25,35 +23,23 @@ public static class Input
         if (s_held.Add(key)) s_toGoDown.Add(key);
     }
 
-    public static void Release(KeyCode key)
-    {
-        if (s_held.Remove(key)) s_toGoUp.Add(key);
-    }
+    public static void Release(KeyCode key) => s_held.Remove(key);
 
     public static bool GetKey(KeyCode key) => s_held.Contains(key) || s_pressed.Contains(key);
     public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
 
     internal static void BeginStep()
     {
         s_pressed.UnionWith(s_toPress);
         s_down.UnionWith(s_toPress);
         s_down.UnionWith(s_toGoDown);
-        s_up.UnionWith(s_toGoUp);
         s_toPress.Clear();
         s_toGoDown.Clear();
-        s_toGoUp.Clear();
     }
 
-    // A pressed key comes up on the step after.
     internal static void EndStep()
     {
-        foreach (var key in s_pressed)
-        {
-            if (!s_held.Contains(key)) s_toGoUp.Add(key);
-        }
         s_pressed.Clear();
         s_down.Clear();
-        s_up.Clear();
     }
 }

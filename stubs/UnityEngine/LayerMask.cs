@@ -18,8 +18,6 @@ public struct LayerMask
     // -1 for an unknown name.
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : System.Array.IndexOf(s_names, layerName);
 
-    public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Length ? s_names[layer] : "";
-
     // Unknown names add nothing.
     public static int GetMask(params string[] layerNames)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the engine's Material: a plain holder of named colours and keywords; a property
+// Stand-in for the engine's Material: a plain holder of named colours; a property
 // exists once it has been set.
 using System.Collections.Generic;
 
@@ -7,7 +7,6 @@ namespace UnityEngine;
 public class Material : Object
 {
     private readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
-    private readonly HashSet<string> m_keywords = new HashSet<string>();
 
     private Material() { }
 
@@ -22,7 +21,6 @@ public class Material : Object
         shader = source.shader;
         name = source.name;
         m_colors = new Dictionary<string, Color>(source.m_colors);
-        m_keywords = new HashSet<string>(source.m_keywords);
     }
 
     public Shader shader { get; set; }
@@ -31,6 +29,7 @@ public class Material : Object
     public bool HasProperty(string name) => m_colors.ContainsKey(name);
     public Color GetColor(string name) => m_colors.TryGetValue(name, out var color) ? color : default;
     public void SetColor(string name, Color value) => m_colors[name] = value;
-    public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-    public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
+
+    // Keywords change nothing here.
+    public void EnableKeyword(string keyword) { }
 }

@@ -66,13 +66,9 @@ public class MonoBehaviour : Behaviour
         }
         FrameLoop.Schedule(new FrameLoop.Timer
         {
-            owner = this, method = method, methodName = methodName, due = Time.s_time + time, repeat = repeatRate
+            owner = this, method = method, due = Time.s_time + time, repeat = repeatRate
         });
     }
-
-    public void CancelInvoke() => FrameLoop.Cancel(this, timer => timer.method != null);
-
-    public void CancelInvoke(string methodName) => FrameLoop.Cancel(this, timer => timer.methodName == methodName);
 
     // Runs at once to the first yield; then from the frame loop: after `yield return null` on the
     // next step, after a WaitForSeconds once that much time has passed.
@@ -86,15 +82,6 @@ public class MonoBehaviour : Behaviour
         var timer = new FrameLoop.Timer { owner = this, routine = routine };
         FrameLoop.Resume(timer);
         if (!timer.done) FrameLoop.Schedule(timer);
-        return new Coroutine(timer);
+        return new Coroutine();
     }
-
-    public void StopCoroutine(Coroutine routine)
-    {
-        if (routine != null) routine.m_timer.done = true;
-    }
-
-    public void StopCoroutine(IEnumerator routine) => FrameLoop.Cancel(this, timer => timer.routine == routine);
-
-    public void StopAllCoroutines() => FrameLoop.Cancel(this, timer => timer.routine != null);
 }

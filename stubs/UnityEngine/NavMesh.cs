@@ -4,8 +4,6 @@ namespace UnityEngine.AI;
 
 public static class NavMesh
 {
-    public const int AllAreas = -1;
-
     // The ground point under or over sourcePosition, when one is within maxDistance.
     public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
     {

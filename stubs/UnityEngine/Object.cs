@@ -46,8 +46,6 @@ public class Object
     public override int GetHashCode() => m_instanceId;
     public override string ToString() => Alive(this) ? $"{name} ({GetType().FullName})" : "null";
 
-    public static void DontDestroyOnLoad(Object target) { }
-
     // Inside a FrameLoop step the object dies at the end of the step; outside one, at once.
     public static void Destroy(Object obj)
     {
@@ -111,8 +109,6 @@ public class Object
 
     public static Object[] FindObjectsOfType(Type type) =>
         AllOfType(type).Where(c => c.gameObject.activeInHierarchy).ToArray<Object>();
-
-    public static T FindFirstObjectByType<T>() => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) =>
         Instantiate(original, position, rotation, null);

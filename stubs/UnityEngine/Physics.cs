@@ -75,10 +75,6 @@ public static class Physics
         return false;
     }
 
-    public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        CheckCapsule(position, position, radius, layerMask, queryTriggerInteraction);
-
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(origin, 0f, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
@@ -94,10 +90,6 @@ public static class Physics
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
         Cast(start, 0f, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-
-    public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
     // Recorded only: nothing collides here.
     public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)

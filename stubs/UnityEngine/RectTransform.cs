@@ -5,7 +5,4 @@ public class RectTransform : Transform
 {
     public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-    public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-    public Vector2 anchoredPosition { get; set; }
-    public Vector2 sizeDelta { get; set; }
 }

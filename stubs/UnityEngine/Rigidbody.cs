@@ -5,11 +5,8 @@ namespace UnityEngine;
 public class Rigidbody : Component
 {
     public bool isKinematic { get; set; }
-    public bool useGravity { get; set; } = true;
     public Vector3 linearVelocity { get; set; }
 
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-    public void MovePosition(Vector3 position) => transform.position = position;
 }

@@ -7,7 +7,6 @@ public static class Time
     internal static double s_time;
 
     public static float time => (float)s_time;
-    public static double timeAsDouble => s_time;
     public static float deltaTime { get; internal set; }
     public static float fixedDeltaTime { get; internal set; } = 0.02f;
     public static int frameCount { get; internal set; }

@@ -54,12 +54,6 @@ public class Transform : Component, IEnumerable
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
-    public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-    {
-        this.position = position;
-        this.rotation = rotation;
-    }
-
     public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
     public Vector3 TransformPoint(Vector3 position)
@@ -74,9 +68,6 @@ public class Transform : Component, IEnumerable
         var turned = Quaternion.Inverse(m_localRotation) * (position - m_localPosition);
         return new Vector3(Unscale(turned.x, m_localScale.x), Unscale(turned.y, m_localScale.y), Unscale(turned.z, m_localScale.z));
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
     private static float Unscale(float value, float scale) => scale == 0f ? 0f : value / scale;
 

@@ -7,6 +7,4 @@ namespace UnityEngine.Events;
 public abstract class UnityEventBase
 {
     private protected readonly List<Delegate> m_listeners = new List<Delegate>();
-
-    public void RemoveAllListeners() => m_listeners.Clear();
 }

@@ -64,14 +64,6 @@ public struct Vector3 : IEquatable<Vector3>, IFormattable
 
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) => vector - Project(vector, planeNormal);
 
-    // Unsigned angle in degrees.
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        var lengths = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (lengths < 1e-15f) return 0f;
-        return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / lengths, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
