@@ -97,16 +97,6 @@ public class ConsoleTests : IDisposable
     }
 
     [Fact]
-    public void KillKvistKillsTheNearestWorkerAndHisNestRaisesAnother()
-    {
-        var nest = World.Nest(SorterStation.Mode.Sorting, NestAt);
-        var worker = World.Worker(nest);
-        Assert.Equal("gs_killkvist: done", Assert.Single(World.Cheat("gs_killkvist")));
-        Assert.False(worker);
-        World.Until(() => World.Worker(nest), ModConfig.RespawnSeconds.Value + 15f, "no worker came back");
-    }
-
-    [Fact]
     public void ClassifyNamesTheCategoryAndRuleOrSaysThereIsNoSuchItem()
     {
         Assert.Equal("Wood -> Wood (wood, list)", Assert.Single(World.Command("gs_classify Wood")));

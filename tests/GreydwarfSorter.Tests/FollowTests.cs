@@ -100,6 +100,7 @@ public class FollowTests : System.IDisposable
 
         World.Until(() => Apart(worker, Player.transform.position) <= 4.5f, 20f, "he did not come back to his player");
         World.Press(worker.gameObject, KeyCode.K);
+        Assert.False(World.Window);
         Assert.True(Told(nest.WorkerName + " has gone home, and waits for you at his nest"));
         Assert.True(Apart(worker, nest.transform.position) <= 6f, "he did not go home when sent");
     }

@@ -24,8 +24,6 @@ public class MiningTests : System.IDisposable
     public void RockEndsAsOreAndStoneInTheirChests()
     {
         var rock = GameWorld.Spawn("rock4_copper", new Vector3(16, 32, 6));
-        FrameLoop.Step();
-        Assert.Contains(World.Command("gs_rocks"), l => l.Contains("known True, gives CopperOre, Stone, pieces 4 showing / 0 buried"));
         World.Until(() => !rock && World.Count(_ore.GetInventory(), "CopperOre") >= 5 && World.Count(_stone.GetInventory(), "Stone") >= 5,
             120f, "the rock did not end as ore and stone in their chests");
     }

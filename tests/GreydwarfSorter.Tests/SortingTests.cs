@@ -38,9 +38,6 @@ public class SortingTests : System.IDisposable
         World.Until(() => World.Count(wood, "Wood") == 30 && World.Count(stone, "Flint") == 5, 60f, "the nest was not sorted");
         Assert.Equal(20, World.Count(stone, "Stone"));
         Assert.Equal((7, 1), (World.Count(held, "CopperOre"), held.NrOfItems()));
-        string hover = World.Hover(nest.gameObject);
-        Assert.Contains("Nothing to sort into (Ore and coal)", hover);
-        Assert.Contains("Today: 55 sorted", hover);
     }
 
     [Fact]

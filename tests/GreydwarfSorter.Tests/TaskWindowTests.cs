@@ -54,18 +54,12 @@ public class TaskWindowTests : System.IDisposable
         Assert.All(WorkTasks.All.Where(t => t.Task != WorkTask.Heal), t => Assert.Contains(t.Name, labels));
         Assert.DoesNotContain("Heal", labels);
 
-        // Follow records who chose it; K on him while he follows sends him home.
+        // Follow records who chose it.
         World.Click("Follow");
         Assert.Equal(World.Player.GetPlayerID(), _nest.FollowPlayer);
         World.Click("Close");
         Assert.False(World.Window);
         Assert.False(GUIManager.InputBlocked);
-        var worker = World.Worker(_nest);
-        World.Until(() => worker.FollowingNow, 5f, "he never followed");
-        World.Press(worker.gameObject, KeyCode.K);
-        Assert.False(worker.FollowingNow);
-        Assert.False(World.Window);
-        Assert.Contains("[Center] Peltedex has gone home, and waits for you at his nest", MessageHud.instance.m_messages);
     }
 
     [Fact]

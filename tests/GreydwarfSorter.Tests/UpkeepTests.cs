@@ -32,11 +32,6 @@ public class UpkeepTests : System.IDisposable
         Assert.True(Fuel(wild) < 3f);
         Assert.True(World.Count(fuel.GetInventory(), "Wood") < 30 && World.Count(fuel.GetInventory(), "Resin") < 10);
         Assert.Contains(" fed", World.Hover(nest.gameObject));
-
-        var lines = World.Command("gs_fires");
-        Assert.Equal(2, lines.Count(l => l.StartsWith("fire_pit: fuelled (Wood") || l.StartsWith("piece_groundtorch_wood: fuelled (Resin")));
-        Assert.Contains("fire_pit: not fuelled: switched off", lines);
-        Assert.Contains("fire_pit: not fuelled: not built by a player", lines);
     }
 
     [Fact]

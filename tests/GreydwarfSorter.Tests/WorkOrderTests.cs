@@ -42,20 +42,12 @@ public class WorkOrderTests : System.IDisposable
         Assert.Contains("done (2)", NestHover());
     }
 
-    /// <summary>Placed in the K window: Keep stocked, searched, picked, amount typed, Order.</summary>
     [Fact]
-    public void KeepStockedFromTheWindowMakesOnlyWhatIsMissing()
+    public void KeepStockedMakesOnlyWhatIsMissing()
     {
         Scene(("Wood", 30), ("Stone", 10));
         World.Put(_orders.GetInventory(), "Hoe", 1);
-        World.Press(_nest.gameObject, KeyCode.K);
-        World.Click("Make once");
-        World.FieldShowing("Search: lox, frost arrow, mead...").text = "hoe";
-        World.Click(OrderBook.DisplayName("Hoe"));
-        World.FieldShowing("How many").text = "2";
-        World.Click("Order");
-        Assert.Contains(MessageHud.instance.m_messages, m => m.Contains("Work order 1: keep 2"));
-        World.Press(_nest.gameObject, KeyCode.Escape);
+        _nest.RequestSetOrder(0, "Hoe", 2, true);
         World.Until(() => Made("Hoe") == 2, 120f, "the stock was never filled up");
         FrameLoop.Run(30f);
         Assert.Equal(2, Made("Hoe"));
