@@ -1,4 +1,5 @@
-// Base content: the player's body, the creatures the mod clones or names, and the raid and pathfinding systems.
+// Stand-in only: the game's creatures as plain data: the player's body, the creatures the mod clones or
+// names, and the raid and pathfinding systems.
 using System.Linq;
 using UnityEngine;
 
