@@ -46,6 +46,7 @@ public static partial class BaseContent
         // The greydwarfs' nest in the forest (its spawning is not modelled); the mod's own nest is built from it.
         GameObject nest = Thing("Spawner_GreydwarfNest", "static_solid", new Vector3(2f, 1.5f, 2f));
         nest.AddComponent<SpawnArea>();
+        nest.AddComponent<AudioSource>();
         Visual(nest);
 
         RandEventSystem events = new GameObject("RandEventSystem").AddComponent<RandEventSystem>();

@@ -36,6 +36,11 @@ public class NestTests : System.IDisposable
             Assert.Equal(("Peltedex's Nest", 8, 7), (container.m_name, container.GetInventory().GetWidth(), container.GetInventory().GetHeight()));
             var nest = built.GetComponent<SorterStation>();
             Assert.NotNull(built.transform.Find(SorterStation.SpawnPointName));
+            // Muted until NestSound is set on.
+            var sound = built.GetComponentInChildren<AudioSource>();
+            Assert.True(sound.mute);
+            ModConfig.NestSound.Value = true;
+            Assert.False(sound.mute);
 
             World.Until(() => World.Worker(nest), 10f, "no worker came out of the nest");
             var worker = World.Worker(nest);
@@ -49,7 +54,11 @@ public class NestTests : System.IDisposable
             FrameLoop.Run(1.5f);
             Assert.True(Physics.GetIgnoreCollision(worker.GetComponent<Collider>(), World.Player.GetComponent<Collider>()));
         }
-        finally { World.Player.m_noPlacementCost = true; }
+        finally
+        {
+            World.Player.m_noPlacementCost = true;
+            ModConfig.NestSound.Value = false;
+        }
     }
 
     [Fact]
