@@ -523,7 +523,7 @@ namespace GreydwarfSorter.Worker
         /// <summary>Logs a problem at the station, at most once a minute for the same text.</summary>
         private void LogProblem(string problem)
         {
-            var station = _station;
+            var station = Station;
             if (station == null || string.IsNullOrEmpty(problem)) return;
             // The same text is logged at most once every 60 s; past 100 entries the record is
             // cleared so it cannot grow without limit.

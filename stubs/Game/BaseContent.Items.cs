@@ -16,9 +16,10 @@ public static partial class BaseContent
             "BronzeNails IronNails QueenBee GlowWorm VoltureEgg ChickenEgg Poteitr Barley Flax Turnip Kale BarleyFlour " +
             "LinenThread BreadDough MeadBaseTasty Dandelion Thistle RawMeat DeerMeat NeckTail WolfMeat LoxMeat BugMeat " +
             "AsksvinMeat ChickenMeat FishRaw FishAnglerRaw");
-        Items(ItemType.Material, 30,
-            "CopperOre TinOre IronOre SilverOre GoldOre FlametalOreNew CopperScrap IronScrap BlackMetalScrap " +
-            "Copper Tin Bronze Iron Silver BlackMetal FlametalNew");
+        // Ores, scrap and metal bars: a portal won't take them.
+        foreach (string metal in ("CopperOre TinOre IronOre SilverOre GoldOre FlametalOreNew CopperScrap IronScrap BlackMetalScrap " +
+                 "Copper Tin Bronze Iron Silver BlackMetal FlametalNew").Split(' '))
+            Shared(Item(metal, ItemType.Material, 30)).m_teleportable = false;
         Items(ItemType.Material, 100,
             "CarrotSeeds TurnipSeeds OnionSeeds BeechSeeds PineCone FirCone FirConeFrost Acorn " +
             "FishingBait FishingBaitForest FishingBaitSwamp FishingBaitCave FishingBaitPlains FishingBaitOcean " +

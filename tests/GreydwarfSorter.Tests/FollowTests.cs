@@ -45,7 +45,7 @@ public class FollowTests : System.IDisposable
     [Fact]
     public void FollowerWalksWithHisPlayerUnharmedAndComesThroughAPortal()
     {
-        var worker = Follower(out _);
+        var worker = Follower(out var nest);
         Player.transform.position = GameWorld.PlayerStart + new Vector3(20, 0, 0);
         World.Until(() => Apart(worker, Player.transform.position) <= 4.5f, 20f, "he did not walk after his player");
 
@@ -56,6 +56,13 @@ public class FollowTests : System.IDisposable
         // Far off, he comes by a jump; through a portal, at once.
         Player.transform.position = GameWorld.PlayerStart + new Vector3(200, 0, 0);
         World.Until(() => Apart(worker, Player.transform.position) <= 5f, 2f, "he did not catch up with his player far off");
+        // Carrying ore, he stays behind.
+        var carry = worker.GetComponent<WorkerCarry>().Inventory;
+        World.Put(carry, "CopperOre", 2);
+        Assert.True(Player.TeleportTo(new Vector3(300, 32, -300), Quaternion.identity, true));
+        Assert.True(Apart(worker, Player.transform.position) > 100f, "he came through the portal with ore");
+        Assert.Contains(World.Problems(nest), p => p.StartsWith("Follow: he can't jump far (through the portal with you) carrying what a portal won't take"));
+        carry.RemoveAll();
         Assert.True(Player.TeleportTo(new Vector3(-300, 32, 300), Quaternion.identity, true));
         Assert.True(Apart(worker, Player.transform.position) <= 3f, "he did not come through the portal");
         Assert.Contains("Follow: with his player", World.Hover(worker.gameObject));
