@@ -219,7 +219,7 @@ namespace GreydwarfSorter.Worker
             _offerTask = WorkTask.Fishing;
             var home = station.transform.position;
             int held = AllFishHeld(station);
-            int limit = station.FishLimit("Fish");
+            int limit = station.FishLimit(SorterStation.AllFish);
             bool wanted(string fish) => held < limit;
             var seen = Object.FindObjectsOfType<Fish>()
                 .Where(f => f && !Ignored(f) && Placement.Wet(f.transform.position) &&
