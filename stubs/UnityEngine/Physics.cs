@@ -77,11 +77,11 @@ public static class Physics
 
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(origin, 0f, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        Cast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        Cast(origin, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -89,7 +89,7 @@ public static class Physics
 
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Cast(start, 0f, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+        Cast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
     // Recorded only: nothing collides here.
     public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
@@ -138,9 +138,9 @@ public static class Physics
         return (collider.Closest(onSegment) - onSegment).sqrMagnitude <= radius * radius + 1e-6f;
     }
 
-    // The nearest collider a sphere (radius 0: a ray) meets moving from origin along direction.
+    // The nearest collider a ray meets from origin along direction.
     // A collider it starts inside is not hit, as in the engine.
-    private static bool Cast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
+    private static bool Cast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
         int layerMask, QueryTriggerInteraction queryTriggerInteraction)
     {
         hitInfo = default;
@@ -150,8 +150,8 @@ public static class Physics
         foreach (var collider in Candidates(layerMask, queryTriggerInteraction))
         {
             var reached = Ground(collider, origin) != null
-                ? CastOnGround(collider, origin, radius, heading, maxDistance, out var hit)
-                : CastOnShape(collider, origin, radius, heading, maxDistance, out hit);
+                ? CastOnGround(collider, origin, heading, maxDistance, out var hit)
+                : CastOnShape(collider, origin, heading, maxDistance, out hit);
             if (!reached) continue;
             maxDistance = hit.distance;
             hitInfo = hit;
@@ -161,13 +161,13 @@ public static class Physics
     }
 
     // Walks along the path and narrows down where it first goes from above the ground to below.
-    private static bool CastOnGround(Collider collider, Vector3 origin, float radius, Vector3 heading, float maxDistance, out RaycastHit hit)
+    private static bool CastOnGround(Collider collider, Vector3 origin, Vector3 heading, float maxDistance, out RaycastHit hit)
     {
         hit = default;
         var length = Mathf.Min(maxDistance, GroundReach);
         var across = new Vector2(heading.x, heading.z).magnitude * length;
         var steps = Mathf.Max(1, Mathf.CeilToInt(across / GroundStep));
-        float Above(float t) => origin.y + heading.y * t - radius - Ground(collider, origin + heading * t).Value;
+        float Above(float t) => origin.y + heading.y * t - Ground(collider, origin + heading * t).Value;
 
         float before = 0f, aboveBefore = Above(0f);
         for (var i = 1; i <= steps; i++)
@@ -197,24 +197,24 @@ public static class Physics
     }
 
     // Sphere tracing: steps forward by the gap to the shape until the gap closes.
-    private static bool CastOnShape(Collider collider, Vector3 origin, float radius, Vector3 heading, float maxDistance, out RaycastHit hit)
+    private static bool CastOnShape(Collider collider, Vector3 origin, Vector3 heading, float maxDistance, out RaycastHit hit)
     {
         hit = default;
         // Where the path enters and leaves the ball around the shape.
-        var reach = collider.CachedReach(out var middle) + radius;
+        var reach = collider.CachedReach(out var middle);
         var along = Vector3.Dot(middle - origin, heading);
         var square = reach * reach - ((origin + heading * along) - middle).sqrMagnitude;
         if (square < 0f) return false;
         float enter = along - Mathf.Sqrt(square), exit = along + Mathf.Sqrt(square);
         if (exit < 0f || enter > maxDistance) return false;
-        if ((collider.Closest(origin) - origin).magnitude <= radius + 1e-4f) return false;
+        if ((collider.Closest(origin) - origin).magnitude <= 1e-4f) return false;
         var last = Mathf.Min(maxDistance, exit);
         var t = Mathf.Max(0f, enter);
         for (var i = 0; i < 100 && t <= last; i++)
         {
             var at = origin + heading * t;
             var surface = collider.Closest(at);
-            var gap = (at - surface).magnitude - radius;
+            var gap = (at - surface).magnitude;
             if (gap <= 1e-4f)
             {
                 var normal = (at - surface).normalized;
