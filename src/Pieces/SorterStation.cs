@@ -1184,7 +1184,7 @@ namespace GreydwarfSorter.Pieces
             return d;
         }
 
-        public int HeaterReserve(string fuel) => DefaultReserve(fuel);
+        public int HeaterReserve(string fuel) => HeaterReserves().TryGetValue(fuel, out int n) ? n : DefaultReserve(fuel);
         private static int DefaultReserve(string fuel) => fuel == FrostFuel ? IceReserve : 0;
 
         public void RequestSetHeaterReserve(string fuel, int amount)

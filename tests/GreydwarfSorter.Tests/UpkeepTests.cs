@@ -46,6 +46,21 @@ public class UpkeepTests : System.IDisposable
         World.Until(() => tub.GetFuel() > 9f && shield.GetFuel() == shield.m_maxFuel, 90f, "the hot tub and the shield were not filled");
     }
 
+    /// <summary>The reserve set at the nest is kept in stock: a hot tub is left cold rather than burn it.</summary>
+    [Fact]
+    public void LeavesTheHotTubColdRatherThanBurnTheReserve()
+    {
+        var tub = World.Build("piece_bathtub", Home + new Vector3(6, 0, 0)).GetComponent<Smelter>();
+        var wood = World.Labelled(Home + new Vector3(0, 0, 6), "wood", ("Wood", 20));
+        var nest = World.Nest(SorterStation.Mode.Upkeep, Home);
+        nest.RequestSetHeaterReserve("Wood", 20);
+
+        World.Until(() => World.Problems(nest).Any(p => p.StartsWith("Heaters left cold")), 60f, "the cold hot tub was not reported");
+        Assert.Contains(World.Problems(nest), p => p.Contains("at or under the 20 he keeps in stock"));
+        Assert.Equal(0f, tub.GetFuel());
+        Assert.Equal(20, World.Count(wood.GetInventory(), "Wood"));
+    }
+
     [Fact]
     public void TakesDoneFoodOffTheSpitLeavingItBesideAndFuelsTheOven()
     {
