@@ -805,9 +805,9 @@ namespace GreydwarfSorter.Pieces
             _chestPage += step;
             var page = _chestPage;
             Close();
+            _chestPage = page;
             if (!nest) return;
             Open(nest, logOnly: true, chestsOnly: true);
-            _chestPage = page;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace GreydwarfSorter.Tools
                     // With level scaling the chance doubles per star, e.g. 10% gives 10%, 20%,
                     // 40%. The shown value is capped at 100%.
                     float c = d.m_chance * (d.m_levelMultiplier ? Mathf.Pow(2f, star) : 1f);
-                    bool capped = c <= 0.3f && !countdownOff;
+                    bool capped = c > 0f && c <= 0.3f && !countdownOff;
                     // Kills-to-sure is (int)(2 / chance) + 1, e.g. 0.1 gives 21 kills.
                     line[star] = $"{star}* {Mathf.Min(1f, c):P0}{(capped ? $" (countdown, sure within {(int)(2f / c) + 1} kills)" : "")}";
                 }

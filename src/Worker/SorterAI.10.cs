@@ -180,8 +180,8 @@ namespace GreydwarfSorter.Worker
             if (!m_nview.IsOwner()) m_nview.ClaimOwnership();
             // Lands him on a random point 2 units from the arrival spot at the same height, so he
             // does not stand exactly on the player.
-            var landing = to + UnityEngine.Random.insideUnitSphere.normalized * 2f;
-            landing.y = to.y;
+            var offset = UnityEngine.Random.insideUnitCircle.normalized * 2f;
+            var landing = to + new Vector3(offset.x, 0f, offset.y);
             Carry(landing);
             StopMoving();
             ForgetPath();

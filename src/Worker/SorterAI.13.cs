@@ -186,7 +186,7 @@ namespace GreydwarfSorter.Worker
                 string prefab = plant.m_itemPrefab.name;
                 // The stocked total of every member of the group is checked against the limit, so
                 // one tier cannot slip past the group's limit.
-                if (RockIndex.Members(prefab).Sum(m => CountStock(station, m)) >= station.MineLimit(prefab)) continue;
+                if (RockIndex.Members(RockIndex.GroupOf(prefab)).Sum(m => CountStock(station, m)) >= station.MineLimit(RockIndex.GroupOf(prefab))) continue;
                 if (!_carry.Inventory.HaveEmptySlot()) break;
                 Pickable target = plant;
                 _offerTask = WorkTask.Mining;

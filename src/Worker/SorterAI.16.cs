@@ -369,6 +369,8 @@ public partial class SorterAI : BaseAI
         var player = PlayerPrefab;
         if (m_animator) m_animator.SetTrigger("attack");
         var did = 0;
+        // The measure is taken before the first stroke's changes, so the report counts its work.
+        if (_shovelStrokes == 0) _snowBefore = SnowHere();
         foreach (var w in _snowPieces.Where(w => w && w.m_snowBuildup > 0f && Vector3.Distance(w.transform.position, _shovelAt) <= 3f).ToList())
         {
             w.ChangeSnow(-0.5f);
@@ -394,9 +396,6 @@ public partial class SorterAI : BaseAI
             // A pile that survives the hit counts as work left; a destroyed one does not.
             if (s) did++;
         }
-        // The measure is taken after the first stroke's changes, so the report compares from
-        // there.
-        if (_shovelStrokes == 0) _snowBefore = SnowHere();
         if (_shovelStrokes == 0) Say($"shovelling snow at {_shovelAt:F0}");
         _shovelStrokes++;
         _pauseUntil = Time.time + FlattenStrokePause;

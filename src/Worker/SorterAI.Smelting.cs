@@ -88,7 +88,7 @@ namespace GreydwarfSorter.Worker
             if (_carry.Inventory.NrOfItems() > 0) { SetState(SorterAI.State.Plan); return; }
 
             // Collect.
-            var wanted = output != null ? output : FindOutputDrop(running, collectTake);
+            var wanted = output != null ? output : FindOutputDrop(running, collectBatch);
             if (wanted != null) { SetState(SorterAI.State.Collect); _drop = wanted; return; }
 
             // Empty equipment that holds finished output.
