@@ -68,10 +68,10 @@ namespace GreydwarfSorter.Tools
             if (ai.m_nview.IsOwner())
             {
                 if (ai.Target)
-                    sb.Append(" → ").Append(Localization.instance.Localize((ai.Target.m_name)))
+                    sb.Append(" → ").Append(Localization.instance.Localize(ai.Target.m_name))
                       .Append(" [").Append(CategoryRegistry.DisplayName(ChestLabel.Get(ai.Target))).Append(']');
                 else if (ai.SmelterTarget)
-                    sb.Append(" → ").Append(Localization.instance.Localize((ai.SmelterTarget.m_name)));
+                    sb.Append(" → ").Append(Localization.instance.Localize(ai.SmelterTarget.m_name));
                 else if (ai.UpkeepTarget)
                     sb.Append(" → ").Append(Utils.GetPrefabName(ai.UpkeepTarget.gameObject));
                 else if (ai.CropTarget)
@@ -95,7 +95,7 @@ namespace GreydwarfSorter.Tools
             if (!string.IsNullOrEmpty(pkg)) carry.Load(new ZPackage(pkg));
             var items = carry.GetAllItems();
             sb.Append("\nCarry: ").Append(items.Count == 0 ? "empty"
-                : string.Join(", ", items.Select(i => i.m_stack + " " + Localization.instance.Localize((i.m_shared.m_name)))));
+                : string.Join(", ", items.Select(i => i.m_stack + " " + Localization.instance.Localize(i.m_shared.m_name))));
             return sb.ToString();
         }
     }

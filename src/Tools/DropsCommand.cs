@@ -45,8 +45,7 @@ namespace GreydwarfSorter.Tools
                     // Kills-to-sure is (int)(2 / chance) + 1, e.g. 0.1 gives 21 kills.
                     line[star] = $"{star}* {Mathf.Min(1f, c):P0}{(capped ? $" (countdown, sure within {(int)(2f / c) + 1} kills)" : "")}";
                 }
-                string note = "";
-                Say($"  {d.m_prefab.name} x{d.m_amountMin}-{d.m_amountMax}: {string.Join(", ", line)}{note}");
+                Say($"  {d.m_prefab.name} x{d.m_amountMin}-{d.m_amountMax}: {string.Join(", ", line)}");
             }
         }
 

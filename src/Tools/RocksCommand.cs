@@ -60,7 +60,7 @@ internal class RocksCommand : ConsoleCommand
                 $"  {r.gameObject.name} ({r.GetType().Name}) at {r.transform.position}: known {GreydwarfSorter.Mining.RockIndex.Known(r)}, " +
                 $"gives {string.Join(", ", GreydwarfSorter.Mining.RockIndex.MaterialsOf(r).ToArray())}, " +
                 $"pieces {showing} showing / {buried} buried, {dist}, clear of buildings " +
-                $"{TreeIndex.ClearOfPlayerBuilds(r.transform.position, nearest ? nearest.transform.position : (Vector3?)null, 10f)}");
+                $"{TreeIndex.ClearOfPlayerBuilds(r.transform.position, nearest ? nearest.transform.position : (Vector3?)null, TreeIndex.ClearOfBuildings)}");
         }
     }
 }

@@ -114,8 +114,8 @@ namespace GreydwarfSorter.Tools
                     if (stand.m_supportedItems != null) foreach (var it in stand.m_supportedItems) Use(it);
                 foreach (var mob in go.GetComponentsInChildren<MonsterAI>(true))
                     if (mob.m_consumeItems != null) foreach (var it in mob.m_consumeItems) Use(it);
-                foreach (var ai in go.GetComponentsInChildren<Turret>(true))
-                    if (ai.m_allowedAmmo != null) foreach (var a in ai.m_allowedAmmo) Use(a.m_ammo);
+                foreach (var turret in go.GetComponentsInChildren<Turret>(true))
+                    if (turret.m_allowedAmmo != null) foreach (var a in turret.m_allowedAmmo) Use(a.m_ammo);
 
                 // ---- where things come from ------------------------------------------
                 foreach (var tr in go.GetComponentsInChildren<Trader>(true))
