@@ -155,10 +155,10 @@ namespace GreydwarfSorter.Categories
             var cs = new List<Category>();
             Category cur = null;
             int n = 0;
-            foreach (var raw0 in text.Replace("\r", "").Split('\n'))
+            foreach (var line in text.Replace("\r", "").Split('\n'))
             {
                 n++;
-                var raw = StripComment(raw0).TrimEnd();
+                var raw = StripComment(line).TrimEnd();
                 if (raw.Trim().Length == 0) continue;
                 var t = raw.TrimStart();
                 // "- " starts a new category; any key on the same line is parsed as the first key
@@ -330,7 +330,7 @@ namespace GreydwarfSorter.Categories
                 case "food_eitr":    return IsFood(s) && s.m_foodEitr > s.m_food && s.m_foodEitr > s.m_foodStamina;
                 // A mead gives no food value of any kind and must carry a consume status effect.
                 case "mead":    return s.m_itemType == ItemDrop.ItemData.ItemType.Consumable && s.m_food <= 0 && s.m_foodStamina <= 0 && s.m_foodEitr <= 0
-                                && (UnityEngine.Object)s.m_consumeStatusEffect != null;
+                                && s.m_consumeStatusEffect != null;
                 case "fallback": return true;
                 default:        return false;
             }

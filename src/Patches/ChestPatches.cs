@@ -19,14 +19,13 @@ namespace GreydwarfSorter.Patches
             if (!nview || nview.GetZDO() == null) return;
             // his own bag is not a chest
             if (__instance.GetComponent<SorterAI>()) return;
-            Container c = __instance; // captured by the handlers below
             // The RPCs are registered on every peer that loads the chest, so a call sent to the
             // owner finds a handler.
-            nview.Register<string>("gs_SetLabel", (sender, label) => ChestLabel.RPC_SetLabel(c, sender, label));
-            nview.Register("gs_RequestAccess", (sender) => ContainerAccess.RPC_Request(c, sender));
-            nview.Register<bool>("gs_AccessResponse", (sender, granted) => ContainerAccess.RPC_Response(c, sender, granted));
-            ChestIndex.Add(c);
-            ChestLabel.MigrateStored(c);
+            nview.Register<string>("gs_SetLabel", (sender, label) => ChestLabel.RPC_SetLabel(__instance, sender, label));
+            nview.Register("gs_RequestAccess", (sender) => ContainerAccess.RPC_Request(__instance, sender));
+            nview.Register<bool>("gs_AccessResponse", (sender, granted) => ContainerAccess.RPC_Response(__instance, sender, granted));
+            ChestIndex.Add(__instance);
+            ChestLabel.MigrateStored(__instance);
         }
     }
 
@@ -55,24 +54,24 @@ namespace GreydwarfSorter.Patches
             }
             __result += _lastAdd;
         }
-        static string Extra(Container __instance)
+        static string Extra(Container chest)
         {
             // The station's own line on its nest chest
-            var station = __instance.GetComponent<SorterStation>();
+            var station = chest.GetComponent<SorterStation>();
             // The nest chest shows only the station status, not label lines.
             if (station) return "\n" + station.StatusText();
             string add = "";
-            if (ChestLabel.InScope(__instance))
-                add += ChestLabel.HoverLine(__instance);
-            string l = ChestLabel.Get(__instance);
+            if (ChestLabel.InScope(chest))
+                add += ChestLabel.HoverLine(chest);
+            string l = ChestLabel.Get(chest);
             // An unlabelled chest gets no station warnings.
             if (l.Length == 0) return add;
             foreach (var st in SorterStation.All)
             {
                 // Only stations whose radius reaches the chest are asked.
-                if (!st || Vector3.Distance(st.transform.position, __instance.transform.position) > st.Radius) continue;
+                if (!st || Vector3.Distance(st.transform.position, chest.transform.position) > st.Radius) continue;
                 // the first station in range that will not use this labelled chest says why
-                string why = st.StrictWhyNot(__instance, l);
+                string why = st.StrictWhyNot(chest, l);
                 if (why.Length > 0)
                 {
                     add += "\n<color=#ff8080>" + why + "</color>";
