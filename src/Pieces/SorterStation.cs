@@ -521,8 +521,8 @@ namespace GreydwarfSorter.Pieces
         {
             for (int i = 1; i <= ModeCount; i++)
             {
-                Mode testo = (Mode)(((int)m + i) % ModeCount);
-                if (ModConfig.ModeAllowed(testo)) return testo;
+                Mode candidate = (Mode)(((int)m + i) % ModeCount);
+                if (ModConfig.ModeAllowed(candidate)) return candidate;
             }
 
             return Mode.Sorting;
@@ -542,8 +542,8 @@ namespace GreydwarfSorter.Pieces
         {
             for (int i = 1; i <= ModeCount; i++)
             {
-                Mode testo = (Mode)(((int)m + ModeCount - i) % ModeCount);
-                if (ModConfig.ModeAllowed(testo)) return testo;
+                Mode candidate = (Mode)(((int)m + ModeCount - i) % ModeCount);
+                if (ModConfig.ModeAllowed(candidate)) return candidate;
             }
 
             return Mode.Sorting;
@@ -587,7 +587,7 @@ namespace GreydwarfSorter.Pieces
             Dictionary<WorkTask, int> d = Priorities(m);
             foreach (WorkTasks.Info i in WorkTasks.ForMode(m))
                 if (!d.ContainsKey(i.Task)) d[i.Task] = Priority(m, i.Task);
-            d[t] = Mathf.Clamp(p, 0, 4);
+            d[t] = Mathf.Clamp(p, 0, WorkTasks.Lowest);
             _nview.GetZDO().Set(PriorityKey(m), WorkTasks.Format(d));
             HashSet<WorkTask> manual = ManualTasks(m);
             if (manual.Add(t))
@@ -607,7 +607,7 @@ namespace GreydwarfSorter.Pieces
             Mode m = (Mode)mode;
             Dictionary<WorkTask, int> d = new Dictionary<WorkTask, int>();
             foreach (WorkTasks.Info i in WorkTasks.ForMode(m))
-                d[i.Task] = Mathf.Clamp(p, 0, 4);
+                d[i.Task] = Mathf.Clamp(p, 0, WorkTasks.Lowest);
             _nview.GetZDO().Set(PriorityKey(m), WorkTasks.Format(d));
             _nview.GetZDO().Set(ManualKey(m), "");
             Plugin.Log.LogInfo($"Station {_nview.GetZDO().m_uid}: every {m} task set to {(p == 0 ? "off" : p.ToString())}");
@@ -1299,8 +1299,8 @@ namespace GreydwarfSorter.Pieces
             if (works.Count == 0) return "";
             foreach (SorterStation s in works.Where(w => Flat(w.transform.position, at) <= w.Radius))
             {
-                Trouble gone = s.TroubleAt(at);
-                if (gone != null) return $"{s.WorkerName} couldn't get to this {gone.Count}× today: check the way to it is clear";
+                Trouble trouble = s.TroubleAt(at);
+                if (trouble != null) return $"{s.WorkerName} couldn't get to this {trouble.Count}× today: check the way to it is clear";
             }
             if (works.Any(w => Flat(w.transform.position, at) <= w.Radius)) return "";
             SorterStation near = works.OrderBy(w => Flat(w.transform.position, at) - w.Radius).First();
@@ -1526,8 +1526,8 @@ namespace GreydwarfSorter.Pieces
             foreach (string part in s.Split(';'))
             {
                 string[] f = part.Split(new[] { '|' }, 5);
-                if (f.Length == 5 && long.TryParse(f[0], out long a) && long.TryParse(f[1], out long b) && int.TryParse(f[2], out int c))
-                    list.Add(new LogEntry { First = a, Last = b, Count = c, Fixed = f[3] == "1", Text = f[4] });
+                if (f.Length == 5 && long.TryParse(f[0], out long first) && long.TryParse(f[1], out long last) && int.TryParse(f[2], out int count))
+                    list.Add(new LogEntry { First = first, Last = last, Count = count, Fixed = f[3] == "1", Text = f[4] });
             }
             return list;
         }

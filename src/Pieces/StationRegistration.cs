@@ -98,8 +98,8 @@ internal static class StationRegistration
       piece = prefab.AddComponent<Piece>();
     }
 
-    Piece source1 = chest.GetComponent<Piece>();
-    piece.m_placeEffect = source1.m_placeEffect;
+    Piece sourcePiece = chest.GetComponent<Piece>();
+    piece.m_placeEffect = sourcePiece.m_placeEffect;
     PieceManager.Instance.AddPiece(new CustomPiece(prefab, false, config));
     Plugin.Log.LogInfo("Registered " + StationRegistration.PrefabName + ": " + StationRegistration.Describe(prefab));
   }

@@ -142,7 +142,7 @@ namespace GreydwarfSorter.Pieces
                 int c = x * h + z;
                 // The ring is the outside cells no more than 2 m, the trench Width, from the inner
                 // region.
-                if (isOut[c] || ground[c] > 2f) continue;
+                if (isOut[c] || ground[c] > Width) continue;
                 // the spoil goes on the nearest cell of the base side
                 int ic = nearest[c];
                 // Dig and Inside are cell centres at y 0. Height is left to the caller.

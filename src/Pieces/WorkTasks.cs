@@ -16,10 +16,10 @@ namespace GreydwarfSorter.Pieces
             public string Hint;
             public SorterStation.Mode Mode;
             /// <summary>
-            /// Every entry in All sets this through T, so the 2 here only applies to an Info made
-            /// elsewhere.
+            /// Every entry in All sets this through T, so this initial value only applies to an Info
+            /// made elsewhere.
             /// </summary>
-            public int Default = 2;
+            public int Default = DefaultPriority;
         }
 
         // the default: 2, in the middle, so a task with no setting is like any other.
