@@ -49,7 +49,7 @@ namespace GreydwarfSorter.Pieces
         /// Every limit field in the window. Typing() checks these so the window key does not close
         /// the window while a number is being entered.
         /// </summary>
-        private readonly List<InputField> _forageFields = new();
+        private readonly List<InputField> _limitFields = new();
 
         /// <summary>
         /// The eight search result buttons of the work order box, each with its label.
@@ -61,8 +61,8 @@ namespace GreydwarfSorter.Pieces
         /// The five work order slot lines and their Pick labels. Close nulls them all; UpdateOrders
         /// reads slot 0 to tell whether the orders box is built.
         /// </summary>
-        private readonly Text[] _slotTexts = new Text[5];
-        private readonly Text[] _slotButtons = new Text[5];
+        private readonly Text[] _slotTexts = new Text[SorterStation.OrderSlots];
+        private readonly Text[] _slotButtons = new Text[SorterStation.OrderSlots];
         private readonly List<KeyValuePair<int, Text>> _biomeTexts = new();
         private readonly List<KeyValuePair<int, Text>> _focusTexts = new();
 
@@ -588,25 +588,25 @@ namespace GreydwarfSorter.Pieces
                     if (need - moved <= 0) break;
                     // Each source gets PullWait seconds (3 s) for both containers to be granted.
                     var deadline = Time.time + PullWait;
-                    var takeFrom = ContainerAccess.State.Pending;
-                    var putInto = ContainerAccess.State.Pending;
+                    var intoAccess = ContainerAccess.State.Pending;
+                    var fromAccess = ContainerAccess.State.Pending;
                     while (Time.time < deadline)
                     {
                         // Stops the whole gather if either end has been destroyed while waiting.
                         if (!into || !from) yield break;
                         // Access is asked for on both ends: the nest being filled and the source.
-                        takeFrom = ContainerAccess.Request(into.Container);
-                        putInto = ContainerAccess.Request(from);
+                        intoAccess = ContainerAccess.Request(into.Container);
+                        fromAccess = ContainerAccess.Request(from);
                         // The wait ends as soon as both requests have an answer, whether granted
                         // or not.
-                        if (takeFrom != ContainerAccess.State.Pending && putInto != ContainerAccess.State.Pending) break;
+                        if (intoAccess != ContainerAccess.State.Pending && fromAccess != ContainerAccess.State.Pending) break;
                         // Polls every 0.1 s, so up to about 30 tries within PullWait.
                         yield return new WaitForSeconds(0.1f);
                     }
 
                     // A source not granted on both ends is counted as busy and skipped. Other
                     // sources can still make up the amount.
-                    if (takeFrom != ContainerAccess.State.Granted || putInto != ContainerAccess.State.Granted)
+                    if (intoAccess != ContainerAccess.State.Granted || fromAccess != ContainerAccess.State.Granted)
                     {
                         busy++;
                         continue;
@@ -708,9 +708,9 @@ namespace GreydwarfSorter.Pieces
                     // Asks the nest to flip this kind, then guesses the new state from the current
                     // label, so the label only matches while no one else changes the list.
                     _station.RequestToggleKind(row.Kind);
-                    var shown = text.text != "Butcher";
-                    text.text = shown ? "Butcher" : "Leave";
-                    text.color = shown ? new Color(1f, 0.5f, 0.5f) : GUIManager.Instance.ValheimBeige;
+                    var butcher = text.text != "Butcher";
+                    text.text = butcher ? "Butcher" : "Leave";
+                    text.color = butcher ? new Color(1f, 0.5f, 0.5f) : GUIManager.Instance.ValheimBeige;
                 });
                 Tip(toggle, $"{SorterStation.KindName(row.Kind)}: Butcher keeps them down to the best breeders; " +
                            "Leave never touches them. Named or saddled ones are always left.");
@@ -725,10 +725,10 @@ namespace GreydwarfSorter.Pieces
         private void BuildChests(float x, float y, float width)
         {
             var gui = GUIManager.Instance;
-            var labels = ChestIndex.Labelled(_station.transform.position, _station.Radius).Where(c => c);
+            var chests = ChestIndex.Labelled(_station.transform.position, _station.Radius).Where(c => c);
             // Chests are grouped by label. Used counts occupied slots, not items, so it can be
             // compared with Slots, which is width × height.
-            var groups = labels
+            var groups = chests
                 .GroupBy(c => ChestLabel.Get(c))
                 .Select(g => new
                 {
@@ -991,15 +991,15 @@ namespace GreydwarfSorter.Pieces
         {
             var gui = GUIManager.Instance;
             // Mode values 0 to 11, minus those the config does not allow.
-            var modes = Enumerable.Range(0, 12).Select(i => (SorterStation.Mode)i).Where(ModConfig.ModeAllowed).ToList();
-            var rows = modes.Count;
+            var modes = Enumerable.Range(0, SorterStation.ModeCount).Select(i => (SorterStation.Mode)i).Where(ModConfig.ModeAllowed).ToList();
+            var count = modes.Count;
             // Half the modes per row, rounded up. For example, 9 modes gives 5 on the first row
             // and 4 on the second.
-            var perRow = Mathf.Max(1, (rows + 1) / 2);
-            // HintHeight (40) is the side margin here. The gaps are taken out before splitting, so
+            var perRow = Mathf.Max(1, (count + 1) / 2);
+            // 40 is the side margin here. The gaps are taken out before splitting, so
             // 5 buttons across 560 with 4 gaps of 4 come to 100.8 each.
-            var w = (width - HintHeight - (perRow - 1) * ModeGap) / perRow;
-            for (var i = 0; i < rows; i++)
+            var w = (width - 40f - (perRow - 1) * ModeGap) / perRow;
+            for (var i = 0; i < count; i++)
             {
                 var mode = modes[i];
                 var row = i / perRow;
@@ -1014,9 +1014,7 @@ namespace GreydwarfSorter.Pieces
                 var active = mode == _mode;
                 text.color = active ? gui.ValheimYellow : new Color(0.55f, 0.5f, 0.42f);
                 text.fontStyle = active ? FontStyle.Bold : FontStyle.Normal;
-                // Copied so each button switches to its own mode.
-                var target = mode;
-                btn.GetComponent<Button>().onClick.AddListener(() => SwitchMode(target));
+                btn.GetComponent<Button>().onClick.AddListener(() => SwitchMode(mode));
                 Tip(btn, active ? $"{SorterStation.ModeName(mode)}: his job now." : $"Switch his job to {SorterStation.ModeName(mode)}.");
             }
         }
@@ -1080,7 +1078,6 @@ namespace GreydwarfSorter.Pieces
             }
             else groupCols.Add(groups);
 
-            var cols = groupCols;
             // The taller column sets the task area's height. Headers count only in Custom, which
             // is the only mode that draws them.
             var taskHeight = groupCols.Max(col => col.Sum(g => (custom ? HeaderHeight : 0f) + g.Count() * RowHeight));
@@ -1091,7 +1088,7 @@ namespace GreydwarfSorter.Pieces
             // per column plus a 40 margin, and never less than 560.
             var width = ordersUi
                 ? (_villageOnly || _logOnly ? VillageWidth : OrdersWidth)
-                : Mathf.Max(MinWidth, HintHeight + cols.Count * ColumnWidth);
+                : Mathf.Max(MinWidth, 40f + groupCols.Count * ColumnWidth);
             var farming = _mode == SorterStation.Mode.Farming && !ordersOnly;
             var woods = _mode == SorterStation.Mode.Forestry && !ordersOnly;
             var mine = _mode == SorterStation.Mode.Mining && !ordersOnly;
@@ -1170,7 +1167,7 @@ namespace GreydwarfSorter.Pieces
                 : $"{station.WorkerName}'s tasks · {SorterStation.ModeName(_mode)}";
             // The title's width leaves room for the All off and All 1 buttons, and for the arrows
             // unless this is a single view.
-            var titleText = LabelText(title, new Vector2(width / 2f, -32f), width - 2f * (120f + (ordersOnly ? 0f : 46f)), ArrowWidth, gui.AveriaSerifBold, 24, gui.ValheimOrange, TextAnchor.MiddleCenter);
+            var titleText = LabelText(title, new Vector2(width / 2f, -32f), width - 2f * (120f + (ordersOnly ? 0f : 46f)), 36f, gui.AveriaSerifBold, 24, gui.ValheimOrange, TextAnchor.MiddleCenter);
             titleText.horizontalOverflow = HorizontalWrapMode.Wrap;
             // A long worker name shrinks the title, down to size 14, rather than spilling over the
             // buttons.
@@ -1234,7 +1231,7 @@ namespace GreydwarfSorter.Pieces
                 cursor -= Gap;
                 // Each builder gets the left edge, the top of its box and the usable width, which
                 // is the panel minus the 40 margin.
-                s.Value(Pad, cursor, width - HintHeight);
+                s.Value(Pad, cursor, width - 40f);
                 cursor -= s.Key;
             }
 
@@ -1250,7 +1247,7 @@ namespace GreydwarfSorter.Pieces
                 cursor -= RangeRowHeight;
             }
 
-            _hintText = LabelText(DefaultHint, new Vector2(width / 2f, cursor - HintHeight / 2f), width - HintHeight, HintHeight, gui.AveriaSerif,
+            _hintText = LabelText(DefaultHint, new Vector2(width / 2f, cursor - HintHeight / 2f), width - 40f, HintHeight, gui.AveriaSerif,
                 14, gui.ValheimBeige, TextAnchor.MiddleCenter);
             cursor -= HintHeight;
 
@@ -1416,7 +1413,7 @@ namespace GreydwarfSorter.Pieces
                     var nest = _station;
                     Close();
                     if (nest && TextInput.instance)
-                        TextInput.instance.RequestText(new GreydwarfSorter.Worker.PeltedexPet.NameInput(nest), "$hud_rename", 20);
+                        TextInput.instance.RequestText(new GreydwarfSorter.Worker.PeltedexPet.NameInput(nest), "$hud_rename", SorterStation.MaxNameLength);
                 });
             }));
 
@@ -1434,16 +1431,16 @@ namespace GreydwarfSorter.Pieces
             var perRow = Mathf.CeilToInt((float)bottomButtons.Count / rows);
             // Buttons are at most 140 wide. They shrink so a full row fits inside the panel minus
             // the 40 margin.
-            var buttonWidth = Mathf.Min(140f, (width - HintHeight - (perRow - 1) * ButtonGap) / perRow);
+            var buttonWidth = Mathf.Min(140f, (width - 40f - (perRow - 1) * ButtonGap) / perRow);
             for (var i = 0; i < bottomButtons.Count; i++)
             {
-                var page = i / perRow;
+                var row = i / perRow;
                 // The last row may hold fewer buttons, and is centred on its own count.
-                var on = Mathf.Min(perRow, bottomButtons.Count - page * perRow);
+                var inRow = Mathf.Min(perRow, bottomButtons.Count - row * perRow);
                 var at = i % perRow;
-                var bx = width / 2f - (on * buttonWidth + (on - 1) * ButtonGap) / 2f + buttonWidth / 2f + at * (buttonWidth + ButtonGap);
+                var bx = width / 2f - (inRow * buttonWidth + (inRow - 1) * ButtonGap) / 2f + buttonWidth / 2f + at * (buttonWidth + ButtonGap);
                 var button = gui.CreateButton(bottomButtons[i].Key, _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
-                    new Vector2(bx, cursor - BottomRowHeight / 2f - page * BottomRowHeight), buttonWidth, ForageRowHeight);
+                    new Vector2(bx, cursor - BottomRowHeight / 2f - row * BottomRowHeight), buttonWidth, 32f);
                 bottomButtons[i].Value(button);
             }
 
@@ -1472,10 +1469,9 @@ namespace GreydwarfSorter.Pieces
                 foreach (var on in new[] { 1, 0 })
                 {
                     var btn = gui.CreateButton(on == 0 ? "Off" : "On", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(row + toggleWidth / 2f, y), toggleWidth - 4f, 24f);
-                    var task = info.Task;
                     // On stores priority 2, not 1. Refresh shows any value above 0 as On.
                     var value = on == 0 ? 0 : 2;
-                    btn.GetComponent<Button>().onClick.AddListener(() => Set(task, value));
+                    btn.GetComponent<Button>().onClick.AddListener(() => Set(info.Task, value));
                     Tip(btn, $"{info.Name}: {info.Hint}. {(on == 0 ? "Off: he never does it." : "On.")}");
                     // The button is keyed 1 or 0, matching what Refresh turns the stored value
                     // into.
@@ -1493,15 +1489,12 @@ namespace GreydwarfSorter.Pieces
                 var width = choice == 0 ? OffWidth : ButtonWidth; // "Off" is wordier
                 var btn = gui.CreateButton(choice == 0 ? "Off" : choice.ToString(), _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                     new Vector2(row + width / 2f, y), width - 4f, 24f);
-                // Copied so each button keeps its own task and value.
-                var task = info.Task;
-                var value = choice;
-                btn.GetComponent<Button>().onClick.AddListener(() => Set(task, value));
+                btn.GetComponent<Button>().onClick.AddListener(() => Set(info.Task, choice));
                 Tip(
                     btn
                     , $"{info.Name}: {info.Hint}. "
-                      + (value == 0 ? "Off: he never does it."
-                          : $"Priority {value} (1 is done first, 4 last).")
+                      + (choice == 0 ? "Off: he never does it."
+                          : $"Priority {choice} (1 is done first, 4 last).")
                 );
                 options.Add(new KeyValuePair<int, Text>(choice, btn.GetComponentInChildren<Text>()));
                 row += width;
@@ -1643,7 +1636,7 @@ namespace GreydwarfSorter.Pieces
             _trenchText = null;
             _flattenText = null;
 
-            _forageFields.Clear();
+            _limitFields.Clear();
             _confirmText = null;
             _confirmKey = null;
             _logRows.Clear();
@@ -1681,14 +1674,12 @@ namespace GreydwarfSorter.Pieces
                 new Vector2(cx + 80f, cy), ArrowWidth, 28f);
             less.GetComponent<Button>().onClick.AddListener(() => StepFlatten(-1));
             // The step is 2 m, and 4 m is the least radius.
-            Tip(less, $"Flatten {2f:0} m less round the nest (least {4f:0} m). Shift-click: five steps.");
+            Tip(less, $"Flatten {SorterStation.FlattenStep:0} m less round the nest (least {SorterStation.MinFlattenRadius:0} m). Shift-click: five steps.");
 
             var more = gui.CreateButton("+", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                 new Vector2(cx + 122f, cy), ArrowWidth, 28f);
             more.GetComponent<Button>().onClick.AddListener(() => StepFlatten(1));
-            // HintHeight (40) doubles as the largest flatten radius; StepFlatten clamps to the
-            // same value.
-            Tip(more, $"Flatten {2f:0} m more round the nest (most {HintHeight:0} m). Shift-click: five steps.");
+            Tip(more, $"Flatten {SorterStation.FlattenStep:0} m more round the nest (most {SorterStation.MaxFlattenRadius:0} m). Shift-click: five steps.");
 
             var show = gui.CreateButton(_station.FlattenShown ? "Hide circle" : "Show circle", _panel.transform,
                 new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(cx + 200f, cy), 110f, 28f);
@@ -1712,14 +1703,14 @@ namespace GreydwarfSorter.Pieces
 
             // The count is read once. The button is greyed while it is 0, but the click checks
             // again.
-            var undoLast = _station.FlattenUndoCount;
-            var undoGo = gui.CreateButton($"Undo last ({undoLast})", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
+            var undoCount = _station.FlattenUndoCount;
+            var undoGo = gui.CreateButton($"Undo last ({undoCount})", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                 new Vector2(cx + 200f, cy - 28f), 110f, 24f);
             var undoText = undoGo.GetComponentInChildren<Text>();
             undoText.fontSize = 13;
-            if (undoLast == 0) undoText.color = new Color(0.55f, 0.5f, 0.42f);
+            if (undoCount == 0) undoText.color = new Color(0.55f, 0.5f, 0.42f);
             Tip(undoGo, $"Put the ground of his last flatten back as it was, and switch Flatten off. " +
-                       $"The last {3} can be undone, newest first; nothing else done to the ground changes.");
+                       $"The last {SorterStation.FlattenRunsKept} can be undone, newest first; nothing else done to the ground changes.");
             undoGo.GetComponent<Button>().onClick.AddListener(() =>
             {
                 if (!_station) return;
@@ -1747,7 +1738,7 @@ namespace GreydwarfSorter.Pieces
         private void StepFlatten(int dir)
         {
             if (!_station) return;
-            var r = Mathf.Clamp(_shownFlatten + dir * StepTimes * 2f, 4f, HintHeight);
+            var r = Mathf.Clamp(_shownFlatten + dir * StepTimes * SorterStation.FlattenStep, SorterStation.MinFlattenRadius, SorterStation.MaxFlattenRadius);
             _station.RequestSetFlattenRadius(r);
             // The circle on the ground follows the number.
             _station.RefreshFlattenCircle(r);
@@ -1835,7 +1826,7 @@ namespace GreydwarfSorter.Pieces
                     // A blank field counts as 0 before the shift.
                     _ = int.TryParse(cell.Value.text, out var n);
                     // Clamped to 0 to 10000. For example, -500 on a field holding 300 gives 0.
-                    var m = Mathf.Clamp(to(n), 0, 10000);
+                    var m = Mathf.Clamp(to(n), 0, SorterStation.NoMachineLimit);
                     cell.Value.text = m.ToString();
                     labels[cell.Key].text = LimitLabel(cell.Key, m);
                     sent.Add(new KeyValuePair<string, int>(cell.Key, m));
@@ -1846,9 +1837,9 @@ namespace GreydwarfSorter.Pieces
             }
 
             AllButton("All 0", x + width - 190f, y - 14f, 70f, () => setAll(n => 0));
-            // TitleHeight (64) doubles as the width of the two 500 buttons.
-            AllButton("-500", x + width - 112f, y - 14f, TitleHeight, () => setAll(n => n - 500));
-            AllButton("+500", x + width - HintHeight, y - 14f, TitleHeight, () => setAll(n => n + 500));
+            // 64 is the width of the two 500 buttons.
+            AllButton("-500", x + width - 112f, y - 14f, 64f, () => setAll(n => n - 500));
+            AllButton("+500", x + width - 40f, y - 14f, 64f, () => setAll(n => n + 500));
             y -= ForageRowHeight;
 
             var half = width / 2f;
@@ -1875,7 +1866,7 @@ namespace GreydwarfSorter.Pieces
                     labels[item].text = LimitLabel(item, n);
                 });
                 // Registered so Typing() sees these fields.
-                _forageFields.Add(field);
+                _limitFields.Add(field);
                 cells.Add(new KeyValuePair<string, InputField>(item, field));
             }
         }
@@ -1996,9 +1987,9 @@ namespace GreydwarfSorter.Pieces
             var gui = GUIManager.Instance;
             var nums = SorterStation.NumsFor(_mode);
             var half = width / 2f;
-            const float stepWidth = ForageRowHeight;
-            // TitleHeight (64) doubles as the width of the value text.
-            const float valueWidth = TitleHeight;
+            const float stepWidth = 32f;
+            // 64 is the width of the value text.
+            const float valueWidth = 64f;
             for (var i = 0; i < nums.Length; i++)
             {
                 var num = nums[i];
@@ -2017,7 +2008,6 @@ namespace GreydwarfSorter.Pieces
                 {
                     var step = gui.CreateButton(dir < 0 ? "-" : "+", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                         new Vector2(dir < 0 ? fieldX + stepWidth / 2f : fieldX + stepWidth + valueWidth + stepWidth / 2f, rowY), stepWidth - 2f, 26f);
-                    var d = dir;
                     step.GetComponent<Button>().onClick.AddListener(() =>
                     {
                         if (!_station) return;
@@ -2026,11 +2016,11 @@ namespace GreydwarfSorter.Pieces
                         var n = int.TryParse(value.text, out var shown) ? shown : _station.Number(num);
                         // Shift makes it five steps, and the result stays within the number's own
                         // Min and Max.
-                        var next = Mathf.Clamp(n + d * StepTimes * info.Step, info.Min, info.Max);
+                        var next = Mathf.Clamp(n + dir * StepTimes * info.Step, info.Min, info.Max);
                         _station.RequestSetNumber(num, next);
                         value.text = next.ToString();
                     });
-                    Tip(step, $"{info.Tip} {(d < 0 ? "Less" : "More")} by {info.Step}; Shift-click: five steps.");
+                    Tip(step, $"{info.Tip} {(dir < 0 ? "Less" : "More")} by {info.Step}; Shift-click: five steps.");
                 }
             }
         }
@@ -2044,7 +2034,7 @@ namespace GreydwarfSorter.Pieces
         {
             return (_search && _search.isFocused) || (_amount && _amount.isFocused)
                                                   || (_bringSearch && _bringSearch.isFocused) || (_bringAmount && _bringAmount.isFocused)
-                                                  || _forageFields.Exists(f => f && f.isFocused);
+                                                  || _limitFields.Exists(f => f && f.isFocused);
         }
 
         /// <summary>
@@ -2071,7 +2061,7 @@ namespace GreydwarfSorter.Pieces
             {
                 if (!_station || !Confirmed("orders", clearAll, "clear every work order")) return;
                 // An empty prefab with a count of 0 clears a slot. All five are sent one by one.
-                for (var i = 0; i < 5; i++) _station.RequestSetOrder(i, "", 0, false);
+                for (var i = 0; i < SorterStation.OrderSlots; i++) _station.RequestSetOrder(i, "", 0, false);
                 _slot = 0;
                 // Redraws after 0.3 s, so the slots show the cleared state.
                 _nextOrdersRefresh = Time.time + 0.3f; // the change goes out first
@@ -2079,7 +2069,7 @@ namespace GreydwarfSorter.Pieces
             Tip(clearAll, "Clear every work order.");
 
             y -= ForageRowHeight;
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < SorterStation.OrderSlots; i++)
             {
                 var slot = i;
                 var text = gui.CreateText("", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
@@ -2168,19 +2158,19 @@ namespace GreydwarfSorter.Pieces
             if (_orderable == null) return;
             var q = _search ? _search.text.Trim().ToLowerInvariant() : "";
             var names = OrderSearch.Match(_orderable, q, kv => kv.Value);
-            var matchingNameAndStarts = q.Length == 0 ? new List<KeyValuePair<string, string>>() :
+            var matches = q.Length == 0 ? new List<KeyValuePair<string, string>>() :
                 (names.Count > 0 ? names : OrderSearch.Match(_orderable, q, kv => kv.Key)).OrderBy(kv => kv.Value.ToLowerInvariant().StartsWith(q) ? 0 : 1).ThenBy(kv => kv.Value).Take(_results.Count).ToList();
             _resultPrefabs.Clear();
             for (var i = 0; i < _results.Count; i++)
             {
-                var active = i < matchingNameAndStarts.Count;
+                var active = i < matches.Count;
                 _results[i].Key.gameObject.SetActive(active);
                 var t = _results[i].Value;
                 if (active)
                 {
-                    _resultPrefabs.Add(matchingNameAndStarts[i].Key);
-                    t.text = matchingNameAndStarts[i].Value; // names here are already text
-                    var current = matchingNameAndStarts[i].Key == _picked;
+                    _resultPrefabs.Add(matches[i].Key);
+                    t.text = matches[i].Value; // names here are already text
+                    var current = matches[i].Key == _picked;
                     t.color = current ? GUIManager.Instance.ValheimYellow : GUIManager.Instance.ValheimBeige;
                     t.fontStyle = current ? FontStyle.Bold : FontStyle.Normal;
                 }
@@ -2188,7 +2178,7 @@ namespace GreydwarfSorter.Pieces
 
             if (_pickedText)
                 _pickedText.text = q.Length == 0 ? $"{_orderable.Count} can be made here"
-                    : matchingNameAndStarts.Count == 0 ? OrderSearch.NotHere(q, _station.transform.position, _station.Radius) : "";
+                    : matches.Count == 0 ? OrderSearch.NotHere(q, _station.transform.position, _station.Radius) : "";
         }
 
         private void PickResult(int index)
@@ -2217,12 +2207,12 @@ namespace GreydwarfSorter.Pieces
             var orders = _station.Orders();
             var placed = _slot;
             // If no slot is free, the pick simply moves to the next slot, wrapping from 5 to 1.
-            _slot = (placed + 1) % 5;
+            _slot = (placed + 1) % SorterStation.OrderSlots;
             // Checks the four slots after the placed one, in order, for one that is empty or
             // finished.
-            for (var i = 1; i < 5; i++)
+            for (var i = 1; i < SorterStation.OrderSlots; i++)
             {
-                var candidate = (placed + i) % 5;
+                var candidate = (placed + i) % SorterStation.OrderSlots;
                 if (orders[candidate] == null || orders[candidate].Done)
                 {
                     _slot = candidate;
@@ -2350,23 +2340,22 @@ namespace GreydwarfSorter.Pieces
 
             foreach (var nest in all)
             {
-                var n = nest;
-                var inventory = n.Container.GetInventory();
+                var inventory = nest.Container.GetInventory();
                 var tops = inventory.GetAllItems()
                     .GroupBy(i => i.m_shared.m_name).Select(g => new { N = g.Key, C = g.Sum(i => i.m_stack) })
                     .OrderByDescending(g => g.C).Take(4).Select(g => $"{g.C} {Localization.instance.Localize(g.N)}");
-                var tickGo = gui.CreateButton(_pullPicked.Contains(n) ? "X" : "", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
-                    new Vector2(x + Pad, y - Pad), ForageRowHeight, 30f);
+                var tickGo = gui.CreateButton(_pullPicked.Contains(nest) ? "X" : "", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
+                    new Vector2(x + Pad, y - 20f), 32f, 30f);
                 var tickText = tickGo.GetComponentInChildren<Text>();
                 tickGo.GetComponent<Button>().onClick.AddListener(() =>
                 {
                     // Flips the tick: Remove returns false when the nest was not ticked, and then
                     // it is added.
-                    if (!_pullPicked.Remove(n)) _pullPicked.Add(n);
-                    tickText.text = _pullPicked.Contains(n) ? "X" : "";
+                    if (!_pullPicked.Remove(nest)) _pullPicked.Add(nest);
+                    tickText.text = _pullPicked.Contains(nest) ? "X" : "";
                 });
-                Tip(tickGo, $"Take everything from {n.WorkerName}'s nest, or leave it.");
-                LabelText($"<color=orange>{n.WorkerName}</color>  <size=13><color=#8c8070>{SorterStation.ModeName(n.CurrentMode)} · {inventory.NrOfItems()} items · {Vector3.Distance(n.transform.position, into.transform.position):0} m</color></size>",
+                Tip(tickGo, $"Take everything from {nest.WorkerName}'s nest, or leave it.");
+                LabelText($"<color=orange>{nest.WorkerName}</color>  <size=13><color=#8c8070>{SorterStation.ModeName(nest.CurrentMode)} · {inventory.NrOfItems()} items · {Vector3.Distance(nest.transform.position, into.transform.position):0} m</color></size>",
                     new Vector2(x + 50f + (width - 60f) / 2f, y - 13f), width - 60f, 24f, gui.AveriaSerifBold, 15, gui.ValheimBeige, TextAnchor.MiddleLeft);
                 LabelText(string.Join(", ", tops.ToArray()), new Vector2(x + 50f + (width - 60f) / 2f, y - 33f), width - 60f, 18f,
                     gui.AveriaSerif, 12, new Color(0.75f, 0.7f, 0.6f), TextAnchor.MiddleLeft);
@@ -2404,19 +2393,19 @@ namespace GreydwarfSorter.Pieces
             foreach (var from in picked.Where(p => p && p.Container))
             {
                 var deadline = Time.time + PullWait;
-                var takeFrom = ContainerAccess.State.Pending;
-                var putInto = ContainerAccess.State.Pending;
+                var intoAccess = ContainerAccess.State.Pending;
+                var fromAccess = ContainerAccess.State.Pending;
                 while (Time.time < deadline)
                 {
                     if (!into || !from) yield break;
-                    takeFrom = ContainerAccess.Request(into.Container);
-                    putInto = ContainerAccess.Request(from.Container);
-                    if (takeFrom != ContainerAccess.State.Pending && putInto != ContainerAccess.State.Pending)
+                    intoAccess = ContainerAccess.Request(into.Container);
+                    fromAccess = ContainerAccess.Request(from.Container);
+                    if (intoAccess != ContainerAccess.State.Pending && fromAccess != ContainerAccess.State.Pending)
                         break;
                     yield return new WaitForSeconds(0.1f);
                 }
 
-                if (takeFrom != ContainerAccess.State.Granted || putInto != ContainerAccess.State.Granted)
+                if (intoAccess != ContainerAccess.State.Granted || fromAccess != ContainerAccess.State.Granted)
                 {
                     busy++;
                     continue;
@@ -2454,13 +2443,13 @@ namespace GreydwarfSorter.Pieces
         private void RangeRow(float width, float y)
         {
             var gui = GUIManager.Instance;
-            var radius = gui.CreateText("", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(width / 2f - 60f, y),
+            var label = gui.CreateText("", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(width / 2f - 60f, y),
                 gui.AveriaSerif, 17, gui.ValheimBeige, true, Color.black, 2f * 70f, 28f, false);
-            _rangeText = radius.GetComponent<Text>();
+            _rangeText = label.GetComponent<Text>();
             _rangeText.alignment = TextAnchor.MiddleRight;
 
-            // HintHeight (40) doubles as the offset of the minus button from the centre.
-            var less = gui.CreateButton("-", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(width / 2f + HintHeight, y), ArrowWidth, 28f);
+            // 40 is the offset of the minus button from the centre.
+            var less = gui.CreateButton("-", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(width / 2f + 40f, y), ArrowWidth, 28f);
             less.GetComponent<Button>().onClick.AddListener(() => StepRange(-1));
             Tip(less, "Shrink the nest's range by 5 m (smallest 10 m). Shift-click: five steps.");
             var more = gui.CreateButton("+", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(width / 2f + 82f, y), ArrowWidth, 28f);
@@ -2477,7 +2466,7 @@ namespace GreydwarfSorter.Pieces
         private void StepRange(int dir)
         {
             if (!_station) return;
-            var r = Mathf.Clamp(_shownRadius + dir * StepTimes * 5f, 10f, SorterStation.MaxRadius);
+            var r = Mathf.Clamp(_shownRadius + dir * StepTimes * SorterStation.RadiusStep, SorterStation.MinRadius, SorterStation.MaxRadius);
             _station.RequestSetRadius(r);
             ShowRange(r);
             _station.RefreshRangeCircle(r); // the circle moves with the number
@@ -2509,15 +2498,15 @@ namespace GreydwarfSorter.Pieces
             // Idle tidy is offered only when there is a job to be idle from: not in None, and not
             // while following.
             var ai = _mode != SorterStation.Mode.None && !follow;
-            var home = !follow;
+            var stacking = !follow;
             var look = models.Count > 1;
             // Only me is offered only to the nest's builder, and only in a multiplayer game.
             var sharing = _station.IsBuilder(Player.m_localPlayer) && ZNet.instance && !ZNet.IsSinglePlayer;
-            var n = (home ? 1 : 0) + (ai ? 1 : 0) + (look ? 1 : 0) + (sharing ? 1 : 0);
+            var n = (stacking ? 1 : 0) + (ai ? 1 : 0) + (look ? 1 : 0) + (sharing ? 1 : 0);
             if (n == 0) return;
             // At most 220 wide each, shrinking so all of them fit within the panel minus the 40
             // margin.
-            var slot = Mathf.Min(220f, (width - HintHeight - (n - 1) * ButtonGap) / n);
+            var slot = Mathf.Min(220f, (width - 40f - (n - 1) * ButtonGap) / n);
             var row = width / 2f - (n * slot + (n - 1) * ButtonGap) / 2f + slot / 2f;
 
             // Hands out centres left to right, one per call. The calls below must run in the order
@@ -2531,7 +2520,7 @@ namespace GreydwarfSorter.Pieces
 
             // Left to right: idle tidy, strict stacking, look, only me.
             var aiX = ai ? next() : 0f;
-            var homeX = home ? next() : 0f;
+            var stackingX = stacking ? next() : 0f;
             var lookX = look ? next() : 0f;
             var sharingX = sharing ? next() : 0f;
 
@@ -2552,9 +2541,9 @@ namespace GreydwarfSorter.Pieces
                 });
             }
 
-            if (home)
+            if (stacking)
             {
-                var button = gui.CreateButton("", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(homeX, oy), slot, 28f);
+                var button = gui.CreateButton("", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(stackingX, oy), slot, 28f);
                 var t = button.GetComponentInChildren<Text>();
                 Tip(button, "On: he only puts an item in a chest that already holds it, or an empty chest of its label. Never mixes.");
                 t.fontSize = 14;
@@ -2699,7 +2688,7 @@ namespace GreydwarfSorter.Pieces
             _scavengeNote = LabelText("", new Vector2(x + (width - 130f) / 2f, y - 18f), width - 140f, 34f, gui.AveriaSerif, 15, gui.ValheimBeige, TextAnchor.MiddleLeft);
 
             var go = gui.CreateButton("Send", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
-                new Vector2(x + width - 60f, y - 18f), 120f, ForageRowHeight);
+                new Vector2(x + width - 60f, y - 18f), 120f, 32f);
             go.GetComponent<Button>().onClick.AddListener(SendScavenging);
             Tip(go, "He puts down what he's carrying and goes. The haul lands in the nest, and he sorts it when he's back.");
 
@@ -2848,11 +2837,11 @@ namespace GreydwarfSorter.Pieces
                 new Vector2(cx + 80f, cy), ArrowWidth, 28f);
             nearer.GetComponent<Button>().onClick.AddListener(() => StepTrench(-1));
             // The step is 2 m, and 10 m is the nearest the ring comes.
-            Tip(nearer, $"Bring the trench {2f:0} m nearer the buildings (nearest {10f:0} m). Shift-click: five steps.");
+            Tip(nearer, $"Bring the trench {SorterStation.TrenchStep:0} m nearer the buildings (nearest {SorterStation.MinTrenchDistance:0} m). Shift-click: five steps.");
             var further = gui.CreateButton("+", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
                 new Vector2(cx + 122f, cy), ArrowWidth, 28f);
             further.GetComponent<Button>().onClick.AddListener(() => StepTrench(1));
-            Tip(further, $"Move the trench {2f:0} m further out (furthest {120f:0} m). Shift-click: five steps.");
+            Tip(further, $"Move the trench {SorterStation.TrenchStep:0} m further out (furthest {SorterStation.MaxTrenchDistance:0} m). Shift-click: five steps.");
 
             var show = gui.CreateButton(_station.TrenchShown ? "Hide trench" : "Show trench", _panel.transform,
                 new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(cx + 200f, cy), 110f, 28f);
@@ -2897,7 +2886,7 @@ namespace GreydwarfSorter.Pieces
         private void StepTrench(int dir)
         {
             if (!_station) return;
-            var d = Mathf.Clamp(_station.TrenchDistance + dir * StepTimes * 2f, 10f, 120f);
+            var d = Mathf.Clamp(_station.TrenchDistance + dir * StepTimes * SorterStation.TrenchStep, SorterStation.MinTrenchDistance, SorterStation.MaxTrenchDistance);
             _station.RequestSetTrenchDistance(d);
             _station.RefreshTrenchPosts(d); // the posts follow the number
             ShowTrench(d);
@@ -2964,57 +2953,56 @@ namespace GreydwarfSorter.Pieces
 
             foreach (var nest in nests)
             {
-                var n = nest;
-                var textWidth = width - ResultWidth;
+                var textWidth = width - 330f;
                 var name = LabelText("", new Vector2(x + Gap + textWidth / 2f, y - 13f), textWidth, 24f, gui.AveriaSerifBold, 17, gui.ValheimBeige, TextAnchor.MiddleLeft);
-                var work = LabelText("", new Vector2(x + Gap + textWidth / 2f, y - ArrowWidth), textWidth, 22f, gui.AveriaSerif, 14, gui.ValheimBeige, TextAnchor.MiddleLeft);
+                var work = LabelText("", new Vector2(x + Gap + textWidth / 2f, y - 36f), textWidth, 22f, gui.AveriaSerif, 14, gui.ValheimBeige, TextAnchor.MiddleLeft);
                 var trouble = LabelText("", new Vector2(x + Gap + textWidth / 2f, y - 57f), textWidth, 22f, gui.AveriaSerif, 14, new Color(1f, 0.5f, 0.5f), TextAnchor.MiddleLeft);
 
                 var rename = gui.CreateButton("Rename", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x + width - 260f, y - 24f), 90f, 28f);
                 rename.GetComponent<Button>().onClick.AddListener(() =>
                 {
                     // A nest that cannot be edited is refused before the window closes.
-                    if (n && !n.CanEdit(Player.m_localPlayer))
+                    if (nest && !nest.CanEdit(Player.m_localPlayer))
                     {
                         Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "This nest is locked to whoever built it");
                         return;
                     }
                     Close();
-                    if (n && TextInput.instance)
-                        TextInput.instance.RequestText(new GreydwarfSorter.Worker.PeltedexPet.NameInput(n), "$hud_rename", 20);
+                    if (nest && TextInput.instance)
+                        TextInput.instance.RequestText(new GreydwarfSorter.Worker.PeltedexPet.NameInput(nest), "$hud_rename", SorterStation.MaxNameLength);
                 });
                 // The tip reads the name once; a later rename shows only after a rebuild.
-                Tip(rename, $"Give {n.WorkerName} a new name.");
+                Tip(rename, $"Give {nest.WorkerName} a new name.");
                 var go = gui.CreateButton("Tasks", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x + width - 160f, y - 24f), 90f, 28f);
                 go.GetComponent<Button>().onClick.AddListener(() =>
                 {
-                    if (n && !n.CanEdit(Player.m_localPlayer))
+                    if (nest && !nest.CanEdit(Player.m_localPlayer))
                     {
                         Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "This nest is locked to whoever built it");
                         return;
                     }
                     Close();
-                    if (n) Open(n);
+                    if (nest) Open(nest);
                 });
-                Tip(go, $"Open {n.WorkerName}'s K window.");
+                Tip(go, $"Open {nest.WorkerName}'s K window.");
 
                 var home = gui.CreateButton("Call home", _panel.transform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x + width - 55f, y - 24f), 100f, 28f);
                 var homeText = home.GetComponentInChildren<Text>();
                 homeText.fontSize = 14;
                 home.GetComponent<Button>().onClick.AddListener(() =>
                 {
-                    var sent = n && n.RequestCallHome();
+                    var sent = nest && nest.RequestCallHome();
                     Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
-                        sent ? $"{n.WorkerName} is coming home" : "He isn't around right now");
+                        sent ? $"{nest.WorkerName} is coming home" : "He isn't around right now");
                 });
-                Tip(home, $"Bring {n.WorkerName} back to his nest at once.");
+                Tip(home, $"Bring {nest.WorkerName} back to his nest at once.");
 
                 _villageRows.Add(new KeyValuePair<SorterStation, Text[]>(nest, new[] { name, work, trouble }));
                 y -= VillageRowHeight;
             }
 
             if (nests.Count == 0)
-                Label("No nests loaded near you.", new Vector2(x + width / 2f, y - Pad), width, 26f, gui.AveriaSerif, 16, gui.ValheimBeige, TextAnchor.MiddleCenter);
+                Label("No nests loaded near you.", new Vector2(x + width / 2f, y - 20f), width, 26f, gui.AveriaSerif, 16, gui.ValheimBeige, TextAnchor.MiddleCenter);
 
             RefreshVillage();
         }
