@@ -59,12 +59,12 @@ public class MapPins : MonoBehaviour
             Clear();
             _nextSearch = Time.time + SearchEvery;
 
-            _nests = All("piece_gs_station");
+            _nests = All(StationRegistration.PrefabName);
             ReadNests();
 
             // Every registered worker model, or the default worker when
             // none is registered.
-            foreach (var zdo in WorkerRegistration.Models.Select(m => m.Id).DefaultIfEmpty("gs_worker")
+            foreach (var zdo in WorkerRegistration.Models.Select(m => m.Id).DefaultIfEmpty(WorkerRegistration.PrefabName)
                          .SelectMany(All))
             {
                 // The first read of a new pin's position comes from the spawned body when there is

@@ -24,7 +24,7 @@ public static class Placement
     {
         if (_measured || !ZNetScene.instance) return;
 
-        var prefab = ZNetScene.instance.GetPrefab("gs_worker");
+        var prefab = ZNetScene.instance.GetPrefab(WorkerRegistration.PrefabName);
         var capsule = prefab ? prefab.GetComponent<CapsuleCollider>() : null;
         if (capsule)
         {
@@ -122,7 +122,7 @@ public static class Placement
         if (!FindValidPoint(out spot, candidate, 1.5f, agent)) return false;
         // Any spot more than 2.5 above or below the given level is rejected, which keeps the
         // worker on the same storey.
-        if (level is { } fixed_ && Mathf.Abs(spot.y - fixed_.y) > 2.5f) return false;
+        if (level is { } storey && Mathf.Abs(spot.y - storey.y) > 2.5f) return false;
 
         // The nav mesh point is snapped down to the solid surface under it before the water,
         // ground and room checks.

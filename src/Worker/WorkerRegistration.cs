@@ -147,12 +147,12 @@ namespace GreydwarfSorter.Worker
             bag.m_height = shape.y;
             bag.m_privacy = Container.PrivacySetting.Group;
             GameObject chest = Jotunn.Managers.PrefabManager.Instance.GetPrefab("piece_chest_wood");
-            Container chestC = chest ? chest.GetComponent<Container>() : null;
-            if (chestC)
+            Container chestContainer = chest ? chest.GetComponent<Container>() : null;
+            if (chestContainer)
             {
-                bag.m_bkg = chestC.m_bkg;
-                bag.m_openEffects = chestC.m_openEffects;
-                bag.m_closeEffects = chestC.m_closeEffects;
+                bag.m_bkg = chestContainer.m_bkg;
+                bag.m_openEffects = chestContainer.m_openEffects;
+                bag.m_closeEffects = chestContainer.m_closeEffects;
             }
 
             var cfg = new CreatureConfig { Name = DisplayName, Faction = Character.Faction.Players };
