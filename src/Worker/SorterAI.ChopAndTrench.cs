@@ -22,9 +22,9 @@ namespace GreydwarfSorter.Worker
                 // are none is the ground round the nest sampled.
                 foreach (var p in GroveSpots(s, nestPos))
                 {
-                    // Grove spots are capped at JobsToPath, the same cap the random spots below
+                    // Grove spots are capped at 12, the same cap the random spots below
                     // use.
-                    if (_treeSpots.Count >= JobsToPath) break;
+                    if (_treeSpots.Count >= 12) break;
                     Vector3 on;
                     if (Placement.FindValidPoint(out on, p, 1.5f, m_pathAgentType)
                         && Reachable(on, nestPos, 3f))
@@ -65,7 +65,7 @@ namespace GreydwarfSorter.Worker
                         }
                         else if (!Reachable(on, nestPos, 3f)) unreachable++;
                         else if (NearTrapSpot(on)) unreachable++;
-                        else if (_treeSpots.Count >= JobsToPath) kept.Add(c);
+                        else if (_treeSpots.Count >= 12) kept.Add(c);
                         else _treeSpots.Add(p);
                     }
                     _treeCandidates.Clear();
@@ -97,7 +97,7 @@ namespace GreydwarfSorter.Worker
             var spots = new List<Vector3> { _treeSpot };
             // One trip plants at most three saplings: the chosen spot plus up to two grove spots
             // within 6 m of it.
-            while (spots.Count < 3)
+            while (spots.Count < TreesPerStop)
             {
                 var more = GroveSpots(s, station.transform.position, spots, _treeSpot, 6f).FirstOrDefault();
                 // GroveSpots gives back the zero vector when there is nothing more, so an actual
@@ -123,7 +123,7 @@ namespace GreydwarfSorter.Worker
             // Spots within 6 m of this one are dropped, since the planting round has already
             // covered them.
             _treeSpots.RemoveAll(p => Vector3.Distance(p, _treeSpot) < 6f);
-            _pauseUntil = Time.time + TrenchStrokePause;
+            _pauseUntil = Time.time + 0.6f;
             DecideNext();
         }
 
@@ -200,8 +200,8 @@ namespace GreydwarfSorter.Worker
             var target = _chopTarget;
             if (!target) { ChopTargetGone(); DecideNext(); return; }
             // An enemy near the target or near the crew: leave it for now.
-            if (Threats().Any(t => Vector3.Distance(t.transform.position, target.transform.position) <= 15f
-                    || Vector3.Distance(t.transform.position, transform.position) <= 15f))
+            if (Threats().Any(t => Vector3.Distance(t.transform.position, target.transform.position) <= DangerRange
+                    || Vector3.Distance(t.transform.position, transform.position) <= DangerRange))
             {
                 Say($"an enemy near {Utils.GetPrefabName(target.gameObject)}; leaving it for now");
                 Ignore(target, 60f);
@@ -216,7 +216,7 @@ namespace GreydwarfSorter.Worker
             // A stack of ore already lying at the rock is taken back before
             // the next blow, when mining is one of the jobs.
             if (oreRock && _chopHits > 1 && TaskOn(WorkTask.Mining)
-                && OreLyingAt(target.transform.position) >= 30)
+                && OreLyingAt(target.transform.position) >= OreBatch)
             { Say($"a stack of ore lying at {Utils.GetPrefabName(target.gameObject)}; taking it back first"); DecideNext(); return; }
             if (oreRock)
             {
@@ -236,14 +236,14 @@ namespace GreydwarfSorter.Worker
             }
             // Rocks allow MaxMineHits strikes and anything else 60. After that the target is
             // ignored for 600 s.
-            if (++_chopHits > (oreRock ? MaxMineHits : 60)) { Say($"couldn't chop {Utils.GetPrefabName(target.gameObject)}; leaving it"); Ignore(target, 600f); DecideNext(); return; }
+            if (++_chopHits > (oreRock ? MaxMineHits : MaxChopHits)) { Say($"couldn't chop {Utils.GetPrefabName(target.gameObject)}; leaving it"); Ignore(target, 600f); DecideNext(); return; }
             var hit = new HitData { m_point = target.transform.position + Vector3.up };
             hit.m_dir = (target.transform.position - transform.position).normalized;
             hit.m_toolTier = 10;
             hit.SetAttacker(m_character);
             if (oreRock)
             {
-                hit.m_damage.m_pickaxe = 60f;
+                hit.m_damage.m_pickaxe = ChopDamage;
                 bool bothSides;
                 if (!RockIndex.Aim(target, (ClearingNow && _clearAt.HasValue ? _clearAt.Value : transform.position) + Vector3.up, hit, out bothSides))
                 { Say($"nothing left to hit on {Utils.GetPrefabName(target.gameObject)}; leaving it"); Ignore(target, 3600f); _chopTarget = null; ChopTargetGone(); DecideNext(); return; }
@@ -263,8 +263,8 @@ namespace GreydwarfSorter.Worker
                     int buried = _chopHits - 2;
                     var wb = hit.m_hitCollider.bounds;
                     Vector3 col = wb.center; col.y = Placement.Ground(col);
-                    if (buried < 10 && !Heightmap.AtMaxLevelDepth(col)
-                        && TreeIndex.ClearOfPlayerBuilds(col, null, 5f))
+                    if (buried < DigTries && !Heightmap.AtMaxLevelDepth(col)
+                        && TreeIndex.ClearOfPlayerBuilds(col, null, DigClearance))
                     {
                         if (m_animator) m_animator.SetTrigger("attack");
                         RockIndex.Dig(col, m_character);
@@ -275,7 +275,7 @@ namespace GreydwarfSorter.Worker
                     }
                 }
             }
-            else hit.m_damage.m_chop = 60f;
+            else hit.m_damage.m_chop = ChopDamage;
             // Building pieces take 1000 of each damage type. Clearing overrides this with 1000000
             // so anything on the line goes in one blow.
             if (target is WearNTear) hit.m_damage.m_blunt = hit.m_damage.m_pickaxe = hit.m_damage.m_chop = 1000f;
@@ -305,7 +305,7 @@ namespace GreydwarfSorter.Worker
                 else wntr.Remove(false);
             }
             // Remember where it stood, even if it is gone now.
-            _fellSites.Add(new KeyValuePair<Vector3, float>(finishAt, Time.time + 300f));
+            _fellSites.Add(new KeyValuePair<Vector3, float>(finishAt, Time.time + FellSiteSeconds));
             if (_chopHits == 1)
                 Say($"{(oreRock ? "mining" : "chopping")} {Utils.GetPrefabName(target.gameObject)} at {finishAt}");
             _pauseUntil = Time.time + 0.9f;
@@ -354,7 +354,7 @@ namespace GreydwarfSorter.Worker
             if (Time.time < _nextTrenchScan) return;
             // Replan every couple of minutes so new buildings are taken in,
             // and give cells that were skipped last time another go.
-            _nextTrenchScan = Time.time + 120f;
+            _nextTrenchScan = Time.time + TrenchScanSeconds;
             _trench.Clear();
             _trenchSkip.Clear();
 
@@ -381,7 +381,7 @@ namespace GreydwarfSorter.Worker
                 Vector3 toward = stand - dig;
                 // Vectors shorter than 0.1 m are not pushed, since they have no reliable
                 // direction.
-                if (toward.sqrMagnitude > 0.01f) stand += toward.normalized * 2.5f;
+                if (toward.sqrMagnitude > 0.01f) stand += toward.normalized * TrenchStandBack;
                 dig.y = Placement.Ground(dig);
                 stand.y = Placement.Ground(stand);
 
@@ -391,7 +391,7 @@ namespace GreydwarfSorter.Worker
                 {
                     // Under water is as far down as the trench goes: once the
                     // bottom is there there's nothing to scoop.
-                    if (dig.y < ZoneSystem.instance.m_waterLevel + FlattenDoneWithin) continue;
+                    if (dig.y < ZoneSystem.instance.m_waterLevel + 0.2f) continue;
                     ground = ZoneSystem.instance.m_waterLevel;
                 }
 
@@ -405,7 +405,7 @@ namespace GreydwarfSorter.Worker
                 // or raising has moved the ground, recomputing from it would shift the goal every
                 // time. The map is cleared only when the distance or the wall setting changes.
                 if (!_trenchTargets.TryGetValue(key, out target))
-                    _trenchTargets[key] = target = wall ? ground + 4f : ground - 4f;
+                    _trenchTargets[key] = target = wall ? ground + TrenchDepth : ground - TrenchDepth;
                 _trench.Add(new TrenchCell { Dig = dig, Stand = stand, Target = target });
             }
             // How far the ring reaches.
@@ -426,7 +426,7 @@ namespace GreydwarfSorter.Worker
             foreach (var h in hits)
             {
                 Component obj = h.GetComponentInParent<TreeBase>()
-                    ?? (Component)h.GetComponentInParent<TreeLog>()
+                    ?? h.GetComponentInParent<TreeLog>()
                     ?? h.GetComponentInParent<MineRock5>()
                     ?? (Component)h.GetComponentInParent<MineRock>();
                 // A loose rock pile is Destructible, not a MineRock, so check
@@ -521,19 +521,19 @@ namespace GreydwarfSorter.Worker
                     .OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).FirstOrDefault();
                 if (soil)
                     Offer($"pick up {soil.m_itemData.m_stack} {Utils.GetPrefabName(soil.gameObject)} by the trench",
-                        soil.transform.position, FlattenStrokePause + 0.1f * soil.m_itemData.m_stack, 0.5f,
+                        soil.transform.position, 0.4f + 0.1f * soil.m_itemData.m_stack, 0.5f,
                         () => { SetState(State.Collect); _drop = soil; });
             }
             // The next cell along the ring from where the crew just worked, so the
             // digging keeps sweeping round rather than jumping about.
-            Vector3 from = _trenchLast ?? (Vector3)transform.position;
+            Vector3 from = _trenchLast ?? transform.position;
             var cell = todo.OrderBy(c => Utils.DistanceXZ(c.Dig, from)).FirstOrDefault();
             if (cell == null) return;
 
             var obstacle = TrenchObstacle(cell.Dig);
             if (obstacle)
                 Offer("clear " + Utils.GetPrefabName(obstacle.gameObject) + " off the trench line", cell.Dig,
-                    SidestepSeconds, 8f, () => { SetState(State.Chop); _chopTarget = obstacle; _chopHits = 0; _openingFor = null; _clearAt = cell.Dig; });
+                    1.2f, 8f, () => { SetState(State.Chop); _chopTarget = obstacle; _chopHits = 0; _openingFor = null; _clearAt = cell.Dig; });
             else
                 Offer($"{(Wall ? "raise the wall" : "dig the trench")} ({todo.Count} cells left)", cell.Stand,
                     1f, 8f, () =>

@@ -56,10 +56,9 @@ namespace GreydwarfSorter.Worker
                     && NearOrderStation(dd.transform.position, o.Prefab, home, radius));
                 if (d)
                 {
-                    var target = d;
                     var prefab = o.Prefab;
                     Offer("pick up " + prefab + " for a work order", d.transform.position, 6f, 0.5f,
-                        () => StartPick(prefab, target.transform.position, 1f, true, 3.5f));
+                        () => StartPick(prefab, d.transform.position, 1f, true, PickRadius));
                 }
             }
             foreach (var o in orders)
@@ -125,17 +124,15 @@ namespace GreydwarfSorter.Worker
                         // order.
                         if (coal != null && DoneSlots(c, coal) != 0)
                         {
-                            var burnt = c;
                             Offer("clear burnt food off " + c.m_name, c.transform.position, 6f, 1.5f,
-                                () => StartPick(coal, burnt.transform.position, 0.7f, false, 3.5f));
+                                () => StartPick(coal, c.transform.position, 0.7f, false, PickRadius));
                         }
                     }
                     foreach (var c in cookers)
                         if (DoneSlots(c, s.Output) > 0)
                         {
-                            var cooker = c;
                             Offer("take " + output + " out of " + c.m_name, c.transform.position, 8f, 1.5f,
-                                () => StartCookOut(cooker));
+                                () => StartCookOut(c));
                         }
                     // Ovens are refuelled only while something is cooking, carried or still
                     // needed, so idle ovens are left alone.
@@ -148,19 +145,18 @@ namespace GreydwarfSorter.Worker
                     {
                         var fuel = UpkeepIndex.OvenFuelPrefab(fuelOnly);
                         inUse.Add(fuel);
-                        var oven = fuelOnly;
                         if (CountCarried(fuel) > 0)
-                            Offer("fuel " + oven.m_name + " for " + output, oven.transform.position, 4f, 1f,
-                                () => StartCook(oven, fuel, 1, false));
+                            Offer("fuel " + fuelOnly.m_name + " for " + output, fuelOnly.transform.position, 4f, 1f,
+                                () => StartCook(fuelOnly, fuel, 1, false));
                         else
                         {
                             var src = FindSource(station, fuel);
                             if (src)
-                                Offer("fetch " + fuel + " for " + oven.m_name, src.transform.position, 3.5f, 1f,
+                                Offer("fetch " + fuel + " for " + fuelOnly.m_name, src.transform.position, 3.5f, 1f,
                                     () => StartFetch(src, fuel, 1),
-                                    oven.transform.position);
+                                    fuelOnly.transform.position);
                             else
-                                OrderProblem("Work order: no " + OrderBook.DisplayName(fuel) + " for the " + Localization.instance.Localize(oven.m_name));
+                                OrderProblem("Work order: no " + OrderBook.DisplayName(fuel) + " for the " + Localization.instance.Localize(fuelOnly.m_name));
                         }
                         // An oven with under one unit of fuel cannot take food, so it is dropped
                         // from the free list after its refuel job is offered.
@@ -171,8 +167,8 @@ namespace GreydwarfSorter.Worker
                     if (need <= 0 && CountCarried(s.From) == 0) return;
                     inUse.Add(s.From);
                     if (free.Count == 0) return;
-                    var mats = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(s.Output) : null;
-                    var batch = mats ? Mathf.Max(1, mats.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize) : PlantBatch;
+                    var outputPrefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(s.Output) : null;
+                    var batch = outputPrefab ? Mathf.Max(1, outputPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize) : 20;
                     // Stops loading the cooker once the carried output reaches the smaller of one
                     // stack and 10.
                     if (CountCarried(s.Output) >= Mathf.Min(batch, 10)) return;
@@ -196,9 +192,8 @@ namespace GreydwarfSorter.Worker
                     foreach (var f in barrels)
                         if (f.GetStatus() == Fermenter.Status.Ready && f.GetContent() == s.From.GetStableHashCode())
                         {
-                            var barrel = f;
                             Offer("tap " + output + " from the fermenter", f.transform.position, 7f, 2f,
-                                () => StartTap(barrel));
+                                () => StartTap(f));
                         }
                     if (need <= 0 && CountCarried(s.From) == 0) return;
                     inUse.Add(s.From);
@@ -216,8 +211,8 @@ namespace GreydwarfSorter.Worker
                         // Barrels to fill is the need over the yield, rounded up and capped by
                         // empty barrels. Example: need 13 and yield 6 give 3, or 2 if only two
                         // barrels are empty.
-                        var goIdle = Mathf.Min(empty.Count, Mathf.CeilToInt(need / (float)s.Yield));
-                        GetIngredient(station, s.From, goIdle, inUse, depth);
+                        var toFill = Mathf.Min(empty.Count, Mathf.CeilToInt(need / (float)s.Yield));
+                        GetIngredient(station, s.From, toFill, inUse, depth);
                     }
                     break;
                 }
@@ -237,7 +232,7 @@ namespace GreydwarfSorter.Worker
                     if (need <= 0) return;
                     // Craft count is the need over the yield, rounded up and clamped to 1..10. A
                     // need of 25 at yield 3 gives 9 crafts.
-                    var times = Mathf.Clamp(Mathf.CeilToInt(need / (float)s.Yield), 1, 10);
+                    var times = Mathf.Clamp(Mathf.CeilToInt(need / (float)s.Yield), 1, MaxCraftsPerTrip);
                     foreach (var input in s.Inputs) inUse.Add(input.Key);
                     foreach (var input in s.Inputs)
                     {
@@ -270,12 +265,11 @@ namespace GreydwarfSorter.Worker
                             missing = input.Value * times - CountCarried(input.Key);
                             if (missing <= 0) continue;
                         }
-                        var forTimes = times;
                         // The other inputs and their totals are handed to the fetch job through
                         // _alsoForCraft, so one chest trip can gather them too. The field is
                         // cleared straight after so later offers do not inherit it.
                         _alsoForCraft = s.Inputs.Where(o => o.Key != input.Key)
-                            .ToDictionary(o => o.Key, o => o.Value * forTimes);
+                            .ToDictionary(o => o.Key, o => o.Value * times);
                         GetIngredient(station, input.Key, missing, inUse, depth);
                         _alsoForCraft = null;
                         // Only one missing input is handled per pass; the craft itself is offered
@@ -284,9 +278,8 @@ namespace GreydwarfSorter.Worker
                     }
                     if (!_carry.Inventory.HaveEmptySlot()) return;
                     var pos = bench ? bench.transform.position : station.SpawnPosition;
-                    var craftTimes = times;
-                    Offer("craft " + craftTimes * s.Yield + " " + output + (bench ? " at " + bench.m_name : ""), pos, 5f, 2f,
-                        () => StartCraft(s, bench, craftTimes, final));
+                    Offer("craft " + times * s.Yield + " " + output + (bench ? " at " + bench.m_name : ""), pos, 5f, 2f,
+                        () => StartCraft(s, bench, times, final));
                     break;
                 }
             }
@@ -400,12 +393,12 @@ namespace GreydwarfSorter.Worker
             while (made < total)
             {
                 var piece = station.GetComponent<Piece>();
-                var itemC = OrderBook.NewItem(s.Output, total - made, station.WorkerName,
+                var crafted = OrderBook.NewItem(s.Output, total - made, station.WorkerName,
                     piece ? piece.GetCreator() : 1L);
-                if (itemC == null) break;
-                var got = itemC.m_stack;
-                if (!_carry.Inventory.AddItem(itemC))
-                    ItemDrop.DropItem(itemC, 0, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+                if (crafted == null) break;
+                var got = crafted.m_stack;
+                if (!_carry.Inventory.AddItem(crafted))
+                    ItemDrop.DropItem(crafted, 0, transform.position + Vector3.up * 0.5f, Quaternion.identity);
                 made += got;
             }
             _carry.Save();
@@ -448,7 +441,7 @@ namespace GreydwarfSorter.Worker
             Say("took " + n + " " + _cookFrom + " out of " + _cooker.m_name);
             var burnt = (_cooker.m_overCookedItem && _cookFrom == _cooker.m_overCookedItem.name) ? _cooker.m_overCookedItem.name : null;
             // Cooked goods are picked up as order stock, but burnt coal is not.
-            StartPick(_cookFrom, _cooker.transform.position, 0.7f, burnt == null, 3.5f);
+            StartPick(_cookFrom, _cooker.transform.position, 0.7f, burnt == null, PickRadius);
         }
     }
 }

@@ -188,7 +188,7 @@ public partial class SorterAI : BaseAI
             // every 30-second pass.
             if (_starvedLast.TryGetValue(id, out var last) && now - last < 60f)
             {
-                if (now - since >= 600f)
+                if (now - since >= StarvedSeconds)
                     LogProblem(WorkTasks.Of(id).Name + ": waiting: there's work, but jobs of a higher priority keep coming first (K window: give it a lower number)");
             }
             else _starvedSince.Remove(id);
@@ -242,7 +242,7 @@ public partial class SorterAI : BaseAI
         {
             var loose = DropScan.Live
                 .Where(d => d && d.m_nview && d.m_nview.IsValid() && !Ignored(d) && DropScan.Pickable(d) &&
-                       Time.time - d.m_spawnTime >= 20f && !Placement.Wet(d.transform.position) &&
+                       Time.time - d.m_spawnTime >= TidyMinAge && !Placement.Wet(d.transform.position) &&
                        Vector3.Distance(d.transform.position, home) <= Radius)
                 .Take(60)
                 .Where(d => !HasHome(station, d))
@@ -290,7 +290,7 @@ public partial class SorterAI : BaseAI
         _openedDoor = false;
         // The door is blocked from being picked again for 15 seconds, so a crossing that fails is
         // not retried straight away on the next search.
-        _doorTried[door.GetInstanceID()] = Time.time + 15f;
+        _doorTried[door.GetInstanceID()] = Time.time + DoorRetrySeconds;
         _lastCrossDoor = door;
         _lastCrossFrom = near;
         _lastCrossTime = Time.time;
@@ -311,8 +311,8 @@ public partial class SorterAI : BaseAI
         var bestDistance = float.MaxValue;
         bestNear = default;
         bestFar = default;
-        foreach (var door in DoorIndex.Near(transform.position, 20f).OrderBy(
-                     d => Vector3.Distance(d.transform.position, transform.position)).Take(JobsToPath))
+        foreach (var door in DoorIndex.Near(transform.position, DoorSearchRadius).OrderBy(
+                     d => Vector3.Distance(d.transform.position, transform.position)).Take(12))
         {
             // With anyDoor set, both the retry delay and the trap-door ban are ignored, so every
             // nearby door is a candidate.
@@ -331,8 +331,8 @@ public partial class SorterAI : BaseAI
                 if (s == 0f) s = 1f;
                 // Marks sit 1.4 m either side of the doorway centre along the flattened axis; with
                 // the centre at x = 0 and him at x = 3, near is at x = 1.4 and far at x = -1.4.
-                var near = centre + along * s * 1.4f;
-                var far = centre - along * s * 1.4f;
+                var near = centre + along * s * DoorSideOffset;
+                var far = centre - along * s * DoorSideOffset;
                 // the side he's standing on, and the path he'd be given the other way if steered
                 // there: the connection has to be on the path itself, not just near both ends, or
                 // two pens that share a near door find those doors' far marks connected while the
@@ -364,16 +364,16 @@ public partial class SorterAI : BaseAI
         bestFar = default;
         // Only the eight nearest doors are paired, which keeps the pairwise search below at most 8
         // × 8 path checks.
-        var near = DoorIndex.Near(transform.position, 20f)
+        var near = DoorIndex.Near(transform.position, DoorSearchRadius)
             .Where(d => anyDoor || !_doorTried.TryGetValue(d.GetInstanceID(), out var retryAt) || Time.time >= retryAt)
             .Where(d => anyDoor || !_trapDoors.TryGetValue(d.GetInstanceID(), out var badUntil) || Time.time >= badUntil)
             .OrderBy(d => Vector3.Distance(d.transform.position, transform.position))
-            .Take(8).ToList();
+            .Take(TwoDoorCandidates).ToList();
         // A two-door route needs two distinct doors, so fewer than two gives nothing.
         if (near.Count < 2) return null;
         // for each door near the call: the side it puts him on (the far one, part way in), provided
         // a path runs from that side to where he's going, and the doorway mark on his side of it
-        var called = new Dictionary<Door, Vector3>();
+        var entryPoints = new Dictionary<Door, Vector3>();
         var arrive = ModConfig.ArriveDistance.Value + 1.5f;
         foreach (var door in near)
         {
@@ -384,15 +384,15 @@ public partial class SorterAI : BaseAI
                 // Unlike the single-door search this does not depend on where he stands: both
                 // marks are tried, and whichever one has a path to the goal from the opposite mark
                 // becomes the door's entry point.
-                var nearMark = centre + along * 1.4f;
-                var farMark = centre - along * 1.4f;
+                var nearMark = centre + along * DoorSideOffset;
+                var farMark = centre - along * DoorSideOffset;
                 // The first axis that works is kept, so a door with several axes gets one entry
                 // point at most.
-                if (PathReaches(farMark, goal, arrive)) { called[door] = nearMark; break; }
-                if (PathReaches(nearMark, goal, arrive)) { called[door] = farMark; break; }
+                if (PathReaches(farMark, goal, arrive)) { entryPoints[door] = nearMark; break; }
+                if (PathReaches(nearMark, goal, arrive)) { entryPoints[door] = farMark; break; }
             }
         }
-        if (called.Count == 0) return null;
+        if (entryPoints.Count == 0) return null;
         // among those on the side where he's standing: the first is the one he'd reach, and what
         // that one opens onto is the door he goes through, if anything hangs on the same side as
         // his own way out; otherwise he walks up to that one first, and the call's own door is
@@ -401,25 +401,25 @@ public partial class SorterAI : BaseAI
         var bestDistance = float.MaxValue;
         foreach (var door in near)
         {
-            if (!DoorSides(door, transform.position, out var near1, out var far1)) continue;
-            foreach (var entry in called)
+            if (!DoorSides(door, transform.position, out var firstNear, out var firstFar)) continue;
+            foreach (var entry in entryPoints)
             {
-                var called1 = entry.Key;
+                var second = entry.Key;
                 var end = entry.Value;
                 // The first door must lead to a side from which the second door's entry point can
                 // be reached, and it cannot be the second door itself.
-                if (called1 == door || !PathReaches(far1, end, 1.5f)) continue;
+                if (second == door || !PathReaches(firstFar, end, 1.5f)) continue;
                 // The cost adds his walk to the first door, the walk from it to the second door's
                 // entry, and the straight distance from the second door to the goal; the smallest
                 // total wins.
-                var distance = Vector3.Distance(transform.position, near1) +
-                               Vector3.Distance(far1, end) + Vector3.Distance(called1.transform.position, goal);
+                var distance = Vector3.Distance(transform.position, firstNear) +
+                               Vector3.Distance(firstFar, end) + Vector3.Distance(second.transform.position, goal);
                 if (distance < bestDistance)
                 {
                     best = door;
                     bestDistance = distance;
-                    bestNear = near1;
-                    bestFar = far1;
+                    bestNear = firstNear;
+                    bestFar = firstFar;
                 }
             }
         }
@@ -439,8 +439,8 @@ public partial class SorterAI : BaseAI
             // axis, with zero treated as the positive side.
             var side = Mathf.Sign(Vector3.Dot(along, from - centre));
             if (side == 0f) side = 1f;
-            near = centre + along * side * 1.4f;
-            far = centre - along * side * 1.4f;
+            near = centre + along * side * DoorSideOffset;
+            far = centre - along * side * DoorSideOffset;
             // Only his own side is checked for a path; far is returned without a check, and the
             // next axis is tried when the near mark can't be reached.
             if (PathReaches(from, near, 1.5f)) return true;

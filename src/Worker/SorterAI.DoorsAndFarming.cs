@@ -128,7 +128,7 @@ namespace GreydwarfSorter.Worker
                             // The wait clock starts once and is cleared only after the wait ends,
                             // so the 10 s limit spans repeated calls.
                             if (_gateWaitStart < 0f) _gateWaitStart = Time.time;
-                            if (Time.time - _gateWaitStart < 10f)
+                            if (Time.time - _gateWaitStart < GateWaitSeconds)
                             {
                                 // The approach timeout is pushed forward while waiting so the wait
                                 // cannot run into it.
@@ -152,7 +152,7 @@ namespace GreydwarfSorter.Worker
                         _crossPhase = CrossPhase.Opening;
                         _crossStart = Time.time;
                     }
-                    else if (Time.time - _crossStart > 10f + Vector3.Distance(_crossFrom, _doorNear) / 3f)
+                    else if (Time.time - _crossStart > DoorApproachTimeout + Vector3.Distance(_crossFrom, _doorNear) / 3f)
                     {
                         EndCrossing(false);
                         return false;
@@ -163,7 +163,7 @@ namespace GreydwarfSorter.Worker
                     base.StopMoving();
                     // Gives the door 0.8 s to swing before checking; still shut after that means
                     // the use did not take, and the crossing is abandoned.
-                    if (Time.time - _crossStart < 0.8f) return true;
+                    if (Time.time - _crossStart < DoorOpenWait) return true;
                     if (DoorState(_door) == 0)
                     {
                         EndCrossing(false);
@@ -185,7 +185,7 @@ namespace GreydwarfSorter.Worker
                     // Walks straight rather than by path search, since the doorway itself may not
                     // be on the navmesh.
                     base.MoveTowards(left.normalized, false);
-                    if (Time.time - _crossStart > 4f)
+                    if (Time.time - _crossStart > DoorThroughTimeout)
                     {
                         EndCrossing(false);
                         return false;
@@ -280,8 +280,8 @@ namespace GreydwarfSorter.Worker
             if (!station || (station.CurrentMode != SorterStation.Mode.Farming &&
                              station.CurrentMode != SorterStation.Mode.Custom)) return false;
             string name = ItemClassifier.PrefabName(item);
-            // Seeds are kept up to and including one batch; with PlantBatch 6, carrying 6 keeps
-            // all, carrying 7 delivers all 7.
+            // Seeds are kept up to and including one batch; with PlantBatch 20, carrying 20 keeps
+            // all, carrying 21 delivers all 21.
             return CropBook.IsSeedOnly(name) && CountCarried(name) <= PlantBatch;
         }
 
@@ -293,7 +293,7 @@ namespace GreydwarfSorter.Worker
             CropBook.All.Count > 0 ? CropBook.All.Min(x => x.GrowRadius) : 0f;
 
         // turn round from soil that needed more ground than any patch here had, for a while
-        private void NoFit(Vector3 cell) => _noFit[cell] = Time.time + 120f;
+        private void NoFit(Vector3 cell) => _noFit[cell] = Time.time + NoFitSeconds;
 
         // a cell the worker can take on now: not ground it turned away from moments ago either
         private bool Usable(Vector3 cell) =>
@@ -340,7 +340,7 @@ namespace GreydwarfSorter.Worker
             var drop = FindFarmDrop(home, radius);
             bool canCollect = drop != null && _carry.Inventory.CanAddItem(drop.m_itemData);
             // an item already within reach never waits behind fetching and planting from distant chests
-            if (canCollect && Vector3.Distance(drop.transform.position, transform.position) <= 8f)
+            if (canCollect && Vector3.Distance(drop.transform.position, transform.position) <= NearDropRadius)
             {
                 SetState(State.Collect);
                 _drop = drop;
@@ -424,11 +424,10 @@ namespace GreydwarfSorter.Worker
                     // haul is weighed, not one item.
                     int saved = drops.Where(o => Vector3.Distance(o.transform.position, d.transform.position) <= FarmScoopRadius)
                         .Sum(o => o.m_itemData.m_stack);
-                    var drop = d;
                     Offer($"pick up {saved} {DropScan.Name(d)}", d.transform.position,
-                        Mathf.Min(saved, TrenchCellStrokes) * 0.7f + 0.5f, 0.5f, () =>
+                        Mathf.Min(saved, 40) * 0.7f + 0.5f, 0.5f, () =>
                     {
-                        SetState(State.Collect); _drop = drop;
+                        SetState(State.Collect); _drop = d;
                     });
                 }
 
@@ -438,10 +437,9 @@ namespace GreydwarfSorter.Worker
                 {
                     Vector3 cpos = c.transform.position;
                     // Cluster capped at 8 so a large field does not outweigh every other job.
-                    int nCluster = Mathf.Min(8, ripe.Count(o => Vector3.Distance(o.transform.position, cpos) <= 3f));
-                    var crop = c; // capture for closure
+                    int nCluster = Mathf.Min(HarvestPerStop, ripe.Count(o => Vector3.Distance(o.transform.position, cpos) <= FarmReach));
                     Offer($"harvest {nCluster} crops", cpos, nCluster * 1f,
-                        0.8f, () => { SetState(State.Harvest); _crop = crop; });
+                        0.8f, () => { SetState(State.Harvest); _crop = c; });
                 }
             }
 
@@ -485,20 +483,20 @@ namespace GreydwarfSorter.Worker
             if (free.Count == 0) return 0f;
 
             int batch = Mathf.Min(PlantBatch, RoomFor(free.Count));
-            float trench = batch * TrenchStrokePause;
+            float tripTime = batch * 0.6f;
             var nearest = free.OrderBy(c => Vector3.Distance(c, source.transform.position)).First();
 
-            // With too few slots nothing is offered; the trench time is returned so deliveries can
+            // With too few slots nothing is offered; the trip time is returned so deliveries can
             // be weighed against the planting they would free hands for.
             if (_carry.Inventory.GetEmptySlots() < Mathf.Min(3, ModConfig.CarryStacks.Value))
             {
                 _plantWaitsForHands = true;
-                return trench;
+                return tripTime;
             }
 
             _offerTask = task;
             Offer($"plant up to {batch}{(normal ? "" : " seed plants")}", source.transform.position,
-                trench, batch * FlattenStrokePause, () =>
+                tripTime, batch * 0.4f, () =>
                 {
                     if (TryStartPlanting(station, normal, seed)) return;
                     // Same 30 s block as the fixed loop, then a fresh decision instead of idling.

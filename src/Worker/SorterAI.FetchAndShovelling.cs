@@ -30,13 +30,13 @@ public partial class SorterAI : BaseAI
     private float ProductBonus(ICollection<string> inUse) =>
         _carry.Inventory.GetAllItems()
             .Where(i => !inUse.Contains(ItemClassifier.PrefabName(i)) && IsProduct(ItemClassifier.PrefabName(i)))
-            .Sum(i => i.m_stack) >= 5
+            .Sum(i => i.m_stack) >= ProductBatch
             ? 3f
             : 0f;
 
     // Whether an item's forge is among the known smelters.
     private bool IsProduct(string prefab) => SmelterIndex.Near(_station ? _station.transform.position : transform.position, Radius)
-        .Any(s => s.m_conversion.Any(c => (bool)c.m_to && c.m_to.gameObject.name == prefab));
+        .Any(s => s.m_conversion.Any(c => c.m_to && c.m_to.gameObject.name == prefab));
 
     private void StartFetch(Container from, string prefab, int wanted)
     {
@@ -55,11 +55,11 @@ public partial class SorterAI : BaseAI
         if (also == null || !_station) return;
         // The station's own container takes any extra item; another chest only gives items of the
         // category on its label.
-        var home = _target == (Object)_station.Container;
-        var entry = ChestLabel.Get(_target);
+        var home = _target == _station.Container;
+        var label = ChestLabel.Get(_target);
         foreach (var kv in also)
         {
-            if (!home && ItemClassifier.CategoryIdOf(kv.Key) != entry) continue; // only his box answers his labels
+            if (!home && ItemClassifier.CategoryIdOf(kv.Key) != label) continue; // only his box answers his labels
             var left = kv.Value;
             foreach (var it in from.GetAllItems().Where(i => ItemClassifier.PrefabName(i) == kv.Key).ToList())
             {
@@ -105,7 +105,7 @@ public partial class SorterAI : BaseAI
             Say($"took no {_fetchPrefab}: " + (inv.GetAllItems().Any(i => ItemClassifier.PrefabName(i) == _fetchPrefab)
                     ? "no room in his hands" : "none left in it")
                 + $"; carrying {(items.Length == 0 ? "nothing" : string.Join(", ", items))}");
-            ChestIndex.Blacklist(_target, 60f);
+            ChestIndex.Blacklist(_target, BlacklistSeconds);
         }
         // Only the amount actually moved is credited toward the kit.
         if (_fetchForKit) AddGoods(_fetchPrefab, _fetchAmount - left);
@@ -151,7 +151,7 @@ public partial class SorterAI : BaseAI
     private void DoEmpty()
     {
         if (_smelter && _smelter.m_nview.IsValid()) _smelter.m_nview.InvokeRPC("RPC_EmptyProcessed");
-        _pauseUntil = Time.time + 1.5f;
+        _pauseUntil = Time.time + EmptyPause;
         DecideNext();
     }
 
@@ -199,18 +199,18 @@ public partial class SorterAI : BaseAI
         }
         var prefab = Utils.GetPrefabName(_drop.gameObject);
         // The sweep centres on the drop when he reached it from afar, and on himself otherwise.
-        var farming = _longReach; // walked to by his selecting, not standing where he works
-        var from = farming ? _drop.transform.position : transform.position;
+        var fromAfar = _longReach; // walked to by his selecting, not standing where he works
+        var from = fromAfar ? _drop.transform.position : transform.position;
         if (TakeDrop(_drop) <= 0) { DecideNext(); return; }
         var mode = _station ? _station.CurrentMode : SorterStation.Mode.None;
         var wildCrop = mode != SorterStation.Mode.None && mode != SorterStation.Mode.Smelting;
         var custom = mode == SorterStation.Mode.Custom;
         foreach (var other in DropScan.Live.ToList())
         {
-            if (!other || (Object)other == _drop || !other.m_nview || !other.m_nview.IsValid() || Ignored(other)) continue;
+            if (!other || other == _drop || !other.m_nview || !other.m_nview.IsValid() || Ignored(other)) continue;
             // In farming, husbandry, upkeep or custom modes the sweep uses FarmScoopRadius;
             // otherwise only drops within 2.5 are taken.
-            if (Vector3.Distance(other.transform.position, from) > (wildCrop ? FarmScoopRadius : 2.5f)) continue;
+            if (Vector3.Distance(other.transform.position, from) > (wildCrop ? FarmScoopRadius : ScoopRadius)) continue;
             var kind = DropScan.Name(other);
             // Drops of the same kind are always swept; others only when the mode and task allow
             // them.
@@ -223,9 +223,9 @@ public partial class SorterAI : BaseAI
             if (!other.CanPickup(false)) other.RequestOwn();
             else TakeDrop(other);
         }
-        var fallback = ObjectDB.instance.GetItemPrefab(prefab);
-        var data = fallback.GetComponent<ItemDrop>().m_itemData;
-        var nearby = NextPieceNear(from, Utils.GetPrefabName(fallback));
+        var itemPrefab = ObjectDB.instance.GetItemPrefab(prefab);
+        var data = itemPrefab.GetComponent<ItemDrop>().m_itemData;
+        var nearby = NextPieceNear(from, Utils.GetPrefabName(itemPrefab));
         // The next piece of the same kind continues the collect only while at least one more fits
         // in his hands.
         if (nearby && ContainerAccess.SpaceFor(_carry.Inventory, data) > 0)
@@ -234,7 +234,7 @@ public partial class SorterAI : BaseAI
             _drop = nearby;
             // His own reach was wide enough for the drop he walked to: the pieces around it are reachable
             // from there too, and walking beside each one first is what made it look lost.
-            if (farming && Vector3.Distance(nearby.transform.position, transform.position) <= ExtendedReach)
+            if (fromAfar && Vector3.Distance(nearby.transform.position, transform.position) <= ExtendedReach)
                 _longReach = true;
         }
         else DecideNext();
@@ -259,7 +259,7 @@ public partial class SorterAI : BaseAI
         // The full scan runs at most once every 10 seconds; between scans the lists are only
         // pruned by the caller.
         if (Time.time < _nextSnowScan) return;
-        _nextSnowScan = Time.time + 10f;
+        _nextSnowScan = Time.time + SnowScanSeconds;
         _snowPieces.Clear();
         _snowGround.Clear();
         _snowPiles.Clear();
@@ -271,7 +271,7 @@ public partial class SorterAI : BaseAI
             if (s && Vector3.Distance(s.transform.position, home) <= Radius)
             {
                 total++;
-                foreach (var c in Physics.OverlapSphere(s.transform.position, 2f, layers, QueryTriggerInteraction.Ignore))
+                foreach (var c in Physics.OverlapSphere(s.transform.position, SnowNear, layers, QueryTriggerInteraction.Ignore))
                 {
                     var p = c.GetComponentInParent<Piece>();
                     if (p && p.IsPlacedByPlayer()) { _snowPiles.Add(s); break; }
@@ -283,12 +283,12 @@ public partial class SorterAI : BaseAI
                      && DeepNorthAt(w.transform.position)).ToList();
         // All pieces in range are kept for ground probing; only those at 0.3 buildup or more
         // become shovel targets.
-        _snowPieces.AddRange(all.Where(w => w.m_snowBuildup >= 0.3f));
+        _snowPieces.AddRange(all.Where(w => w.m_snowBuildup >= SnowPieceMin));
         _pilesInRange = total;
         var seen = new HashSet<long>();
-        // Only the MaxMineHits pieces nearest home get ground probes: eight directions at 1 and 2
+        // Only the 400 pieces nearest home get ground probes: eight directions at 1 and 2
         // out, sixteen points each at most.
-        foreach (var piece in all.OrderBy(w => Vector3.Distance(w.transform.position, home)).Take(MaxMineHits))
+        foreach (var piece in all.OrderBy(w => Vector3.Distance(w.transform.position, home)).Take(400))
         {
             var ground = ZoneSystem.instance.GetGroundHeight(piece.transform.position);
             // A piece more than 3 above the ground has no ground cells around it worth probing, so
@@ -302,7 +302,7 @@ public partial class SorterAI : BaseAI
                     // Rounds the probe to a whole-metre cell and packs x into the high 32 bits and
                     // z into the low, so rings around neighbouring pieces test each cell once.
                     var key = ((long)Mathf.RoundToInt(p.x) << 32) ^ (uint)Mathf.RoundToInt(p.z);
-                    if (!seen.Add(key) || GroundSnow(p) < 0.3f) continue;
+                    if (!seen.Add(key) || GroundSnow(p) < SnowGroundMin) continue;
                     p.y = ZoneSystem.instance.GetGroundHeight(p);
                     _snowGround.Add(p);
                 }
@@ -316,12 +316,12 @@ public partial class SorterAI : BaseAI
     {
         if (!TaskOn(WorkTask.ShovelSnow) || !DeepNorthAt(station.transform.position)) return;
         ScanSnow(station.transform.position);
-        _snowPieces.RemoveAll(w => !w || w.m_snowBuildup < 0.3f);
-        _snowGround.RemoveAll(p => GroundSnow(p) < 0.3f);
+        _snowPieces.RemoveAll(w => !w || w.m_snowBuildup < SnowPieceMin);
+        _snowGround.RemoveAll(p => GroundSnow(p) < SnowGroundMin);
         _snowPiles.RemoveAll(s => !s);
         _offerTask = WorkTask.ShovelSnow;
         Vector3? goal = null;
-        var best = 0;
+        var spots = 0;
         var byPiece = _snowPieces.Where(w => !Ignored(w)).Select(w => w.transform.position).ToList();
         var byPile = _snowPiles.Where(s => s && !Ignored(s)).Select(s => s.transform.position).ToList();
         // Snowed-in pieces come first, then piles by buildings, and ground snow only when both are
@@ -331,11 +331,11 @@ public partial class SorterAI : BaseAI
         foreach (var p in near)
         {
             goal = p;
-            // best counts every target of all three kinds within 3 of the goal, the same radius a
+            // spots counts every target of all three kinds within 3 of the goal, the same radius a
             // stroke works over.
-            best = _snowPieces.Count(w => Vector3.Distance(w.transform.position, p) <= 3f)
-                 + _snowGround.Count(g => Vector3.Distance(g, p) <= 3f)
-                 + _snowPiles.Count(s => s && Vector3.Distance(s.transform.position, p) <= 3f);
+            spots = _snowPieces.Count(w => Vector3.Distance(w.transform.position, p) <= ShovelReach)
+                 + _snowGround.Count(g => Vector3.Distance(g, p) <= ShovelReach)
+                 + _snowPiles.Count(s => s && Vector3.Distance(s.transform.position, p) <= ShovelReach);
         }
         if (Time.time >= _nextSnowNote)
         {
@@ -344,9 +344,9 @@ public partial class SorterAI : BaseAI
         }
         if (goal == null) return;
         var at = goal.Value;
-        // Piece jobs start from SidestepSeconds, others from FlattenStrokePause, and both cost and
-        // value grow with best: 5 spots gives a value of 5.
-        Offer($"shovel snow ({best} spots)", at, (ReferenceEquals(pool, byPiece) ? SidestepSeconds : FlattenStrokePause) + best * 0.15f, 1f + best * 0.8f, () =>
+        // Piece jobs start from 1.2, others from 0.4, and both cost and
+        // value grow with spots: 5 spots gives a value of 5.
+        Offer($"shovel snow ({spots} spots)", at, (ReferenceEquals(pool, byPiece) ? 1.2f : 0.4f) + spots * 0.15f, 1f + spots * 0.8f, () =>
         {
             SetState(State.Shovel);
             _shovelAt = at;
@@ -359,8 +359,8 @@ public partial class SorterAI : BaseAI
     /// for each live pile.
     /// </summary>
     private KeyValuePair<float, float> SnowHere() => new KeyValuePair<float, float>(
-        _snowPieces.Where(w => w && Vector3.Distance(w.transform.position, _shovelAt) <= 3f).Sum(w => w.m_snowBuildup),
-        _snowGround.Where(g => Vector3.Distance(g, _shovelAt) <= 3f).Sum(GroundSnow) + _snowPiles.Count(s => s != null && Vector3.Distance(s.transform.position, _shovelAt) <= 3f));
+        _snowPieces.Where(w => w && Vector3.Distance(w.transform.position, _shovelAt) <= ShovelReach).Sum(w => w.m_snowBuildup),
+        _snowGround.Where(g => Vector3.Distance(g, _shovelAt) <= ShovelReach).Sum(GroundSnow) + _snowPiles.Count(s => s != null && Vector3.Distance(s.transform.position, _shovelAt) <= ShovelReach));
 
     private void UpdateShovelling(float dt, bool tick) => UpdateMove(dt, _shovelAt, tick, ShovelStroke, 2.5f);
 
@@ -371,22 +371,22 @@ public partial class SorterAI : BaseAI
         var did = 0;
         // The measure is taken before the first stroke's changes, so the report counts its work.
         if (_shovelStrokes == 0) _snowBefore = SnowHere();
-        foreach (var w in _snowPieces.Where(w => w && w.m_snowBuildup > 0f && Vector3.Distance(w.transform.position, _shovelAt) <= 3f).ToList())
+        foreach (var w in _snowPieces.Where(w => w && w.m_snowBuildup > 0f && Vector3.Distance(w.transform.position, _shovelAt) <= ShovelReach).ToList())
         {
-            w.ChangeSnow(-0.5f);
+            w.ChangeSnow(-ShovelStrength);
             if (player) player.m_snowShovelEffect.Create(w.transform.position, w.transform.rotation);
             // A piece counts as work done only while snow is left on it, so a cleared piece lets
             // the job end.
             if (w.m_snowBuildup > 0f) did++;
         }
-        foreach (var g in _snowGround.Where(g => Vector3.Distance(g, _shovelAt) <= 3f).ToList())
+        foreach (var g in _snowGround.Where(g => Vector3.Distance(g, _shovelAt) <= ShovelReach).ToList())
         {
             if (GroundSnow(g) < 0.05f) continue;
             if (player && player.m_snowShovelDefault) Object.Instantiate(player.m_snowShovelDefault, g + Vector3.up * 0.5f, Quaternion.identity);
             if (player) player.m_snowShovelEffect.Create(g, Quaternion.identity);
             did++;
         }
-        foreach (var s in _snowPiles.Where(s => s != null && Vector3.Distance(s.transform.position, _shovelAt) <= 3f).ToList())
+        foreach (var s in _snowPiles.Where(s => s != null && Vector3.Distance(s.transform.position, _shovelAt) <= ShovelReach).ToList())
         {
             if (player) player.m_snowShovelEffect.Create(s.transform.position, s.transform.rotation);
             var zv = s.GetComponent<ZNetView>();
@@ -398,16 +398,16 @@ public partial class SorterAI : BaseAI
         }
         if (_shovelStrokes == 0) Say($"shovelling snow at {_shovelAt:F0}");
         _shovelStrokes++;
-        _pauseUntil = Time.time + FlattenStrokePause;
-        // The job ends when a stroke finds nothing left, or after JobsToPath strokes; pieces and
+        _pauseUntil = Time.time + 0.4f;
+        // The job ends when a stroke finds nothing left, or after 12 strokes; pieces and
         // piles worked on are then left alone for 120 seconds.
-        if (did == 0 || _shovelStrokes >= JobsToPath)
+        if (did == 0 || _shovelStrokes >= 12)
         {
             // The same scan's measure, before and after: a stroke that moved nothing reads 20.00 -> 20.00
             var after = SnowHere();
             Say($"shovelled {_shovelStrokes} times at {_shovelAt:F0}: pieces {_snowBefore.Key:0.00} -> {after.Key:0.00}, ground {_snowBefore.Value:0.00} -> {after.Value:0.00} (total snow within reach)");
-            if (did > 0) foreach (var w in _snowPieces.Where(w => w && Vector3.Distance(w.transform.position, _shovelAt) <= 3f)) Ignore(w, 120f);
-            if (did > 0) foreach (var s in _snowPiles.Where(s => s && Vector3.Distance(s.transform.position, _shovelAt) <= 3f)) Ignore(s, 120f);
+            if (did > 0) foreach (var w in _snowPieces.Where(w => w && Vector3.Distance(w.transform.position, _shovelAt) <= ShovelReach)) Ignore(w, 120f);
+            if (did > 0) foreach (var s in _snowPiles.Where(s => s && Vector3.Distance(s.transform.position, _shovelAt) <= ShovelReach)) Ignore(s, 120f);
             DecideNext();
         }
     }

@@ -36,15 +36,15 @@ namespace GreydwarfSorter.Worker
                 // Each try picks a random anchor and offsets it by up to 3 on X and Z. For
                 // example, an anchor at (10, y, 20) can yield anything from (7, y, 17) to (13, y,
                 // 23).
-                Vector3 near_ = ground[UnityEngine.Random.Range(0, ground.Count)].transform.position
+                Vector3 candidate = ground[UnityEngine.Random.Range(0, ground.Count)].transform.position
                     + new Vector3(UnityEngine.Random.Range(-3f, 3f), 0f, UnityEngine.Random.Range(-3f, 3f));
                 // There are at most 6 tries, and each must pass FindValidPoint within 3 for this
                 // agent type. The first point that passes is returned.
-                if (Placement.FindValidPoint(out Vector3 p, near_, 3f, m_pathAgentType)) return p;
+                if (Placement.FindValidPoint(out Vector3 p, candidate, 3f, m_pathAgentType)) return p;
             }
             // This fallback runs when there are no anchors or all 6 tries failed. It guesses
             // within 4 of the station on X and Z.
-            Vector3 guess = center + new Vector3(UnityEngine.Random.Range(-4f, 4f), 0f, UnityEngine.Random.Range(-4f, 4f));
+            Vector3 guess = center + new Vector3(UnityEngine.Random.Range(-WanderRange, WanderRange), 0f, UnityEngine.Random.Range(-WanderRange, WanderRange));
             // If even the fallback fails validation, the raw guess is returned anyway, so callers
             // always get a point back.
             return Placement.FindValidPoint(out Vector3 q, guess, 3f, m_pathAgentType) ? q : guess;
@@ -53,7 +53,7 @@ namespace GreydwarfSorter.Worker
         private readonly Dictionary<string, int> _orderGoods = new Dictionary<string, int>();
         private readonly Dictionary<string, float> _orderProblemLogged = new Dictionary<string, float>(); // one line per recipe per stretch of wrongness
         private bool _pickGoods = true;
-        private float _pickRadius = 3.5f;
+        private float _pickRadius = PickRadius;
         /// <summary>
         /// A value of -1 marks this timer as not running. The same sentinel is used by the other
         /// float timers below.

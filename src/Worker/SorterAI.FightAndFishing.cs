@@ -241,14 +241,13 @@ namespace GreydwarfSorter.Worker
                 if (CountCarried(bait) == 0)
                 {
                     Offer($"fetch {bait} to fish for {name}", src.transform.position, 1.5f, 1f,
-                        () => StartFetch(src, bait, PlantBatch), stand);
+                        () => StartFetch(src, bait, 20), stand);
                     return;
                 }
-                var target = fish;
                 Offer($"fish for {name} ({bait})", stand, 3f, (CastMin + CastMax) / 2f, () =>
                 {
                     SetState(State.Fish);
-                    _fish = target;
+                    _fish = fish;
                     _blindFish = null;
                     _fishBait = bait;
                     _fishStand = stand;
@@ -357,13 +356,13 @@ namespace GreydwarfSorter.Worker
                 for (float r = 1f; r <= FishStandRange && shore == null; r += 1f)
                 {
                     var p = water + dir * r;
-                    // Footing lower than the level plus FlattenDoneWithin counts as wet, as for the spots.
+                    // Footing less than 0.2 m above the level counts as wet, as for the spots.
                     float ground = Placement.Ground(p);
-                    if (ground >= level + FlattenDoneWithin) shore = new Vector3(p.x, ground, p.z);
+                    if (ground >= level + 0.2f) shore = new Vector3(p.x, ground, p.z);
                 }
                 if (shore == null) { wet++; continue; }
                 if (!Placement.FindValidPoint(out var foot, shore.Value, 1.5f, m_pathAgentType) ||
-                    foot.y < level + FlattenDoneWithin || !Placement.Fits(foot))
+                    foot.y < level + 0.2f || !Placement.Fits(foot))
                 {
                     noFooting++;
                     continue;
@@ -427,9 +426,8 @@ namespace GreydwarfSorter.Worker
                 {
                     if (!_carry.Inventory.HaveEmptySlot()) continue;
                     var times = Mathf.Min(held, MaxCraftsPerTrip);
-                    var step = s;
                     Offer($"clean {times * s.Inputs[0].Value} {s.Inputs[0].Key} into {OrderBook.DisplayName(s.Output)}", pos,
-                        2f + times * 0.3f, 2f, () => StartCraft(step, bench, times, false));
+                        2f + times * 0.3f, 2f, () => StartCraft(s, bench, times, false));
                     continue;
                 }
                 var trip = CraftsThatFit(s, Mathf.Min(stocked, MaxCraftsPerTrip));

@@ -27,12 +27,12 @@ namespace GreydwarfSorter.Worker
             int fish = SorterStation.FishKinds.Sum(CountCarried);
             // A few fish can wait for the next fishing trip to ride along; five
             // or more are delivered at once rather than going looking for more.
-            bool delivering = _jobs.Any(j => j.Task == WorkTask.Fishing);
-            if (fish >= 5) _jobs.RemoveAll(j => j.Task == WorkTask.Fishing);
+            bool fishingPending = _jobs.Any(j => j.Task == WorkTask.Fishing);
+            if (fish >= FishBatch) _jobs.RemoveAll(j => j.Task == WorkTask.Fishing);
             // Delivery is held back only while a fishing job is pending, the load is one to four
             // fish, and a slot is free for the next catch; otherwise delivery is offered as usual.
-            bool delivery = delivering && fish > 0 && fish < 5 && _carry.Inventory.HaveEmptySlot();
-            if (!delivery) OfferDelivery(station, inUse);
+            bool holdDelivery = fishingPending && fish > 0 && fish < FishBatch && _carry.Inventory.HaveEmptySlot();
+            if (!holdDelivery) OfferDelivery(station, inUse);
             if (!TakeBestJob()) SetState(State.Idle);
         }
 
@@ -116,8 +116,8 @@ namespace GreydwarfSorter.Worker
             float best = float.MaxValue;
             // A 6 m grid; corners outside the circle are skipped by the distance test below. With
             // a radius of 30 the loop visits 11 by 11 points.
-            for (float x = -Radius; x <= Radius; x += 6f)
-                for (float z = -Radius; z <= Radius; z += 6f)
+            for (float x = -Radius; x <= Radius; x += WaterSearchStep)
+                for (float z = -Radius; z <= Radius; z += WaterSearchStep)
                 {
                     Vector3 p = home + new Vector3(x, 0f, z);
                     if (Utils.DistanceXZ(p, home) > Radius) continue;
@@ -126,7 +126,7 @@ namespace GreydwarfSorter.Worker
                         new Vector3(p.x, ground, p.z), 1f, LiquidType.All);
                     // At least 1.5 m between the ground and the liquid surface counts as water
                     // deep enough to cast into.
-                    if (surface - ground < 1.5f) continue;
+                    if (surface - ground < MinWaterDepth) continue;
                     // The ray starts half a metre above the surface so a dock standing in the
                     // water still blocks the point.
                     if (Physics.Raycast(new Vector3(p.x, surface + 0.5f, p.z), Vector3.up, 40f,
@@ -152,7 +152,7 @@ namespace GreydwarfSorter.Worker
             Vector3? water = spot != null ? spot.Water : FindWater(home);
             if (water == null)
             {
-                _blindWhy = $"no open water {1.5f} m deep within {Radius:0} m";
+                _blindWhy = $"no open water {MinWaterDepth} m deep within {Radius:0} m";
                 return 0;
             }
             Vector3? stand = spot != null ? spot.Stand : FishStand(water.Value);
@@ -220,7 +220,7 @@ namespace GreydwarfSorter.Worker
             if (src)
             {
                 Offer($"fetch {bait} to fish the water", src.transform.position, 1.5f, work: 1f,
-                    () => StartFetch(src, bait, PlantBatch), then: at);
+                    () => StartFetch(src, bait, 20), then: at);
                 return 1;
             }
             // The species to catch is drawn by its bait chance, so common fish
@@ -233,15 +233,13 @@ namespace GreydwarfSorter.Worker
             string pick = weights.First().Key;
             foreach (var w in weights) { roll -= w.Value; if (roll <= 0f) { pick = w.Key; break; } }
             float chance = weights.First(x => x.Key == pick).Value;
-            // The water is copied to a local so the job keeps this position.
-            Vector3 water0 = water.Value;
             Offer($"fish the water ({biome}, no fish in sight)", at, 1.5f, 24f, () =>
             {
                 SetState(State.Fish);
                 _fish = null;
                 _blindFish = pick;
                 _blindChance = chance;
-                _blindWater = water0;
+                _blindWater = water.Value;
                 _fishBait = bait;
                 _fishStand = at;
                 _castUntil = -1f;
@@ -298,8 +296,8 @@ namespace GreydwarfSorter.Worker
 
         private void StartBlindCast()
         {
-            // With a minimum of 8 the wait is 16 s up to twice CastMax.
-            _castUntil = Time.time + UnityEngine.Random.Range(8f, CastMax) * 2f;
+            // With a CastMin of 8 the wait is 16 s up to twice CastMax.
+            _castUntil = Time.time + UnityEngine.Random.Range(CastMin, CastMax) * BlindSlowdown;
             ShowRod(true);
             if (m_animator) m_animator.SetTrigger("attack");
             Say($"casting into the water with {_fishBait} (no fish in sight)");
@@ -325,14 +323,14 @@ namespace GreydwarfSorter.Worker
                 ZoneSystem.instance.m_waterLevel + 0.3f);
             var dir = water - from;
             dir.y = 0f;
-            float water0 = dir.magnitude;
-            if (water0 < 0.5f) return null;
-            dir /= water0;
+            float distance = dir.magnitude;
+            if (distance < 0.5f) return null;
+            dir /= distance;
             // The last dry spot along the way towards the water, at most 15 m out.
             Vector3? last = null;
             // Walking out in 0.3 m steps, the first point lower than 0.15 m above the water stops
             // the search; the spot before it is the last dry one.
-            for (float step = 0.3f; step <= Mathf.Min(water0, 15f); step += 0.3f)
+            for (float step = 0.3f; step <= Mathf.Min(distance, 15f); step += 0.3f)
             {
                 var p = from + dir * step;
                 // Solid height (piers and other pieces) where there is any, else the terrain.
@@ -364,7 +362,7 @@ namespace GreydwarfSorter.Worker
             var d = _edge.Value - transform.position;
             d.y = 0f;
             // The walk also stops on reaching water, so the sorter never wades out.
-            bool done = d.magnitude < FlattenStrokePause || Time.time > _edgeUntil ||
+            bool done = d.magnitude < 0.4f || Time.time > _edgeUntil ||
                 (m_character && m_character.InWater());
             // Returning false once done lets the caller carry on in the same update.
             if (done) { StopMoving(); _edge = null; return false; }
@@ -379,13 +377,13 @@ namespace GreydwarfSorter.Worker
         private List<FishSpot> FishSpots(Vector3 home)
         {
             if (Time.time < _nextSpotScan) return _spots;
-            _nextSpotScan = Time.time + 180f;
+            _nextSpotScan = Time.time + SpotsSeconds;
             _spots.Clear();
             int solidMask = LayerMask.GetMask("piece", "piece_nonsolid");
             // A finer 4 m grid than the open-water scan, since each point is checked for footing,
             // sight and a walkable stand.
-            for (float x = -Radius; x <= Radius; x += 4f)
-                for (float z = -Radius; z <= Radius; z += 4f)
+            for (float x = -Radius; x <= Radius; x += SpotStep)
+                for (float z = -Radius; z <= Radius; z += SpotStep)
                 {
                     Vector3 p = home + new Vector3(x, 0f, z);
                     if (Utils.DistanceXZ(p, home) > Radius) continue;
@@ -418,8 +416,8 @@ namespace GreydwarfSorter.Worker
             // The highest support here: a pier or dock where there is one, else the terrain.
             float bottom = ZoneSystem.instance.GetSolidHeight(
                 new Vector3(p.x, level + 1f, p.z), out var solid, 3) ? solid : low;
-            // Footing lower than the level plus FlattenDoneWithin counts as wet.
-            if (bottom < level + FlattenDoneWithin) return null;
+            // Footing less than 0.2 m above the level counts as wet.
+            if (bottom < level + 0.2f) return null;
             var hit = new Vector3(p.x, bottom, p.z);
             // No roof or balcony above the spot.
             if (Physics.Raycast(hit + Vector3.up * 2.5f, Vector3.up, 30f, solidMask,
@@ -431,32 +429,32 @@ namespace GreydwarfSorter.Worker
             // Directions are tried in turn and the first hit distance in a direction ends the
             // whole search, so the nearest water in the first open direction wins.
             for (int s = 0; s < 8 && edge == null; s++)
-                foreach (float r in new[] { 2f, 3.5f, 6f, 9f, FlattenWalkOn })
+                foreach (float r in new[] { 2f, 3.5f, 6f, 9f, 12f })
                 {
                     float t = s * Mathf.PI / 4f;
-                    var src = new Vector3(Mathf.Cos(t), 0f, Mathf.Sin(t));
-                    var e = p + src * r;
+                    var dir = new Vector3(Mathf.Cos(t), 0f, Mathf.Sin(t));
+                    var e = p + dir * r;
                     float gr = ZoneSystem.instance.GetGroundHeight(e);
-                    if (level - gr < 1.5f) continue; // too shallow
+                    if (level - gr < MinWaterDepth) continue; // too shallow
                     // Solid height above the water level at the cast point means a piece sits over
                     // it.
                     if (ZoneSystem.instance.GetSolidHeight(new Vector3(e.x, level + 1f, e.z), out var sh, 3)
                         && sh > level) continue;     // something built over the water
-                    var edge0 = new Vector3(e.x, level, e.z);
+                    var candidate = new Vector3(e.x, level, e.z);
                     // The line runs from head height at the footing to just above the water;
                     // anything solid between them rules that point out.
                     if (!Physics.Linecast(hit + Vector3.up * 1.5f,
-                        edge0 + Vector3.up * 0.3f,
+                        candidate + Vector3.up * 0.3f,
                         LayerMask.GetMask("piece", "static_solid", "terrain"), QueryTriggerInteraction.Ignore))
                     {
-                        edge = edge0;
+                        edge = candidate;
                         break;
                     }
                 }
             if (edge == null) return null;
             // A walkable point near the footing, dry and at about its height.
             if (!Placement.FindValidPoint(out Vector3 foot, hit, 1.5f, m_pathAgentType) ||
-                foot.y < level + FlattenDoneWithin || Mathf.Abs(foot.y - hit.y) > 1f)
+                foot.y < level + 0.2f || Mathf.Abs(foot.y - hit.y) > 1f)
                 return null;
             return new FishSpot { Stand = foot, Water = edge.Value,
                 Pier = low < level - 0.5f };
@@ -484,8 +482,8 @@ namespace GreydwarfSorter.Worker
             // A spot the sorter already stands at wins, so it does not walk away from a working
             // spot; otherwise piers first, then the nearest within 15 m of the fish.
             return spots.FirstOrDefault(s => Utils.DistanceXZ(s.Stand, transform.position) < 2f &&
-                    Utils.DistanceXZ(s.Stand, fish) <= 15f) ??
-                spots.Where(s => Utils.DistanceXZ(s.Stand, fish) <= 15f)
+                    Utils.DistanceXZ(s.Stand, fish) <= CastRange) ??
+                spots.Where(s => Utils.DistanceXZ(s.Stand, fish) <= CastRange)
                     .OrderBy(s => s.Pier ? 0 : 1).ThenBy(s => Utils.DistanceXZ(s.Stand, fish)).FirstOrDefault();
         }
 
@@ -511,7 +509,7 @@ namespace GreydwarfSorter.Worker
             if (Time.time < _nextFlattenScan &&
                 Mathf.Approximately(radius, _flattenScannedRadius) &&
                 Mathf.Approximately(height, _flattenScannedHeight)) return;
-            _nextFlattenScan = Time.time + 60f;
+            _nextFlattenScan = Time.time + FlattenScanSeconds;
             _flattenScannedRadius = radius;
             _flattenScannedHeight = height;
             // A point that hit its limit stays marked on a rescan.
@@ -519,7 +517,7 @@ namespace GreydwarfSorter.Worker
             _flatten.Clear();
             _blockers.Clear();
             var centre = station.transform.position;
-            float reach = radius + 10f;
+            float reach = radius + FlattenRampMax;
             var workable = new List<GroundAt>();
             var kept = new List<GroundAt>();
             int skippedByBuilding = 0;
@@ -543,7 +541,7 @@ namespace GreydwarfSorter.Worker
                     }
                     // Pieces are looked for from the ground up to the target height, so building
                     // under the future surface also keeps the point.
-                    if (PieceWithin(p, ground, Mathf.Max(ground, height), 2.5f, station))
+                    if (PieceWithin(p, ground, Mathf.Max(ground, height), FlattenPieceMargin, station))
                     {
                         skippedByBuilding++;
                         kept.Add(g);

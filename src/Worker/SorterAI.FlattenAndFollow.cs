@@ -29,7 +29,7 @@ namespace GreydwarfSorter.Worker
         }
 
         // True when a player-built piece other than his own station stands in the column at this spot
-        private static bool PieceWithin(Vector3 at, float ground, float height, float radius, SorterStation home)
+        private static bool PieceWithin(Vector3 at, float ground, float height, float radius, SorterStation station)
         {
             // The capsule runs from 2 m below the ground to 0.5 m above the target height, so it
             // catches pieces both under and over the column.
@@ -39,7 +39,7 @@ namespace GreydwarfSorter.Worker
             {
                 var piece = col.GetComponentInParent<Piece>();
                 if (!piece || !piece.IsPlacedByPlayer()) continue;
-                if (home && piece.gameObject == home.gameObject) continue;
+                if (station && piece.gameObject == station.gameObject) continue;
                 string name = Utils.GetPrefabName(piece.gameObject);
                 // Tallies which pieces block flattening, by prefab name; the loop stops at the
                 // first blocking piece.
@@ -61,17 +61,17 @@ namespace GreydwarfSorter.Worker
             ScanFlatten(station);
             // Points already finished are dropped before the nearest is chosen; the report shows
             // done/total and never goes below zero.
-            var out_ = _flatten.Where(c => !FlattenDone(c)).ToList();
+            var todo = _flatten.Where(c => !FlattenDone(c)).ToList();
             if (Time.time >= _nextFlattenReport)
             {
                 _nextFlattenReport = Time.time + 10f;
-                station.ReportFlatten(Mathf.Max(0, _flattenTotal - out_.Count), _flattenTotal);
+                station.ReportFlatten(Mathf.Max(0, _flattenTotal - todo.Count), _flattenTotal);
             }
             _offerTask = WorkTask.Flatten;
             // He starts from the last point he worked, so one area gets finished before he moves
             // elsewhere.
             var from = _flattenLast ?? station.transform.position;
-            var cell = out_.OrderBy(c => Utils.DistanceXZ(c.At, from)).FirstOrDefault();
+            var cell = todo.OrderBy(c => Utils.DistanceXZ(c.At, from)).FirstOrDefault();
             if (cell == null) return;                // nothing fits
             var stuck = TrenchObstacle(cell.At);
             if (stuck)
@@ -87,7 +87,7 @@ namespace GreydwarfSorter.Worker
                     });
                 return;
             }
-            Offer($"flatten the ground ({out_.Count} points left)", cell.At, 1f, 6f, () =>
+            Offer($"flatten the ground ({todo.Count} points left)", cell.At, 1f, 6f, () =>
             {
                 SetState(State.Flatten);
                 _flattenCell = cell;
@@ -141,7 +141,7 @@ namespace GreydwarfSorter.Worker
 
             // After 30 strokes the cell is marked AtLimit. FlattenDone then counts it as done, so
             // it is never picked again.
-            if (++_flattenStrokes > 30)
+            if (++_flattenStrokes > FlattenCellStrokes)
             {
                 c.AtLimit = true;
                 Say($"flatten point at {c.At:F0} won't go to {c.At.y:0.0} (ground {Placement.Ground(c.At):0.0}); left as it is");
@@ -154,7 +154,7 @@ namespace GreydwarfSorter.Worker
             _flattenLast = c.At;
             // One stroke levels every unfinished point within 3.5 m, at most 60 of them, to keep
             // the work of a single frame bounded.
-            foreach (var n in _flatten.Where(n => !FlattenDone(n) && Utils.DistanceXZ(n.At, c.At) <= 3.5f).Take(60).ToList())
+            foreach (var n in _flatten.Where(n => !FlattenDone(n) && Utils.DistanceXZ(n.At, c.At) <= FlattenBatch).Take(60).ToList())
                 Level(n.At);
             if (_flattenStrokes == 1)
                 Say($"flattening round {c.At:F0} to {c.At.y:0.0} (ground {Placement.Ground(c.At):0.0})");
@@ -251,7 +251,7 @@ namespace GreydwarfSorter.Worker
                 // A patch counts as a pool if it touches the outer ring or has at least 60 cells
                 // (about 60 square metres at 1 m spacing); smaller inner patches, such as puddles,
                 // are dropped.
-                if (reaches || patch.Count >= 60) pond.UnionWith(patch);
+                if (reaches || patch.Count >= SmallPool) pond.UnionWith(patch);
             }
             return pond;
         }
@@ -272,7 +272,7 @@ namespace GreydwarfSorter.Worker
                     if (zdo.GetLong(FollowKey) != station.FollowPlayer) zdo.Set(FollowKey, station.FollowPlayer);
                     // Keeps his nest's place, for going home without a station
                     if ((zdo.GetVec3(NestPosKey, Vector3.zero) - station.transform.position).sqrMagnitude > 1f)
-                        zdo.Set(NestPosKey, (Vector3)station.transform.position);
+                        zdo.Set(NestPosKey, station.transform.position);
                     zdo.Set(HealOnKey, station.Priority(WorkTask.Heal) > 0);
                     if (zdo.GetString(NameKey) != station.WorkerName) zdo.Set(NameKey, station.WorkerName);
                     var zs = ZoneSystem.instance;
@@ -305,7 +305,7 @@ namespace GreydwarfSorter.Worker
                 _followLost += dt;                       
                 // Only after 60 s without his player, and only with no station, does he go home;
                 // FollowOnKey is cleared only if the teleport happened.
-                if (_followLost > 60f && !station && zdo.GetBool(FollowOnKey))
+                if (_followLost > LostSeconds && !station && zdo.GetBool(FollowOnKey))
                 { if (GoHome("his player is gone")) zdo.Set(FollowOnKey, false); _followLost = 0f; }
                 return true;
             }
@@ -316,13 +316,13 @@ namespace GreydwarfSorter.Worker
             {
                 if (zdo.GetBool(WaitAwayKey, false))
                 {
-                    if (dist > 40f) zdo.Set(WaitAwayKey, false);   // once the player is far away, the wait ends
+                    if (dist > JoinRange) zdo.Set(WaitAwayKey, false);   // once the player is far away, the wait ends
                     return false;
                 }
                 // Following starts only when the player is within 40 m. After a wait, WaitAwayKey
                 // first needs the player to go past 40 m, which stops following from starting
                 // again on the spot.
-                if (dist > 40f) return false;                      // a player at the far end of the world doesn't drag him across it
+                if (dist > JoinRange) return false;                      // a player at the far end of the world doesn't drag him across it
                 zdo.Set(FollowOnKey, true);
                 Say("following " + player.GetPlayerName());
                 _plan.Clear();
@@ -349,8 +349,8 @@ namespace GreydwarfSorter.Worker
             KeepPace(player);
             // After a heal he stays still for a moment, unless the player is already more than 30
             // m away.
-            if (Time.time < _healPauseUntil && dist <= 30f) { StopMoving(); LookAt(player.GetHeadPoint()); return true; }
-            if (dist > 30f || Mathf.Abs(transform.position.y - player.transform.position.y) > 10f)
+            if (Time.time < _healPauseUntil && dist <= CatchUpRange) { StopMoving(); LookAt(player.GetHeadPoint()); return true; }
+            if (dist > CatchUpRange || Mathf.Abs(transform.position.y - player.transform.position.y) > 10f)
             {
                 // Teleports are refused past LongJump while he carries items a portal won't take;
                 // then he walks instead.
@@ -361,7 +361,7 @@ namespace GreydwarfSorter.Worker
                 }
                 else if (!TeleportNear(player.transform.position)) StopMoving();   // has to reach him some way
             }
-            else if (dist > 4f) MoveTo(dt, player.transform.position, 3f, true);
+            else if (dist > KeepRange) MoveTo(dt, player.transform.position, 3f, true);
             else { StopMoving(); LookAt(player.GetHeadPoint()); }
 
             UpdateHeal(player);
@@ -472,7 +472,7 @@ namespace GreydwarfSorter.Worker
             {
                 HealEffects()?.Create(GetComponent<Character>().GetCenterPoint(), transform.rotation);
                 StopMoving();
-                _healPauseUntil = Time.time + SidestepSeconds;   // stays a moment, so it reads as casting
+                _healPauseUntil = Time.time + 1.2f;   // stays a moment, so it reads as casting
                 PlayHealAnimation();
                 ShowHealBurst();
             }

@@ -22,25 +22,25 @@ namespace GreydwarfSorter.Worker
             var station = Station;
             // A single recent give-up is enough to go on; without a station there is no home to
             // measure against or return to.
-            if (_giveUps.Count < 1 || station == null) return false;
+            if (_giveUps.Count < TrappedGiveUps || station == null) return false;
             // Trenching digs at the ditch ahead, so a job apart from its station is normal and keeps the give-ups.
             if (InWorkedField()) return false;
             // The spawn position is used as the "home" point for distance, path and door checks
             // below.
-            var shieldTrapped = station.SpawnPosition;
+            var home = station.SpawnPosition;
             // Within 8 m of the spawn point, the station or the home spot it is not trapped, so
             // the hop flag resets and normal give-up handling continues.
-            if (Vector3.Distance(transform.position, shieldTrapped) < 8f
+            if (Vector3.Distance(transform.position, home) < 8f
                 || Vector3.Distance(transform.position, station.transform.position) < 8f
                 || Vector3.Distance(transform.position, HomeSpot(station)) < 8f)
             { _hoppedSinceHome = false; return false; }
             // If a path of at most 3 m tolerance still reaches home, it can walk back and is not
             // trapped.
-            if (PathReaches(transform.position, shieldTrapped, 3f))
+            if (PathReaches(transform.position, home, 3f))
             { _hoppedSinceHome = false; return false; }
             // A door that leads home is still worth trying while fewer than two door attempts have
             // been made.
-            if (_doorTries < 2 && FindCrossing(shieldTrapped, true, out _, out _) != null)
+            if (_doorTries < MaxDoorTries && FindCrossing(home, true, out _, out _) != null)
             { _hoppedSinceHome = false; return false; }
             // From here it counts as trapped; clearing the list keeps the next give-up from firing
             // the trap handling again at once.
@@ -52,7 +52,7 @@ namespace GreydwarfSorter.Worker
             {
                 // The door is shunned for 1800 s (30 min); a door already listed keeps its first
                 // expiry instead of being pushed back.
-                _trapDoors[_lastCrossDoor.GetInstanceID()] = Time.time + 1800f;
+                _trapDoors[_lastCrossDoor.GetInstanceID()] = Time.time + TrapDoorSeconds;
                 Say($"{_lastCrossDoor.m_name} at {_lastCrossDoor.transform.position} led into a trap; not using it for 30 min");
             }
             if (ModConfig.TeleportWhenStuck.Value)
@@ -91,9 +91,9 @@ namespace GreydwarfSorter.Worker
                 _hoppedSinceHome = true;
                 // Y is zeroed before normalising so the hop is level; a zero vector here
                 // normalises to zero and the hop goes nowhere.
-                _hopDir = (inBuilding ? _lastCrossFrom : shieldTrapped) - transform.position;
+                _hopDir = (inBuilding ? _lastCrossFrom : home) - transform.position;
                 _hopDir.y = 0; _hopDir.Normalize();
-                _hopUntil = Time.time + 3f;
+                _hopUntil = Time.time + HopSeconds;
                 // Setting the last hop far in the past lets the first jump fire at once.
                 _lastHop = -1000f;
                 Say($"trapped at {transform.position}; jumping towards {(inBuilding ? "the way he came in" : "home")}");
@@ -124,7 +124,7 @@ namespace GreydwarfSorter.Worker
             MoveTowards(_hopDir, true);
             // Jumps are spaced at least 0.5 s apart and only from the ground, so one hop is one
             // jump.
-            if (m_character.IsOnGround() && Time.time - _lastHop > 0.5f)
+            if (m_character.IsOnGround() && Time.time - _lastHop > HopEvery)
             {
                 m_character.ForceJump(_hopDir * 4f + Vector3.up * 7f, true);
                 _lastHop = Time.time;
@@ -166,7 +166,7 @@ namespace GreydwarfSorter.Worker
                 _longReach = true;
                 // Once teleported to, a target other than the station is used remotely for 1800 s.
                 if (_moveNear != null && _moveNear != Station)
-                    _remoteUntil[_moveNear.GetInstanceID()] = Time.time + 1800f;
+                    _remoteUntil[_moveNear.GetInstanceID()] = Time.time + RemoteSeconds;
                 return;
             }
             // Close to the target but the ground in between is unwalkable (a building floor, a wall):
@@ -411,13 +411,13 @@ namespace GreydwarfSorter.Worker
                     }
                     bool order = IsOrderGood(item);
                     string name = ItemClassifier.PrefabName(item);
-                    int left = ContainerAccess.Move(_carry.Inventory, dst, item, transform.position, int.MaxValue);
+                    int n = ContainerAccess.Move(_carry.Inventory, dst, item, transform.position, int.MaxValue);
                     // Move's return is the count actually moved, so moved sums items, not stacks.
-                    moved += left;
-                    if (order && ChestLabel.Get(_target) == "work_orders") NoteOrderDelivered(station, name, left);
+                    moved += n;
+                    if (order && ChestLabel.Get(_target) == "work_orders") NoteOrderDelivered(station, name, n);
                     // A routing entry clears only once something actually landed in the chest it
                     // pointed to.
-                    if (_routeTo.TryGetValue(name, out var wantedGoes) && wantedGoes == _target && left > 0) _routeTo.Remove(name);
+                    if (_routeTo.TryGetValue(name, out var routed) && routed == _target && n > 0) _routeTo.Remove(name);
                 }
             }
             _carry.Save();
@@ -489,7 +489,7 @@ namespace GreydwarfSorter.Worker
             if (_waitStart < 0f) _waitStart = Time.time;
             // After 5 s of refusal: a delivery or fetch shuts the chest out for 10 s and moves on;
             // any other job goes idle.
-            if (Time.time - _waitStart > 5f)
+            if (Time.time - _waitStart > AccessWaitSeconds)
             {
                 _waitStart = -1f;
                 if (_state == State.Deliver || _state == State.Fetch)
@@ -497,7 +497,7 @@ namespace GreydwarfSorter.Worker
                     string what = Localization.instance.Localize(c.m_name);
                     Report($"Chest in use: {what}");
                     Say($"{c.m_name} at {c.transform.position} in use for 5 s (owner here: {c.m_nview.IsOwner()}, open here: {c.m_inUse}, his open chest: {(_openChest != null ? _openChest.transform.position.ToString() : "none")}); leaving it a while");
-                    ChestIndex.Blacklist(c, 10f);
+                    ChestIndex.Blacklist(c, BusyChestSeconds);
                     if (_state == State.Deliver) SetState(State.Plan);
                     else DecideNext();
                 }

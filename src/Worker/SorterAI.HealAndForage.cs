@@ -276,14 +276,13 @@ namespace GreydwarfSorter.Worker
             var nearest = found.OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).First();
             // Counts up to 8 plants within 3 units of the nearest one, the most one visit picks;
             // the offer value is 0.5 + 0.5 per plant, so 4 plants give 2.5.
-            var count = Mathf.Min(8, found.Count(p =>
+            var count = Mathf.Min(ForagePerStop, found.Count(p =>
                 Vector3.Distance(p.transform.position, nearest.transform.position) <= 3f));
-            var target = nearest;
             Offer(string.Format("forage {0} {1}", count, ForageItem(nearest)), nearest.transform.position,
                 0.5f + count * 0.5f, 0.8f, () =>
                 {
                     SetState(State.Forage);
-                    _forage = target;
+                    _forage = nearest;
                 }, null);
         }
 
@@ -313,7 +312,7 @@ namespace GreydwarfSorter.Worker
                     Vector3.Distance(p.transform.position, at) <= 3f)
                 .OrderBy(p => Vector3.Distance(p.transform.position, at)));
             var picked = 0;
-            foreach (var pick in picks.Take(8))
+            foreach (var pick in picks.Take(ForagePerStop))
             {
                 if (pick && pick.m_nview.IsValid() && !pick.GetPicked())
                 {
@@ -331,7 +330,7 @@ namespace GreydwarfSorter.Worker
                 return;
             }
             CountStat(station, SorterStation.Stat.Harvested, picked);
-            StartPick(item, at, TrenchStrokePause, false, 5f);
+            StartPick(item, at, 0.6f, false, 5f);
         }
 
         // Shields him while he stands in lava heat, burning ground or hot ocean.
@@ -499,7 +498,7 @@ namespace GreydwarfSorter.Worker
                             Utils.GetPrefabName(o.gameObject) == DropScan.Name(drop))
                         .Sum(o => o.m_itemData.m_stack);
                     Offer(string.Format("pick up {0} {1}", count, DropScan.Name(drop)), drop.transform.position,
-                        Mathf.Min(count, TrenchCellStrokes) * 0.7f + 0.5f, 0.5f, () =>
+                        Mathf.Min(count, 40) * 0.7f + 0.5f, 0.5f, () =>
                         {
                             SetState(State.Collect);
                             _drop = drop;

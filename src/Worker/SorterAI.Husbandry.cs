@@ -194,7 +194,7 @@ namespace GreydwarfSorter.Worker
             foreach (var animal in hungry)
             {
                 FeedPlan pick = null;
-                var grain = false;
+                var seedSource = false;
                 var fullSource = false;
                 var plantedSource = false;
                 var stalest = 0f;
@@ -207,8 +207,8 @@ namespace GreydwarfSorter.Worker
                     }
                     var mouths = hungry.Where(h => Herd.Diet(h.Character).Contains(food)).ToList();
                     // Two items per hungry mouth that eats this food, at least 1 and at most
-                    // PlantBatch. Example: 3 mouths gives 6, capped at PlantBatch.
-                    var use = Mathf.Clamp(mouths.Count * 2, 1, PlantBatch);
+                    // 20. Example: 3 mouths gives 6, capped at 20.
+                    var use = Mathf.Clamp(mouths.Count * 2, 1, 20);
                     if (CropBook.IsPlantingStock(food))
                     {
                         // Only what clears the seed reserve may feed.
@@ -228,8 +228,8 @@ namespace GreydwarfSorter.Worker
 
                     var seed = food.EndsWith("Seeds") || CropBook.IsSeedOnly(food);
                     // full means the batch covers every mouth, with the mouth count capped at
-                    // PlantBatch so a large herd can still count as full.
-                    var full = use >= Mathf.Min(mouths.Count, PlantBatch);
+                    // 20 so a large herd can still count as full.
+                    var full = use >= Mathf.Min(mouths.Count, 20);
                     var planted = !seed && CropBook.IsPlantingStock(food);
                     float t;
                     var last = _foodUsedAt.TryGetValue(food, out t) ? t : -1f;
@@ -237,14 +237,14 @@ namespace GreydwarfSorter.Worker
                     // decides only when the rules above it tie, and a plain tie at the end goes to
                     // the bigger batch. A food never used counts as -1, so it sorts as stalest.
                     if (pick == null || (full != fullSource ? full
-                        : seed != grain ? seed
+                        : seed != seedSource ? seed
                         : planted != plantedSource ? !planted
                         : !Mathf.Approximately(last, stalest) ? last < stalest
                         : use > pick.Want))
                     {
                         // The drop-off point is the mouth nearest the source.
                         pick = new FeedPlan { From = src, Food = food, Want = use, Mouths = mouths.Count, Animals = mouths.OrderBy(h => Vector3.Distance(h.Character.transform.position, src.transform.position)).First().Character.transform.position };
-                        grain = seed;
+                        seedSource = seed;
                         fullSource = full;
                         plantedSource = planted;
                         stalest = last;
@@ -324,14 +324,14 @@ namespace GreydwarfSorter.Worker
             // count their drops as the worker's to collect.
             _butcherSites.RemoveAll(s => Time.time > s.Value);
             if (_butcherDrops.Contains(prefab)
-                && _butcherSites.Any(s => Vector3.Distance(drop.transform.position, s.Key) <= 6f))
+                && _butcherSites.Any(s => Vector3.Distance(drop.transform.position, s.Key) <= ButcherSiteRadius))
             {
                 return true;
             }
             // Herd drops count only within 10 m of where an animal stood at the last NoteHerd, and
             // never on a spot where food was put out.
             return _herdDrops.Contains(prefab) && !AtFoodSpot(drop.transform.position)
-                && _herdAt.Any(p => Vector3.Distance(drop.transform.position, p) <= 10f);
+                && _herdAt.Any(p => Vector3.Distance(drop.transform.position, p) <= PenRadius);
         }
 
         private bool AtFoodSpot(Vector3 p)
@@ -373,7 +373,7 @@ namespace GreydwarfSorter.Worker
         private bool Recent(Character c)
         {
             float at;
-            return _fedAt.TryGetValue(c.GetInstanceID(), out at) && Time.time - at < 60f;
+            return _fedAt.TryGetValue(c.GetInstanceID(), out at) && Time.time - at < FedCooldown;
         }
 
         /// <summary>
@@ -392,7 +392,7 @@ namespace GreydwarfSorter.Worker
             var diet = Herd.Diet(_animal);
             var hungry = (_station ? Herd.Around(_station.transform.position, Radius) : new List<Tame>())
                 .Where(t => Herd.IsHungry(t) && !Recent(t.Character)
-                    && Vector3.Distance(t.Character.transform.position, _animal.transform.position) <= 6f
+                    && Vector3.Distance(t.Character.transform.position, _animal.transform.position) <= FeedGroupRadius
                     && Herd.Diet(t.Character).Intersect(diet).Any())
                 .Select(t => t.Character).ToList();
             // the animal the food was fetched for is always fed first
@@ -423,15 +423,13 @@ namespace GreydwarfSorter.Worker
 
                 if (!ForceEat(animal))
                 {
-                    // FlattenStrokePause is used here both as the scatter radius and as the drop
-                    // height.
-                    var offset = Random.insideUnitCircle * FlattenStrokePause;
+                    var offset = Random.insideUnitCircle * 0.4f;
                     var spot = animal.transform.position + new Vector3(
-                        offset.x, FlattenStrokePause, offset.y);
+                        offset.x, 0.4f, offset.y);
                     ItemDrop.DropItem(one, 1, spot, Quaternion.identity);
                     // The spot is remembered for 600 s so IsButcherDrop won't pick the food back
                     // up as a herd drop.
-                    _foodSpots.Add(new KeyValuePair<Vector3, float>(spot, Time.time + 600f));
+                    _foodSpots.Add(new KeyValuePair<Vector3, float>(spot, Time.time + FoodSpotSeconds));
                 }
                 _fedAt[animal.GetInstanceID()] = Time.time;
                 fed++;
@@ -532,7 +530,7 @@ namespace GreydwarfSorter.Worker
             }
             // The kill site is remembered for 600 s. Drops of this animal's prefabs within 6 m of
             // it are picked up.
-            _butcherSites.Add(new KeyValuePair<Vector3, float>(_animal.transform.position, Time.time + 600f));
+            _butcherSites.Add(new KeyValuePair<Vector3, float>(_animal.transform.position, Time.time + ButcherSiteSeconds));
             var hit = new HitData { m_point = _animal.GetCenterPoint() };
             // The damage is set far above any health, so the hit kills the animal in one blow and
             // its normal drops spawn.

@@ -151,12 +151,12 @@ namespace GreydwarfSorter.Worker
             // first pass: distance around, roughly - decides who is worth a path
             foreach (var j in _jobs)
             {
-                j.Metres = Vector3.Distance(transform.position, j.At) * SidestepSeconds
-                    + (j.Then.HasValue ? Vector3.Distance(j.At, j.Then.Value) * SidestepSeconds : 0f);
+                j.Metres = Vector3.Distance(transform.position, j.At) * 1.2f
+                    + (j.Then.HasValue ? Vector3.Distance(j.At, j.Then.Value) * 1.2f : 0f);
                 // Rough score is value per second of effort: 1.5 s fixed overhead plus travel time
                 // plus work. Example: value 4, 12 m at speed 4, work 1 gives 4 / (1.5 + 3 + 1) =
                 // 0.73.
-                j.Rough = j.Value / (1.5f + j.Metres / speed + j.Work);
+                j.Rough = j.Value / (JobOverhead + j.Metres / speed + j.Work);
             }
 
             // second pass: a path to everything that could plausibly win
@@ -181,19 +181,19 @@ namespace GreydwarfSorter.Worker
                     else
                     {
                         // the shelf is off the walkable part of the map - the path exists only if he can go around, which is too long a walk to trust
-                        metres = Vector3.Distance(transform.position, j.At) * 1.5f + 15f;
+                        metres = Vector3.Distance(transform.position, j.At) * 1.5f + NoPathPenaltyMetres;
                     }
                 }
                 else
                 {
                     // no path: priced as a long walk
-                    metres = Vector3.Distance(transform.position, j.At) * 1.5f + 15f;
+                    metres = Vector3.Distance(transform.position, j.At) * 1.5f + NoPathPenaltyMetres;
                 }
                 // The leg from the job to its follow-up stop is added after the path cost, so both
                 // passes price the second leg the same way.
-                metres += j.Then.HasValue ? Vector3.Distance(j.At, j.Then.Value) * SidestepSeconds : 0f;
+                metres += j.Then.HasValue ? Vector3.Distance(j.At, j.Then.Value) * 1.2f : 0f;
                 j.Metres = metres;
-                j.Score = j.Value / (1.5f + metres / speed + j.Work);
+                j.Score = j.Value / (JobOverhead + metres / speed + j.Work);
             }
             if (!_piggyback)
             {
@@ -244,7 +244,7 @@ namespace GreydwarfSorter.Worker
         {
             // Emptying is refused when his hands are empty, or within 30 s of the last flush, so
             // he cannot keep flushing back and forth.
-            if (_carry.Inventory.NrOfItems() == 0 || Time.time - _lastFlush < 30f)
+            if (_carry.Inventory.NrOfItems() == 0 || Time.time - _lastFlush < FlushRetrySeconds)
             {
                 return false;
             }
@@ -307,13 +307,9 @@ namespace GreydwarfSorter.Worker
                             // once below, with duplicates removed.
                             continue;
                         }
-                        var item = mat.Key;
-                        // Local copies keep the lambda bound to this material and count, not to
-                        // the loop variables.
-                        var count = need;
-                        Offer($"fetch {count} {item} for a build kit", src.transform.position, 3.5f, 1f, () =>
+                        Offer($"fetch {need} {mat.Key} for a build kit", src.transform.position, 3.5f, 1f, () =>
                         {
-                            StartFetch(src, item, count);
+                            StartFetch(src, mat.Key, need);
                             _fetchForKit = true;
                         });
                     }
@@ -349,10 +345,10 @@ namespace GreydwarfSorter.Worker
                             .Select(c => $"{c.m_from.name} -> {c.m_to.name}").ToArray()) +
                         $"; fuel {(s.m_fuelItem ? s.m_fuelItem.name : "none")})");
                 }
-                var c2 = p.GetComponent<CookingStation>();
-                if (c2 && ((c2.m_fuelItem && c2.m_fuelItem.name == "Ice") || c2.m_conversion.Any(c => c.m_from && c.m_from.name == "Ice")))
+                var cooker = p.GetComponent<CookingStation>();
+                if (cooker && ((cooker.m_fuelItem && cooker.m_fuelItem.name == "Ice") || cooker.m_conversion.Any(c => c.m_from && c.m_from.name == "Ice")))
                 {
-                    Plugin.Log.LogInfo($"Ice machine: {p.name} (CookingStation; fuel {(c2.m_fuelItem ? c2.m_fuelItem.name : "none")})");
+                    Plugin.Log.LogInfo($"Ice machine: {p.name} (CookingStation; fuel {(cooker.m_fuelItem ? cooker.m_fuelItem.name : "none")})");
                 }
                 var f = p.GetComponent<Fermenter>();
                 if (f && f.m_conversion.Any(c => c.m_from && c.m_from.name == "Ice"))
@@ -413,14 +409,14 @@ namespace GreydwarfSorter.Worker
             _meterHasLast = true;
             // The report covers 300-second windows; every counter is reset after it, so each line
             // stands alone.
-            if (Time.time - _meterStart < 300f)
+            if (Time.time - _meterStart < MeterSeconds)
             {
                 return;
             }
             var mode = _station ? Pieces.SorterStation.ModeName(_station.CurrentMode) : "?";
             // Zero items gives 0 m per item, not a division by zero.
             var per = _meterItems > 0 ? _meterWalked / _meterItems : 0f;
-            Plugin.Log.LogInfo($"Peltedex meter ({mode}, smart priorities {(ModConfig.SmartPriorities.Value ? "on" : "off")}, {300 / 60f:0} min): " +
+            Plugin.Log.LogInfo($"Peltedex meter ({mode}, smart priorities {(ModConfig.SmartPriorities.Value ? "on" : "off")}, {MeterSeconds / 60f:0} min): " +
                 $"walked {_meterWalked:0} m, {_meterJobs} jobs, {_meterItems} items, {per:0.0} m per item; " +
                 $"paths: {_mPathQueries} queried ({_mPathMs:0} ms), {_mPathCached} from cache; " +
                 $"{_mGiveUps} give-ups, {_mDoors} doors, {_mReaches} reaches, {_mTeleports} teleports");

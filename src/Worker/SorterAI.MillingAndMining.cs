@@ -35,12 +35,11 @@ namespace GreydwarfSorter.Worker
                     // Marking the prefab in use keeps the fetch step below from also fetching the
                     // same input from a chest.
                     inUse.Add(prefab);
-                    var mill_local = mill; var p_local = prefab;
                     _offerTask = MillTask(mill);
                     // Every accepting mill with room gets its own offer; the score grows with what
                     // can go in, e.g. 10 held and 4 room gives 4 * 0.3 + 0.5 = 1.7.
                     Offer($"{prefab} into {mill.m_name}", SmelterIndex.OrePoint(mill),
-                        Mathf.Min(held, SmelterIndex.OreRoom(mill)) * 0.3f + 0.5f, td, () => StartFeed(mill_local, p_local));
+                        Mathf.Min(held, SmelterIndex.OreRoom(mill)) * 0.3f + 0.5f, td, () => StartFeed(mill, prefab));
                 }
             }
 
@@ -53,7 +52,7 @@ namespace GreydwarfSorter.Worker
                 int piled = drops.Sum(d => d.m_itemData.m_stack);
                 // A pile is only worth a trip once it reaches five items, or when the mill has
                 // nothing queued and nothing more will come.
-                if (drops.Count > 0 && (piled >= 5 || mill.GetQueueSize() == 0))
+                if (drops.Count > 0 && (piled >= MillBatch || mill.GetQueueSize() == 0))
                 {
                     var first = drops.OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).First();
                     _offerTask = MillTask(mill);
@@ -65,39 +64,38 @@ namespace GreydwarfSorter.Worker
                 int held = SmelterIndex.HeldOutput(mill);
                 if (held > 0)
                 {
-                    var mill_local = mill;
                     _offerTask = MillTask(mill);
                     Offer($"empty {mill.m_name}", SmelterIndex.OutputPoint(mill), held * 0.5f + 0.5f, 1.5f,
-                        () => { SetState(State.Empty); _smelter = mill_local; });
+                        () => { SetState(State.Empty); _smelter = mill; });
                 }
             }
 
             // Room is summed per input over all mills with space, e.g. two mills with 10 and 5
             // room for the same grain give 15.
-            var spot = new Dictionary<string, int>();
+            var inputRoom = new Dictionary<string, int>();
             foreach (var mill in mills.Where(m => SmelterIndex.OreRoom(m) > 0))
                 foreach (var input in SmelterIndex.Inputs(mill))
-                    spot[input] = spot.TryGetValue(input, out int n) ? n + SmelterIndex.OreRoom(mill) : SmelterIndex.OreRoom(mill);
-            foreach (var kv in spot)
+                    inputRoom[input] = inputRoom.TryGetValue(input, out int n) ? n + SmelterIndex.OreRoom(mill) : SmelterIndex.OreRoom(mill);
+            foreach (var kv in inputRoom)
                 if (!inUse.Contains(kv.Key))
                 {
                     int amount = Mathf.Min(kv.Value, SpareForMilling(station, kv.Key));
                     if (amount <= 0) continue;
                     bool idle = mills.Any(m => SmelterIndex.Accepts(m, kv.Key) && m.GetQueueSize() == 0);
                     // Fewer than five items is only fetched when some mill for it stands idle.
-                    if (amount < 5 && !idle) continue;
+                    if (amount < MillBatch && !idle) continue;
                     var src = FindSource(station, kv.Key);
                     if (!src) continue;
                     string input = kv.Key;
                     // The offer aims at the mill closest to the source chest; then is that
                     // mill's ore point, where the fetched items end up.
-                    Smelter here = mills.Where(m => SmelterIndex.Accepts(m, input) && SmelterIndex.OreRoom(m) > 0)
+                    Smelter mill = mills.Where(m => SmelterIndex.Accepts(m, input) && SmelterIndex.OreRoom(m) > 0)
                         .OrderBy(m => Vector3.Distance(SmelterIndex.OrePoint(m), src.transform.position)).First();
-                    _offerTask = MillTask(here);
-                    Offer($"fetch {amount} {input} for {here.m_name}", src.transform.position,
+                    _offerTask = MillTask(mill);
+                    Offer($"fetch {amount} {input} for {mill.m_name}", src.transform.position,
                         Mathf.Min(amount, 40) * 0.1f + 0.3f, td * 2f,
                         () => StartFetch(src, input, amount),
-                        then: SmelterIndex.OrePoint(here));
+                        then: SmelterIndex.OrePoint(mill));
                 }
         }
 
@@ -123,7 +121,7 @@ namespace GreydwarfSorter.Worker
             var mills = Mills(station);
             // Output drops are collected before a mill's held output is emptied; five matches the
             // pile threshold used when offering.
-            ItemDrop drop = FindOutputDrop(mills, 5);
+            ItemDrop drop = FindOutputDrop(mills, MillBatch);
             if (drop)
             {
                 SetState(State.Collect);
@@ -145,7 +143,7 @@ namespace GreydwarfSorter.Worker
                 {
                     int amount = Mathf.Min(SmelterIndex.OreRoom(mill), SpareForMilling(station, input));
                     // Same rule as in the offers: under five only when the mill's queue is empty.
-                    if (amount <= 0 || amount < 5 && mill.GetQueueSize() > 0) continue;
+                    if (amount <= 0 || amount < MillBatch && mill.GetQueueSize() > 0) continue;
                     Container src = FindSource(station, input);
                     if (!src) continue;
                     StartFetch(src, input, amount);
@@ -179,7 +177,7 @@ namespace GreydwarfSorter.Worker
                 // once per pass.
                 ItemDrop first = DropScan.Live.Where(d => NeededMineral(d, station, home, radius, RockIndex.Materials, want))
                     .OrderBy(d => FetchRank(d, home)).FirstOrDefault();
-                if (first) { ItemDrop target = first; Offer($"pick up {DropScan.Name(first)}", first.transform.position, 3f, 0.5f, () => FetchMineral(target, home)); }
+                if (first) { Offer($"pick up {DropScan.Name(first)}", first.transform.position, 3f, 0.5f, () => FetchMineral(first, home)); }
             }
             foreach (Pickable plant in FarmIndex.All(home, radius).Where(OnTheGround).OrderBy(p => Vector3.Distance(p.transform.position, home)).Take(3))
             {
@@ -188,9 +186,8 @@ namespace GreydwarfSorter.Worker
                 // one tier cannot slip past the group's limit.
                 if (RockIndex.Members(RockIndex.GroupOf(prefab)).Sum(m => CountStock(station, m)) >= station.MineLimit(RockIndex.GroupOf(prefab))) continue;
                 if (!_carry.Inventory.HaveEmptySlot()) break;
-                Pickable target = plant;
                 _offerTask = WorkTask.Mining;
-                Offer($"pick up {prefab} off the ground", plant.transform.position, 1.2f, 0.5f, () => FetchPlant(target, home));
+                Offer($"pick up {prefab} off the ground", plant.transform.position, 1.2f, 0.5f, () => FetchPlant(plant, home));
             }
 
             if (!_carry.Inventory.HaveEmptySlot()) return;
@@ -232,10 +229,10 @@ namespace GreydwarfSorter.Worker
             if (!rockTarget && Time.time >= _nextMineNote)
             {
                 _nextMineNote = Time.time + 60;
-                var wantedHere = wanted.Where(kv => !kv.Value).Select(kv => kv.Key).ToList();
+                var atLimit = wanted.Where(kv => !kv.Value).Select(kv => kv.Key).ToList();
                 if (inRange.Count == 0) Report($"Mining: no rocks or ore within {radius:0} m of the nest");
                 else if (inside.Count == 0 && frozenNear > 0 && wanted.Any(kv => kv.Value)) Report($"Mining: {frozenNear} rocks left alone for a while after he couldn't get at them");
-                else if (inside.Count == 0 && wantedHere.Count > 0) Report($"Mining: everything the rocks here give is at its limit ({string.Join(", ", wantedHere.Select(ItemName).ToArray())}) (K window: mining limits)");
+                else if (inside.Count == 0 && atLimit.Count > 0) Report($"Mining: everything the rocks here give is at its limit ({string.Join(", ", atLimit.Select(ItemName).ToArray())}) (K window: mining limits)");
                 else if (cantReach > 0) Report($"Mining: {cantReach} rocks he can't get to (no way to stand beside them)");
                 Say($"nothing to mine: {inRange.Count} rocks in {radius:0} m, {inside.Count} give something wanted ({string.Join(", ", wanted.Select(kv => kv.Key + (kv.Value ? " wanted" : " at limit")).ToArray())}), {cantReach} can't reach {cantReachOne}, {frozenNear} left alone for now (gave up lately)");
             }
@@ -250,7 +247,7 @@ namespace GreydwarfSorter.Worker
         
         // One lump a trip is not a job worth walking back to the base for: fetching
         // ore is only worth it once there is enough to work with.
-        private int OreTrip => 30 * Mathf.Clamp(ModConfig.CarryStacks.Value - 1, 1, 3);
+        private int OreTrip => OreBatch * Mathf.Clamp(ModConfig.CarryStacks.Value - 1, 1, 3);
         
         // A rock that only ever gives stone is last in line.
         private static bool GivesOnlyStone(Component r) => RockIndex.MaterialsOf(r).All(m => m == "Stone");
@@ -315,7 +312,7 @@ namespace GreydwarfSorter.Worker
                 .FirstOrDefault();
         }
 
-        private bool Near(Container c) => c && DistanceToOutline(c) <= 3f;
+        private bool Near(Container c) => c && DistanceToOutline(c) <= AtHandDistance;
 
         // Whether an item in his hands is meant for a job he has on.
         private bool MeantForAJob(SorterStation station, ItemDrop.ItemData item)

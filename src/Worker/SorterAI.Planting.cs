@@ -201,13 +201,13 @@ namespace GreydwarfSorter.Worker
             {
                 // At least three sampled cells with room are needed before the bare soil is
                 // reported, so one or two odd cells do not cause a report.
-                if (stocked.Any(s => cells.Count(c => FarmIndex.HasSpace(s, c)) >= 3))
+                if (stocked.Any(s => cells.Count(c => FarmIndex.HasSpace(s, c)) >= MinIdleCells))
                     Report("Empty soil, but every crop he has seed for is at its limit (K window: crop limits)");
                 return;
             }
             if (open.Count == 0)
             {
-                if (CropBook.All.Any(s => cells.Count(c => FarmIndex.HasSpace(s, c)) >= 3))
+                if (CropBook.All.Any(s => cells.Count(c => FarmIndex.HasSpace(s, c)) >= MinIdleCells))
                     Report("Empty soil, but no seeds or vegetables to plant");
                 return;
             }
@@ -240,7 +240,7 @@ namespace GreydwarfSorter.Worker
                 }
             }
             // Fewer than three failing cells across all kinds is not worth reporting.
-            if (failing < 3 || crop == null)
+            if (failing < MinIdleCells || crop == null)
                 return;
             string at = string.Format("near {0:0}, {1:0}", spot.x, spot.z);
             string name = Localization.instance.Localize(crop.Piece ? crop.Piece.m_name : crop.Name);
@@ -314,7 +314,7 @@ namespace GreydwarfSorter.Worker
             // kind he still carries enough of first.
             Dictionary<string, int> counts = FarmIndex.FamilyCounts(station.transform.position, Radius);
             // Extra plants follow only if the first one went in, and a stroke sets five at most.
-            while (planted > 0 && planted < 5)
+            while (planted > 0 && planted < PlantPerStop)
             {
                 Sapling s = _plan.Where(kv => kv.Value > 0 && CountCarried(kv.Key.Resource) >= kv.Key.Amount)
                     .Select(kv => kv.Key)
@@ -329,7 +329,7 @@ namespace GreydwarfSorter.Worker
                     float dist = Vector3.Distance(c, transform.position);
                     // Only soil within 3 m of where he stands counts, so no extra walking is
                     // needed.
-                    if (dist <= 3f && dist < best && Usable(c) && FarmIndex.Grows(s, c))
+                    if (dist <= FarmReach && dist < best && Usable(c) && FarmIndex.Grows(s, c))
                     {
                         if (!FarmIndex.HasSpace(s, c))
                         {
@@ -354,7 +354,7 @@ namespace GreydwarfSorter.Worker
             }
             // The pause follows only a stroke that planted something.
             if (planted > 0)
-                _pauseUntil = Time.time + FlattenStrokePause;
+                _pauseUntil = Time.time + 0.4f;
             DecideNext();
         }
 
@@ -364,24 +364,24 @@ namespace GreydwarfSorter.Worker
         {
             SorterStation station = Station;
             // Within the same 3 m reach DoPlant uses, he can plant without getting any closer.
-            if (station && _planting != null && Vector3.Distance(_plantSpot, transform.position) <= 3f)
+            if (station && _planting != null && Vector3.Distance(_plantSpot, transform.position) <= FarmReach)
             {
                 DoPlant(station);
                 return;
             }
             int skipped = 0;
             foreach (Vector3 c in _soil.FreeCells)
-                if (Vector3.Distance(c, _plantSpot) <= 2f)
+                if (Vector3.Distance(c, _plantSpot) <= BadPatchRadius)
                 {
                     // Every free cell within 2 m of the spot is skipped for 300 s, not just the
                     // spot itself.
-                    _badCells[c] = Time.time + 300f;
+                    _badCells[c] = Time.time + BadCellSeconds;
                     skipped++;
                 }
             // The spot is marked even if it is not in the free list.
-            _badCells[_plantSpot] = Time.time + 300f;
+            _badCells[_plantSpot] = Time.time + BadCellSeconds;
             // The spot itself always counts as one skipped, even when no free cell lay near it.
-            Say(string.Format("{0} going to plant at {1}; skipping {2} spots around it for {3}s", why, _plantSpot, Mathf.Max(1, skipped), 300f));
+            Say(string.Format("{0} going to plant at {1}; skipping {2} spots around it for {3}s", why, _plantSpot, Mathf.Max(1, skipped), BadCellSeconds));
             _planting = null;
             if (!station || !ContinuePlantingTrip(station))
                 DecideNext();
@@ -475,10 +475,10 @@ namespace GreydwarfSorter.Worker
             Vector3 from = _longReach && _crop ? _crop.transform.position : transform.position;
             if (_station)
                 works = works.Concat(FarmIndex.Ripe(_station.transform.position, Radius)
-                    .Where(c => c != _crop && !Ignored(c) && Vector3.Distance(c.transform.position, from) <= 3f)
+                    .Where(c => c != _crop && !Ignored(c) && Vector3.Distance(c.transform.position, from) <= FarmReach)
                     .OrderBy(c => Vector3.Distance(c.transform.position, from)));
             // The target crop comes first, so it always counts toward the eight.
-            foreach (Pickable crop in works.Take(8))
+            foreach (Pickable crop in works.Take(HarvestPerStop))
             {
                 // Picked through the same path the game uses when you pick one by hand, so the drops and
                 // the effects are the game's.
@@ -496,7 +496,7 @@ namespace GreydwarfSorter.Worker
                 CountStat(_station, SorterStation.Stat.Harvested, picked);
             }
             // The pause applies whether or not anything was picked.
-            _pauseUntil = Time.time + 0.8f;
+            _pauseUntil = Time.time + HarvestPause;
             DecideNext();
         }
 

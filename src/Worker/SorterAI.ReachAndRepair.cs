@@ -32,14 +32,14 @@ namespace GreydwarfSorter.Worker
             // passes.
             if (ModConfig.BusyTeleport.Value && kinds >= ModConfig.BusyTasks.Value) { _busyStreak++; _calmStreak = 0; }
             else { _calmStreak++; _busyStreak = 0; }
-            if (!_rushing && _busyStreak >= 3) { _rushing = true; Say($"swamped ({kinds} tasks waiting); hurrying"); }
-            else if (_rushing && _calmStreak >= 5) { _rushing = false; Say($"caught up ({kinds} tasks waiting); walking again"); }
+            if (!_rushing && _busyStreak >= BusyToStart) { _rushing = true; Say($"swamped ({kinds} tasks waiting); hurrying"); }
+            else if (_rushing && _calmStreak >= CalmToStop) { _rushing = false; Say($"caught up ({kinds} tasks waiting); walking again"); }
         }
 
         private bool RushTo(Job job)
         {
             // Jobs under 15 m away are always walked; rushing only shortens long trips.
-            if (!_rushing || Vector3.Distance(transform.position, job.At) < 15f) return false;
+            if (!_rushing || Vector3.Distance(transform.position, job.At) < RushMetres) return false;
             var near = OutsideSpot(job.At);
             // A spot more than 2.5 m above or below the job is probably on another floor or ledge,
             // so it isn't used.
@@ -122,18 +122,17 @@ namespace GreydwarfSorter.Worker
                 // Fuel names are reserved in inUse even when no offer is made, so other tasks
                 // leave these items alone.
                 foreach (var n in fuels) inUse.Add(n);
-                var shield = s;
                 // Carried fuel is preferred over a trip to a chest.
                 var carried = fuels.FirstOrDefault(f => CountCarried(f) > 0);
                 if (carried != null)
                     Offer("fuel the shield generator", s.transform.position,
                           urgency + Mathf.Min(room, CountCarried(carried)) * 0.3f, 1f,
-                          () => { SetState(State.FuelShield); _shield = shield; });
+                          () => { SetState(State.FuelShield); _shield = s; });
                 else foreach (var fuel in fuels)
                 {
                     var src = FindSource(station, fuel); if (!src) continue;
                     Offer($"fetch {room} {fuel} for the shield generator", src.transform.position,
-                          urgency + room * FlattenDoneWithin, 1f,
+                          urgency + room * 0.2f, 1f,
                           () => StartFetch(src, fuel, room), s.transform.position);
                     // Only the first fuel type that has a chest source is offered for each
                     // generator.
@@ -175,8 +174,8 @@ namespace GreydwarfSorter.Worker
             if (_state == State.Plant || _state == State.Return || _state == State.Load || _state == State.Idle
                 || _state == State.Fish || _state == State.Chop || _state == State.PlantTree) return false;
             // The home station is never marked for far use.
-            if (_moveNear && _moveNear != Station) _remoteUntil[_moveNear.GetInstanceID()] = Time.time + 1800f;
-            Say($"{why} going to {TargetName() ?? _state.ToString()}; using it from here ({Vector3.Distance(_moveGoal, transform.position):0} m), and from afar for {1800f / 60f:0} min");
+            if (_moveNear && _moveNear != Station) _remoteUntil[_moveNear.GetInstanceID()] = Time.time + RemoteSeconds;
+            Say($"{why} going to {TargetName() ?? _state.ToString()}; using it from here ({Vector3.Distance(_moveGoal, transform.position):0} m), and from afar for {RemoteSeconds / 60f:0} min");
             _mReaches++;
             _longReach = true;
             return true;
@@ -260,7 +259,7 @@ namespace GreydwarfSorter.Worker
             _pathClock.Stop();
             _mPathMs += _pathClock.Elapsed.TotalMilliseconds;
             if (_pathCache.Count > 2000) _pathCache.Clear();
-            _pathCache[key] = new PathResult { Found = found, End = end, Length = length, Until = Time.time + 30f };
+            _pathCache[key] = new PathResult { Found = found, End = end, Length = length, Until = Time.time + PathCacheSeconds };
             return found;
         }
 
@@ -279,9 +278,9 @@ namespace GreydwarfSorter.Worker
             // A clearer spot nearby is only taken if it still lies within arrive distance of the
             // object's outline. Otherwise the raw goal is kept, and that fallback is cached for
             // 300 s too.
-            if (Placement.ClearSpotNear(goal, 2.5f, m_pathAgentType, goal) is Vector3 v && OutlineDistance(near, v) <= ModConfig.ArriveDistance.Value)
+            if (Placement.ClearSpotNear(goal, ApproachSearch, m_pathAgentType, goal) is Vector3 v && OutlineDistance(near, v) <= ModConfig.ArriveDistance.Value)
                 spot = v;
-            _approaches[key] = new Approach { Spot = spot, Until = Time.time + 300f };
+            _approaches[key] = new Approach { Spot = spot, Until = Time.time + ApproachSeconds };
             return spot;
         }
 
@@ -307,10 +306,10 @@ namespace GreydwarfSorter.Worker
         {
             var known = _reachSpots.FirstOrDefault(s => Vector3.Distance(s.Target, target) <= 1f);
             // Targets within 1 m share one entry, and touching it renews its 30 min lifetime.
-            if (known != null) { known.Stand = stand; known.Until = Time.time + 1800f; return; }
+            if (known != null) { known.Stand = stand; known.Until = Time.time + ReachSpotSeconds; return; }
             // Once full, the oldest entry is dropped.
             if (_reachSpots.Count >= ReachSpotMax) _reachSpots.RemoveAt(0);
-            _reachSpots.Add(new ReachSpot { Target = target, Stand = stand, Until = Time.time + 1800f });
+            _reachSpots.Add(new ReachSpot { Target = target, Stand = stand, Until = Time.time + ReachSpotSeconds });
         }
 
         private Vector3? KnownReachSpot(Vector3 target)
@@ -318,11 +317,11 @@ namespace GreydwarfSorter.Worker
             // Expired spots are pruned on every lookup.
             _reachSpots.RemoveAll(s => Time.time > s.Until);
             // The nearest remembered spot for this target that is still within extended reach of it.
-            return _reachSpots.Where(s => Vector3.Distance(s.Target, target) <= 2f && Vector3.Distance(s.Stand, target) <= ExtendedReach)
+            return _reachSpots.Where(s => Vector3.Distance(s.Target, target) <= ReachSpotMatch && Vector3.Distance(s.Stand, target) <= ExtendedReach)
                 .OrderBy(s => Vector3.Distance(s.Target, target)).FirstOrDefault()?.Stand;
         }
 
-        private void ForgetReachSpots(Vector3 target) { _reachSpots.RemoveAll(s => Vector3.Distance(s.Target, target) <= 2f); }
+        private void ForgetReachSpots(Vector3 target) { _reachSpots.RemoveAll(s => Vector3.Distance(s.Target, target) <= ReachSpotMatch); }
 
         /// <summary>
         /// Walk to a remembered spot the goal was used from before and use it from there;
@@ -366,7 +365,7 @@ namespace GreydwarfSorter.Worker
         private void UseFromAfar(Component target, string why)
         {
             if (!target || target == Station) return;
-            var until = Time.time + 1800f;
+            var until = Time.time + RemoteSeconds;
             _remoteUntil[target.GetInstanceID()] = until;
             // And every other one of its kind within 20 m.
             var n = 0;
@@ -378,7 +377,7 @@ namespace GreydwarfSorter.Worker
                 if (c != null && c != target && Vector3.Distance(c.transform.position, at) <= 20f)
                 { _remoteUntil[c.GetInstanceID()] = until; n++; }
             }
-            Say($"using {Utils.GetPrefabName(target.gameObject)}{(n > 0 ? $" and {n} like it nearby" : "")} from afar for {1800f / 60f:0} min; {why}");
+            Say($"using {Utils.GetPrefabName(target.gameObject)}{(n > 0 ? $" and {n} like it nearby" : "")} from afar for {RemoteSeconds / 60f:0} min; {why}");
         }
 
         // --- Repairs: "Patch up the damage" ---
@@ -421,7 +420,7 @@ namespace GreydwarfSorter.Worker
             var first = damaged.OrderBy(w => Vector3.Distance(w.transform.position, transform.position)).First();
             // Counts every damaged piece within 4 m of the nearest one, including itself, and that
             // count scales the priority.
-            var near = damaged.Count(w => Vector3.Distance(w.transform.position, first.transform.position) <= 4f);
+            var near = damaged.Count(w => Vector3.Distance(w.transform.position, first.transform.position) <= RepairReach);
             Offer($"repair {near} damaged piece{(near == 1 ? "" : "s")}", first.transform.position, 0.5f + near * 0.3f, 1f, () => { SetState(State.Repair); _repair = first; });
         }
 
@@ -431,7 +430,7 @@ namespace GreydwarfSorter.Worker
             if (!_repair || !station) { DecideNext(); return; }
             // Everything of this cluster within reach.
             var n = 0;
-            foreach (var w in Damaged(station.transform.position, Radius).Where(w => Vector3.Distance(w.transform.position, _repair.transform.position) <= 4f))
+            foreach (var w in Damaged(station.transform.position, Radius).Where(w => Vector3.Distance(w.transform.position, _repair.transform.position) <= RepairReach))
                 if (w.Repair())
                 {
                     n++;
@@ -441,7 +440,7 @@ namespace GreydwarfSorter.Worker
             // If nothing in the cluster could be repaired, the piece is skipped for 60 s so it
             // isn't offered again straight away.
             if (n == 0) Ignore(_repair, 60f);
-            _pauseUntil = Time.time + SidestepSeconds;
+            _pauseUntil = Time.time + 1.2f;
             DecideNext();
         }
 

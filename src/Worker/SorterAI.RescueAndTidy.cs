@@ -18,11 +18,9 @@ public partial class SorterAI : BaseAI
     // Entries older than 600 s are dropped so that only recent rescues count.
     _rescues.RemoveAll(r => Time.time - r.Key > 600f);
     _rescues.Add(new(Time.time, here));
-    var here2 = here;
-    // A copy of the position is taken for the lambda. The report fires once three or more rescues
-    // in the last 10 minutes were within 8 m of here, and only when teleporting is off, since
-    // otherwise he gets himself out.
-    if (_rescues.Count(r => Vector3.Distance(r.Value, here2) <= 8f) >= 3 && station
+    // The report fires once three or more rescues in the last 10 minutes were within 8 m of here,
+    // and only when teleporting is off, since otherwise he gets himself out.
+    if (_rescues.Count(r => Vector3.Distance(r.Value, here) <= 8f) >= 3 && station
         && !ModConfig.TeleportWhenStuck.Value)
       Report($"{station.WorkerName} keeps getting stuck near {here.x:0}, {here.z:0}");
   }
@@ -38,7 +36,7 @@ public partial class SorterAI : BaseAI
       // of the target, not below ground, have room and be dry.
       if (!Placement.FindValidPoint(out var spot, target, search, m_pathAgentType)) continue;
       spot = Placement.Surface(spot);
-      if (Vector3.Distance(spot, target) > 8f || !SafeLanding(spot, target)
+      if (Vector3.Distance(spot, target) > TeleportLandingMax || !SafeLanding(spot, target)
           || !Placement.Fits(spot) || Placement.InWater(spot))
       {
         Say($"landing {spot} for {target} rejected: {Vector3.Distance(spot, target):0.0} m away, " +
@@ -49,7 +47,7 @@ public partial class SorterAI : BaseAI
     }
 
     // If that fails, any clear spot within 8 m is tried, still with the height check.
-    var beside = Placement.ClearSpotNear(target, 8f, m_pathAgentType, target);
+    var beside = Placement.ClearSpotNear(target, TeleportLandingMax, m_pathAgentType, target);
     if (beside != null && SafeLanding(beside.Value, target) && Land(beside.Value, "beside its target")) return true;
 
     // The wider fallbacks use ExtendedReach and drop the 2.5 m height-match rule.
@@ -79,21 +77,21 @@ public partial class SorterAI : BaseAI
   private bool Land(Vector3 spot, string why)
   {
     var station = Station;
-    var nestFire = EffectArea.IsPointInsideArea(spot + Vector3.up * 0.5f, EffectArea.Type.Fire | EffectArea.Type.Burning, TrenchStrokePause);
-    if (nestFire != null) { Say($"not landing at {spot}: in a fire"); return false; }
+    var fire = EffectArea.IsPointInsideArea(spot + Vector3.up * 0.5f, EffectArea.Type.Fire | EffectArea.Type.Burning, 0.6f);
+    if (fire != null) { Say($"not landing at {spot}: in a fire"); return false; }
 
     // Mining and fishing spots lie out in the wild, so the way-home check is skipped for them and
     // the landing is instead marked as outside.
-    var wayHomeNeeded = MiningTarget() || _state == State.Fish;
+    var inTheWild = MiningTarget() || _state == State.Fish;
     // While following, he is not held to the way-home check either.
-    if (station && !wayHomeNeeded && !Following && !WayHomeFrom(spot, station.SpawnPosition))
+    if (station && !inTheWild && !Following && !WayHomeFrom(spot, station.SpawnPosition))
     {
       Say($"not landing at {spot}: no way home from there");
       return false;
     }
 
     TeleportTo(spot, why);
-    if (wayHomeNeeded) _outside = true;
+    if (inTheWild) _outside = true;
     return true;
   }
 
@@ -111,7 +109,7 @@ public partial class SorterAI : BaseAI
   private bool WayHomeFrom(Vector3 spot, Vector3 home)
   {
     if (PathReaches(spot, home, 3f)) return true;
-    foreach (var door in DoorIndex.Near(spot, FlattenWalkOn))
+    foreach (var door in DoorIndex.Near(spot, 12f))
     {
       var centre = DoorwayCentre(door);
       foreach (var axis in DoorAxes(door))
@@ -122,8 +120,8 @@ public partial class SorterAI : BaseAI
         // zero only for an exact zero dot product, which is treated as the positive side.
         var sideway = Mathf.Sign(Vector3.Dot(dir, spot - centre));
         if (sideway == 0) sideway = 1f;
-        if (PathReaches(spot, centre + dir * sideway * 1.4f, 1.5f)
-            && PathReaches(centre - dir * sideway * 1.4f, home, 3f))
+        if (PathReaches(spot, centre + dir * sideway * DoorSideOffset, 1.5f)
+            && PathReaches(centre - dir * sideway * DoorSideOffset, home, 3f))
           return true;
       }
     }
@@ -140,18 +138,18 @@ public partial class SorterAI : BaseAI
     if (++_swimming < 5) return false;
     _swimming = 0;
 
-    var towards = base.transform.position;
-    var clear = Placement.ClearSpotNear(towards, 8f, m_pathAgentType);
+    var here = base.transform.position;
+    var clear = Placement.ClearSpotNear(here, 8f, m_pathAgentType);
     var spot = clear ?? HomeSpot(station);
     // The target he was walking to is blamed: it and the labelled chests within 8 m of it are used
     // from afar for 1800 s (30 min).
     Component target = _moveNear && _moveNear != station ? _moveNear : _lastTarget;
     if (target && target != station)
     {
-      _remoteUntil[target.GetInstanceID()] = Time.time + 1800f;
+      _remoteUntil[target.GetInstanceID()] = Time.time + RemoteSeconds;
       var chests = ChestIndex.Labelled(station.transform.position, Radius)
           .Where(c => c != target && Vector3.Distance(c.transform.position, target.transform.position) <= 8f).ToList();
-      foreach (var c in chests) _remoteUntil[c.GetInstanceID()] = Time.time + 1800f;
+      foreach (var c in chests) _remoteUntil[c.GetInstanceID()] = Time.time + RemoteSeconds;
       Say($"the way to {target.name} at {target.transform.position} went through water; " +
           $"using it and {chests.Count} chests by it from afar for 30 min");
     }
@@ -161,8 +159,8 @@ public partial class SorterAI : BaseAI
       // Free soil cells within 2 m of the plant spot are skipped for 300 s (5 min), along with the
       // spot itself.
       foreach (var c in _soil.FreeCells)
-        if (Vector3.Distance(c, _plantSpot) <= 2f) _badCells[c] = Time.time + 300f;
-      _badCells[_plantSpot] = Time.time + 300f;
+        if (Vector3.Distance(c, _plantSpot) <= BadPatchRadius) _badCells[c] = Time.time + BadCellSeconds;
+      _badCells[_plantSpot] = Time.time + BadCellSeconds;
       Say($"the way to plant at {_plantSpot} went through water; skipping that patch for 5 min");
     }
 
@@ -170,7 +168,7 @@ public partial class SorterAI : BaseAI
     // min.
     if (_lastCrossDoor && Time.time - _lastCrossTime < 120f)
     {
-      _trapDoors[_lastCrossDoor.GetInstanceID()] = Time.time + 1800f;
+      _trapDoors[_lastCrossDoor.GetInstanceID()] = Time.time + TrapDoorSeconds;
       Say($"{_lastCrossDoor.m_name} at {_lastCrossDoor.transform.position} led into the water; " +
           $"not using it for 30 min");
     }
@@ -269,10 +267,10 @@ public partial class SorterAI : BaseAI
     var cookers = UpkeepIndex.Cookers(home, radius);
     // Drops younger than 20 s, wet, within 3 m of a cooker, or with nowhere to go are left alone.
     var loose = DropScan.Live.Where(d => d && d.m_nview && d.m_nview.IsValid() && !Ignored(d) && DropScan.Pickable(d)
-        && Time.time - d.m_spawnTime >= 20f
+        && Time.time - d.m_spawnTime >= TidyMinAge
         && !Placement.Wet(d.transform.position)
         && Vector3.Distance(d.transform.position, home) <= radius
-        && !cookers.Any(c => Vector3.Distance(c.transform.position, d.transform.position) <= 3f)
+        && !cookers.Any(c => Vector3.Distance(c.transform.position, d.transform.position) <= CookerKeepClear)
         && HasHome(station, d)).ToList();
     if (loose.Count == 0) return;
 
@@ -280,10 +278,9 @@ public partial class SorterAI : BaseAI
     var first = loose.OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).First();
     // Depth counts the drops around the nearest one, which scales the offered value.
     var depth = loose.Count(d => Vector3.Distance(d.transform.position, first.transform.position) <= FarmScoopRadius);
-    var drop = first;
     Offer($"tidy up {depth} loose item{(depth == 1 ? "" : "s")}",
-        first.transform.position, FlattenStrokePause + depth * FlattenStrokePause, 0.5f,
-        () => { SetState(State.Collect); _drop = drop; });
+        first.transform.position, 0.4f + depth * 0.4f, 0.5f,
+        () => { SetState(State.Collect); _drop = first; });
   }
 
   /// <summary>
@@ -323,12 +320,12 @@ public partial class SorterAI : BaseAI
       // Full stacks stay put; only part stacks are merged into a fuller sibling chest within 8 m.
       if (item.m_stack >= item.m_shared.m_maxStackSize) continue;
       var prefab = ItemClassifier.PrefabName(item);
-      var here = Count(c, prefab);
+      var count = Count(c, prefab);
       var spill = chests
           .Where(o => o != c && ChestLabel.Get(o) == label && !ChestIndex.IsBlacklisted(o)
               && Vector3.Distance(o.transform.position, c.transform.position) <= 8f)
           .Select(o => new { Chest = o, Have = Count(o, prefab) })
-          .Where(o => o.Have > here || (o.Have == here && o.Chest.GetInstanceID() < c.GetInstanceID()))
+          .Where(o => o.Have > count || (o.Have == count && o.Chest.GetInstanceID() < c.GetInstanceID()))
           .Where(o => o.Have > 0 && ContainerAccess.SpaceFor(o.Chest.GetInventory(), item) >= item.m_stack)
           .OrderByDescending(o => o.Have)
           .Select(o => o.Chest)
@@ -351,10 +348,10 @@ public partial class SorterAI : BaseAI
       _resortStacks = 0;
       foreach (var c in chests.Where(c => !ChestIndex.IsBlacklisted(c) && !Ignored(c)).OrderBy(c => Vector3.Distance(c.transform.position, transform.position)))
       {
-        var now = Misplaced(station, c, chests).Count;
-        if (now == 0) continue;
+        var stacks = Misplaced(station, c, chests).Count;
+        if (stacks == 0) continue;
         _resortCandidate = c;
-        _resortStacks = now;
+        _resortStacks = stacks;
         break;
       }
     }
@@ -376,7 +373,7 @@ public partial class SorterAI : BaseAI
     OpenLid(box);
     var moves = Misplaced(station, box, ChestIndex.Labelled(station.transform.position, Radius));
     var taken = 0;
-    var colours = new List<string>();
+    var prefabs = new List<string>();
     foreach (var m in moves)
     {
       // Moving stops once his own inventory has no empty slot; the moves that remain wait for the
@@ -386,13 +383,13 @@ public partial class SorterAI : BaseAI
       if (ContainerAccess.Move(box.GetInventory(), _carry.Inventory, m.Item, transform.position) <= 0) continue;
       // Each moved prefab remembers its destination so the deposit step sends it there.
       _routeTo[prefab] = m.To;
-      colours.Add(prefab);
+      prefabs.Add(prefab);
       taken++;
     }
     _carry.Save();
     // Resetting to 0 makes the next offer rescan at once.
     _nextResortScan = 0;
-    Say($"re-sorting {taken} stacks ({string.Join(", ", colours.Distinct().ToArray())}) out of {box.m_name} at " +
+    Say($"re-sorting {taken} stacks ({string.Join(", ", prefabs.Distinct().ToArray())}) out of {box.m_name} at " +
         $"{box.transform.position} [{ChestLabel.Get(box)}]");
     SetState(State.Plan);
   }
@@ -420,7 +417,7 @@ public partial class SorterAI : BaseAI
         $"idle tidy {station.IdleSorting}, empty slot {_carry.Inventory.HaveEmptySlot()}";
     diag += $" | autopickup {d.m_autoPickup} (pickable {DropScan.Pickable(d)}), ignored {Ignored(d)}, age {Time.time - d.m_spawnTime:0} s, " +
         $"wet {Placement.Wet(d.transform.position)}, {Vector3.Distance(d.transform.position, home):0} m from nest (range {Radius:0})";
-    diag += $", by a cooker {UpkeepIndex.Cookers(home, Radius).Any(c => Vector3.Distance(c.transform.position, d.transform.position) <= 3f)}";
+    diag += $", by a cooker {UpkeepIndex.Cookers(home, Radius).Any(c => Vector3.Distance(c.transform.position, d.transform.position) <= CookerKeepClear)}";
 
     var prefab = ObjectDB.instance.GetItemPrefab(DropScan.Name(d));
     if (!prefab) return diag + ", no item prefab for '" + DropScan.Name(d) + "'";
@@ -437,8 +434,8 @@ public partial class SorterAI : BaseAI
   {
     // Expired trap spots, and any within 4 m of the new one, are removed so a single entry stands
     // for an area for 1800 s.
-    _trapSpots.RemoveAll(s => Time.time > s.Value || Vector3.Distance(s.Key, at) < 4f);
-    _trapSpots.Add(new(at, Time.time + 1800f));
+    _trapSpots.RemoveAll(s => Time.time > s.Value || Vector3.Distance(s.Key, at) < TrapSpotRadius);
+    _trapSpots.Add(new(at, Time.time + TrapSpotSeconds));
   }
 
   private bool NearTrapSpot(Vector3 goal)
@@ -446,7 +443,7 @@ public partial class SorterAI : BaseAI
     // He is near a trap when within 4 m of a live trap spot while his goal lies more than 8 m from
     // it.
     foreach (var s in _trapSpots)
-      if (Time.time < s.Value && Vector3.Distance(transform.position, s.Key) <= 4f && Vector3.Distance(goal, s.Key) > 8f)
+      if (Time.time < s.Value && Vector3.Distance(transform.position, s.Key) <= TrapSpotRadius && Vector3.Distance(goal, s.Key) > 8f)
         return true;
     return false;
   }

@@ -65,7 +65,7 @@ namespace GreydwarfSorter.Worker
 
             // With a furnace below one unit of fuel the pickup is capped at 5 (or 1 on an eager
             // pass), so the run stays short and refuelling is not delayed.
-            int collectBatch = furnaces.Any(f => f.GetFuel() < 1f) ? Mathf.Min(5, collectTake) : collectTake;
+            int collectBatch = furnaces.Any(f => f.GetFuel() < 1f) ? Mathf.Min(UrgentBatch, collectTake) : collectTake;
             var output = FindOutputDrop(kilns, collectBatch);
             // Kiln output already on the ground or coal in storage both count as coal on the way,
             // so wood goes into a kiln only when neither exists or the reserve is short.

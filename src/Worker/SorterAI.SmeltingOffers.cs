@@ -45,11 +45,10 @@ namespace GreydwarfSorter.Worker
                 // that fuel; fetching fuel is offered separately further down.
                 if (need <= 0 || carrying <= 0) continue;
                 inUse.Add(fuelPrefab);
-                Smelter slot = f;
                 _offerTask = SmelterIndex.IsFurnace(f) ? WorkTask.SmelterFuel : WorkTask.EitrRefinery;
                 Offer($"fuel {f.m_name} ({fuelPrefab})", SmelterIndex.FuelPoint(f),
                     Mathf.Min(need, carrying) * 0.5f + (f.GetFuel() < 1f ? 5f : 0f),
-                    gather, () => StartFeed(slot, fuelPrefab));
+                    gather, () => StartFeed(f, fuelPrefab));
             }
 
             // Everything carried that a fed smelter with room will take.
@@ -61,13 +60,11 @@ namespace GreydwarfSorter.Worker
                     && SmelterIndex.OreRoom(f) > 0))
                 {
                     inUse.Add(prefab);
-                    Smelter slot = s;
-                    string item = prefab;
                     _offerTask = SmelterIndex.IsFurnace(s) ? WorkTask.OreAndScrap : WorkTask.EitrRefinery;
                     Offer($"feed {prefab} to {s.m_name}", SmelterIndex.OrePoint(s),
                         Mathf.Min(carried, SmelterIndex.OreRoom(s)) * 0.5f
                             + (s.GetQueueSize() == 0 ? 2f : 0f),
-                        gather, () => StartFeed(slot, item));
+                        gather, () => StartFeed(s, prefab));
                 }
             }
 
@@ -89,11 +86,10 @@ namespace GreydwarfSorter.Worker
                 foreach (Smelter k in kilns.Where(x => SmelterIndex.KilnRoom(x) > 0))
                 {
                     inUse.Add("Wood");
-                    Smelter kiln = k;
                     _offerTask = WorkTask.Kilns;
                     Offer($"wood into {k.m_name}", SmelterIndex.FeedPoint(k),
                         Mathf.Min(wood, SmelterIndex.KilnRoom(k)) * 0.3f + (firing ? 2f : 0f),
-                        gather, () => StartFeed(kiln, "Wood"));
+                        gather, () => StartFeed(k, "Wood"));
                 }
             }
 
@@ -113,7 +109,7 @@ namespace GreydwarfSorter.Worker
                 bool isKiln = SmelterIndex.IsKiln(maker);
                 _offerTask = WorkTask.CollectOutput;
                 Offer($"pick up {count} {Utils.GetPrefabName(first.gameObject)}", first.transform.position,
-                    Mathf.Min(count, TrenchCellStrokes) * FlattenStrokePause + (isKiln && firing ? 4f : 0f) + 0.3f,
+                    Mathf.Min(count, 40) * 0.4f + (isKiln && firing ? 4f : 0f) + 0.3f,
                     0.5f + drops.Count * 0.1f, () => { SetState(State.Collect); _drop = first; });
             }
 
@@ -121,11 +117,10 @@ namespace GreydwarfSorter.Worker
             {
                 int held = SmelterIndex.HeldOutput(maker);
                 if (held <= 0) continue;
-                Smelter made = maker;
                 _offerTask = WorkTask.CollectOutput;
                 Offer($"empty {maker.m_name}", SmelterIndex.OutputPoint(maker),
-                    held * FlattenStrokePause + (SmelterIndex.IsKiln(maker) && coalNeed > 0 ? 3f : 0f) + 0.5f,
-                    1.5f, () => { SetState(State.Empty); _smelter = made; });
+                    held * 0.4f + (SmelterIndex.IsKiln(maker) && coalNeed > 0 ? 3f : 0f) + 0.5f,
+                    1.5f, () => { SetState(State.Empty); _smelter = maker; });
             }
 
             // Furnaces short of coal get it from a chest first; making charcoal is only a fallback
@@ -137,7 +132,7 @@ namespace GreydwarfSorter.Worker
                 _offerTask = WorkTask.SmelterFuel;
                 if (source)
                     Offer($"fetch {CoalFetch(coalNeed - coalHeld)} coal", source.transform.position,
-                        Mathf.Min(coalNeed - coalHeld, TrenchCellStrokes) * 0.3f + (firing ? 5f : 0f),
+                        Mathf.Min(coalNeed - coalHeld, 40) * 0.3f + (firing ? 5f : 0f),
                         gather * 2f, () => StartFetch(source, "Coal",
                         CoalFetch(coalNeed - coalHeld)), next ? SmelterIndex.FuelPoint(next) : (Vector3?)null);
                 else if (!kilnsHold && !coals)
@@ -151,7 +146,7 @@ namespace GreydwarfSorter.Worker
                     _offerTask = WorkTask.Kilns;
                     if (woodSrc && kiln)
                         Offer($"fetch {coalCapacity} wood for kilns", woodSrc.transform.position,
-                            Mathf.Min(coalCapacity, TrenchCellStrokes) * FlattenDoneWithin + (firing ? 3f : 0f),
+                            Mathf.Min(coalCapacity, 40) * 0.2f + (firing ? 3f : 0f),
                             gather * 2f,
                             () => StartFetch(woodSrc, "Wood", coalCapacity),
                             SmelterIndex.FeedPoint(kiln));
@@ -167,7 +162,7 @@ namespace GreydwarfSorter.Worker
                 _offerTask = WorkTask.Kilns;
                 if (woodSrc && kiln)
                     Offer($"fetch {coalCapacity} wood for kilns", woodSrc.transform.position,
-                        Mathf.Min(coalCapacity, TrenchCellStrokes) * FlattenDoneWithin, gather * 2f,
+                        Mathf.Min(coalCapacity, 40) * 0.2f, gather * 2f,
                         () => StartFetch(woodSrc, "Wood", coalCapacity),
                         SmelterIndex.FeedPoint(kiln));
             }
@@ -181,7 +176,7 @@ namespace GreydwarfSorter.Worker
                 _offerTask = WorkTask.Kilns;
                 if (woodSrc && kiln)
                     Offer($"fetch {amount} wood for the coal stockpile", woodSrc.transform.position,
-                        Mathf.Min(amount, TrenchCellStrokes) * 0.1f, gather * 2f,
+                        Mathf.Min(amount, 40) * 0.1f, gather * 2f,
                         () => StartFetch(woodSrc, "Wood", amount),
                         SmelterIndex.FeedPoint(kiln));
             }
@@ -201,17 +196,17 @@ namespace GreydwarfSorter.Worker
                 Smelter next = g.OrderBy(f => Vector3.Distance(SmelterIndex.FuelPoint(f), source.transform.position)).First();
                 _offerTask = WorkTask.EitrRefinery;
                 Offer($"fetch {need} {g.Key}", source.transform.position,
-                    Mathf.Min(need, TrenchCellStrokes) * 0.3f + (g.Any(f => f.GetFuel() < 1f) ? 4f : 0f),
+                    Mathf.Min(need, 40) * 0.3f + (g.Any(f => f.GetFuel() < 1f) ? 4f : 0f),
                     gather * 2f, () => StartFetch(source, g.Key, need),
                     SmelterIndex.FuelPoint(next));
             }
 
-            Dictionary<string, int> used = new Dictionary<string, int>();
+            Dictionary<string, int> inputRoom = new Dictionary<string, int>();
             foreach (Smelter f in fed.Where(f => SmelterIndex.OreRoom(f) > 0))
                 foreach (string input in SmelterIndex.Inputs(f))
-                    used[input] = (used.TryGetValue(input, out int n) ? n : 0) + SmelterIndex.OreRoom(f);
+                    inputRoom[input] = (inputRoom.TryGetValue(input, out int n) ? n : 0) + SmelterIndex.OreRoom(f);
 
-            foreach (KeyValuePair<string, int> entry in used)
+            foreach (KeyValuePair<string, int> entry in inputRoom)
             {
                 // Same rule for ore: anything carried that a smelter takes was added to inUse
                 // above, and fetching more of it here would only duplicate that work.
@@ -227,7 +222,7 @@ namespace GreydwarfSorter.Worker
                 bool idle = fits.Any(f => f.GetQueueSize() == 0);
                 _offerTask = SmelterIndex.IsFurnace(next) ? WorkTask.OreAndScrap : WorkTask.EitrRefinery;
                 Offer($"fetch {amount} {input}", source.transform.position,
-                    Mathf.Min(amount, TrenchCellStrokes) * 0.3f + (idle ? 3f : 0f), gather * 2f,
+                    Mathf.Min(amount, 40) * 0.3f + (idle ? 3f : 0f), gather * 2f,
                     () => StartFetch(source, input, amount), SmelterIndex.OrePoint(next));
             }
         }
@@ -303,7 +298,7 @@ namespace GreydwarfSorter.Worker
                 if (!d || !d.m_nview || !d.m_nview.IsValid() || Ignored(d)
                     || !wanted.Contains(DropScan.Name(d))) continue;
                 // Only drops within 3 metres of the output point count as this maker's output.
-                if (Vector3.Distance(d.transform.position, at) > 3f) continue;
+                if (Vector3.Distance(d.transform.position, at) > CollectRadius) continue;
                 d.Load();
                 found.Add(d);
             }
@@ -382,12 +377,12 @@ namespace GreydwarfSorter.Worker
         {
             // Unlike FindSource, this counts blacklisted chests too, so the stock may include coal
             // the helper will not fetch.
-            int at = Count(station.Container, prefab);
+            int total = Count(station.Container, prefab);
             string category = ItemClassifier.CategoryIdOf(prefab);
-            if (category == null) return at;
+            if (category == null) return total;
             foreach (Container c in ChestIndex.LabelledAs(station.transform.position, Radius, category))
-                at += Count(c, prefab);
-            return at;
+                total += Count(c, prefab);
+            return total;
         }
 
         /// <summary>How much of a prefab is in this chest, without regard for whether it is blacklisted.</summary>

@@ -122,24 +122,24 @@ namespace GreydwarfSorter.Worker
             if (ContinuePlantingTrip(station)) return;     // he stays through his blocks
             // The offers below share this set, and each may add to it. Delivery then uses it to
             // size its extra need.
-            var mine = new HashSet<string>();
+            var inUse = new HashSet<string>();
             OfferSorting(station);
             OfferTidy(station);
             OfferResort(station);
-            OfferSmelting(station, mine);
-            OfferUpkeep(station, mine);
+            OfferSmelting(station, inUse);
+            OfferUpkeep(station, inUse);
             // What OfferFarming returns is added to the delivery priority together with the
             // product bonus.
-            float norns = OfferFarming(station, mine);
+            float plantingWait = OfferFarming(station, inUse);
             OfferHusbandry(station, herd);
-            OfferCrafting(station, mine);
+            OfferCrafting(station, inUse);
             OfferTrees(station);
             OfferMining(station);
-            OfferFishing(station, mine);
-            OfferCleanFish(station, mine);
+            OfferFishing(station, inUse);
+            OfferCleanFish(station, inUse);
             OfferTrench(station);
             OfferFlatten(station);
-            OfferDelivery(station, mine, bonus: norns + ProductBonus(mine));
+            OfferDelivery(station, inUse, bonus: plantingWait + ProductBonus(inUse));
 
             // If no job is taken he goes idle. Because the previous state was Idle too, this grows
             // the idle streak and releases his claim.
@@ -204,21 +204,18 @@ namespace GreydwarfSorter.Worker
 
             // A "Sort me" chest (a delivery drop-off, or anything you've
             // dumped things into by hand) counts as more nest work.
-            var labelled2 = ChestIndex.Labelled(station.transform.position, Radius);
-            var sortMe = labelled2.Where(c =>
+            var chests = ChestIndex.Labelled(station.transform.position, Radius);
+            var sortMe = chests.Where(c =>
                 ChestLabel.Get(c) == "sort_me"
                 && !ChestIndex.IsBlacklisted(c) && !Ignored(c)).ToList();
             foreach (var box in sortMe)
             {
-                int n = Misplaced(station, box, labelled2).Count;
+                int n = Misplaced(station, box, chests).Count;
                 if (n == 0) continue;
-                // The chest is copied into its own local so the callback holds this chest and not
-                // the loop variable.
-                var from = box;
                 Offer($"sort {n} stacks from a Sort me chest", box.transform.position,
                     Mathf.Min(n, GreydwarfSorter.ModConfig.CarryStacks.Value) * 1.5f + 0.5f,
                     GreydwarfSorter.ModConfig.DepositSeconds.Value,
-                    () => { SetState(State.Resort); _resortFrom = from; });
+                    () => { SetState(State.Resort); _resortFrom = box; });
             }
         }
 
@@ -239,15 +236,15 @@ namespace GreydwarfSorter.Worker
                             && !Ignored(d) && Vector3.Distance(d.transform.position, at.Value) <= 4f)
                 .ToList();
             if (items.Count == 0) return;
-            ItemDrop spot = items.OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).First();
+            ItemDrop nearest = items.OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).First();
             // Priority rises with the total item count, not the number of drops. For example, 15
             // items give 10 + 3 = 13, which puts recovery above ordinary work.
             int n = items.Sum(d => d.m_itemData.m_stack);
             // No task is set, so this offer is not attached to any station task.
             _offerTask = null;
-            Offer($"pick up the {n} things he dropped (died or changed looks)", spot.transform.position,
+            Offer($"pick up the {n} things he dropped (died or changed looks)", nearest.transform.position,
                 value: 10f + n * 0.2f, work: 0.5f,
-                start: () => { SetState(State.Collect); _drop = spot; });
+                start: () => { SetState(State.Collect); _drop = nearest; });
         }
 
         /// <summary>
@@ -302,7 +299,7 @@ namespace GreydwarfSorter.Worker
             if (_piggyback || Time.time < _nextDiagnose || !station) return;
             // The next check is set before anything can fail, so a throwing check runs at most
             // once every 30 seconds.
-            _nextDiagnose = Time.time + 30f;
+            _nextDiagnose = Time.time + DiagnoseSeconds;
             var problems = new List<string>();
             try
             {

@@ -22,7 +22,7 @@ public partial class SorterAI : BaseAI
             {
                 // The axis is flattened and scaled to 1.4 m, so the two test points lie level, one
                 // on each side of the doorway.
-                var across = Vector3.ProjectOnPlane(axis, Vector3.up).normalized * 1.4f;
+                var across = Vector3.ProjectOnPlane(axis, Vector3.up).normalized * DoorSideOffset;
                 var u = mid + across;
                 var v = mid - across;
                 // Both orders are tried because which side of the door is his side is unknown. The
@@ -107,9 +107,8 @@ public partial class SorterAI : BaseAI
                      !Placement.Wet(l.transform.position)) // he'll not stand a chop out in the sea
                  .OrderBy(l => Vector3.Distance(l.transform.position, transform.position)).Take(1))
         {
-            var target = log;
             Offer("split a log", log.transform.position, 2.5f, 3f,
-                () => { SetState(State.Chop); _chopTarget = target; });
+                () => { SetState(State.Chop); _chopTarget = log; });
         }
 
         // The nearest stump, left alone a while if he can't get to it.
@@ -120,9 +119,8 @@ public partial class SorterAI : BaseAI
             // An unreachable stump is ignored for 600 s, so it is not path-checked again on every
             // scan.
             if (!Reachable(stump.transform.position, home, 3f)) { Ignore(stump, 600f); continue; }
-            var target = stump;
             Offer("remove a stump", stump.transform.position, 1.5f, 3f,
-                () => { SetState(State.Chop); _chopTarget = target; });
+                () => { SetState(State.Chop); _chopTarget = stump; });
         }
 
         // A resin drop too, while resin work is up at all.
@@ -140,12 +138,11 @@ public partial class SorterAI : BaseAI
                 .OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).FirstOrDefault();
             if (drop)
             {
-                var target = drop;
                 // The task is switched to Resin only around this one Offer, so the offer is
                 // credited to resin work. It is then set back for the felling offers that follow.
                 if (Utils.GetPrefabName(drop.gameObject) == "Resin") _offerTask = WorkTask.Resin;
                 Offer("pick up " + Utils.GetPrefabName(drop.gameObject), drop.transform.position, 3f, 0.5f,
-                    () => { SetState(State.Collect); _drop = target; });
+                    () => { SetState(State.Collect); _drop = drop; });
                 _offerTask = WorkTask.Trees;
             }
         }
@@ -194,9 +191,8 @@ public partial class SorterAI : BaseAI
             if (!tree && Time.time >= _nextFellNote) NoteNoTree(station, home, radius);
             if (tree)
             {
-                var target = tree;
                 Offer("fell " + Utils.GetPrefabName(tree.gameObject), tree.transform.position, 2f, 6f,
-                    () => { SetState(State.Chop); _chopTarget = target; });
+                    () => { SetState(State.Chop); _chopTarget = tree; });
             }
         }
     }
@@ -212,9 +208,9 @@ public partial class SorterAI : BaseAI
         var grown = TreeIndex.Trees(home, radius).Where(t => !Ignored(t)).ToList();
         var wanted = grown.Where(t => TreeIndex.WoodsOf(t).Any(w => CountStock(station, w) + CountCarried(w) < WoodLimit(station, w))).ToList();
         var clear = wanted.Where(t => TreeIndex.ClearOfPlayerBuilds(t.transform.position, home)).ToList();
-        // Only the first PlantBatch clear trees are path-checked, to bound the cost. A zero here
+        // Only the first 20 clear trees are path-checked, to bound the cost. A zero here
         // means none of those could be reached, not none of all.
-        var reached = clear.Take(PlantBatch).Count(t => Reachable(t.transform.position, home, 3f));
+        var reached = clear.Take(20).Count(t => Reachable(t.transform.position, home, 3f));
         var held = TreeIndex.Trees(home, radius).Count(t => Ignored(t));
         var note = grown.Count == 0 && held > 0
             ? $"{held} trees left alone for a while after he couldn't fell them"
@@ -237,11 +233,11 @@ public partial class SorterAI : BaseAI
     private void OfferTreePlanting(SorterStation station)
     {
         var reserve = Num(SorterStation.Num.TreeSeedReserve);
-        var lacking = TreeIndex.Saplings
+        var best = TreeIndex.Saplings
             .Select(a => new { S = a, Hand = CountCarried(a.Resource), Stock = CountStock(station, a.Resource) })
             .Where(x => x.Hand >= x.S.Amount || x.Stock - reserve >= x.S.Amount)
             .OrderByDescending(x => x.Hand).ThenByDescending(x => x.Stock).FirstOrDefault();
-        if (lacking == null)
+        if (best == null)
         {
             if (Time.time >= _nextSeedNote)
             {
@@ -266,11 +262,11 @@ public partial class SorterAI : BaseAI
             }
             return;
         }
-        var spot = TreeSpot(station, lacking.S);
+        var spot = TreeSpot(station, best.S);
         if (!spot.HasValue) return;
-        var s = lacking.S;
+        var s = best.S;
 
-        if (lacking.Hand >= s.Amount)
+        if (best.Hand >= s.Amount)
         {
             var at = spot.Value;
             // The stamp is what lets felling pause in OfferTrees; only a plant offer sets it, not
@@ -291,10 +287,10 @@ public partial class SorterAI : BaseAI
         // With an amount of 2, the fetch is at most 12 seeds, and no more than the stock above the
         // reserve. While balancing, it is also capped at amount × owed, so 3 owed would cap it at
         // 6.
-        var want = Mathf.Min(lacking.Stock - reserve, s.Amount * 3 * 2);
+        var want = Mathf.Min(best.Stock - reserve, s.Amount * TreesPerStop * 2);
         // While balancing, no more than the saplings owed.
         if (Balancing) want = Mathf.Min(want, s.Amount * owed);
-        Offer($"fetch {want} {s.Resource} to plant trees", src.transform.position, SidestepSeconds, 1f,
+        Offer($"fetch {want} {s.Resource} to plant trees", src.transform.position, 1.2f, 1f,
             () => StartFetch(src, s.Resource, want),
             spot.Value);
     }

@@ -88,12 +88,12 @@ namespace GreydwarfSorter.Worker
 
             // Every RPC needs a valid view to register, so each registration is guarded on its
             // own.
-            if ((bool)m_nview) m_nview.Register(RpcCallHome, RPC_CallHome);
-            if ((bool)m_nview) m_nview.Register(RpcNestGone, RPC_NestGone);
-            if ((bool)m_nview) m_nview.Register(RpcDepart, RPC_Depart);
-            if ((bool)m_nview) m_nview.Register<string, int, long>(RpcBring, RPC_Bring);
-            if ((bool)m_nview) m_nview.Register(RpcFollowDie, RPC_FollowDie);
-            if ((bool)m_nview) m_nview.Register<long>(RpcSendHome, RPC_SendHome);
+            if (m_nview) m_nview.Register(RpcCallHome, RPC_CallHome);
+            if (m_nview) m_nview.Register(RpcNestGone, RPC_NestGone);
+            if (m_nview) m_nview.Register(RpcDepart, RPC_Depart);
+            if (m_nview) m_nview.Register<string, int, long>(RpcBring, RPC_Bring);
+            if (m_nview) m_nview.Register(RpcFollowDie, RPC_FollowDie);
+            if (m_nview) m_nview.Register<long>(RpcSendHome, RPC_SendHome);
 
             HookFight();
         }
@@ -131,12 +131,12 @@ namespace GreydwarfSorter.Worker
             {
                 // The orphan check runs about once a second, so each pass adds one second to the
                 // time spent without a nest; 30 passes make the 30s limit.
-                _orphanTimer = 1f;
+                _orphanTimer = OrphanCheckSeconds;
                 // Finding the nest again resets the count, so only an unbroken stretch of 30
                 // checks without one makes the worker leave.
                 _stationMissingFor = station ? 0f : _stationMissingFor + 1f;
                 // A replaced worker leaves at the first check, with no grace period.
-                if (replaced || _stationMissingFor > 30f)
+                if (replaced || _stationMissingFor > StationMissingGrace)
                 {
                     Plugin.Log.LogInfo($"Peltedex {m_nview.GetZDO().m_uid} has no station ({(replaced ? "replaced" : "nest gone")}); dropping carry and despawning");
                     _carry.DropAll();
@@ -156,7 +156,7 @@ namespace GreydwarfSorter.Worker
 
             // Rescue checks run only on the frame the orphan timer was just reset to 1, so about
             // once a second rather than every frame.
-            if (_orphanTimer >= 1f - dt &&
+            if (_orphanTimer >= OrphanCheckSeconds - dt &&
                 (RescueIfUnderground(station) || RescueIfEmbedded(station) || RescueIfSwimming(station))) return true;
             if (CheckIdleTrapped(station)) return true;
 
@@ -177,7 +177,7 @@ namespace GreydwarfSorter.Worker
             // A task that strays beyond the leash sends the worker home; idling, returning and bringing
             // are exempt.
             if (_state != State.Return && _state != State.Idle && _state != State.Bring &&
-                Vector3.Distance(transform.position, station.transform.position) > LeashRadius + 10f)
+                Vector3.Distance(transform.position, station.transform.position) > LeashRadius + LeashSlack)
                 SetState(State.Return);
 
             // The soil scan runs every frame so it can go on across frames while any farming task
@@ -274,15 +274,15 @@ namespace GreydwarfSorter.Worker
                     break;
                 case State.Feed:
                     if (!_smelter) { DecideNext(); break; }
-                    UpdateMove(dt, FeedGoal, tick, DoFeed, 2.5f, near: _smelter);
+                    UpdateMove(dt, FeedGoal, tick, DoFeed, SmelterArrive, near: _smelter);
                     break;
                 case State.Empty:
                     if (!_smelter) { DecideNext(); break; }
-                    UpdateMove(dt, SmelterIndex.OutputPoint(_smelter), tick, DoEmpty, 2.5f, near: _smelter);
+                    UpdateMove(dt, SmelterIndex.OutputPoint(_smelter), tick, DoEmpty, SmelterArrive, near: _smelter);
                     break;
                 case State.Collect:
                     if (!_drop) { DecideNext(); break; }
-                    UpdateMove(dt, _drop.transform.position, tick, DoCollect, 1.5f);
+                    UpdateMove(dt, _drop.transform.position, tick, DoCollect, CollectArrive);
                     break;
                 case State.Refuel:
                     if (!_fire) { DecideNext(); break; }
@@ -481,7 +481,7 @@ namespace GreydwarfSorter.Worker
                 return;
             }
             // Progress is judged by how close the worker actually gets
-            if (dist < _bestDist - 0.5f)
+            if (dist < _bestDist - ProgressStep)
             {
                 _bestDist = dist;
                 _lastProgress = Time.time;
@@ -491,7 +491,7 @@ namespace GreydwarfSorter.Worker
             var noPath = moving;
             if (!moving) _noPathSince = -1f;
             else if (_noPathSince < 0f) _noPathSince = Time.time;
-            var blocked = noPath && Time.time - _noPathSince > 3f;
+            var blocked = noPath && Time.time - _noPathSince > NoPathGraceSeconds;
             // Recovery goes in this order: one sidestep, then up to two tries through a door when
             // the goal is more than 4 away, then giving up.
             if (blocked || Time.time - _lastProgress > ModConfig.StuckSeconds.Value)
@@ -501,7 +501,7 @@ namespace GreydwarfSorter.Worker
                     StartSidestep(goal);
                     return;
                 }
-                if (Vector3.Distance(goal, transform.position) > 4f && !Crossing && _doorTries < 2 && TryStartDoorCrossing(goal))
+                if (Vector3.Distance(goal, transform.position) > CloseEnoughToReach && !Crossing && _doorTries < MaxDoorTries && TryStartDoorCrossing(goal))
                 {
                     _doorTries++;
                     return;
@@ -575,10 +575,10 @@ namespace GreydwarfSorter.Worker
             // 4s after that unless something is taken.
             StartPick(_cookFrom,
                 _barrel.m_outputPoint ? _barrel.m_outputPoint.position : _barrel.transform.position,
-                _barrel.m_tapDelay + 0.8f, true, 3.5f);
+                _barrel.m_tapDelay + 0.8f, true, PickRadius);
         }
 
-        private void StartPick(string prefab, Vector3 center, float wait, bool goods = true, float radius = 3.5f)
+        private void StartPick(string prefab, Vector3 center, float wait, bool goods = true, float radius = PickRadius)
         {
             // SetState runs before the pick fields are set, so any reset done by the state change
             // cannot wipe them.
@@ -636,7 +636,7 @@ namespace GreydwarfSorter.Worker
         private void RPC_NestGone(long sender)
         {
             // Only the owner acts on this, so the load is dropped once and not once for each peer.
-            if (!(bool)m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+            if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner()) return;
             Say("his nest was destroyed; dropping his load and leaving");
             _carry.DropAll();
             ZNetScene.instance.Destroy(gameObject);

@@ -40,14 +40,12 @@ namespace GreydwarfSorter.Worker
                 int any = UpkeepIndex.Ready(cooker, true);
                 if (any != 0)
                 {
-                    // Local copy captured by the lambda that runs when the offer is taken.
-                    CookingStation c = cooker;
                     // Finished food outweighs items still cooking, and any finished food adds a
                     // flat 6. Example: with 2 done and 3 on the station, the score is 2 * 1.5 + 6
                     // + 1 * 0.3 = 9.3.
                     Offer($"take {any} off {cooker.m_name}", cooker.transform.position,
                         done * 1.5f + (done > 0 ? 6f : 0f) + (any - done) * 0.3f, 1.5f,
-                        () => { SetState(State.TakeFood); _cooker = c; }, null);
+                        () => { SetState(State.TakeFood); _cooker = cooker; }, null);
                 }
             }
 
@@ -65,10 +63,9 @@ namespace GreydwarfSorter.Worker
                     // Marks this fuel as spoken for by what he carries, so the stock fetch loops
                     // skip it and he does not go for more of a fuel he already holds.
                     inUse.Add(prefab);
-                    CookingStation o = oven;
                     Offer($"fuel {oven.m_name}", oven.transform.position,
-                        Mathf.Min(room, have) * FlattenStrokePause + UpkeepIndex.OvenUrgency(oven), breather,
-                        () => { SetState(State.FuelOven); _cooker = o; }, null);
+                        Mathf.Min(room, have) * 0.4f + UpkeepIndex.OvenUrgency(oven), breather,
+                        () => { SetState(State.FuelOven); _cooker = oven; }, null);
                 }
             }
 
@@ -80,11 +77,10 @@ namespace GreydwarfSorter.Worker
                 if (room > 0 && have > 0)
                 {
                     inUse.Add(prefab);
-                    Fireplace f = fire;
                     _offerTask = IsTorch(fire) ? WorkTask.Torches : WorkTask.Fires;
                     Offer($"refuel {fire.m_name}", fire.transform.position,
-                        Mathf.Min(room, have) * FlattenStrokePause + FireUrgency(fire),
-                        breather, () => { SetState(State.Refuel); _fire = f; }, null);
+                        Mathf.Min(room, have) * 0.4f + FireUrgency(fire),
+                        breather, () => { SetState(State.Refuel); _fire = fire; }, null);
                 }
             }
 
@@ -99,10 +95,9 @@ namespace GreydwarfSorter.Worker
                 if (room > 0 && have > 0)
                 {
                     inUse.Add(prefab);
-                    Smelter h = heater;
                     Offer($"fuel {heater.m_name}", SmelterIndex.FuelPoint(heater),
-                        Mathf.Min(room, have) * FlattenStrokePause + HeaterUrgency(heater),
-                        breather, () => StartFeed(h, prefab), null);
+                        Mathf.Min(room, have) * 0.4f + HeaterUrgency(heater),
+                        breather, () => StartFeed(heater, prefab), null);
                 }
             }
 
@@ -123,15 +118,14 @@ namespace GreydwarfSorter.Worker
                 // each one is scored by the size of its cluster.
                 int covey = drops.Where(o => Vector3.Distance(o.transform.position, drop.transform.position) <= FarmScoopRadius
                     && Utils.GetPrefabName(o.gameObject) == prefab).Sum(o => o.m_itemData.m_stack);
-                ItemDrop d = drop;
                 // A drop that is not an egg, not feathers and not a hive's honey item is counted
                 // as sap.
                 _offerTask = prefab == "ChickenEgg" ? WorkTask.Eggs
                     : prefab == "Feathers" ? WorkTask.Feathers
                     : hives.Any(h => h.m_honeyItem && h.m_honeyItem.gameObject.name == prefab) ? WorkTask.Beehives : WorkTask.SapCollectors;
                 Offer($"pick up {covey} {prefab}", drop.transform.position,
-                    Mathf.Min(covey, TrenchCellStrokes) * 0.7f + 0.5f, 0.5f,
-                    () => { SetState(State.Collect); _drop = d; }, null);
+                    Mathf.Min(covey, 40) * 0.7f + 0.5f, 0.5f,
+                    () => { SetState(State.Collect); _drop = drop; }, null);
             }
 
             // Fires grouped by fuel, torches apart, so one fetch covers every fire of a group.
@@ -152,7 +146,7 @@ namespace GreydwarfSorter.Worker
                 bool torch = IsTorch(fire);
                 _offerTask = torch ? WorkTask.Torches : WorkTask.Fires;
                 Offer($"fetch {need} {fuel} for {(torch ? "torches" : "fires")}", src.transform.position,
-                    Mathf.Min(need, TrenchCellStrokes) * FlattenDoneWithin + group.Max(FireUrgency), breather * 2,
+                    Mathf.Min(need, 40) * 0.2f + group.Max(FireUrgency), breather * 2,
                     () => StartFetch(src, fuel, need), fire.transform.position);
             }
 
@@ -167,7 +161,7 @@ namespace GreydwarfSorter.Worker
                 Smelter heater = group.OrderBy(h => Vector3.Distance(SmelterIndex.FuelPoint(h), src.transform.position)).First();
                 string fuel = group.Key;
                 Offer($"fetch {need} {fuel} for {heater.m_name}", src.transform.position,
-                    Mathf.Min(need, TrenchCellStrokes) * FlattenDoneWithin + group.Max(HeaterUrgency),
+                    Mathf.Min(need, 40) * 0.2f + group.Max(HeaterUrgency),
                     breather * 2, () => StartFetch(src, fuel, need),
                     SmelterIndex.FuelPoint(heater));
             }
@@ -186,7 +180,7 @@ namespace GreydwarfSorter.Worker
                 CookingStation o = group.OrderBy(g => Vector3.Distance(g.transform.position, src.transform.position)).First();
                 string fuel = group.Key;
                 Offer($"fetch {need} {fuel} for {o.m_name}", src.transform.position,
-                    Mathf.Min(need, TrenchCellStrokes) * FlattenDoneWithin + group.Max(UpkeepIndex.OvenUrgency),
+                    Mathf.Min(need, 40) * 0.2f + group.Max(UpkeepIndex.OvenUrgency),
                     breather * 2, () => StartFetch(src, fuel, need), o.transform.position);
             }
 
@@ -196,12 +190,11 @@ namespace GreydwarfSorter.Worker
                 int level = UpkeepIndex.Level(hive);
                 if (level > 0)
                 {
-                    Beehive h = hive;
                     Vector3 point = hive.m_spawnPoint ? hive.m_spawnPoint.position : hive.transform.position;
                     // The level sets the score, plus 1 once the hive is full. Example: level 4
                     // with m_maxHoney 4 scores 4 * 0.5 + 1 = 3.
                     Offer($"empty {hive.m_name}", point, level * 0.5f + (level >= hive.m_maxHoney ? 1f : 0f),
-                        1.5f, () => { SetState(State.Extract); _tap = h; _tapPoint = point; }, null);
+                        1.5f, () => { SetState(State.Extract); _tap = hive; _tapPoint = point; }, null);
                 }
             }
 
@@ -211,10 +204,9 @@ namespace GreydwarfSorter.Worker
                 int level = UpkeepIndex.Level(tap);
                 if (level > 0)
                 {
-                    SapCollector t = tap;
                     Vector3 point = tap.m_spawnPoint ? tap.m_spawnPoint.position : tap.transform.position;
                     Offer($"empty {tap.m_name}", point, level * 0.5f + (level >= tap.m_maxLevel ? 1f : 0f),
-                        1.5f, () => { SetState(State.Extract); _tap = t; _tapPoint = point; }, null);
+                        1.5f, () => { SetState(State.Extract); _tap = tap; _tapPoint = point; }, null);
                 }
             }
         }
@@ -242,9 +234,9 @@ namespace GreydwarfSorter.Worker
             List<Smelter> fenced = heaters.Where(s => HeaterFuelSpare(SmelterIndex.FuelPrefab(s)) <= 0).ToList();
             if (fenced.Count > 0 && Time.time >= _nextReserveNote)
             {
-                // The note is throttled to once every SpotsSeconds, because this list is rebuilt
+                // The note is throttled to once every 180 s, because this list is rebuilt
                 // each time offers are made.
-                _nextReserveNote = Time.time + SpotsSeconds;
+                _nextReserveNote = Time.time + 180f;
                 Say($"leaving {string.Join(", ", fenced.Select(h => h.m_name).Distinct().ToArray())} alone: no {string.Join(", ", fenced.Select(SmelterIndex.FuelPrefab).Distinct().ToArray())} above the nest's reserve");
             }
             return heaters.Except(fenced).ToList();
@@ -330,7 +322,7 @@ namespace GreydwarfSorter.Worker
                 string prefab = DropScan.Name(drop);
                 // Only a drop of the matching product lying within 2.5 of a spawn point counts as
                 // a hive's or tap's output. Anything else on the ground is ignored.
-                if (!spawns.Any(s => s.Value == prefab && Vector3.Distance(drop.transform.position, s.Key) <= 2.5f)) continue;
+                if (!spawns.Any(s => s.Value == prefab && Vector3.Distance(drop.transform.position, s.Key) <= ProductRadius)) continue;
                 // Among matching drops, the one nearest the worker wins, not the one nearest the
                 // spawn point.
                 float d = Vector3.Distance(drop.transform.position, transform.position);

@@ -95,7 +95,7 @@ public partial class SorterAI : BaseAI
         // seconds. A destroyed or missing target always gets 60 and is not counted.
         var n = _failures.TryGetValue(id, out var c) ? c + 1 : 1;
         _failures[id] = n;
-        return Mathf.Min(600f, 60f * Mathf.Pow(2f, n - 1));
+        return Mathf.Min(BackoffMax, 60f * Mathf.Pow(2f, n - 1));
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ public partial class SorterAI : BaseAI
         // Coming back off the job is not a trap: give him time to walk home.
         if (_outside && Time.time - _stateStart < 15f) return false;
         // The trap check runs at most every 10 seconds while idle.
-        _nextIdleTrapCheck = Time.time + 10f;
+        _nextIdleTrapCheck = Time.time + IdleTrapCheckSeconds;
         var spawn = station.SpawnPosition;
         // Being within 8 m of the spawn, the station or his home spot counts as home and resets
         // the no-way-home count.
@@ -142,7 +142,7 @@ public partial class SorterAI : BaseAI
         {
             // Hop towards the spawn point for three seconds.
             _hopDir = spawn - transform.position; _hopDir.y = 0; _hopDir.Normalize();
-            _hopUntil = Time.time + 3f;
+            _hopUntil = Time.time + HopSeconds;
             // Pushing the last hop time far into the past lets the first hop fire at once.
             _lastHop = -1000f;
         }
@@ -164,12 +164,12 @@ public partial class SorterAI : BaseAI
         // Stations that score jobs skip the fixed order below entirely.
         if (station.UsesScoring) { DecideUpkeepScored(station); return; }
         var center = station.transform.position;
-        var a = Radius;
-        var fires = Upkeep.UpkeepIndex.Fires(center, a).Where(f => !Ignored(f)).ToList();
-        var hives = Upkeep.UpkeepIndex.Hives(center, a).Where(h => !Ignored(h)).ToList();
-        var taps = Upkeep.UpkeepIndex.Taps(center, a).Where(t => !Ignored(t)).ToList();
+        var radius = Radius;
+        var fires = Upkeep.UpkeepIndex.Fires(center, radius).Where(f => !Ignored(f)).ToList();
+        var hives = Upkeep.UpkeepIndex.Hives(center, radius).Where(h => !Ignored(h)).ToList();
+        var taps = Upkeep.UpkeepIndex.Taps(center, radius).Where(t => !Ignored(t)).ToList();
         // Taking ready food comes first, ahead of all fuelling, when cooking has any priority.
-        var cooker = Upkeep.UpkeepIndex.Cookers(center, a)
+        var cooker = Upkeep.UpkeepIndex.Cookers(center, radius)
             .Where(c => !Ignored(c) && Upkeep.UpkeepIndex.Ready(c, true) > 0)
             .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
         if (cooker && station.Priority(WorkTask.Cooking) > 0)
@@ -186,12 +186,12 @@ public partial class SorterAI : BaseAI
             .OrderBy(f => Vector3.Distance(f.transform.position, transform.position)).FirstOrDefault();
         if (fire) { SetState(State.Refuel); _fire = fire; return; }
         // Feed a smelter from what he already carries.
-        var bellows = Heaters(center, a)
+        var bellows = Heaters(center, radius)
             .Where(h => HeaterNeed(h) > 0 && CountCarried(SmelterIndex.FuelPrefab(h)) > 0)
             .OrderBy(h => Vector3.Distance(SmelterIndex.FuelPoint(h), transform.position)).FirstOrDefault();
         if (bellows) { StartFeed(bellows, SmelterIndex.FuelPrefab(bellows)); return; }
         // Ovens before tapping.
-        var oven = station.Priority(WorkTask.OvenFuel) > 0 ? Upkeep.UpkeepIndex.Cookers(center, a)
+        var oven = station.Priority(WorkTask.OvenFuel) > 0 ? Upkeep.UpkeepIndex.Cookers(center, radius)
             .Where(o => Upkeep.UpkeepIndex.IsOven(o) && !Ignored(o)
                 && Upkeep.UpkeepIndex.OvenFuelRoom(o) > 0
                 && CountCarried(Upkeep.UpkeepIndex.OvenFuelPrefab(o)) > 0)
@@ -201,7 +201,7 @@ public partial class SorterAI : BaseAI
         // Still carrying stock: go back to planning.
         if (_carry.Inventory.NrOfItems() > 0) { SetState(State.Plan); return; }
         var collect = FindTapProduct(hives, taps)
-            ?? CoopDrops(station, center, a)
+            ?? CoopDrops(station, center, radius)
             .OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).FirstOrDefault();
         if (collect) { SetState(State.Collect); _drop = collect; return; }
         var fuel = new Dictionary<string, int>();
@@ -211,7 +211,7 @@ public partial class SorterAI : BaseAI
             var pf = Upkeep.UpkeepIndex.FuelPrefab(f);
             fuel[pf] = (fuel.TryGetValue(pf, out var n) ? n : 0) + Upkeep.UpkeepIndex.FuelRoom(f);
         }
-        foreach (var h in Heaters(center, a).Where(h => eager ? HeaterNeed(h) > 0
+        foreach (var h in Heaters(center, radius).Where(h => eager ? HeaterNeed(h) > 0
             : HeaterUrgency(h) > 0))
         {
             var pf = SmelterIndex.FuelPrefab(h);
@@ -221,7 +221,7 @@ public partial class SorterAI : BaseAI
         }
         // Ovens are fuel demand too.
         if (station.Priority(WorkTask.OvenFuel) > 0)
-            foreach (var o in Upkeep.UpkeepIndex.Cookers(center, a).Where(o =>
+            foreach (var o in Upkeep.UpkeepIndex.Cookers(center, radius).Where(o =>
                 Upkeep.UpkeepIndex.IsOven(o) && !Ignored(o) && (eager
                 ? Upkeep.UpkeepIndex.OvenFuelRoom(o) > 0
                 : Upkeep.UpkeepIndex.OvenUrgency(o) > 0)))
