@@ -52,7 +52,7 @@ public static class CropBook
             GameObject grownPick = plant.m_grownPrefabs[0];
             Pickable pickable = grownPick ? grownPick.GetComponent<Pickable>() : null;
             // First resource that is an item with an amount.
-            Piece.Requirement cost = System.Linq.Enumerable.FirstOrDefault(piece.m_resources,
+            Piece.Requirement cost = piece.m_resources.FirstOrDefault(
                 r => r.m_resItem && r.m_amount > 0);
             // Plants whose grown form cannot be picked for an item, or that have no item cost, are
             // left out.
@@ -67,13 +67,13 @@ public static class CropBook
         foreach (Sapling s in _all)
         {
             s.SeedPlant = s.Name.ToLowerInvariant().Contains("seed") ||
-                s.Produce.EndsWith("Seeds") && System.Linq.Enumerable.Any(_all, o => o != s && o.Resource == s.Produce);
+                s.Produce.EndsWith("Seeds") && _all.Any(o => o != s && o.Resource == s.Produce);
         }
         // A seed plant belongs to the family of the crop its seeds grow.
         foreach (Sapling s in _all)
         {
             if (!s.SeedPlant) { s.Family = s.Produce; continue; }
-            Sapling grower = System.Linq.Enumerable.FirstOrDefault(_all, o => !o.SeedPlant && o.Resource == s.Produce);
+            Sapling grower = _all.FirstOrDefault(o => !o.SeedPlant && o.Resource == s.Produce);
             // With no non-seed crop grown from its produce, a seed plant's family falls back to
             // its own planting stock.
             s.Family = grower != null ? grower.Produce : s.Resource;

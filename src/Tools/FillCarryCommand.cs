@@ -27,9 +27,9 @@ namespace GreydwarfSorter.Tools
             // Picks the nearest carrier in the whole scene, then rejects it beyond 30 m. The
             // result is null when none exists.
             WorkerCarry peltedex = UnityEngine.Object.FindObjectsByType<WorkerCarry>(FindObjectsSortMode.None)
-                .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, player.transform.position))
+                .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position))
                 .FirstOrDefault();
-            if (!peltedex || UnityEngine.Vector3.Distance(peltedex.transform.position, player.transform.position) > 30f)
+            if (!peltedex || Vector3.Distance(peltedex.transform.position, player.transform.position) > 30f)
             { Console.instance.Print("gs_fillcarry: no Peltedex within 30 m"); return; }
             // Only the owner's ZDO writes stick, so filling a carry on a non-owner would be lost
             // or overwritten.

@@ -15,10 +15,10 @@ namespace GreydwarfSorter.Tools
         {
             Player player = Player.m_localPlayer;
             if (!player) return;
-            UnityEngine.Vector3 at = player.transform.position;
+            Vector3 at = player.transform.position;
             var fires = UnityEngine.Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)
-                .Where(f => UnityEngine.Vector3.Distance(f.transform.position, at) <= 30f)
-                .OrderBy(f => UnityEngine.Vector3.Distance(f.transform.position, at)).ToList();
+                .Where(f => Vector3.Distance(f.transform.position, at) <= 30f)
+                .OrderBy(f => Vector3.Distance(f.transform.position, at)).ToList();
             if (fires.Count == 0) { Console.instance.Print("gs_fires: no fires within 30 m"); return; }
 
             foreach (Fireplace f in fires)
@@ -31,9 +31,9 @@ namespace GreydwarfSorter.Tools
                 // no station, WhyNot receives null.
                 Pieces.SorterStation station = Pieces.SorterStation.All
                     .Where(s => s && s.CurrentMode == Pieces.SorterStation.Mode.Upkeep)
-                    .OrderBy(s => UnityEngine.Vector3.Distance(s.transform.position, f.transform.position))
+                    .OrderBy(s => Vector3.Distance(s.transform.position, f.transform.position))
                     .FirstOrDefault();
-                string why = UpkeepIndex.WhyNot(f, station ? (UnityEngine.Vector3?)station.transform.position : null);
+                string why = UpkeepIndex.WhyNot(f, station ? (Vector3?)station.transform.position : null);
                 // A null reason from WhyNot means the fire counts as fuelled.
                 Console.instance.Print(name + ": " + (why == null
                     ? $"fuelled ({UpkeepIndex.FuelPrefab(f)}, room {UpkeepIndex.FuelRoom(f)})"

@@ -36,7 +36,7 @@ internal class RocksCommand : ConsoleCommand
         all.AddRange(Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None));
         all.AddRange(Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None));
         all.AddRange(Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None)
-            .Where(d => GreydwarfSorter.Mining.RockIndex.MaterialsOf(d).Count > 0));
+            .Where(d => RockIndex.MaterialsOf(d).Count > 0));
         all = all.Where(r => r && Vector3.Distance(r.transform.position, at) <= 30f).ToList();
         Console.instance.Print($"gs_rocks: {all.Count} rocks and veins within 30 m");
 
@@ -48,7 +48,7 @@ internal class RocksCommand : ConsoleCommand
             if (r is MineRock5 rock && rock.m_hitAreas != null)
                 foreach (var area in rock.m_hitAreas.Where(a => a != null && a.m_health > 0 && a.m_collider))
                 {
-                    if (GreydwarfSorter.Mining.RockIndex.Buried(area.m_collider)) buried++;
+                    if (RockIndex.Buried(area.m_collider)) buried++;
                     else showing++;
                 }
 
@@ -57,8 +57,8 @@ internal class RocksCommand : ConsoleCommand
                 ? $"{Vector3.Distance(nearest.transform.position, r.transform.position):0} m from the nearest nest ({SorterStation.ModeName(nearest.CurrentMode)})"
                 : "no nest loaded";
             Console.instance.Print(
-                $"  {r.gameObject.name} ({r.GetType().Name}) at {r.transform.position}: known {GreydwarfSorter.Mining.RockIndex.Known(r)}, " +
-                $"gives {string.Join(", ", GreydwarfSorter.Mining.RockIndex.MaterialsOf(r).ToArray())}, " +
+                $"  {r.gameObject.name} ({r.GetType().Name}) at {r.transform.position}: known {RockIndex.Known(r)}, " +
+                $"gives {string.Join(", ", RockIndex.MaterialsOf(r).ToArray())}, " +
                 $"pieces {showing} showing / {buried} buried, {dist}, clear of buildings " +
                 $"{TreeIndex.ClearOfPlayerBuilds(r.transform.position, nearest ? nearest.transform.position : (Vector3?)null, TreeIndex.ClearOfBuildings)}");
         }

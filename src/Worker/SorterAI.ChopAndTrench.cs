@@ -416,7 +416,7 @@ namespace GreydwarfSorter.Worker
         }
 
         // A tree, rock or other obstacle left standing on a trench cell.
-        private UnityEngine.Component TrenchObstacle(Vector3 at)
+        private Component TrenchObstacle(Vector3 at)
         {
             if (_obstacleMask == 0)
                 _obstacleMask = LayerMask.GetMask("Default", "static_solid", "Default_small",

@@ -242,8 +242,8 @@ namespace GreydwarfSorter.Worker
             public bool AtLimit;
         }
 
-        private readonly List<UnityEngine.Vector3> _treeSpots = new List<UnityEngine.Vector3>();
-        private readonly List<UnityEngine.Vector3> _snowGround = new List<UnityEngine.Vector3>();
+        private readonly List<Vector3> _treeSpots = new List<Vector3>();
+        private readonly List<Vector3> _snowGround = new List<Vector3>();
         private readonly List<KeyValuePair<Vector3, float>> _treeNoRoom = new List<KeyValuePair<Vector3, float>>();
         private readonly List<WearNTear> _snowPieces = new List<WearNTear>();
         private readonly List<SnowDestruction> _snowPiles = new List<SnowDestruction>();

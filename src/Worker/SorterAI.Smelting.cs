@@ -85,16 +85,16 @@ namespace GreydwarfSorter.Worker
 
             // Items still carried that no equipment took are handed to the planner before any new
             // pickup, so the inventory is never mixed with a fresh collect.
-            if (_carry.Inventory.NrOfItems() > 0) { SetState(SorterAI.State.Plan); return; }
+            if (_carry.Inventory.NrOfItems() > 0) { SetState(State.Plan); return; }
 
             // Collect.
             var wanted = output != null ? output : FindOutputDrop(running, collectBatch);
-            if (wanted != null) { SetState(SorterAI.State.Collect); _drop = wanted; return; }
+            if (wanted != null) { SetState(State.Collect); _drop = wanted; return; }
 
             // Empty equipment that holds finished output.
             var done = Nearest(running.Where(f => SmelterIndex.HeldOutput(f) > 0),
                                SmelterIndex.OutputPoint);
-            if (done != null) { SetState(SorterAI.State.Empty); _smelter = done; return; }
+            if (done != null) { SetState(State.Empty); _smelter = done; return; }
 
             // Furnaces short of fuel: bring coal, or make it.
             if (need > 0)
@@ -107,7 +107,7 @@ namespace GreydwarfSorter.Worker
                                     SmelterIndex.OutputPoint);
                 // Emptying a full kiln comes before fetching wood, as a kiln holding output has no
                 // room to feed.
-                if (clear != null) { SetState(SorterAI.State.Empty); _smelter = clear; return; }
+                if (clear != null) { SetState(State.Empty); _smelter = clear; return; }
 
                 int want = kilns.Where(wantsInput).Sum(SmelterIndex.KilnRoom);
                 Container fromWood = want > 0 ? FindSource(station, "Wood") : null;
@@ -148,11 +148,11 @@ namespace GreydwarfSorter.Worker
 
             // What could not be finished is still a bench's output.
             var leftover = FindOutputDrop(running, eager ? 1 : 5);
-            if (leftover != null) { SetState(SorterAI.State.Collect); _drop = leftover; return; }
+            if (leftover != null) { SetState(State.Collect); _drop = leftover; return; }
 
             // Eager passes stop here: longer jobs belong to the ordinary study pass.
             if (!eager) { DecideSmelting(station, eager: true); return; }
-            SetState(SorterAI.State.Idle);
+            SetState(State.Idle);
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace GreydwarfSorter.Worker
             OfferDelivery(station, objectives, ProductBonus(objectives));
             // With no job scored, the worker idles rather than falling back to the fixed order
             // above.
-            if (!TakeBestJob()) SetState(SorterAI.State.Idle);
+            if (!TakeBestJob()) SetState(State.Idle);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace GreydwarfSorter.Worker
         /// Resets everything tied to the old state, so a new state never starts with a target left
         /// over from another job. Each field is cleared unless the new state is one that uses it.
         /// </summary>
-        private void SetState(SorterAI.State s)
+        private void SetState(State s)
         {
             // A crossing in progress is ended before anything else is reset, so it never outlives
             // the state that began it.
@@ -101,7 +101,7 @@ namespace GreydwarfSorter.Worker
         /// Clock tick, with this station's profile: who does what while he's
         /// idle, here, gets decided by this station's settings.
         /// </summary>
-        private void UpdateIdleCustom(float dt, GreydwarfSorter.Pieces.SorterStation station, bool tick)
+        private void UpdateIdleCustom(float dt, SorterStation station, bool tick)
         {
             IdleWander(dt, station);
             if (!tick) return;
@@ -112,9 +112,9 @@ namespace GreydwarfSorter.Worker
             DecideCustom(station);
         }
 
-        private void DecideCustom(GreydwarfSorter.Pieces.SorterStation station)
+        private void DecideCustom(SorterStation station)
         {
-            var herd = GreydwarfSorter.Farming.Herd.Around(station.transform.position, Radius);
+            var herd = Herd.Around(station.transform.position, Radius);
             NoteHerd(herd);
             // Husbandry while carrying, or a planting trip still going, takes priority and skips
             // all other offers.
@@ -147,16 +147,16 @@ namespace GreydwarfSorter.Worker
                 return;
             // Nothing to do. The clock wakes him every few seconds though, so say
             // why only when it's news, or the log files this daily and never stops.
-            if (station.Priority(GreydwarfSorter.Pieces.WorkTask.Planting) > 0 && _soil.FreeCells.Count > 0) ReportIdleSoil(station);
+            if (station.Priority(WorkTask.Planting) > 0 && _soil.FreeCells.Count > 0) ReportIdleSoil(station);
             SetState(State.Idle);
         }
 
-        private void OfferSorting(GreydwarfSorter.Pieces.SorterStation station)
+        private void OfferSorting(SorterStation station)
         {
             // With no empty slot he cannot load, so nothing is offered, the nest note is not
             // written and Sort me chests are not checked.
             if (!_carry.Inventory.HaveEmptySlot()) return;
-            _offerTask = GreydwarfSorter.Pieces.WorkTask.SortNest;
+            _offerTask = WorkTask.SortNest;
             int have = station.Container.GetInventory().GetAllItems()
                 .Count(i => Placeable(station, i));
             // The nest report is rebuilt at most once every 20 seconds, so the log does not repeat
@@ -221,10 +221,10 @@ namespace GreydwarfSorter.Worker
 
         private bool Strict => _station && _station.StrictStacking;
 
-        private bool TaskOn(GreydwarfSorter.Pieces.WorkTask t) =>
+        private bool TaskOn(WorkTask t) =>
             _station && (_station.Priority(t) > 0 ||
-                         (_idleSorting && (t == GreydwarfSorter.Pieces.WorkTask.TidyUp
-                                        || t == GreydwarfSorter.Pieces.WorkTask.ResortChests)));
+                         (_idleSorting && (t == WorkTask.TidyUp
+                                        || t == WorkTask.ResortChests)));
 
         private void OfferRecover()
         {
@@ -256,7 +256,7 @@ namespace GreydwarfSorter.Worker
             var station = _station;
             // Idle sorting runs only when another mode is active and every queued job is a
             // delivery.
-            if (!station || _piggyback || station.CurrentMode == GreydwarfSorter.Pieces.SorterStation.Mode.Sorting
+            if (!station || _piggyback || station.CurrentMode == SorterStation.Mode.Sorting
                 || !station.IdleSorting || _jobs.Any(j => !j.Delivery)) return;
             _idleSorting = true;
             // The flag is turned off in finally, so an exception in an offer cannot leave TaskOn
@@ -282,11 +282,11 @@ namespace GreydwarfSorter.Worker
                 .Where(c => c && c != m_character && !c.IsDead() && !c.IsPlayer() && !c.IsTamed()
                             && c.GetBaseAI() is MonsterAI
                             && Vector3.Distance(c.transform.position, me) <= 95f
-                            && GreydwarfSorter.Pieces.SorterStation.CanHurt(c))
+                            && SorterStation.CanHurt(c))
                 .ToList();
         }
 
-        private bool ClearingNow => _station && _station.CurrentMode == GreydwarfSorter.Pieces.SorterStation.Mode.Trenching;
+        private bool ClearingNow => _station && _station.CurrentMode == SorterStation.Mode.Trenching;
 
         /// <summary>
         /// Every 30 seconds: the things that would stop him automatically, as
@@ -294,7 +294,7 @@ namespace GreydwarfSorter.Worker
         /// and none of those fail visibly until afterwards, which is when
         /// somebody reads this file first.
         /// </summary>
-        private void Diagnose(GreydwarfSorter.Pieces.SorterStation station)
+        private void Diagnose(SorterStation station)
         {
             if (_piggyback || Time.time < _nextDiagnose || !station) return;
             // The next check is set before anything can fail, so a throwing check runs at most
@@ -317,16 +317,16 @@ namespace GreydwarfSorter.Worker
                 return;
             }
             foreach (var p in problems) LogProblem(p);
-            var keys = new HashSet<string>(problems.Select(GreydwarfSorter.Pieces.SorterStation.Key));
+            var keys = new HashSet<string>(problems.Select(SorterStation.Key));
             // A problem from the last pass whose key is missing now is logged as fixed. Matching
             // is by key, so a line whose wording changed but whose key is the same stays open.
-            foreach (var old in _diagOpen.Where(o => !keys.Contains(GreydwarfSorter.Pieces.SorterStation.Key(o))).ToList())
+            foreach (var old in _diagOpen.Where(o => !keys.Contains(SorterStation.Key(o))).ToList())
                 LogFixed(old);
             _diagOpen.Clear();
             _diagOpen.UnionWith(problems);
         }
 
-        private bool AnyOn(params GreydwarfSorter.Pieces.WorkTask[] tasks)
+        private bool AnyOn(params WorkTask[] tasks)
             => tasks.Any(TaskOn);
 
         // ---------- Names for his reports, so somebody with the log, or the
@@ -345,7 +345,7 @@ namespace GreydwarfSorter.Worker
         /// </summary>
         private static string A(string word) => (word.Length > 0 && "AEIOUaeiou".IndexOf(word[0]) >= 0 ? "an " : "a ") + word;
 
-        private static GreydwarfSorter.Categories.Category DropCategory(ItemDrop d)
+        private static Category DropCategory(ItemDrop d)
         {
             var p = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(DropScan.Name(d)) : null;
             if (p == null) return null;
@@ -369,7 +369,7 @@ namespace GreydwarfSorter.Worker
         }
 
         /// <summary>The reason there is no `prefab` anywhere, or null if there is one.</summary>
-        private string NoneOf(GreydwarfSorter.Pieces.SorterStation station, string prefab)
+        private string NoneOf(SorterStation station, string prefab)
         {
             // Null means some is available, either carried or in a source. The reason strings
             // follow only after both checks fail.

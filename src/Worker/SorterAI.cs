@@ -510,7 +510,7 @@ public partial class SorterAI : BaseAI
         // (returns false) until it times out, instead of following the player far away.
         if (!to || Utils.DistanceXZ(to.transform.position, _station.transform.position) > Radius + BringBeyondRange) return false;
 
-        SetState(SorterAI.State.Bring);
+        SetState(State.Bring);
         NoteDoing("bringing things to " + to.GetPlayerName());
         Say($"bringing {carried} things to {to.GetPlayerName()}");
         return true;
@@ -678,7 +678,7 @@ public partial class SorterAI : BaseAI
         _offerTask = null;
         // The low score and small cost keep this a fallback job. The method returns false either
         // way, so the caller keeps choosing among offers.
-        Offer("wait by " + _cookWatch.m_name + " while it cooks", at, 0.1f, 2f, () => SetState(SorterAI.State.CookWait), null);
+        Offer("wait by " + _cookWatch.m_name + " while it cooks", at, 0.1f, 2f, () => SetState(State.CookWait), null);
         return false;
     }
 
@@ -698,7 +698,7 @@ public partial class SorterAI : BaseAI
         HashSet<string> taken = new HashSet<string>();
         OfferCrafting(station, taken);
         OfferDelivery(station, taken, 0f);
-        if (!TakeBestJob()) SetState(SorterAI.State.Idle);
+        if (!TakeBestJob()) SetState(State.Idle);
     }
 
     /// <summary>
