@@ -562,7 +562,7 @@ namespace GreydwarfSorter.Pieces
             // Everything gathered lands in this nest's container inventory.
             var dst = into.Container.GetInventory();
             var got = new List<string>();
-            var short_ = new List<string>();
+            var shortages = new List<string>();
             // Count of sources skipped because access was not granted in time. It is reported once
             // at the end.
             var busy = 0;
@@ -628,14 +628,14 @@ namespace GreydwarfSorter.Pieces
                 // item can appear in both.
                 var name = OrderBook.DisplayName(want.Key);
                 if (moved > 0) got.Add($"{moved} {name}");
-                if (need - moved > 0) short_.Add($"{name} ({need - moved} short)");
+                if (need - moved > 0) shortages.Add($"{name} ({need - moved} short)");
             }
 
             // Three parts, each on its own line: what arrived, what is short, and how many chests
             // were busy. For example, "In the nest: 6 Wood\nNot found or no room: Stone (4
             // short)\n1 chest in use, skipped".
             var reply = (got.Count > 0 ? "In the nest: " + string.Join(", ", got.ToArray()) : "Nothing moved")
-                        + (short_.Count > 0 ? "\nNot found or no room: " + string.Join(", ", short_.ToArray()) : "")
+                        + (shortages.Count > 0 ? "\nNot found or no room: " + string.Join(", ", shortages.ToArray()) : "")
                         + (busy > 0 ? $"\n{busy} chest{(busy == 1 ? "" : "s")} in use, skipped" : "");
             Player.m_localPlayer?.Message(MessageHud.MessageType.Center, reply);
             // Logged with the newlines turned into semicolons so it fits one log line.

@@ -273,7 +273,7 @@ namespace GreydwarfSorter.Worker
         private void OfferKits(SorterStation station)
         {
             var orders = station.Orders();
-            var short_ = new List<string>();
+            var shortages = new List<string>();
             // goods already held for orders count once, across all the kits
             var pool = new Dictionary<string, int>(_orderGoods);
             for (var i = 0; i < orders.Length; i++)
@@ -302,7 +302,7 @@ namespace GreydwarfSorter.Worker
                         var src = FindSource(station, mat.Key);
                         if (!src)
                         {
-                            short_.Add($"{OrderBook.DisplayName(mat.Key)} ({need})");
+                            shortages.Add($"{OrderBook.DisplayName(mat.Key)} ({need})");
                             // No fetch offer is made for this material; the shortage is reported
                             // once below, with duplicates removed.
                             continue;
@@ -315,9 +315,9 @@ namespace GreydwarfSorter.Worker
                     }
                 }
             }
-            if (short_.Count > 0)
+            if (shortages.Count > 0)
             {
-                OrderProblem("Build kit: no " + string.Join(", ", short_.Distinct().ToArray()) + " in the chests");
+                OrderProblem("Build kit: no " + string.Join(", ", shortages.Distinct().ToArray()) + " in the chests");
             }
         }
 
