@@ -803,9 +803,7 @@ namespace GreydwarfSorter.Pieces
             // Held before Close clears _station.
             var nest = _station;
             _chestPage += step;
-            var page = _chestPage;
             Close();
-            _chestPage = page;
             if (!nest) return;
             Open(nest, logOnly: true, chestsOnly: true);
         }
